@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
@@ -35,9 +36,8 @@ namespace Landenia
             if (_currentCradle == null || _productionSystem == null)
                 return;
 
-            // Rebuilds the dropdown only when the count of growable monsters changes. A change
-            // that keeps the count the same leaves stale options.
-            if (_productionSystem.GetGrowableMonsters(_currentCradle).Count != _growOptions.Count)
+            // Rebuilds the dropdown whenever the growable monsters differ from the shown options.
+            if (!_productionSystem.GetGrowableMonsters(_currentCradle).SequenceEqual(_growOptions))
                 RefreshGrowOptions();
 
             MonsterData selectedMonster = GetSelectedMonster();

@@ -67,6 +67,10 @@ namespace Landenia
         [FormerlySerializedAs("_storageCapacity")]
         private int _baseStorageCapacity = 10;
 
+        [SerializeField]
+        [Tooltip("Клиенты, выставляющие контракты")]
+        private ClientData[] _clients;
+
         private Economy _economy;
 
         private Prestige _prestige;
@@ -76,6 +80,8 @@ namespace Landenia
         private ProductionSystem _productionSystem;
 
         private MutationProductionSystem _mutationProductionSystem;
+
+        private ContractSystem _contractSystem;
 
         private PlacedItemSaleService _placedItemSaleService;
 
@@ -132,9 +138,9 @@ namespace Landenia
         public MutationProductionSystem MutationProductionSystem => _mutationProductionSystem;
 
         /// <summary>
-        /// Always null here, so the offer list never builds views.
+        /// Null until Start has run; the offer and active contract lists skip frames until then.
         /// </summary>
-        public ContractSystem ContractSystem => null;
+        public ContractSystem ContractSystem => _contractSystem;
 
         public EmployeeRoster EmployeeRoster => _employeeRoster;
 
@@ -321,6 +327,9 @@ namespace Landenia
 
             _productionSystem = new ProductionSystem(_storage, _monsterUnlockSource);
 
+            // Contracts pay into the economy and take delivered monsters out of storage.
+            _contractSystem = new ContractSystem(_clients, _economy, _storage);
+
             // Prefers a scene warehouse as the free-stock source and falls back to plain storage
             // when none exists.
             IFreeMonsterStock freeStock = CreateFreeMonsterStock(_storage);
@@ -388,6 +397,8 @@ namespace Landenia
         {
             // Without a game clock the delta is zero, so nothing advances.
             _productionSystem?.Tick(_gameClock?.DeltaGameSeconds ?? 0d);
+            // Contracts tick after production, so a monster finished this frame can be delivered.
+            _contractSystem?.Tick(_gameClock?.DeltaGameSeconds ?? 0d);
         }
 
         private void LateUpdate()

@@ -283,8 +283,7 @@ namespace Landenia
             if (stock == null || monster == null || count <= 0) return;
             for (int i = 0; i < count; i++)
             {
-                // Stops at the first refused add, so the rest of the count is lost.
-                if (!stock.TryAdd(monster)) break;
+                stock.TryAdd(monster);
             }
         }
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -51,9 +52,9 @@ namespace Landenia
             if (_cradle == null || _system == null)
                 return;
 
-            // As in the growth panel, the dropdown is rebuilt only when the count of mutants
-            // differs.
-            if (_system.GetMutants(_cradle).Count != _mutants.Count)
+            // As in the growth panel, the dropdown is rebuilt whenever the list of mutants
+            // differs from the shown options.
+            if (!_system.GetMutants(_cradle).SequenceEqual(_mutants))
                 RefreshMutants();
 
             MonsterData selectedMutant = GetSelectedMutant();

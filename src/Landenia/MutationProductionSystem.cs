@@ -15,7 +15,8 @@ namespace Landenia
         private long _nextQueueIndex;
         public long NextQueueIndex => _nextQueueIndex;
         /// <summary>
-        /// Registered cradles. The Func&lt;bool&gt; is stored but never read in the code shown.
+        /// Each registered cradle maps to its run gate; a cradle whose gate returns false is
+        /// neither irradiated nor unloaded, but stays registered.
         /// </summary>
         private readonly Dictionary<MutationCradle, Func<bool>> _workStateSources =
             new Dictionary<MutationCradle, Func<bool>>();
@@ -64,6 +65,8 @@ namespace Landenia
                     cradleSnapshot[snapshotIndex];
 
                 MutationCradle cradle = entry.Key;
+                if (!entry.Value()) continue;
+
                 if (cradle.IsIrradiationEnabled && dt > 0)
                 {
                     cradle.Tick(dt);
@@ -303,16 +306,20 @@ namespace Landenia
             // be stored.
             if (cradle == null || _stock == null || !_stock.HasSpace) return false;
             if (!_workStateSources.ContainsKey(cradle)) return false;
-            // The unit is removed from the cradle before TryAdd. A refused add loses that mutant.
-            if (!cradle.TryHarvestReady(out MonsterData mutant)) return false;
+            if (!cradle.HasReadyUnit || cradle.SelectedMutant == null) return false;
 
-            if (_stock.TryAdd(mutant))
+            // The mutant goes into stock before its unit leaves the cradle, so a refused add keeps
+            // it in the cradle for a later try.
+            MonsterData mutant = cradle.SelectedMutant;
+            if (!_stock.TryAdd(mutant)) return false;
+            if (!cradle.TryHarvestReady(out _))
             {
-                MonsterUnloaded?.Invoke();
-                return true;
+                _stock.TryConsume(mutant);
+                return false;
             }
 
-            return false;
+            MonsterUnloaded?.Invoke();
+            return true;
         }
 
         private bool EnsureProcess(MutationCradle cradle)

@@ -35,7 +35,7 @@ namespace Landenia
 
         public bool TryUnlockForRepair()
         {
-            if (AccessState != RoomAccessState.Locked)
+            if (AccessState != RoomAccessState.LockedByProgression)
             {
                 return false;
             }

@@ -53,6 +53,12 @@ namespace RAID.Ralvelia
                 return;
             }
 
+            // A ribbon that was never baked is baked on first show, so the credits have rows to scroll.
+            if (_loopHeight <= 1f)
+            {
+                BakeRibbonContent();
+            }
+
             _onClosed = onClosed;
             // Any pending fade-out is killed before fading in. Otherwise its OnComplete would
             // deactivate the root and fire the old callback while the panel is being shown.

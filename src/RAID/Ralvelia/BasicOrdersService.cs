@@ -274,7 +274,7 @@ namespace RAID.Ralvelia
                 RoomView view = _roomViews[i];
                 Room room = view != null ? view.Room : null;
                 // Any one room of that type that is not Locked is enough.
-                if (room?.RoomData?.RoomType != roomType || room.AccessState == RoomAccessState.Locked) continue;
+                if (room?.RoomData?.RoomType != roomType || room.AccessState == RoomAccessState.LockedByProgression) continue;
                 return true;
             }
 

@@ -517,8 +517,9 @@ namespace RAID.Ralvelia
         /// <summary>Главный экран «проявляется» сквозь заставку — никаких резких кадров.</summary>
         private void PlaySplashDissolve(float splashStart)
         {
+            // The reveal targets were captured before PrepareStaggeredReveal lowered the buttons;
+            // capturing them again here would take the lowered positions as the rest positions.
             ResolveMenuRefs();
-            CaptureMenuRevealTargets();
 
             // The menu group becomes visible under the overlay but stays non-interactive until
             // CompleteMenuReveal.

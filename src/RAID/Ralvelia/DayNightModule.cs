@@ -184,10 +184,11 @@ namespace RAID.Ralvelia
 
             UpdateAtmosphere(config);
 
-            // In clock mode, phase changes come only from PhaseHintChanged, never from
-            // _phaseElapsed.
+            // In clock mode, phase changes come from the clock, never from _phaseElapsed. A loaded
+            // save moves the clock without PhaseHintChanged, so the phase is also resynced here.
             if (_syncPhaseFromWorldClock && _worldClock != null)
             {
+                SetPhase(_worldClock.PhaseFromClock);
                 return;
             }
 
@@ -242,21 +243,11 @@ namespace RAID.Ralvelia
                 return;
             }
 
-            // Only Morning and Evening switch things. Day and Night leave them as they are, so
-            // starting in Day or Night keeps the lights as placed in the scene and the emission
-            // black from PrepareEmissionMaterials.
-            if (phase == DayPhase.Morning)
-            {
-                SetArtificialLightsEnabled(enabled: false);
-                SetEmissionEnabled(enabled: false);
-                return;
-            }
-
-            if (phase == DayPhase.Evening)
-            {
-                SetArtificialLightsEnabled(enabled: true);
-                SetEmissionEnabled(enabled: true);
-            }
+            // Morning and Day switch lights and emission off, Evening and Night on, so starting or
+            // loading in any phase matches it.
+            bool lit = phase == DayPhase.Evening || phase == DayPhase.Night;
+            SetArtificialLightsEnabled(enabled: lit);
+            SetEmissionEnabled(enabled: lit);
         }
 
         private void InvokePhaseEvents(DayPhase phase)
@@ -605,7 +596,7 @@ namespace RAID.Ralvelia
                     }
 
                     // The keyword is enabled once here so that later colour changes show without
-                    // toggling it. Emission starts black until the first Evening.
+                    // toggling it. Emission starts black until Start applies the phase.
                     mat.EnableKeyword("_EMISSION");
                     mat.SetColor(EmissionColorId, Color.black);
                     mat.globalIlluminationFlags = MaterialGlobalIlluminationFlags.EmissiveIsBlack;

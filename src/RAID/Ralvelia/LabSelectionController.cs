@@ -51,7 +51,7 @@ namespace RAID.Ralvelia
             _cameraController ??= FindFirstObjectByType<StrategyCameraController>();
             _monsterList ??= FindFirstObjectByType<LabMonsterListController>();
             _startButton ??= FindFirstObjectByType<LabSelectionStartButton>();
-            _lab ??= FindFirstObjectByType<LabInteractable>();
+            _lab ??= Array.Find(FindObjectsByType<LabInteractable>(FindObjectsSortMode.None), l => l != null && l.LabKind == LabKind.Selection);
             _geneCatalog ??= FindFirstObjectByType<LabMonsterGeneCatalog>();
             TryFindCanvasAndExit();
             // Durations are kept at 0.05 s or more so camera moves never get a zero or negative
@@ -69,7 +69,7 @@ namespace RAID.Ralvelia
             _cameraController ??= FindFirstObjectByType<StrategyCameraController>();
             _monsterList ??= FindFirstObjectByType<LabMonsterListController>();
             _startButton ??= FindFirstObjectByType<LabSelectionStartButton>();
-            _lab ??= FindFirstObjectByType<LabInteractable>();
+            _lab ??= Array.Find(FindObjectsByType<LabInteractable>(FindObjectsSortMode.None), l => l != null && l.LabKind == LabKind.Selection);
             _geneCatalog ??= FindFirstObjectByType<LabMonsterGeneCatalog>();
             TryFindCanvasAndExit();
             TryFindLeftRightColbs(false);

@@ -2741,9 +2741,9 @@ namespace RAID.Ralvelia
                 {
                     for (int i = 0; i < all.Length; i++)
                     {
-                        // A WorkZone interactable is preferred. Otherwise the first non-null one
+                        // A selection-lab interactable is preferred. Otherwise the first non-null one
                         // is taken. This search covers only active objects.
-                        if (all[i] != null && all[i].LabKind == LabInteractableKind.WorkZone)
+                        if (all[i] != null && all[i].LabKind == LabKind.Selection)
                         {
                             _selectionLab = all[i];
                             break;
@@ -2879,7 +2879,7 @@ namespace RAID.Ralvelia
                 return;
             }
 
-            if (order.Type == SpecialOrderType.InHouseResearch)
+            if (order.Type == SpecialOrderType.Research)
             {
                 _researchDelivered = true;
             }

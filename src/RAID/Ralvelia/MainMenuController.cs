@@ -12,7 +12,7 @@ namespace RAID.Ralvelia
         [SerializeField]
         [Tooltip("Включает старый полноэкранный 2D-фон. Для меню с 3D-сценой оставь выключенным.")]
         private bool _useAnimatedBackground = true;
-        [SerializeField] private string _gameSceneName = "TestGameScene";
+        [SerializeField] private string _gameSceneName = "TestPelneniaScene";
         [SerializeField] private string _tutorialSceneName = "LabTutorial";
 
         [Header("Refs")]

@@ -140,8 +140,7 @@ namespace RAID.Ralvelia
 				int total = 0;
 				for (int i = 0; i < _positions.Count; i++)
 					total += _positions[i].Required;
-				// The plural ending is fixed: every total other than 1 uses "МОНСТРА".
-				return total == 1 ? "ТРЕБУЕТСЯ: 1 МОНСТР" : $"ТРЕБУЕТСЯ: {total} МОНСТРА";
+				return $"ТРЕБУЕТСЯ: {total} {MonstersWord(total)}";
 			}
 		}
 
@@ -230,6 +229,21 @@ namespace RAID.Ralvelia
 		{
 			int dayCount = Math.Max(1, durationDays);
 			return $"СРОК {dayCount} {DaysWord(dayCount)}";
+		}
+
+		private static string MonstersWord(int count)
+		{
+			// Same plural rules as DaysWord: 1, 21 → МОНСТР; 2 to 4, 22 → МОНСТРА; 11 to 14 and 5
+			// to 20 → МОНСТРОВ.
+			int mod100 = Math.Abs(count) % 100;
+			int mod10 = mod100 % 10;
+			if (mod100 > 10 && mod100 < 20)
+				return "МОНСТРОВ";
+			if (mod10 > 1 && mod10 < 5)
+				return "МОНСТРА";
+			if (mod10 == 1)
+				return "МОНСТР";
+			return "МОНСТРОВ";
 		}
 
 		private static string DaysWord(int days)

@@ -42,6 +42,8 @@ namespace RAID.Ralvelia
             }
         }
 
+        public void Show(string title, params string[] items) => Show(title, (IReadOnlyList<string>)items);
+
         /// <summary>Показать список с заданиями нового урока.</summary>
         public void Show(string title, IReadOnlyList<string> items)
         {

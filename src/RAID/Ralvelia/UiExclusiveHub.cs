@@ -1,6 +1,6 @@
 using UnityEngine;
 using UnityEngine.InputSystem;
-using RAID.Landenia;
+using Landenia;
 using RAID.Ralvelia.Tweening;
 
 namespace RAID.Ralvelia
@@ -121,7 +121,7 @@ namespace RAID.Ralvelia
             // Runs on every call, whichever kind is kept.
             OrdersPanelDismissBackdrop.ForceHide();
 
-            if (keep != UiExclusiveKind.None && _lab != null && _lab.IsOpen)
+            if (keep != UiExclusiveKind.Lab && _lab != null && _lab.IsOpen)
             {
                 _lab.Close();
             }

@@ -4,17 +4,6 @@ using UnityEngine;
 
 namespace RAID.Ralvelia.Tweening
 {
-    public enum Ease
-    {
-        Linear,
-        InOutSine,
-        InOutQuad,
-        OutCubic,
-        InCubic,
-        OutQuint,
-        OutBack
-    }
-
     public static class DOTween
     {
         /// <summary>

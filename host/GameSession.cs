@@ -1,0 +1,189 @@
+// The host's side of the engine: registers the scenes and prefabs, boots the game and carries out
+// the user's commands (click, key, type, point, mouse buttons, wait, show, scene).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+namespace GameHost
+{
+    public sealed class GameSession
+    {
+        public const float Step = 1f / 30f;
+
+        public bool QuitRequested => EngineLoop.QuitRequested;
+
+        /// <summary>Boots the game: RuntimeInitializeOnLoadMethods, scene "MainMenu", one frame.</summary>
+        public static GameSession Start()
+        {
+            EngineLoop.Reset();
+            SceneCatalog.RegisterAll();
+            EngineLoop.Boot(typeof(RAID.Ralvelia.MainMenuController).Assembly, SceneCatalog.MainMenu);
+            var session = new GameSession();
+            session.Wait(Step);
+            return session;
+        }
+
+        public void Wait(float seconds) => EngineLoop.Run(seconds, Step);
+
+        public string ActiveScene => SceneManager.GetActiveScene().name;
+
+        public void Execute(string line, TextWriter output)
+        {
+            string[] parts = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            string command = parts[0].ToLowerInvariant();
+            string arg = parts.Length > 1 ? parts[1].Trim() : "";
+            switch (command)
+            {
+                case "wait":
+                    Wait(float.Parse(arg, CultureInfo.InvariantCulture));
+                    break;
+                case "click":
+                    if (!Click(arg)) output.WriteLine("no active button " + arg);
+                    break;
+                case "key":
+                    Key(arg);
+                    break;
+                case "type":
+                {
+                    string[] p = arg.Split(' ', 2);
+                    if (!Type(p[0], p.Length > 1 ? p[1] : "")) output.WriteLine("no input field " + p[0]);
+                    break;
+                }
+                case "point":
+                    if (!Point(arg)) output.WriteLine("no object " + arg);
+                    break;
+                case "lmb":
+                    MouseButton(0);
+                    break;
+                case "rmb":
+                    MouseButton(1);
+                    break;
+                case "show":
+                    output.Write(Show());
+                    break;
+                case "scene":
+                    output.WriteLine(ActiveScene);
+                    break;
+                case "quit":
+                    Application.Quit();
+                    break;
+                default:
+                    output.WriteLine("unknown command " + command);
+                    break;
+            }
+        }
+
+        // ------------------------------------------------------------------ helpers for commands and tests
+        static string PathOf(Transform t)
+        {
+            var names = new List<string>();
+            for (; t != null; t = t.parent) names.Insert(0, t.name);
+            return string.Join("/", names);
+        }
+
+        static bool Matches(Transform t, string name) => t.name == name || PathOf(t).EndsWith("/" + name, StringComparison.Ordinal);
+
+        static IEnumerable<Transform> Hierarchy()
+        {
+            foreach (GameObject root in EngineLoop.RootObjects())
+                foreach (Transform t in Walk(root.transform)) yield return t;
+        }
+
+        static IEnumerable<Transform> Walk(Transform t)
+        {
+            if (!t.gameObject.activeSelf) yield break;
+            yield return t;
+            for (int i = 0; i < t.childCount; i++)
+                foreach (Transform c in Walk(t.GetChild(i))) yield return c;
+        }
+
+        /// <summary>What a person sees: hidden canvases and transparent groups hide their texts.</summary>
+        static bool Visible(Transform t)
+        {
+            for (Transform p = t; p != null; p = p.parent)
+            {
+                var group = p.GetComponent<CanvasGroup>();
+                if (group != null && group.alpha <= 0.01f) return false;
+                var canvas = p.GetComponent<Canvas>();
+                if (canvas != null && !canvas.enabled) return false;
+            }
+            return true;
+        }
+
+        public Button FindButton(string name) =>
+            Hierarchy().Where(t => Matches(t, name)).Select(t => t.GetComponent<Button>())
+                .LastOrDefault(b => b != null && b.isActiveAndEnabled && b.interactable);
+
+        public bool Click(string name)
+        {
+            Button button = FindButton(name);
+            if (button == null) return false;
+            UiInput.Click(button.gameObject);
+            Wait(Step);
+            return true;
+        }
+
+        public void Key(string name)
+        {
+            InputDriver.Press((Key)Enum.Parse(typeof(Key), name, true));
+            Wait(Step);
+        }
+
+        public void MouseButton(int button)
+        {
+            InputDriver.PressMouse(button);
+            Wait(Step);
+        }
+
+        public bool Type(string name, string text)
+        {
+            foreach (Transform t in Hierarchy().Where(t => Matches(t, name)))
+            {
+                var field = t.GetComponent<InputField>();
+                if (field != null) { field.text = text; field.onEndEdit?.Invoke(text); Wait(Step); return true; }
+                var tmp = t.GetComponent<TMP_InputField>();
+                if (tmp != null) { tmp.text = text; tmp.onEndEdit?.Invoke(text); Wait(Step); return true; }
+            }
+            return false;
+        }
+
+        public bool Point(string name)
+        {
+            Transform target = Hierarchy().FirstOrDefault(t => Matches(t, name));
+            Camera cam = Camera.main;
+            if (target == null || cam == null) return false;
+            var collider = target.GetComponentInChildren<Collider>();
+            Vector3 world = collider != null ? collider.bounds.center : target.position;
+            Vector3 screen = cam.WorldToScreenPoint(world);
+            UiInput.PointerOver = null;
+            InputDriver.SetMousePosition(new Vector2(screen.x, screen.y));
+            Wait(Step);
+            return true;
+        }
+
+        public string Show()
+        {
+            var sb = new StringBuilder();
+            foreach (Transform t in Hierarchy())
+            {
+                string text = null;
+                var legacy = t.GetComponent<Text>();
+                if (legacy != null && legacy.enabled) text = legacy.text;
+                var tmp = t.GetComponent<TMP_Text>();
+                if (tmp != null && tmp.enabled) text = tmp.text;
+                if (string.IsNullOrWhiteSpace(text) || !Visible(t)) continue;
+                sb.Append(t.name).Append(": ").AppendLine(text.Replace("\n", " / "));
+            }
+            return sb.ToString();
+        }
+    }
+}

@@ -1,0 +1,79 @@
+// Small helpers the scene builders use to lay out the objects a scene file would hold.
+using System;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace GameHost
+{
+    internal static class SceneKit
+    {
+        public const int UiLayer = 5;
+
+        public static GameObject Go(string name, Transform parent = null, params Type[] components)
+        {
+            var go = new GameObject(name, components);
+            if (parent != null) go.transform.SetParent(parent, false);
+            return go;
+        }
+
+        public static RectTransform Rect(string name, Transform parent, params Type[] components)
+        {
+            var go = new GameObject(name, components) { layer = UiLayer };
+            var rt = go.transform as RectTransform ?? go.AddComponent<RectTransform>();
+            rt.SetParent(parent, false);
+            return rt;
+        }
+
+        public static RectTransform Stretch(RectTransform rt)
+        {
+            rt.anchorMin = Vector2.zero;
+            rt.anchorMax = Vector2.one;
+            rt.offsetMin = Vector2.zero;
+            rt.offsetMax = Vector2.zero;
+            return rt;
+        }
+
+        public static Canvas Canvas(string name, int sortingOrder = 0)
+        {
+            RectTransform rt = Rect(name, null, typeof(RectTransform));
+            rt.sizeDelta = new Vector2(1920f, 1080f);
+            var canvas = rt.gameObject.AddComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            canvas.sortingOrder = sortingOrder;
+            rt.gameObject.AddComponent<CanvasScaler>();
+            rt.gameObject.AddComponent<GraphicRaycaster>();
+            return canvas;
+        }
+
+        public static Text Label(string name, Transform parent, string text, int size = 24)
+        {
+            RectTransform rt = Stretch(Rect(name, parent, typeof(RectTransform)));
+            var label = rt.gameObject.AddComponent<Text>();
+            label.text = text;
+            label.fontSize = size;
+            return label;
+        }
+
+        public static Button Button(string name, Transform parent, string label)
+        {
+            RectTransform rt = Rect(name, parent, typeof(RectTransform));
+            rt.sizeDelta = new Vector2(320f, 64f);
+            var image = rt.gameObject.AddComponent<Image>();
+            var button = rt.gameObject.AddComponent<Button>();
+            button.targetGraphic = image;
+            if (label != null) Label("Text", rt, label);
+            return button;
+        }
+
+        public static Camera MainCamera(Vector3 position, Vector3 euler)
+        {
+            GameObject go = Go("Main Camera");
+            go.tag = "MainCamera";
+            go.transform.SetPositionAndRotation(position, Quaternion.Euler(euler));
+            return go.AddComponent<Camera>();
+        }
+
+        public static EventSystem EventSystem() => Go("EventSystem").AddComponent<EventSystem>();
+    }
+}

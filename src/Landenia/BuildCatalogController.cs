@@ -1,0 +1,392 @@
+using System;
+using System.Collections.Generic;
+using RAID.Ralvelia;
+using UnityEngine;
+
+namespace Landenia
+{
+    /// <summary>
+    /// Магазин построек. Для каждого предмета каталога создаётся карточка BuildItemView из префаба;
+    /// вкладки только показывают или прячут карточки, поэтому все карточки всегда существуют.
+    /// Доступность карточки решает PlaceableShopAccess (прогресс, деньги, лимит покупок), а также
+    /// туториальный фильтр TutorialBuildGate. Клик по доступной карточке запускает
+    /// PlacementController.StartPlacement и сообщает ItemChosen.
+    /// Анимации показа и скрытия делает BuildCatalogPanel.
+    /// </summary>
+    [DisallowMultipleComponent]
+    public class BuildCatalogController : MonoBehaviour
+    {
+        /// <summary>
+        /// Order matches the tab views in the hierarchy: All, Equipment, Decor, Prestige.
+        /// </summary>
+        public enum ShopTab
+        {
+            All = 0,
+            Equipment = 1,
+            Decor = 2,
+            Prestige = 3
+        }
+
+        [Header("Catalog")]
+        [SerializeField, Tooltip("Все предметы магазина в порядке показа.")]
+        private List<PlaceableData> _availableItems = new List<PlaceableData>();
+
+        [SerializeField, Tooltip("Открыты с начала игры, без условий по комнате и ОП.")]
+        private List<PlaceableData> _startingShopItems = new List<PlaceableData>();
+
+        // BuildCatalogPanel reads and fills this field by reflection under this exact name.
+        [Header("Scene refs")]
+        [SerializeField]
+        private PlacementController _placementController;
+
+        [SerializeField, Tooltip("Префаб одной карточки предмета. Внешний вид полностью задаётся в prefab.")]
+        private BuildItemView _itemViewPrefab;
+
+        [SerializeField]
+        private RectTransform _itemsContainer;
+
+        [Header("Tabs")]
+        [SerializeField, Tooltip("Вкладки в порядке: Все, Оборудование, Декор, Понты. Пусто — берутся дочерние ShopTabView.")]
+        private ShopTabView[] _tabViews;
+
+        [SerializeField, Tooltip("Иконки вкладок в том же порядке. Пустая иконка не меняет префаб.")]
+        private Sprite[] _tabIcons;
+
+        private Economy _economy;
+        private PlaceableShopAccess _shopAccess;
+        private ShopTab _currentTab = ShopTab.All;
+        private bool _isShown;
+        private bool _reopenAfterPurchase;
+
+        private readonly Dictionary<PlaceableData, BuildItemView> _createdViews = new Dictionary<PlaceableData, BuildItemView>();
+
+        public IReadOnlyList<PlaceableData> StartingShopItems => _startingShopItems;
+        public IReadOnlyList<PlaceableData> AvailableItems => _availableItems;
+
+        /// <summary>
+        /// Raised after a chosen item has started placement.
+        /// </summary>
+        public event Action ItemChosen;
+
+        /// <summary>
+        /// Cards are built in Awake so BuildCatalogPanel finds them in its Start.
+        /// </summary>
+        private void Awake()
+        {
+            if (_tabViews == null || _tabViews.Length == 0)
+            {
+                _tabViews = GetComponentsInChildren<ShopTabView>(true);
+            }
+
+            BindTabs();
+            FillCatalog();
+            ApplyTab();
+            RefreshAvailability();
+        }
+
+        private void OnDestroy()
+        {
+            UnbindTabs();
+
+            if (_economy != null)
+            {
+                _economy.MoneyChanged -= OnMoneyChanged;
+            }
+        }
+
+        // ----- Wiring -----
+
+        public void Initialize(Economy economy, PlaceableShopAccess shopAccess)
+        {
+            // Initialize may be called again: the old economy is unsubscribed first so money
+            // changes are never handled twice.
+            if (_economy != null)
+            {
+                _economy.MoneyChanged -= OnMoneyChanged;
+            }
+
+            _economy = economy;
+            _shopAccess = shopAccess;
+
+            if (_economy != null)
+            {
+                _economy.MoneyChanged += OnMoneyChanged;
+            }
+
+            RefreshShop();
+        }
+
+        /// <summary>
+        /// Records newly met unlocks, adds cards for any item still without one and refreshes every
+        /// card's availability.
+        /// </summary>
+        public void RefreshShop()
+        {
+            _shopAccess?.RefreshUnlocks(_availableItems);
+            FillCatalog();
+            ApplyTab();
+            RefreshAvailability();
+        }
+
+        /// <summary>
+        /// Called by GameManager after a purchase; the panel opens again only when the placed item
+        /// was chosen in this shop, so the next one can be picked.
+        /// </summary>
+        public void ReopenAfterPurchase()
+        {
+            if (!_reopenAfterPurchase)
+            {
+                return;
+            }
+
+            _reopenAfterPurchase = false;
+
+            BuildCatalogPanel panel = GetComponent<BuildCatalogPanel>();
+            if (panel == null)
+            {
+                panel = BuildCatalogPanel.Instance;
+            }
+
+            if (panel != null)
+            {
+                panel.Show();
+            }
+        }
+
+        /// <summary>
+        /// BuildCatalogPanel reports its visibility here. While hidden, money changes do not
+        /// refresh the cards; showing refreshes them at once.
+        /// </summary>
+        public void SetShown(bool shown)
+        {
+            _isShown = shown;
+
+            if (_isShown)
+            {
+                RefreshAvailability();
+                RefreshTabVisuals();
+            }
+        }
+
+        public void SetTab(ShopTab tab)
+        {
+            _currentTab = tab;
+            ApplyTab();
+        }
+
+        // ----- Internals -----
+
+        private void FillCatalog()
+        {
+            if (_itemViewPrefab == null || _itemsContainer == null || _availableItems == null)
+            {
+                return;
+            }
+
+            foreach (PlaceableData item in _availableItems)
+            {
+                // An item listed twice gets only one card, and null entries get none.
+                if (item == null || _createdViews.ContainsKey(item))
+                {
+                    continue;
+                }
+
+                BuildItemView view = Instantiate(_itemViewPrefab, _itemsContainer, false);
+                view.Bind(item, OnItemSelected);
+                _createdViews.Add(item, view);
+            }
+        }
+
+        private void RefreshAvailability()
+        {
+            foreach (KeyValuePair<PlaceableData, BuildItemView> pair in _createdViews)
+            {
+                if (pair.Value == null)
+                {
+                    continue;
+                }
+
+                GetAvailability(pair.Key, out bool available, out string reason);
+                pair.Value.RefreshAvailability(available, reason);
+            }
+        }
+
+        /// <summary>
+        /// The tutorial gate is checked here too, so a money change does not unlock a card the
+        /// tutorial has locked.
+        /// </summary>
+        private void GetAvailability(PlaceableData item, out bool available, out string reason)
+        {
+            if (_shopAccess == null)
+            {
+                available = false;
+                reason = string.Empty;
+                return;
+            }
+
+            if (!TutorialBuildGate.IsAllowed(item))
+            {
+                available = false;
+                reason = TutorialBuildGate.LockReason;
+                return;
+            }
+
+            available = _shopAccess.CanBuy(item);
+            reason = available ? string.Empty : _shopAccess.GetLockTooltip(item);
+        }
+
+        private void OnItemSelected(PlaceableData item)
+        {
+            GetAvailability(item, out bool available, out _);
+            if (!available || _placementController == null)
+            {
+                return;
+            }
+
+            _placementController.StartPlacement(item);
+
+            // StartPlacement refuses items without a prefab or PlacedItem; the shop then stays
+            // open.
+            if (_placementController.CurrentPlaceable != item)
+            {
+                return;
+            }
+
+            _reopenAfterPurchase = true;
+            ItemChosen?.Invoke();
+        }
+
+        private void OnMoneyChanged(double money)
+        {
+            if (_isShown)
+            {
+                RefreshAvailability();
+            }
+        }
+
+        private void ApplyTab()
+        {
+            foreach (KeyValuePair<PlaceableData, BuildItemView> pair in _createdViews)
+            {
+                if (pair.Value == null)
+                {
+                    continue;
+                }
+
+                bool visible = IsInTab(pair.Key, _currentTab);
+                if (pair.Value.gameObject.activeSelf != visible)
+                {
+                    pair.Value.gameObject.SetActive(visible);
+                }
+            }
+
+            RefreshTabVisuals();
+        }
+
+        /// <summary>
+        /// Prestige items (with PrestigeEffectData) go only to the Prestige tab. The rest follow
+        /// their shop group: Lab and Storage shelves are equipment, Decor is decor, and None is
+        /// listed only under All.
+        /// </summary>
+        private static bool IsInTab(PlaceableData item, ShopTab tab)
+        {
+            if (item == null)
+            {
+                return false;
+            }
+
+            if (tab == ShopTab.All)
+            {
+                return true;
+            }
+
+            bool isPrestige = item.TryGetEffect(out PrestigeEffectData _);
+
+            switch (tab)
+            {
+                case ShopTab.Prestige:
+                    return isPrestige;
+                case ShopTab.Equipment:
+                    return !isPrestige &&
+                           (item.ShopGroup == PlaceableShopGroup.Lab || item.ShopGroup == PlaceableShopGroup.Storage);
+                case ShopTab.Decor:
+                    return !isPrestige && item.ShopGroup == PlaceableShopGroup.Decor;
+            }
+
+            return false;
+        }
+
+        private void RefreshTabVisuals()
+        {
+            if (_tabViews == null)
+            {
+                return;
+            }
+
+            for (int i = 0; i < _tabViews.Length; i++)
+            {
+                if (_tabViews[i] == null)
+                {
+                    continue;
+                }
+
+                if (_tabIcons != null && i < _tabIcons.Length && _tabIcons[i] != null)
+                {
+                    _tabViews[i].SetIcon(_tabIcons[i]);
+                }
+
+                _tabViews[i].SetSelected(i == (int)_currentTab);
+            }
+        }
+
+        private void BindTabs()
+        {
+            UnbindTabs();
+
+            if (_tabViews == null)
+            {
+                return;
+            }
+
+            // Tabs beyond the four known ones get no click handler.
+            if (_tabViews.Length > 0) AddTabListener(_tabViews[0], OnAllTabClicked);
+            if (_tabViews.Length > 1) AddTabListener(_tabViews[1], OnEquipmentTabClicked);
+            if (_tabViews.Length > 2) AddTabListener(_tabViews[2], OnDecorTabClicked);
+            if (_tabViews.Length > 3) AddTabListener(_tabViews[3], OnPrestigeTabClicked);
+        }
+
+        private void UnbindTabs()
+        {
+            if (_tabViews == null)
+            {
+                return;
+            }
+
+            if (_tabViews.Length > 0) RemoveTabListener(_tabViews[0], OnAllTabClicked);
+            if (_tabViews.Length > 1) RemoveTabListener(_tabViews[1], OnEquipmentTabClicked);
+            if (_tabViews.Length > 2) RemoveTabListener(_tabViews[2], OnDecorTabClicked);
+            if (_tabViews.Length > 3) RemoveTabListener(_tabViews[3], OnPrestigeTabClicked);
+        }
+
+        private static void AddTabListener(ShopTabView tabView, UnityEngine.Events.UnityAction onClick)
+        {
+            if (tabView != null && tabView.Button != null)
+            {
+                tabView.Button.onClick.AddListener(onClick);
+            }
+        }
+
+        private static void RemoveTabListener(ShopTabView tabView, UnityEngine.Events.UnityAction onClick)
+        {
+            if (tabView != null && tabView.Button != null)
+            {
+                tabView.Button.onClick.RemoveListener(onClick);
+            }
+        }
+
+        private void OnAllTabClicked() => SetTab(ShopTab.All);
+        private void OnEquipmentTabClicked() => SetTab(ShopTab.Equipment);
+        private void OnDecorTabClicked() => SetTab(ShopTab.Decor);
+        private void OnPrestigeTabClicked() => SetTab(ShopTab.Prestige);
+    }
+}

@@ -1,0 +1,62 @@
+using System;
+
+namespace Landenia
+{
+    /// <summary>
+    /// A hired employee: its role and the one room it works in. The link is set and cleared by
+    /// Room, which updates this side first so both sides stay in step.
+    /// </summary>
+    public class Employee
+    {
+        private readonly EmployeeRoleData _roleData;
+
+        public Employee(EmployeeRoleData roleData)
+            : this(roleData, Guid.NewGuid().ToString("N"))
+        {
+        }
+
+        /// <summary>
+        /// Used when restoring a save, so the employee keeps the instance id it was saved with.
+        /// </summary>
+        public Employee(EmployeeRoleData roleData, string instanceId)
+        {
+            _roleData = roleData;
+            // A blank id gets a fresh one, so every employee has a usable id.
+            InstanceId = string.IsNullOrWhiteSpace(instanceId) ? Guid.NewGuid().ToString("N") : instanceId;
+        }
+
+        public EmployeeRoleData RoleData => _roleData;
+        public string InstanceId { get; }
+        public Room AssignedRoom { get; private set; }
+        public bool IsAssigned => AssignedRoom != null;
+
+        /// <summary>
+        /// Refused when there is no room or the employee already works somewhere, the same room
+        /// included.
+        /// </summary>
+        public bool TryAssignTo(Room room)
+        {
+            if (room == null || IsAssigned)
+            {
+                return false;
+            }
+
+            AssignedRoom = room;
+            return true;
+        }
+
+        /// <summary>
+        /// Only the room the employee is assigned to can release it.
+        /// </summary>
+        public bool TryUnassignFrom(Room room)
+        {
+            if (room == null || !ReferenceEquals(AssignedRoom, room))
+            {
+                return false;
+            }
+
+            AssignedRoom = null;
+            return true;
+        }
+    }
+}

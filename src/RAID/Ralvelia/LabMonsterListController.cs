@@ -1,0 +1,423 @@
+using System.Collections.Generic;
+using Landenia;
+using RAID.Ralvelia.Tweening;
+using UnityEngine;
+using UnityEngine.UI;
+using Ease = RAID.Ralvelia.Tweening.Ease;
+
+namespace RAID.Ralvelia
+{
+    /// <summary>
+    /// Список открытых видов для колбы селекции: строится в коде, показывает свободный запас на
+    /// складе и сколько доноров нужно.
+    /// </summary>
+    [DisallowMultipleComponent]
+    public sealed class LabMonsterListController : MonoBehaviour
+    {
+        private const int UiLayer = 5;
+        private const int OverlaySortingOrder = 120;
+
+        [SerializeField] private LabSelectionController _selection;
+        [SerializeField] private LabInteractionController _interaction;
+        [SerializeField] private LabMonsterUnlockRegistry _unlockRegistry;
+        [SerializeField] private LabMonsterWarehouse _warehouse;
+        [SerializeField] private LabMonsterGeneCatalog _geneCatalog;
+
+        [Header("Layout")]
+        [SerializeField] private float _panelWidth = 380f;
+        [SerializeField] private float _rowHeight = 48f;
+        [SerializeField] private float _maxListHeight = 460f;
+        [SerializeField] private float _fadeDuration = 0.18f;
+
+        private RectTransform _host;
+        private RectTransform _panel;
+        private RectTransform _content;
+        private CanvasGroup _group;
+        private Text _title;
+        private ColbSelectable _target;
+        private bool _warehouseSubscribed;
+        private readonly List<MonsterData> _monsters = new List<MonsterData>();
+
+        /// <summary>
+        /// A panel fading out still counts as visible until the fade ends and deactivates it.
+        /// </summary>
+        public bool IsVisible => _panel != null && _panel.gameObject.activeSelf;
+
+        private void Awake()
+        {
+            if (_selection is null)
+                _selection = FindFirstObjectByType<LabSelectionController>();
+            if (_interaction is null)
+                _interaction = FindFirstObjectByType<LabInteractionController>();
+            ResolveData();
+        }
+
+        private void OnDisable()
+        {
+            Hide(false);
+        }
+
+        private void OnDestroy()
+        {
+            if (_group != null)
+                DOTween.Kill(_group);
+            UnsubscribeWarehouse();
+        }
+
+        private void LateUpdate()
+        {
+            // The list never outlives the lab screen or survives the gene lock, whoever closed it.
+            if (IsVisible && (_selection == null || !_selection.IsLabUiActive || _selection.IsGeneEditLocked))
+                Hide(false);
+        }
+
+        public void ShowFor(ColbSelectable colb)
+        {
+            if (colb == null)
+                return;
+            if (_selection != null && (!_selection.IsLabUiActive || _selection.IsGeneEditLocked))
+                return;
+
+            ResolveData();
+            EnsureBuilt();
+            _target = colb;
+            _title.text = "ВЫБЕРИ МОНСТРА: " + colb.DisplayName;
+            PlaceBesideColb(colb);
+            Rebuild();
+            SubscribeWarehouse();
+
+            DOTween.Kill(_group);
+            _panel.gameObject.SetActive(true);
+            _panel.SetAsLastSibling();
+            _group.interactable = true;
+            _group.blocksRaycasts = true;
+            _group.alpha = 0f;
+            DOTween.To(t => _group.alpha = t, Mathf.Max(0.01f, _fadeDuration), Ease.OutCubic, _group);
+        }
+
+        /// <summary>
+        /// With animate the panel fades out and deactivates at the end; clicks are refused at once
+        /// either way.
+        /// </summary>
+        public void Hide(bool animate)
+        {
+            _target = null;
+            UnsubscribeWarehouse();
+            if (_panel == null || !_panel.gameObject.activeSelf)
+                return;
+
+            DOTween.Kill(_group);
+            _group.interactable = false;
+            _group.blocksRaycasts = false;
+            if (!animate || !isActiveAndEnabled)
+            {
+                _group.alpha = 0f;
+                _panel.gameObject.SetActive(false);
+                return;
+            }
+
+            float from = _group.alpha;
+            DOTween.To(t => _group.alpha = Mathf.Lerp(from, 0f, t), Mathf.Max(0.01f, _fadeDuration), Ease.InOutSine, _group)
+                .OnComplete(() =>
+                {
+                    if (_panel != null)
+                        _panel.gameObject.SetActive(false);
+                });
+        }
+
+        /// <summary>Escape: закрыть список, не закрывая лабораторию.</summary>
+        public bool TryHandleBack()
+        {
+            if (!IsVisible)
+                return false;
+
+            Hide(true);
+            _interaction?.ClearCurrentSelection();
+            LabInteractionController.ForceClearAllColbOutlines();
+            return true;
+        }
+
+        private void OnMonsterClicked(MonsterData monster)
+        {
+            ColbSelectable colb = _target;
+            if (colb == null || monster == null)
+                return;
+            if (_selection != null && _selection.IsGeneEditLocked)
+            {
+                Hide(false);
+                return;
+            }
+
+            // The flask takes the monster first; both notifications read it back from the flask.
+            colb.AssignMonster(monster);
+            Hide(true);
+            if (_selection == null)
+                return;
+
+            _selection.NotifyMonsterAssigned(colb);
+            _selection.OnMonsterPickedForColb(colb, monster);
+        }
+
+        private void Rebuild()
+        {
+            // Destroy is deferred to the end of the frame, so rows are placed by their own index
+            // rather than by the child count.
+            for (int i = _content.childCount - 1; i >= 0; i--)
+                Destroy(_content.GetChild(i).gameObject);
+
+            CollectMonsters();
+            if (_monsters.Count == 0)
+            {
+                CreateEmptyHint("Нет открытых видов");
+            }
+            else
+            {
+                for (int i = 0; i < _monsters.Count; i++)
+                    CreateRow(_monsters[i], i);
+            }
+
+            // Rows are laid out by hand, so the list height follows the row count up to the limit.
+            float listHeight = Mathf.Min(_maxListHeight, Mathf.Max(1, _monsters.Count) * (_rowHeight + 4f) + 4f);
+            _content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, Mathf.Max(1, _monsters.Count) * (_rowHeight + 4f) + 4f);
+            _panel.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, listHeight + 104f);
+        }
+
+        private void CollectMonsters()
+        {
+            _monsters.Clear();
+            if (_unlockRegistry == null)
+                return;
+
+            foreach (MonsterData monster in _unlockRegistry.GetUnlocked())
+            {
+                if (monster != null && !_monsters.Contains(monster))
+                    _monsters.Add(monster);
+            }
+        }
+
+        private void CreateRow(MonsterData monster, int index)
+        {
+            RectTransform row = CreateChild("Monster_" + monster.name, _content);
+            row.anchorMin = new Vector2(0f, 1f);
+            row.anchorMax = new Vector2(1f, 1f);
+            row.pivot = new Vector2(0.5f, 1f);
+            row.offsetMin = new Vector2(4f, 0f);
+            row.offsetMax = new Vector2(-4f, 0f);
+            row.anchoredPosition = new Vector2(0f, -4f - index * (_rowHeight + 4f));
+            row.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, _rowHeight);
+
+            Image bg = row.gameObject.AddComponent<Image>();
+            bg.color = UiChrome.CardBg;
+            Button button = row.gameObject.AddComponent<Button>();
+            button.targetGraphic = bg;
+
+            float textLeft = 10f;
+            if (monster.Icon != null)
+            {
+                RectTransform iconRt = CreateChild("Icon", row);
+                iconRt.anchorMin = new Vector2(0f, 0.5f);
+                iconRt.anchorMax = new Vector2(0f, 0.5f);
+                iconRt.pivot = new Vector2(0f, 0.5f);
+                iconRt.sizeDelta = new Vector2(_rowHeight - 8f, _rowHeight - 8f);
+                iconRt.anchoredPosition = new Vector2(6f, 0f);
+                Image icon = iconRt.gameObject.AddComponent<Image>();
+                icon.sprite = monster.Icon;
+                icon.preserveAspect = true;
+                icon.raycastTarget = false;
+                textLeft = _rowHeight + 4f;
+            }
+
+            string displayName = string.IsNullOrWhiteSpace(monster.DisplayName) ? monster.name : monster.DisplayName;
+            Text nameText = CreateText(row, "Name", displayName, 17, FontStyle.Bold, TextAnchor.MiddleLeft, UiChrome.Ink);
+            nameText.rectTransform.offsetMin = new Vector2(textLeft, 2f);
+            nameText.rectTransform.offsetMax = new Vector2(-120f, -2f);
+
+            // Stock is what the warehouse can hand out now; a shortage is only flagged here, the
+            // start button explains it.
+            if (_warehouse != null)
+            {
+                int stock = _warehouse.GetFreeStock(monster);
+                int needed = _geneCatalog != null ? _geneCatalog.GetDonorMaterialCost(monster) : 1;
+                Text stockText = CreateText(row, "Stock", $"склад: {stock}/{needed}", 14, FontStyle.Normal,
+                    TextAnchor.MiddleRight, stock >= needed ? UiChrome.Success : UiChrome.Danger);
+                stockText.rectTransform.anchorMin = new Vector2(1f, 0f);
+                stockText.rectTransform.offsetMin = new Vector2(-120f, 2f);
+                stockText.rectTransform.offsetMax = new Vector2(-10f, -2f);
+            }
+
+            MonsterData captured = monster;
+            button.onClick.AddListener(() => OnMonsterClicked(captured));
+        }
+
+        private void CreateEmptyHint(string message)
+        {
+            RectTransform row = CreateChild("EmptyHint", _content);
+            row.anchorMin = new Vector2(0f, 1f);
+            row.anchorMax = new Vector2(1f, 1f);
+            row.pivot = new Vector2(0.5f, 1f);
+            row.offsetMin = Vector2.zero;
+            row.offsetMax = Vector2.zero;
+            row.anchoredPosition = new Vector2(0f, -4f);
+            row.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, _rowHeight);
+            CreateText(row, "Label", message, 15, FontStyle.Italic, TextAnchor.MiddleCenter, UiChrome.OnAccent);
+        }
+
+        private void PlaceBesideColb(ColbSelectable colb)
+        {
+            // The list opens on the flask's side of the screen: the right flask gets a right-hand
+            // list, every other flask a left-hand one.
+            bool right = colb.gameObject.name.IndexOf("Right", System.StringComparison.OrdinalIgnoreCase) >= 0;
+            float x = right ? 1f : 0f;
+            _panel.anchorMin = new Vector2(x, 0.5f);
+            _panel.anchorMax = new Vector2(x, 0.5f);
+            _panel.pivot = new Vector2(x, 0.5f);
+            _panel.anchoredPosition = new Vector2(right ? -32f : 32f, 0f);
+        }
+
+        private void ResolveData()
+        {
+            if (_unlockRegistry == null)
+                _unlockRegistry = FindFirstObjectByType<LabMonsterUnlockRegistry>();
+            if (_warehouse == null)
+                _warehouse = FindFirstObjectByType<LabMonsterWarehouse>();
+            if (_geneCatalog == null)
+                _geneCatalog = FindFirstObjectByType<LabMonsterGeneCatalog>();
+        }
+
+        private void SubscribeWarehouse()
+        {
+            if (_warehouseSubscribed || _warehouse == null)
+                return;
+            _warehouse.StockChanged += OnWarehouseStockChanged;
+            _warehouseSubscribed = true;
+        }
+
+        private void UnsubscribeWarehouse()
+        {
+            if (_warehouseSubscribed && _warehouse != null)
+                _warehouse.StockChanged -= OnWarehouseStockChanged;
+            _warehouseSubscribed = false;
+        }
+
+        private void OnWarehouseStockChanged()
+        {
+            if (IsVisible && _target != null)
+                Rebuild();
+        }
+
+        // --- UI ---
+
+        private void EnsureBuilt()
+        {
+            if (_panel != null)
+                return;
+
+            _host = ResolveHost();
+            _panel = CreateChild("MonsterListPanel", _host);
+            _panel.sizeDelta = new Vector2(_panelWidth, _maxListHeight + 104f);
+            Image bg = _panel.gameObject.AddComponent<Image>();
+            bg.color = UiChrome.PanelBg;
+            _group = _panel.gameObject.AddComponent<CanvasGroup>();
+
+            RectTransform header = CreateChild("Header", _panel);
+            header.anchorMin = new Vector2(0f, 1f);
+            header.anchorMax = new Vector2(1f, 1f);
+            header.pivot = new Vector2(0.5f, 1f);
+            header.sizeDelta = new Vector2(0f, 48f);
+            header.anchoredPosition = Vector2.zero;
+            Image headerBg = header.gameObject.AddComponent<Image>();
+            headerBg.color = UiChrome.PanelHeader;
+            headerBg.raycastTarget = false;
+            _title = CreateText(header, "Title", string.Empty, 17, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.TitleGold);
+            _title.rectTransform.offsetMin = new Vector2(12f, 0f);
+            _title.rectTransform.offsetMax = new Vector2(-12f, 0f);
+
+            RectTransform viewport = CreateChild("Viewport", _panel);
+            viewport.anchorMin = Vector2.zero;
+            viewport.anchorMax = Vector2.one;
+            viewport.offsetMin = new Vector2(8f, 52f);
+            viewport.offsetMax = new Vector2(-8f, -52f);
+            Image viewportImage = viewport.gameObject.AddComponent<Image>();
+            viewportImage.color = new Color(0f, 0f, 0f, 0.01f);
+            viewport.gameObject.AddComponent<RectMask2D>();
+
+            _content = CreateChild("Content", viewport);
+            _content.anchorMin = new Vector2(0f, 1f);
+            _content.anchorMax = new Vector2(1f, 1f);
+            _content.pivot = new Vector2(0.5f, 1f);
+            _content.offsetMin = Vector2.zero;
+            _content.offsetMax = Vector2.zero;
+
+            ScrollRect scroll = _panel.gameObject.AddComponent<ScrollRect>();
+            scroll.viewport = viewport;
+            scroll.content = _content;
+            scroll.horizontal = false;
+            scroll.vertical = true;
+            scroll.movementType = ScrollRect.MovementType.Clamped;
+            scroll.scrollSensitivity = 24f;
+
+            RectTransform back = CreateChild("BackButton", _panel);
+            back.anchorMin = new Vector2(0.5f, 0f);
+            back.anchorMax = new Vector2(0.5f, 0f);
+            back.pivot = new Vector2(0.5f, 0f);
+            back.sizeDelta = new Vector2(160f, 38f);
+            back.anchoredPosition = new Vector2(0f, 8f);
+            Image backBg = back.gameObject.AddComponent<Image>();
+            backBg.color = UiChrome.AccentDark;
+            Button backButton = back.gameObject.AddComponent<Button>();
+            backButton.targetGraphic = backBg;
+            backButton.onClick.AddListener(() => TryHandleBack());
+            CreateText(back, "Label", "Назад", 16, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.OnAccent);
+
+            _group.alpha = 0f;
+            _panel.gameObject.SetActive(false);
+        }
+
+        /// <summary>
+        /// The panel is always built under this object, so LabInteractionController recognises it
+        /// as blocking UI through GetComponentInParent. Outside any canvas this object gets its own
+        /// overlay canvas child.
+        /// </summary>
+        private RectTransform ResolveHost()
+        {
+            if (transform is RectTransform own && GetComponentInParent<Canvas>(true) != null)
+                return own;
+
+            GameObject go = new GameObject("MonsterListCanvas", typeof(RectTransform), typeof(Canvas),
+                typeof(CanvasScaler), typeof(GraphicRaycaster)) { layer = UiLayer };
+            go.transform.SetParent(transform, false);
+            Canvas canvas = go.GetComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            canvas.overrideSorting = true;
+            canvas.sortingOrder = OverlaySortingOrder;
+            CanvasScaler scaler = go.GetComponent<CanvasScaler>();
+            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+            scaler.referenceResolution = new Vector2(1920f, 1080f);
+            scaler.matchWidthOrHeight = 0.5f;
+            return (RectTransform)go.transform;
+        }
+
+        private static RectTransform CreateChild(string name, Transform parent)
+        {
+            GameObject go = new GameObject(name, typeof(RectTransform)) { layer = UiLayer };
+            RectTransform rt = (RectTransform)go.transform;
+            rt.SetParent(parent, false);
+            return rt;
+        }
+
+        private static Text CreateText(Transform parent, string name, string value, int size, FontStyle style,
+            TextAnchor anchor, Color color)
+        {
+            RectTransform rt = CreateChild(name, parent);
+            rt.anchorMin = Vector2.zero;
+            rt.anchorMax = Vector2.one;
+            rt.offsetMin = Vector2.zero;
+            rt.offsetMax = Vector2.zero;
+            Text text = rt.gameObject.AddComponent<Text>();
+            UiFont.Apply(text, size, style, anchor, color);
+            text.text = value;
+            text.raycastTarget = false;
+            return text;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace RAID.Ralvelia
+{
+    /// <summary>
+    /// Имена сцен, между которыми ходит меню.
+    /// </summary>
+    public static class SceneMenuNavigator
+    {
+        public const string MainMenuSceneName = "MainMenu";
+    }
+}

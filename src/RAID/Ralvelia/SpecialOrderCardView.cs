@@ -1,0 +1,340 @@
+using System;
+using RAID.Ralvelia.Tweening;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace RAID.Ralvelia
+{
+    /// <summary>
+    /// Карточка особого заказа в списке: заказчик, тип, требования, срок и награда.
+    /// Клик по карточке выбирает заказ; стрелка раскрытия показывает, открыты ли детали.
+    /// </summary>
+    [DisallowMultipleComponent]
+    public sealed class SpecialOrderCardView : MonoBehaviour
+    {
+        /// <summary>
+        /// Fixed height for the panel's VerticalLayoutGroup; the text offsets in Build assume it.
+        /// </summary>
+        public const float CardHeight = 112f;
+
+        private Image _background;
+        private Image _selectionStrip;
+        private Image _expandIcon;
+        private Text _expandFallback;
+        private Text _portraitText;
+        private Image _portraitIcon;
+        private Text _customerText;
+        private Text _typeText;
+        private Text _requirementsText;
+        private Text _remainingText;
+        private Text _rewardText;
+        private Button _button;
+        private CanvasGroup _canvasGroup;
+        private Sprite _expandActive;
+        private Sprite _expandInactive;
+        private bool _hasBackgroundSprite;
+        private bool _selected;
+        private Action<SpecialOrderRuntime> _onSelected;
+
+        public SpecialOrderRuntime Order { get; private set; }
+
+        /// <summary>
+        /// Builds a card under <paramref name="parent"/>. Null sprites fall back to flat colours
+        /// and a text arrow.
+        /// </summary>
+        public static SpecialOrderCardView Create(RectTransform parent, Sprite cardBackground, Sprite expandActive,
+            Sprite expandInactive)
+        {
+            GameObject go = new GameObject("SpecialOrderCard", typeof(RectTransform), typeof(Image), typeof(Button),
+                typeof(CanvasGroup), typeof(LayoutElement));
+            go.layer = 5;
+            go.transform.SetParent(parent, false);
+
+            SpecialOrderCardView view = go.AddComponent<SpecialOrderCardView>();
+            view.Build(cardBackground, expandActive, expandInactive);
+            return view;
+        }
+
+        public void Bind(SpecialOrderRuntime order, bool selected, Action<SpecialOrderRuntime> onSelected)
+        {
+            Order = order;
+            _onSelected = onSelected;
+            Refresh();
+            SetSelected(selected);
+        }
+
+        public void SetSelected(bool selected)
+        {
+            _selected = selected;
+            if (_selectionStrip != null)
+            {
+                _selectionStrip.enabled = selected;
+            }
+
+            // Without a sprite the selected card is tinted slightly darker so the choice still
+            // shows; a sprite background keeps its own colours.
+            if (_background != null && !_hasBackgroundSprite)
+            {
+                _background.color = selected ? UiChrome.Badge : UiChrome.CardBg;
+            }
+
+            if (_expandIcon != null && _expandIcon.enabled)
+            {
+                _expandIcon.sprite = selected ? _expandActive : _expandInactive;
+            }
+
+            if (_expandFallback != null)
+            {
+                _expandFallback.text = selected ? "<" : ">";
+            }
+        }
+
+        /// <summary>
+        /// Grows from 0.9 with a fade after <paramref name="delay"/> seconds; the delay is an empty
+        /// tween on the transform, so destroying or re-appearing the card cancels it.
+        /// </summary>
+        public void PlayAppear(float delay)
+        {
+            DOTween.Kill(transform);
+            transform.localScale = Vector3.one * 0.9f;
+            SetAlpha(0f);
+
+            void AnimateIn()
+            {
+                DOTween.To(t =>
+                {
+                    if (this == null)
+                    {
+                        return;
+                    }
+
+                    transform.localScale = Vector3.one * Mathf.LerpUnclamped(0.9f, 1f, t);
+                    SetAlpha(Mathf.Clamp01(t));
+                }, 0.24f, Ease.OutBack, transform);
+            }
+
+            if (delay <= 0.001f)
+            {
+                AnimateIn();
+                return;
+            }
+
+            DOTween.To(_ => { }, delay, Ease.Linear, transform).OnComplete(AnimateIn);
+        }
+
+        /// <summary>
+        /// Only the deadline changes between service notifications, so it alone is polled.
+        /// </summary>
+        private void Update()
+        {
+            if (Order != null && _remainingText != null)
+            {
+                string remaining = SpecialOrderRuntime.FormatRemaining(Order.RemainingDays);
+                if (_remainingText.text != remaining)
+                {
+                    _remainingText.text = remaining;
+                }
+            }
+        }
+
+        private void OnDestroy()
+        {
+            DOTween.Kill(transform);
+        }
+
+        private void Refresh()
+        {
+            if (Order == null)
+            {
+                return;
+            }
+
+            SpecialOrderCustomerInfo customer = Order.Customer;
+            _customerText.text = customer != null ? customer.DisplayName : "Заказчик";
+            _typeText.text = Order.TypeLabel;
+            _typeText.color = Order.Type == SpecialOrderType.Experimental ? UiChrome.Danger : UiChrome.InkMuted;
+            _requirementsText.text = Order.NeedsMonsterPick
+                ? Order.RequirementsHeader + " · ВЫБЕРИТЕ МОНСТРА"
+                : Order.RequirementsHeader;
+            _remainingText.text = SpecialOrderRuntime.FormatRemaining(Order.RemainingDays);
+            _rewardText.text = Order.RewardPrestige > 0
+                ? $"+{Order.RewardMoney:F0}  +{Order.RewardPrestige} ОП"
+                : $"+{Order.RewardMoney:F0}";
+
+            // The portrait shows the customer icon when there is one, otherwise the initials hint.
+            Sprite icon = customer != null ? customer.Icon : null;
+            _portraitIcon.sprite = icon;
+            _portraitIcon.enabled = icon != null;
+            _portraitText.text = customer != null && !string.IsNullOrWhiteSpace(customer.PortraitHint)
+                ? customer.PortraitHint
+                : "?";
+            _portraitText.enabled = icon == null;
+        }
+
+        private void OnClicked()
+        {
+            if (Order != null)
+            {
+                _onSelected?.Invoke(Order);
+            }
+        }
+
+        private void SetAlpha(float alpha)
+        {
+            if (_canvasGroup != null)
+            {
+                _canvasGroup.alpha = alpha;
+            }
+        }
+
+        private void Build(Sprite cardBackground, Sprite expandActive, Sprite expandInactive)
+        {
+            _expandActive = expandActive;
+            _expandInactive = expandInactive;
+
+            RectTransform root = (RectTransform)transform;
+            root.sizeDelta = new Vector2(0f, CardHeight);
+            LayoutElement le = GetComponent<LayoutElement>();
+            le.minHeight = CardHeight;
+            le.preferredHeight = CardHeight;
+
+            _canvasGroup = GetComponent<CanvasGroup>();
+            _background = GetComponent<Image>();
+            _hasBackgroundSprite = cardBackground != null;
+            if (_hasBackgroundSprite)
+            {
+                _background.sprite = cardBackground;
+                _background.type = Image.Type.Sliced;
+                _background.color = Color.white;
+            }
+            else
+            {
+                _background.color = UiChrome.CardBg;
+            }
+
+            _button = GetComponent<Button>();
+            _button.targetGraphic = _background;
+            _button.onClick.AddListener(OnClicked);
+
+            _selectionStrip = CreateImage("SelectionStrip", root, UiChrome.Accent);
+            RectTransform stripRt = _selectionStrip.rectTransform;
+            stripRt.anchorMin = new Vector2(0f, 0f);
+            stripRt.anchorMax = new Vector2(0f, 1f);
+            stripRt.pivot = new Vector2(0f, 0.5f);
+            stripRt.sizeDelta = new Vector2(5f, -8f);
+            stripRt.anchoredPosition = new Vector2(2f, 0f);
+            _selectionStrip.enabled = false;
+
+            // Portrait: a 48 px square with the customer icon or the initials hint.
+            Image portraitBg = CreateImage("Portrait", root, UiChrome.AccentDark);
+            RectTransform portraitRt = portraitBg.rectTransform;
+            portraitRt.anchorMin = new Vector2(0f, 1f);
+            portraitRt.anchorMax = new Vector2(0f, 1f);
+            portraitRt.pivot = new Vector2(0f, 1f);
+            portraitRt.sizeDelta = new Vector2(48f, 48f);
+            portraitRt.anchoredPosition = new Vector2(14f, -10f);
+
+            _portraitIcon = CreateImage("Icon", portraitRt, Color.white);
+            Stretch(_portraitIcon.rectTransform);
+            _portraitIcon.preserveAspect = true;
+            _portraitIcon.enabled = false;
+
+            _portraitText = CreateText(portraitRt, "Hint", 16, FontStyle.Bold, TextAnchor.MiddleCenter,
+                UiChrome.OnAccent);
+            Stretch(_portraitText.rectTransform);
+
+            const float textLeft = 72f;
+            _customerText = CreateText(root, "Customer", 15, FontStyle.Bold, TextAnchor.UpperLeft, UiChrome.Ink);
+            PlaceRow(_customerText.rectTransform, textLeft, -8f, 22f, -40f);
+            _customerText.horizontalOverflow = HorizontalWrapMode.Overflow;
+
+            _typeText = CreateText(root, "Type", 11, FontStyle.Bold, TextAnchor.UpperLeft, UiChrome.InkMuted);
+            PlaceRow(_typeText.rectTransform, textLeft, -32f, 18f, -40f);
+
+            _requirementsText = CreateText(root, "Requirements", 12, FontStyle.Normal, TextAnchor.UpperLeft,
+                UiChrome.Ink);
+            PlaceRow(_requirementsText.rectTransform, textLeft, -52f, 20f, -40f);
+
+            _remainingText = CreateText(root, "Remaining", 12, FontStyle.Normal, TextAnchor.LowerLeft,
+                UiChrome.InkMuted);
+            PlaceBottom(_remainingText.rectTransform, 14f, 0.55f);
+
+            _rewardText = CreateText(root, "Reward", 14, FontStyle.Bold, TextAnchor.LowerRight, UiChrome.Success);
+            PlaceBottom(_rewardText.rectTransform, 0f, 1f);
+            _rewardText.rectTransform.offsetMax = new Vector2(-12f, _rewardText.rectTransform.offsetMax.y);
+
+            // Expand arrow on the right edge: sprites when given, a text arrow otherwise.
+            _expandIcon = CreateImage("Expand", root, Color.white);
+            RectTransform expandRt = _expandIcon.rectTransform;
+            expandRt.anchorMin = new Vector2(1f, 1f);
+            expandRt.anchorMax = new Vector2(1f, 1f);
+            expandRt.pivot = new Vector2(1f, 1f);
+            expandRt.sizeDelta = new Vector2(24f, 24f);
+            expandRt.anchoredPosition = new Vector2(-10f, -10f);
+            _expandIcon.preserveAspect = true;
+            _expandIcon.enabled = expandActive != null || expandInactive != null;
+            _expandIcon.sprite = expandInactive;
+
+            if (!_expandIcon.enabled)
+            {
+                _expandFallback = CreateText(expandRt, "Arrow", 20, FontStyle.Bold, TextAnchor.MiddleCenter,
+                    UiChrome.Accent);
+                Stretch(_expandFallback.rectTransform);
+                _expandFallback.text = ">";
+            }
+        }
+
+        // --- Helpers ---
+
+        private static Image CreateImage(string name, RectTransform parent, Color color)
+        {
+            GameObject go = new GameObject(name, typeof(RectTransform), typeof(Image));
+            go.layer = 5;
+            go.transform.SetParent(parent, false);
+            Image image = go.GetComponent<Image>();
+            image.color = color;
+            image.raycastTarget = false;
+            return image;
+        }
+
+        private static Text CreateText(RectTransform parent, string name, int size, FontStyle style,
+            TextAnchor anchor, Color color)
+        {
+            GameObject go = new GameObject(name, typeof(RectTransform), typeof(Text));
+            go.layer = 5;
+            go.transform.SetParent(parent, false);
+            Text text = go.GetComponent<Text>();
+            UiFont.Apply(text, size, style, anchor, color);
+            text.raycastTarget = false;
+            return text;
+        }
+
+        private static void Stretch(RectTransform rt)
+        {
+            rt.anchorMin = Vector2.zero;
+            rt.anchorMax = Vector2.one;
+            rt.offsetMin = Vector2.zero;
+            rt.offsetMax = Vector2.zero;
+        }
+
+        /// <summary>Строка, растянутая по ширине карточки, на заданном отступе от верха.</summary>
+        private static void PlaceRow(RectTransform rt, float left, float top, float height, float right)
+        {
+            rt.anchorMin = new Vector2(0f, 1f);
+            rt.anchorMax = new Vector2(1f, 1f);
+            rt.pivot = new Vector2(0f, 1f);
+            rt.offsetMin = new Vector2(left, top - height);
+            rt.offsetMax = new Vector2(right, top);
+        }
+
+        /// <summary>Нижняя строка карточки от <paramref name="left"/> до доли ширины <paramref name="rightAnchor"/>.</summary>
+        private static void PlaceBottom(RectTransform rt, float left, float rightAnchor)
+        {
+            rt.anchorMin = new Vector2(0f, 0f);
+            rt.anchorMax = new Vector2(rightAnchor, 0f);
+            rt.pivot = new Vector2(0f, 0f);
+            rt.offsetMin = new Vector2(left, 8f);
+            rt.offsetMax = new Vector2(0f, 28f);
+        }
+    }
+}
