@@ -103,13 +103,8 @@ namespace Landenia
                 _roomDepth = 1;
         }
 
-        /// <summary>
-        /// Objects placed in the scene before play are taken into the grid here, so GameManager.Start
-        /// already sees them. A grid that stays inactive does the same on first use.
-        /// </summary>
         private void Awake()
         {
-            EnsureSceneItemsRegistered();
             SetGridVisualShown(false);
         }
 
@@ -386,9 +381,11 @@ namespace Landenia
         }
 
         /// <summary>
-        /// Takes child PlacedItems that were put into the scene by hand. An item already bound to
-        /// this grid keeps its saved cells; an unbound one is placed by its position, which is the
-        /// centre of its anchor cell, as PlacementController places items.
+        /// Takes child PlacedItems that were put into the scene by hand, once, on the grid's first
+        /// use (GameManager.Start at the latest), when the whole scene exists; inactive grids are
+        /// covered too. An item already bound to this grid keeps its saved cells; an unbound one is
+        /// placed by its position, which is the centre of its anchor cell, as PlacementController
+        /// places items.
         /// </summary>
         private void EnsureSceneItemsRegistered()
         {

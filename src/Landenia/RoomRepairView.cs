@@ -44,9 +44,10 @@ namespace Landenia
             _roomNameText.text = room.RoomData.RoomType.DisplayName;
 
             int prestige = room.RoomData.PrestigeOnOpen;
-            // F0 shows the price rounded to a whole number with no decimals.
+            // F0 shows the price rounded to a whole number with no decimals; a prestige reward is
+            // added after it, e.g. "250 · +5 ОП".
             _roomPriceText.text = prestige > 0
-                ? $"{repairPrice:F0}"
+                ? $"{repairPrice:F0} · +{prestige} ОП"
                 : $"{repairPrice:F0}";
             _repairConfirmPanel?.SetActive(true);
         }

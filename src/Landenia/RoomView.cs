@@ -22,9 +22,14 @@ namespace Landenia
         private string _saveInstanceId;
 
         private bool _worldInteractable = true;
+        private Room _room;
 
         public RoomData RoomData => _roomData;
-        public Room Room { get; private set; }
+        /// <summary>
+        /// Built on first read from serialized data, so RoomGrid and this view share one Room
+        /// whichever of them is used first.
+        /// </summary>
+        public Room Room => _room ??= new Room(_roomData, _initialAccessState);
         public string SaveInstanceId => _saveInstanceId;
         public bool HasSaveInstanceId => !string.IsNullOrWhiteSpace(_saveInstanceId);
         /// <summary>
@@ -48,10 +53,6 @@ namespace Landenia
 
         private void Awake()
         {
-            // The Room model is built in Awake from serialized data, so Room is null before Awake
-            // runs.
-            Room = new Room(_roomData, _initialAccessState);
-
             if (_accessVisual is null)
                 _accessVisual = GetComponent<RoomAccessVisual>();
 

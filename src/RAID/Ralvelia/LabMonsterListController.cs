@@ -75,10 +75,10 @@ namespace RAID.Ralvelia
         {
             if (colb == null)
                 return;
+            ResolveData();
             if (_selection != null && (!_selection.IsLabUiActive || _selection.IsGeneEditLocked))
                 return;
 
-            ResolveData();
             EnsureBuilt();
             _target = colb;
             _title.text = "ВЫБЕРИ МОНСТРА: " + colb.DisplayName;
@@ -276,6 +276,9 @@ namespace RAID.Ralvelia
 
         private void ResolveData()
         {
+            // The lab controller may have been inactive when Awake searched for it.
+            if (_selection == null)
+                _selection = FindFirstObjectByType<LabSelectionController>();
             if (_unlockRegistry == null)
                 _unlockRegistry = FindFirstObjectByType<LabMonsterUnlockRegistry>();
             if (_warehouse == null)

@@ -78,10 +78,10 @@ namespace RAID.Ralvelia
         {
             if (colb == null)
                 return;
+            ResolveData();
             if (_mutation != null && (!_mutation.IsLabUiActive || _mutation.IsEditLocked))
                 return;
 
-            ResolveData();
             SubscribeRegistry();
             EnsureBuilt();
             _target = colb;
@@ -362,6 +362,9 @@ namespace RAID.Ralvelia
 
         private void ResolveData()
         {
+            // The lab controller may have been inactive when Awake searched for it.
+            if (_mutation == null)
+                _mutation = FindFirstObjectByType<LabMutationController>();
             if (_gameManager == null)
                 _gameManager = FindFirstObjectByType<GameManager>();
             if (_registry == null)

@@ -69,10 +69,10 @@ namespace RAID.Ralvelia
         {
             if (colb == null)
                 return;
+            ResolveData();
             if (_mutation != null && (!_mutation.IsLabUiActive || _mutation.IsEditLocked))
                 return;
 
-            ResolveData();
             EnsureBuilt();
             _target = colb;
             _title.text = "ВЫБЕРИ МОНСТРА ДЛЯ МУТАЦИИ";
@@ -273,6 +273,9 @@ namespace RAID.Ralvelia
 
         private void ResolveData()
         {
+            // The lab controller may have been inactive when Awake searched for it.
+            if (_mutation == null)
+                _mutation = FindFirstObjectByType<LabMutationController>();
             if (_catalog == null)
                 _catalog = FindFirstObjectByType<LabMutationCatalog>();
             if (_research == null)

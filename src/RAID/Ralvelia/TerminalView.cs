@@ -19,10 +19,19 @@ namespace RAID.Ralvelia
         /// <summary>
         /// Only a terminal standing in a room reacts; the placement ghost does not.
         /// </summary>
-        public bool CanInteract => _placedItem != null && _placedItem.RoomGrid != null;
+        public bool CanInteract => RoomGrid != null;
 
         /// <summary>Комната, в которой стоит терминал; null, пока он не установлен.</summary>
-        public RoomGrid RoomGrid => _placedItem != null ? _placedItem.RoomGrid : null;
+        public RoomGrid RoomGrid
+        {
+            get
+            {
+                // Looked up again while missing, in case placement adds PlacedItem after Awake.
+                if (_placedItem == null)
+                    _placedItem = GetComponentInParent<PlacedItem>();
+                return _placedItem != null ? _placedItem.RoomGrid : null;
+            }
+        }
 
         private void Awake()
         {

@@ -173,7 +173,8 @@ namespace FMODUnity
         public FMOD.GUID Guid;
         public string Path;
 
-        public bool IsNull => Guid.IsNull;
+        // Data written for the stand-in names events by path; a reference with a path is not null.
+        public bool IsNull => Guid.IsNull && string.IsNullOrEmpty(Path);
         public override string ToString() => string.Format("{0} {1}", Guid, Path);
 
         /// <summary>A reference to <paramref name="path"/> with its (stand-in, path-derived) GUID.</summary>
