@@ -150,8 +150,6 @@ namespace GameHost
             {
                 var field = t.GetComponent<InputField>();
                 if (field != null) { field.text = text; field.onEndEdit?.Invoke(text); Wait(Step); return true; }
-                var tmp = t.GetComponent<TMP_InputField>();
-                if (tmp != null) { tmp.text = text; tmp.onEndEdit?.Invoke(text); Wait(Step); return true; }
             }
             return false;
         }

@@ -11,6 +11,7 @@ namespace GameHost
 
         public static void RegisterAll()
         {
+            Prefabs.RegisterAll();
             EngineLoop.RegisterScene(MainMenu, MainMenuScene.Build);
             EngineLoop.RegisterScene(LabTutorial, GameScene.BuildTutorial);
             EngineLoop.RegisterScene(Game, GameScene.Build);

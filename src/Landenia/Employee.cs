@@ -27,6 +27,10 @@ namespace Landenia
 
         public EmployeeRoleData RoleData => _roleData;
         public string InstanceId { get; }
+        /// <summary>
+        /// True for an employee brought back from a save, whose prestige the saved total already holds.
+        /// </summary>
+        public bool IsRestored { get; init; }
         public Room AssignedRoom { get; private set; }
         public bool IsAssigned => AssignedRoom != null;
 

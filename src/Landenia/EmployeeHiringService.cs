@@ -143,7 +143,7 @@ namespace Landenia
                 return false;
             }
 
-            Employee restoredEmployee = new Employee(roleData, employeeInstanceId);
+            Employee restoredEmployee = new Employee(roleData, employeeInstanceId) { IsRestored = true };
 
             if (!_employeeAssignmentService.TryAssign(restoredEmployee, roomGrid))
             {

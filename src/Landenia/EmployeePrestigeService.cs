@@ -39,7 +39,8 @@ namespace Landenia
 
         private void OnEmployeeAdded(Employee employee)
         {
-            if (!TryGetPrestigePoints(employee, out int points))
+            // A restored employee's prestige is already part of the loaded total.
+            if (employee?.IsRestored == true || !TryGetPrestigePoints(employee, out int points))
             {
                 return;
             }

@@ -448,9 +448,8 @@ namespace Landenia
                 return false;
             }
 
-            // Restoring raises ItemPlaced but not ItemPurchased, and it never charges money.
-            ItemPlaced?.Invoke(placedItem);
-
+            // Restoring raises neither ItemPlaced nor ItemPurchased and never charges money: the
+            // item's prestige is already in the saved total, and the caller registers production.
             return true;
         }
         

@@ -27,6 +27,7 @@ namespace Game.Tests
         protected GameSession BootToMenu()
         {
             Boot();
+            Game.Wait(0.5f);
             Game.Key("Space");
             Game.Wait(3f);
             return Game;

@@ -12,14 +12,15 @@ namespace Game.Tests
         public void Splash_ShowsItsStages_AndAKeySkipsToTheMenu()
         {
             Boot();
-            Assert.Contains("ПРЕДСТАВЛЯЕТ", Game.Show());
-            Assert.Null(Game.FindButton("Btn_NewGame"));
+            Game.Wait(0.5f);
+            Assert.Contains("П  Р  Е  Д  С  Т  А  В  Л  Я  Е  Т", Game.Show());
+            Assert.DoesNotContain("Новая игра", Game.Show());
 
             Game.Key("Space");
             Game.Wait(3f);
 
             string shown = Game.Show();
-            Assert.DoesNotContain("ПРЕДСТАВЛЯЕТ", shown);
+            Assert.DoesNotContain("Нажмите, чтобы пропустить", shown);
             Assert.Contains("Новая игра", shown);
             Assert.NotNull(Game.FindButton("Btn_NewGame"));
         }

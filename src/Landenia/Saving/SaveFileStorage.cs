@@ -57,9 +57,8 @@ namespace Landenia.Saving
             data.NormalizeAfterLoad();
 
             string savedAtUtc = DateTime.UtcNow.ToString("O");
-            // Version 2 is the only version TryLoadFromPath accepts; changing it here without
-            // changing the loader makes new saves unreadable.
-            data.Metadata.SaveVersion = 2;
+            // TryLoadFromPath and the load list accept only this version.
+            data.Metadata.SaveVersion = SaveGameData.CurrentVersion;
             data.Metadata.SlotId = NormalizeSlotId(slotId);
             data.Metadata.SavedAtUtc = savedAtUtc;
             // CreatedAtUtc is set only on the first save of the data and is kept on later saves.
@@ -168,12 +167,12 @@ namespace Landenia.Saving
 
                 // A version mismatch is rejected rather than migrated, and the caller then falls
                 // back to the backup.
-                if (data.Metadata.SaveVersion != 2)
+                if (data.Metadata.SaveVersion != SaveGameData.CurrentVersion)
                 {
                     int version = data.Metadata.SaveVersion;
                     data = null;
                     error = $"Версия сохранения {version} не поддерживается. " +
-                            "Текущая версия: 2.";
+                            $"Текущая версия: {SaveGameData.CurrentVersion}.";
                     return false;
                 }
 
@@ -231,7 +230,10 @@ namespace Landenia.Saving
             return true;
         }
 
-        private static string NormalizeSlotId(string slotId)
+        /// <summary>
+        /// The file-name form of a slot id; the side files of a slot use it as well.
+        /// </summary>
+        public static string NormalizeSlotId(string slotId)
         {
             if (string.IsNullOrWhiteSpace(slotId))
                 return string.Empty;

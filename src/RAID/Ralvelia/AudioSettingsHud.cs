@@ -109,15 +109,6 @@ namespace RAID.Ralvelia
                 return;
             }
 
-            // The camera, the cultist and the assistant hint live in companion files next to the
-            // slot; PendingSaveLoadApplier restores them after a load in the same way.
-            if (!SaveSlotCamera.TryCaptureFromScene(slotName, out string cameraMessage))
-                Debug.LogWarning($"[SaveGame] Камера не сохранена: {cameraMessage}");
-            if (!SaveSlotCultist.TryCaptureFromScene(slotName, out string cultistMessage))
-                Debug.LogWarning($"[SaveGame] Культист не сохранён: {cultistMessage}");
-            if (!SaveSlotAssistantHint.TryCaptureFromScene(slotName, out string hintMessage))
-                Debug.LogWarning($"[SaveGame] Подсказка помощника не сохранена: {hintMessage}");
-
             SetStatus($"Сохранено: «{slotName}»", UiChrome.TitleGold);
         }
 

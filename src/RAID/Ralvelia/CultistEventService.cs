@@ -117,8 +117,8 @@ namespace RAID.Ralvelia
             yield return null;
             yield return null;
 
-            // ApplySaveState sets this flag, so a loaded save stops the bootstrap from
-            // re-evaluating triggers on top of restored state.
+            // ApplySaveState starts the bootstrap again; the flag keeps it to one run when the
+            // first one is still waiting.
             if (_bootstrapDone)
                 yield break;
             _bootstrapDone = true;
@@ -172,7 +172,10 @@ namespace RAID.Ralvelia
         /// </summary>
         public void ApplySaveState(CultistSaveSnapshot snapshot)
         {
-            _bootstrapDone = true;
+            // Triggers are evaluated again after the load window, against the restored flags.
+            _bootstrapDone = false;
+            if (_started)
+                StartCoroutine(BootstrapAfterLoadWindow());
             ClearPendingAndHideModal();
 
             _fired.Clear();

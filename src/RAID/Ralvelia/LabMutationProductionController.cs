@@ -352,7 +352,9 @@ namespace RAID.Ralvelia
                     if (float.IsNaN(remainingResearchSeconds) || float.IsInfinity(remainingResearchSeconds) ||
                         remainingResearchSeconds <= 0f || remainingResearchSeconds > researchDurationSeconds)
                     {
+                        // Editing was locked above, so a rejected restore unlocks it again.
                         ClearStateForRestore();
+                        _mutation?.ResetAfterCycle();
                         return false;
                     }
                     _researchElapsedSeconds = researchDurationSeconds - remainingResearchSeconds;
@@ -375,6 +377,7 @@ namespace RAID.Ralvelia
                     return true;
                 default:
                     ClearStateForRestore();
+                    _mutation?.ResetAfterCycle();
                     return false;
             }
         }

@@ -459,7 +459,6 @@ namespace RAID.Ralvelia
 
             if (source == null
                 || antipode == null
-                || source == antipode
                 || result == null
                 || selection == null
                 || string.IsNullOrWhiteSpace(sourceGene)

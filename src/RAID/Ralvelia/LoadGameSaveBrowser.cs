@@ -194,9 +194,9 @@ namespace RAID.Ralvelia
                 }
 
                 var data = JsonUtility.FromJson<SaveGameData>(json);
-                // Files whose metadata is missing or whose SaveVersion is zero or less are not
-                // treated as saves.
-                if (data?.Metadata == null || data.Metadata.SaveVersion <= 0)
+                // Only files that SaveFileStorage can load are listed: metadata present and the
+                // current SaveVersion.
+                if (data?.Metadata == null || data.Metadata.SaveVersion != SaveGameData.CurrentVersion)
                 {
                     return false;
                 }

@@ -39,7 +39,8 @@ namespace RAID.Ralvelia
         }
 
         /// <summary>
-        /// Removes both keys only when a slot is present; the scene key is read back nowhere here.
+        /// Removes both keys only when a slot is present; the applier checks the scene key through
+        /// TryPeek before consuming.
         /// </summary>
         public static bool TryConsume(out string slotId)
         {

@@ -54,13 +54,23 @@ namespace RAID.Ralvelia
 
         private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
-            // Returning to the menu must not consume the pending request.
-            if (string.Equals(scene.name, "MainMenu", System.StringComparison.Ordinal))
+            if (!PendingSaveLoad.TryPeek(out _, out var pendingScene))
             {
                 return;
             }
 
-            if (!PendingSaveLoad.TryPeek(out _, out _))
+            // A request belongs to the very next scene load. Any other scene, the menu included,
+            // means its load was dropped (SceneLoadingService ignores calls during a load), so the
+            // stale request is discarded instead of being applied to a later new game.
+            if (!string.IsNullOrWhiteSpace(pendingScene)
+                && !string.Equals(scene.name, pendingScene.Trim(), System.StringComparison.OrdinalIgnoreCase))
+            {
+                PendingSaveLoad.Clear();
+                return;
+            }
+
+            // Without a scene key, returning to the menu must not consume the pending request.
+            if (string.Equals(scene.name, "MainMenu", System.StringComparison.Ordinal))
             {
                 return;
             }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Landenia.Saving;
 using UnityEngine;
 
 namespace RAID.Ralvelia
@@ -31,7 +32,7 @@ namespace RAID.Ralvelia
             // absent.
             if (string.IsNullOrWhiteSpace(slotId))
                 return string.Empty;
-            return Path.Combine(LoadGameSaveBrowser.DirectoryPath, slotId.Trim() + Extension);
+            return Path.Combine(LoadGameSaveBrowser.DirectoryPath, SaveFileStorage.NormalizeSlotId(slotId) + Extension);
         }
 
         public static bool TrySave(string slotId, AssistantDayHintSaveSnapshot snapshot, out string error)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Landenia.Saving;
 using UnityEngine;
 
 namespace RAID.Ralvelia
@@ -46,9 +47,9 @@ namespace RAID.Ralvelia
         {
             if (string.IsNullOrWhiteSpace(slotId))
                 return string.Empty;
-            // Saves and their companion files share one directory, with a file name of slot id
-            // plus extension, for example "base1.camera.json".
-            return Path.Combine(LoadGameSaveBrowser.DirectoryPath, slotId.Trim() + Extension);
+            // Saves and their companion files share one directory, with a file name of the slot id
+            // normalised as for the main file plus extension, for example "base_1.camera.json".
+            return Path.Combine(LoadGameSaveBrowser.DirectoryPath, SaveFileStorage.NormalizeSlotId(slotId) + Extension);
         }
 
         public static bool TrySave(string slotId, CameraSaveSnapshot snapshot, out string error)

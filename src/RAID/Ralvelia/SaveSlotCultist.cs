@@ -32,7 +32,7 @@ namespace RAID.Ralvelia
         {
             if (string.IsNullOrWhiteSpace(slotId))
                 return string.Empty;
-            return Path.Combine(LoadGameSaveBrowser.DirectoryPath, slotId.Trim() + Extension);
+            return Path.Combine(LoadGameSaveBrowser.DirectoryPath, SaveFileStorage.NormalizeSlotId(slotId) + Extension);
         }
 
         public static bool TrySave(string slotId, CultistSaveSnapshot snapshot, out string error)

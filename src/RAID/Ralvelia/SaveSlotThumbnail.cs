@@ -15,7 +15,7 @@ namespace RAID.Ralvelia
         {
             if (string.IsNullOrWhiteSpace(slotId))
                 return string.Empty;
-            return Path.Combine(LoadGameSaveBrowser.DirectoryPath, slotId.Trim() + Extension);
+            return Path.Combine(LoadGameSaveBrowser.DirectoryPath, Landenia.Saving.SaveFileStorage.NormalizeSlotId(slotId) + Extension);
         }
 
         /// <summary>

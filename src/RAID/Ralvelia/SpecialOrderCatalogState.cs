@@ -470,7 +470,9 @@ namespace RAID.Ralvelia
 			IReadOnlyCollection<string> completedDefIds,
 			IReadOnlyDictionary<string, int> lastSpawnDayByCustomer)
 		{
-			if (openPools == null || completedDefIds == null || lastSpawnDayByCustomer == null)
+			// Everything is checked before anything is overwritten, so a rejected save leaves the
+			// state as it was.
+			if (!CanRestoreRuntimeState(openPools, completedDefIds, lastSpawnDayByCustomer))
 				return false;
 
 			// An empty saved pool set keeps the current open pools instead of falling back to pool
@@ -478,28 +480,43 @@ namespace RAID.Ralvelia
 			if (openPools.Count > 0)
 				SetOpenPools(openPools);
 
-			// Restore can return false after the state was already partly overwritten; the caller
-			// gets no rollback.
 			_completedDefIds.Clear();
 			foreach (var id in completedDefIds)
-			{
-				// A completed id that no longer exists in the catalog makes the whole restore
-				// fail.
-				if (string.IsNullOrWhiteSpace(id) || Find(id) == null)
-					return false;
 				_completedDefIds.Add(id);
-			}
 
 			_lastSpawnDayByCustomer.Clear();
+			foreach (var kv in lastSpawnDayByCustomer)
+				_lastSpawnDayByCustomer[kv.Key] = kv.Value;
+
+			// Chain Enabled flags are recomputed from the restored completed set.
+			NormalizeChainDefaults();
+			return true;
+		}
+
+		/// <summary>
+		/// A completed id that no longer exists in the catalog, or a blank customer or a spawn day
+		/// below 1, rejects the whole saved state.
+		/// </summary>
+		public bool CanRestoreRuntimeState(
+			IReadOnlyCollection<int> openPools,
+			IReadOnlyCollection<string> completedDefIds,
+			IReadOnlyDictionary<string, int> lastSpawnDayByCustomer)
+		{
+			if (openPools == null || completedDefIds == null || lastSpawnDayByCustomer == null)
+				return false;
+
+			foreach (var id in completedDefIds)
+			{
+				if (string.IsNullOrWhiteSpace(id) || Find(id) == null)
+					return false;
+			}
+
 			foreach (var kv in lastSpawnDayByCustomer)
 			{
 				if (string.IsNullOrWhiteSpace(kv.Key) || kv.Value < 1)
 					return false;
-				_lastSpawnDayByCustomer[kv.Key] = kv.Value;
 			}
 
-			// Chain Enabled flags are recomputed from the restored completed set.
-			NormalizeChainDefaults();
 			return true;
 		}
 

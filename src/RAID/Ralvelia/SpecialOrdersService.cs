@@ -552,6 +552,17 @@ namespace RAID.Ralvelia
             if (_warehouse == null || _logistics == null)
                 return false;
 
+            // Every saved order must be non-null and not expired, and the catalog state must be
+            // valid; both are checked before anything is wiped, so a rejected save changes nothing.
+            for (var i = 0; i < orders.Count; i++)
+            {
+                if (orders[i] == null || orders[i].IsExpired)
+                    return false;
+            }
+
+            if (!_catalog.CanRestoreRuntimeState(openPools, completedDefinitionIds, customerLastSpawnDays))
+                return false;
+
             // Old processes are unregistered from logistics before the maps are cleared, so none
             // stay registered with nothing tracking them.
             foreach (var process in _processes.Values)
@@ -566,15 +577,8 @@ namespace RAID.Ralvelia
             if (!_catalog.TryRestoreRuntimeState(openPools, completedDefinitionIds, customerLastSpawnDays))
                 return false;
 
-            // Every saved order must be non-null and not expired, otherwise the whole restore
-            // returns false.
             for (var i = 0; i < orders.Count; i++)
-            {
-                var order = orders[i];
-                if (order == null || order.IsExpired)
-                    return false;
-                _active.Add(order);
-            }
+                _active.Add(orders[i]);
 
             foreach (var id in deadlineWarnedOrderIds)
             {

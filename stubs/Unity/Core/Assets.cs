@@ -23,6 +23,9 @@ namespace UnityEngine
         {
             if (string.IsNullOrEmpty(path)) return null;
             if (s_Cache.TryGetValue((path, type), out Object cached) && cached) return cached;
+            // One asset per path: a load under a base type returns the object already loaded under its own type.
+            foreach (KeyValuePair<(string, Type), Object> entry in s_Cache)
+                if (entry.Key.Item1 == path && entry.Value && type.IsInstanceOfType(entry.Value) && entry.Value is ScriptableObject) return entry.Value;
             Object result = LoadUncached(path, type);
             if (result != null) s_Cache[(path, type)] = result;
             return result;
@@ -51,6 +54,7 @@ namespace UnityEngine
                 var so = (ScriptableObject)Activator.CreateInstance(concrete, true);
                 so.name = Path.GetFileName(path);
                 s_Cache[(path, type)] = so;
+                s_Cache[(path, concrete)] = so;
                 JsonUtility.FromJsonOverwrite(json, so);
                 EngineLoop.RegisterAsset(so);
                 EngineLoop.InvokeMessage(so, "Awake");
