@@ -157,6 +157,12 @@ namespace GameHost
         public bool Point(string name)
         {
             Transform target = Hierarchy().FirstOrDefault(t => Matches(t, name));
+            if (target is RectTransform)
+            {
+                UiInput.Hover(target.gameObject);
+                Wait(Step);
+                return true;
+            }
             Camera cam = Camera.main;
             if (target == null || cam == null) return false;
             var collider = target.GetComponentInChildren<Collider>();

@@ -2,7 +2,6 @@
 // monster figures (MonsterData._worldPrefab = "Monsters/<Name>") and the employee figures
 // (EmployeeRoleData._worldPrefab = "Employees/<Name>"); what each prefab file would hold, no art.
 using System;
-using System.Reflection;
 using Landenia;
 using RAID.Ralvelia;
 using UnityEngine;
@@ -133,19 +132,6 @@ namespace GameHost
             var root = new GameObject(name);
             Go("Model", root.transform, typeof(MeshFilter), typeof(MeshRenderer));
             return root;
-        }
-
-        /// <summary>Sets a serialized private field, as the prefab file would.</summary>
-        static void Set(object target, string field, object value)
-        {
-            for (Type t = target.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo f = t.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
-                if (f == null) continue;
-                f.SetValue(target, value);
-                return;
-            }
-            throw new MissingFieldException(target.GetType().Name, field);
         }
     }
 }

@@ -12,6 +12,7 @@ namespace GameHost
         public static void RegisterAll()
         {
             Prefabs.RegisterAll();
+            UiPrefabs.RegisterAll();
             EngineLoop.RegisterScene(MainMenu, MainMenuScene.Build);
             EngineLoop.RegisterScene(LabTutorial, GameScene.BuildTutorial);
             EngineLoop.RegisterScene(Game, GameScene.Build);

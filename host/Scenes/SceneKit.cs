@@ -1,5 +1,8 @@
 // Small helpers the scene builders use to lay out the objects a scene file would hold.
 using System;
+using System.Reflection;
+using TMPro;
+using UnityEngine.InputSystem;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -75,5 +78,42 @@ namespace GameHost
         }
 
         public static EventSystem EventSystem() => Go("EventSystem").AddComponent<EventSystem>();
+
+        public static TMP_Text Tmp(string name, Transform parent, string text = "", int size = 24)
+        {
+            RectTransform rt = Stretch(Rect(name, parent, typeof(RectTransform)));
+            var label = rt.gameObject.AddComponent<TextMeshProUGUI>();
+            label.text = text;
+            label.fontSize = size;
+            return label;
+        }
+
+        /// <summary>An enabled input action bound to one control path, as the project's action asset gives it.</summary>
+        public static InputActionReference Action(string name, InputActionType type, string binding)
+        {
+            var action = new InputAction(name, type, binding);
+            action.Enable();
+            return InputActionReference.Create(action);
+        }
+
+        /// <summary>Applies a scene component's saved fields from src/Resources/SceneData/NAME.json.</summary>
+        public static T Data<T>(T component, string name) where T : Component
+        {
+            JsonUtility.FromJsonOverwrite(Resources.Load<TextAsset>("SceneData/" + name).text, component);
+            return component;
+        }
+
+        /// <summary>Sets a serialized private field, as the scene or prefab file would.</summary>
+        public static void Set(object target, string field, object value)
+        {
+            for (Type t = target.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
+                if (f == null) continue;
+                f.SetValue(target, value);
+                return;
+            }
+            throw new MissingFieldException(target.GetType().Name, field);
+        }
     }
 }
