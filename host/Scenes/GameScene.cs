@@ -62,6 +62,10 @@ namespace GameHost
             BuildShop(ctx);
             BuildPlacedItemMenu(ctx);
             BuildRoomRepair(ctx);
+            GameHud.Build(ctx);
+            GameStaff.Build(ctx);
+            GameOrders.Build(ctx);
+            GameLabs.Build(ctx);
             return ctx;
         }
 

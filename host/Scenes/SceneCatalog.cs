@@ -13,6 +13,10 @@ namespace GameHost
         {
             Prefabs.RegisterAll();
             UiPrefabs.RegisterAll();
+            GameHud.RegisterPrefabs();
+            GameStaff.RegisterPrefabs();
+            GameOrders.RegisterPrefabs();
+            GameLabs.RegisterPrefabs();
             EngineLoop.RegisterScene(MainMenu, MainMenuScene.Build);
             EngineLoop.RegisterScene(LabTutorial, GameScene.BuildTutorial);
             EngineLoop.RegisterScene(Game, GameScene.Build);
