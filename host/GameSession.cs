@@ -47,7 +47,8 @@ namespace GameHost
                     Wait(float.Parse(arg, CultureInfo.InvariantCulture));
                     break;
                 case "click":
-                    if (!Click(arg)) output.WriteLine("no active button " + arg);
+                    if (FindButton(arg) == null) output.WriteLine("no active button " + arg);
+                    else if (!Click(arg)) output.WriteLine("the click did not reach " + arg);
                     break;
                 case "key":
                     Key(arg);
@@ -127,9 +128,9 @@ namespace GameHost
         {
             Button button = FindButton(name);
             if (button == null) return false;
-            UiInput.Click(button.gameObject);
+            bool taken = UiInput.Click(button.gameObject);
             Wait(Step);
-            return true;
+            return taken;
         }
 
         public void Key(string name)

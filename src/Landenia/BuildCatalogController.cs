@@ -192,6 +192,8 @@ namespace Landenia
                 }
 
                 BuildItemView view = Instantiate(_itemViewPrefab, _itemsContainer, false);
+                // Cards are named after their item, so each can be found in the hierarchy.
+                view.name = "Item_" + item.name;
                 view.Bind(item, OnItemSelected);
                 _createdViews.Add(item, view);
             }

@@ -108,20 +108,18 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive = false) => transform.GetComponentInParent<T>(includeInactive);
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => transform.GetComponentsInParent<T>(includeInactive);
 
+        /// <summary>By name, or by a path of names ("Parent/Child"; a leading "/" anchors it at a root).</summary>
         public static GameObject Find(string name)
         {
+            bool rooted = name.StartsWith("/");
+            string[] parts = name.Trim('/').Split('/');
             foreach (GameObject go in EngineLoop.AllGameObjects())
             {
-                if (!go.activeInHierarchy) continue;
-                if (name.Contains("/"))
-                {
-                    if (go.transform.parent == null && name.TrimStart('/').StartsWith(go.name + "/"))
-                    {
-                        Transform t = go.transform.Find(name.TrimStart('/').Substring(go.name.Length + 1));
-                        if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-                    }
-                }
-                else if (go.name == name) return go;
+                if (!go.activeInHierarchy || go.name != parts[parts.Length - 1]) continue;
+                Transform t = go.transform;
+                int i = parts.Length - 1;
+                while (i > 0 && t.parent != null && t.parent.name == parts[i - 1]) { t = t.parent; i--; }
+                if (i == 0 && (!rooted || t.parent == null)) return go;
             }
             return null;
         }

@@ -74,7 +74,8 @@ namespace UnityEngine.EventSystems
             if (clickHandler != null && clickHandler == data.pointerClick)
             {
                 Selectable sel = clickHandler.GetComponent<Selectable>();
-                handled = ExecuteEvents.Execute(clickHandler, data, ExecuteEvents.pointerClickHandler) && (sel == null || sel.IsInteractable());
+                bool interactable = sel == null || sel.IsInteractable();
+                handled = ExecuteEvents.Execute(clickHandler, data, ExecuteEvents.pointerClickHandler) && interactable;
             }
             data.eligibleForClick = false;
             data.pointerPress = null;
