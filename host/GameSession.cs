@@ -142,7 +142,8 @@ namespace GameHost
         public void MouseButton(int button)
         {
             InputDriver.PressMouse(button);
-            Wait(Step);
+            // A whole click: the press frame and the release frame (the strategy camera opens the item menu on release).
+            Wait(2 * Step);
         }
 
         public bool Type(string name, string text)
@@ -169,6 +170,14 @@ namespace GameHost
             var collider = target.GetComponentInChildren<Collider>();
             Vector3 world = collider != null ? collider.bounds.center : target.position;
             Vector3 screen = cam.WorldToScreenPoint(world);
+            var strategyCamera = UnityEngine.Object.FindFirstObjectByType<RAID.Ralvelia.StrategyCameraController>();
+            if (strategyCamera != null && (screen.z <= 0f || screen.x < 0f || screen.y < 0f || screen.x > Screen.width || screen.y > Screen.height))
+            {
+                // Off screen: the user pans the camera over to it first.
+                strategyCamera.FocusKeepingView(world, 0.3f);
+                Wait(0.5f);
+                screen = cam.WorldToScreenPoint(world);
+            }
             UiInput.PointerOver = null;
             InputDriver.SetMousePosition(new Vector2(screen.x, screen.y));
             Wait(Step);

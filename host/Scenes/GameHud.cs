@@ -40,7 +40,7 @@ namespace GameHost
             // One shared tooltip on the HUD canvas; the build cards carry their own UiTooltipTrigger.
             RectTransform tooltip = Rect("Tooltip", ctx.Hud, typeof(RectTransform), typeof(CanvasGroup));
             tooltip.sizeDelta = new Vector2(360f, 80f);
-            var tooltipLabel = Tmp("Label", tooltip, "", 18);
+            var tooltipLabel = Tmp("TooltipText", tooltip, "", 18);
             Set(tooltip.gameObject.AddComponent<UiTooltipView>(), "_label", tooltipLabel);
         }
 

@@ -29,19 +29,33 @@ namespace GameHost
 
     internal static class GameScene
     {
-        /// <summary>Rooms by their RoomData asset, with size in cells and the state the scene starts them in.</summary>
-        static readonly (string name, int width, int depth, RoomAccessState state)[] RoomLayout =
+        /// <summary>
+        /// Rooms: name, RoomData asset (rooms of one kind share it), size in cells and the state the scene
+        /// starts them in.
+        /// </summary>
+        static readonly (string name, string data, int width, int depth, RoomAccessState state)[] RoomLayout =
         {
-            ("Lab_Gothic", 6, 4, RoomAccessState.Open),
-            ("Warehouse", 6, 4, RoomAccessState.AvailableForRepair),
-            ("Sales", 6, 4, RoomAccessState.AvailableForRepair),
-            ("Lab_Modern", 6, 4, RoomAccessState.AvailableForRepair),
-            ("Warehouse_2", 6, 4, RoomAccessState.AvailableForRepair),
-            ("Hall", 6, 4, RoomAccessState.AvailableForRepair),
-            ("Library", 6, 4, RoomAccessState.AvailableForRepair),
-            ("Gallery", 6, 4, RoomAccessState.AvailableForRepair),
-            ("ThroneRoom", 6, 4, RoomAccessState.AvailableForRepair),
-            ("RitualHall", 8, 6, RoomAccessState.AvailableForRepair),
+            ("Lab_Gothic", "Lab_Gothic", 6, 4, RoomAccessState.Open),
+            ("Warehouse", "Warehouse", 6, 4, RoomAccessState.AvailableForRepair),
+            ("Sales", "Sales", 6, 4, RoomAccessState.AvailableForRepair),
+            ("Lab_Modern", "Lab_Modern", 6, 4, RoomAccessState.AvailableForRepair),
+            ("Warehouse_2", "Warehouse_2", 6, 4, RoomAccessState.AvailableForRepair),
+            ("Hall", "Hall", 6, 4, RoomAccessState.AvailableForRepair),
+            ("Library", "Library", 6, 4, RoomAccessState.AvailableForRepair),
+            ("Gallery", "Gallery", 6, 4, RoomAccessState.AvailableForRepair),
+            ("ThroneRoom", "ThroneRoom", 6, 4, RoomAccessState.AvailableForRepair),
+            ("RitualHall", "RitualHall", 8, 6, RoomAccessState.AvailableForRepair),
+            ("Lab_Modern_2", "Lab_Modern", 6, 4, RoomAccessState.AvailableForRepair),
+            ("Lab_Modern_3", "Lab_Modern", 6, 4, RoomAccessState.AvailableForRepair),
+            ("Warehouse_3", "Warehouse_2", 6, 4, RoomAccessState.AvailableForRepair),
+            ("Sales_2", "Sales", 6, 4, RoomAccessState.AvailableForRepair),
+            ("Hall_2", "Hall", 6, 4, RoomAccessState.AvailableForRepair),
+            ("Hall_3", "Hall", 6, 4, RoomAccessState.AvailableForRepair),
+            ("Library_2", "Library", 6, 4, RoomAccessState.AvailableForRepair),
+            ("Library_3", "Library", 6, 4, RoomAccessState.AvailableForRepair),
+            ("Gallery_2", "Gallery", 6, 4, RoomAccessState.AvailableForRepair),
+            ("Gallery_3", "Gallery", 6, 4, RoomAccessState.AvailableForRepair),
+            ("ThroneRoom_2", "ThroneRoom", 6, 4, RoomAccessState.AvailableForRepair),
         };
 
         public static void Build() => BuildCore(false);
@@ -73,7 +87,7 @@ namespace GameHost
         {
             Transform rooms = Go("Rooms").transform;
             float x = 0f;
-            foreach (var (name, width, depth, state) in RoomLayout)
+            foreach (var (name, data, width, depth, state) in RoomLayout)
             {
                 GameObject room = Go(name, rooms, typeof(Grid));
                 // Grid cells run along local X and Y; turned 90° about X, local Y is the floor's depth (world Z).
@@ -81,7 +95,7 @@ namespace GameHost
                 x += width + 2f;
 
                 var view = room.AddComponent<RoomView>();
-                Set(view, "_roomData", Resources.Load<RoomData>("Data/Rooms/" + name));
+                Set(view, "_roomData", Resources.Load<RoomData>("Data/Rooms/" + data));
                 Set(view, "_initialAccessState", state);
                 Set(view, "_saveInstanceId", "room." + name);
                 var grid = room.AddComponent<RoomGrid>();
@@ -94,11 +108,12 @@ namespace GameHost
                 var floor = Go("Floor", room.transform).AddComponent<BoxCollider>();
                 floor.center = new Vector3(width * 0.5f, depth * 0.5f, 0.05f);
                 floor.size = new Vector3(width, depth, 0.1f);
+                // RoomAccessVisual fits the unit hitbox to the room and switches it off once the room is open.
                 GameObject hitbox = Go("Hitbox", room.transform);
                 hitbox.layer = LayerMask.NameToLayer("Clickable");
-                var box = hitbox.AddComponent<BoxCollider>();
-                box.center = new Vector3(width * 0.5f, depth * 0.5f, -1.5f);
-                box.size = new Vector3(width, depth, 3f);
+                var access = room.AddComponent<RoomAccessVisual>();
+                Set(access, "_hoverCollider", hitbox.AddComponent<BoxCollider>());
+                Set(view, "_accessVisual", access);
                 ctx.Rooms[name] = grid;
             }
         }

@@ -308,6 +308,8 @@ namespace Landenia
                 }
 
                 EmployeeRoleView view = Instantiate(_roleViewPrefab, _cardsContainer, false);
+                // Cards are named after their role, as the build shop names its item cards.
+                view.name = "Role_" + roleData.name;
                 view.Bind(roleData, OnRoleSelected);
                 _createdViews.Add(roleData, view);
             }

@@ -62,6 +62,12 @@ namespace Landenia
         private WarehousePanelController _warehousePanelController;
 
         [SerializeField]
+        private CradlePanelView _cradlePanelView;
+
+        [SerializeField]
+        private MutationCradlePanelView _mutationCradlePanelView;
+
+        [SerializeField]
         [Tooltip("Вместимость склада")]
         [Min(0f)]
         [FormerlySerializedAs("_storageCapacity")]
@@ -233,6 +239,7 @@ namespace Landenia
             _placementController.PlacementActiveChanged += OnPlacementActiveChanged;
             _placementController.ItemPlaced += OnItemPlaced;
             _placementController.ItemPurchased += OnItemPurchased;
+            _selectionController.SelectionChanged += OnSelectionChanged;
         }
 
         private void OnDisable()
@@ -240,6 +247,7 @@ namespace Landenia
             _placementController.PlacementActiveChanged -= OnPlacementActiveChanged;
             _placementController.ItemPlaced -= OnItemPlaced;
             _placementController.ItemPurchased -= OnItemPurchased;
+            _selectionController.SelectionChanged -= OnSelectionChanged;
         }
 
         private void OnDestroy()
@@ -437,6 +445,28 @@ namespace Landenia
         {
             _cameraController.SetInteractionState(!isPlacementActive);
             _selectionController.ClearSelection();
+        }
+
+        /// <summary>
+        /// Selecting a placed cradle binds and opens its panel; any other selection closes it.
+        /// </summary>
+        private void OnSelectionChanged(IInteractable selected)
+        {
+            if (_cradlePanelView != null)
+            {
+                if (selected is CradleView cradleView && cradleView.Cradle != null)
+                    _cradlePanelView.Bind(cradleView.Cradle, _productionSystem);
+                else
+                    _cradlePanelView.Unbind();
+            }
+
+            if (_mutationCradlePanelView != null)
+            {
+                if (selected is MutationCradleView mutationCradleView && mutationCradleView.Cradle != null)
+                    _mutationCradlePanelView.Bind(mutationCradleView.Cradle, _mutationProductionSystem);
+                else
+                    _mutationCradlePanelView.Unbind();
+            }
         }
 
         private void OnItemPlaced(PlacedItem item)

@@ -92,6 +92,8 @@ namespace UnityEngine
                 bool moved;
                 try { moved = top.MoveNext(); }
                 catch (Exception e) { Debug.LogException(e); Stop(); return; }
+                // The routine may have stopped itself (StopCoroutine from inside); it runs no further.
+                if (IsDone) return;
                 if (!moved) { m_Stack.Pop(); continue; }
                 object current = top.Current;
                 switch (current)

@@ -38,7 +38,10 @@ namespace UnityEngine
         // ---------------------------------------------------------------- boot and scenes
         public static void Reset()
         {
-            foreach (GameObject go in s_Objects.ToArray()) if (go.transform.parent == null) DestroyNow(go);
+            // Objects that the teardown itself creates (a tween runner started from OnDisable...) go too, so
+            // nothing of this session lives on in a static into the next one.
+            for (int pass = 0; pass < 8; pass++)
+                foreach (GameObject go in RootObjects()) DestroyNow(go);
             s_Objects.Clear(); s_Behaviours.Clear(); s_Assets.Clear(); s_TimedDestroys.Clear(); s_EndOfFrameDestroys.Clear();
             s_Scenes.Clear(); s_Prefabs.Clear(); s_PendingScene = null; s_PendingOperation = null; s_AfterSceneLoadDone = false;
             s_Deferred = 0; s_DeferredObjects.Clear();

@@ -62,6 +62,8 @@ namespace UnityEngine.SceneManagement
             return s_Active;
         }
         internal static void RaiseLoaded(Scene scene) => sceneLoaded?.Invoke(scene, LoadSceneMode.Single);
-        internal static void ResetState() { s_Active = new Scene("", 0); sceneLoaded = null; activeSceneChanged = null; }
+        // Like Unity with domain reload off, static subscribers stay across play sessions (the game's own
+        // static flags, such as FmodAudioService's hook, stay too).
+        internal static void ResetState() { s_Active = new Scene("", 0); }
     }
 }

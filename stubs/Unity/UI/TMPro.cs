@@ -166,12 +166,36 @@ namespace TMPro
             RefreshShownValue();
         }
 
-        /// <summary>Opens the list (only a flag here; pick an option by setting value).</summary>
-        public void Show() { if (IsActive() && IsInteractable()) m_Expanded = true; }
-        public void Hide() => m_Expanded = false;
+        [NonSerialized] GameObject m_List;
+
+        /// <summary>Opens the list as TMP does: a "Dropdown List" child with one "Item N: text" entry an option; clicking one picks it.</summary>
+        public void Show()
+        {
+            if (!IsActive() || !IsInteractable() || m_Expanded) return;
+            m_Expanded = true;
+            m_List = new GameObject("Dropdown List", typeof(RectTransform));
+            m_List.transform.SetParent(transform, false);
+            for (int i = 0; i < options.Count; i++)
+            {
+                int index = i;
+                var item = new GameObject("Item " + i + ": " + options[i].text, typeof(RectTransform));
+                item.transform.SetParent(m_List.transform, false);
+                var label = new GameObject("Item Label", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+                label.transform.SetParent(item.transform, false);
+                label.text = options[i].text;
+                item.AddComponent<Button>().onClick.AddListener(() => { value = index; Hide(); });
+            }
+        }
+
+        public void Hide()
+        {
+            m_Expanded = false;
+            if (m_List != null) UnityEngine.Object.Destroy(m_List);
+            m_List = null;
+        }
 
         protected override void Start() { base.Start(); RefreshShownValue(); }
-        protected override void OnDisable() { m_Expanded = false; base.OnDisable(); }
+        protected override void OnDisable() { Hide(); base.OnDisable(); }
 
         public virtual void OnPointerClick(PointerEventData eventData) => Show();
     }

@@ -1,0 +1,243 @@
+using System.IO;
+using System.Linq;
+using Landenia;
+using RAID.Ralvelia;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class HudTests : GameTestBase
+    {
+        static WorldClock Clock => WorldClock.Instance;
+
+        static Light[] Lamps => new[] { "Lamp_1", "Lamp_2" }.Select(n => GameObject.Find("Rooms/Lab_Gothic/" + n).GetComponent<Light>()).ToArray();
+
+        /// <summary>The text a named label shows, as the user reads it.</summary>
+        string Shown(string name) =>
+            Game.Show().Split('\n').Select(l => l.TrimEnd('\r')).LastOrDefault(l => l.StartsWith(name + ": "))?.Substring(name.Length + 2);
+
+        [Fact]
+        public void ResourceBar_ShowsTheCalendarAndMoney_AndPopsUpWhatARepairCostsAndGives()
+        {
+            BootToGame();
+            string shown = Game.Show();
+            Assert.Contains("Caption: ГОД", shown);
+            Assert.Contains("Value: 1818", shown);
+            Assert.Contains("Value: 20000", shown);
+
+            Assert.True(Game.Point("Hall/Hitbox"));
+            Game.MouseButton(0);
+            Assert.True(Game.Click("Btn_ConfirmRepair"));
+            Game.Wait(0.2f);
+
+            shown = Game.Show();
+            Assert.Contains("Value: -2500", shown);
+            Assert.Contains("Value: +60", shown);
+            Assert.Contains("Value: 17500", shown);
+            Game.Wait(1.5f);
+            Assert.DoesNotContain("-2500", Game.Show());
+        }
+
+        [Fact]
+        public void SpeedButtons_RunGameTimeFaster_AndPauseStopsIt()
+        {
+            BootToGame();
+            Assert.True(Game.Click("Btn_Speed3"));
+            double before = Clock.TotalGameSeconds;
+            Game.Wait(1f);
+            Assert.InRange(Clock.TotalGameSeconds - before, 3 * 180 - 20, 3 * 180 + 20);
+
+            Assert.True(Game.Click("Btn_Pause"));
+            string time = Shown("TimeText");
+            Game.Wait(1f);
+            Assert.Equal(time, Shown("TimeText"));
+
+            // A tier picked while paused resumes the clock.
+            Assert.True(Game.Click("Btn_Speed1"));
+            Game.Wait(1f);
+            Assert.NotEqual(time, Shown("TimeText"));
+        }
+
+        [Fact]
+        public void Day_TurnsToEveningWithTheLampsOn_ThenToNightWithStars()
+        {
+            BootToGame();
+            Assert.Contains("УТРО", Shown("DayText"));
+            Assert.All(Lamps, l => Assert.False(l.enabled));
+            Assert.Null(GameObject.Find("NightStarfield/Stars"));
+
+            Clock.RestoreState(16 * 3600 + 58 * 60);
+            Game.Wait(0.2f);
+            Assert.Contains("ДЕНЬ", Shown("DayText"));
+            Game.Wait(1f);
+            Assert.Contains("ВЕЧЕР", Shown("DayText"));
+            Assert.Contains("Caption: ВЕЧЕР", Game.Show());
+            Assert.All(Lamps, l => Assert.True(l.enabled));
+
+            Clock.RestoreState(20 * 3600 + 58 * 60);
+            Game.Wait(1f);
+            Assert.Contains("НОЧЬ", Shown("DayText"));
+            Game.Wait(3f);
+            Assert.NotNull(GameObject.Find("NightStarfield/Stars"));
+        }
+
+        [Fact]
+        public void LoadingAtNight_LightsTheLampsAndTheirGlowAtOnce()
+        {
+            BootToGame();
+            Clock.RestoreState(86400 + 23 * 3600);
+            Game.Wait(0.1f);
+
+            Assert.All(Lamps, l => Assert.True(l.enabled));
+            var shade = GameObject.Find("Rooms/Lab_Gothic/Lamp_1/Shade").GetComponent<Renderer>();
+            Assert.True(shade.material.GetColor("_EmissionColor").maxColorComponent > 0f);
+        }
+
+        [Fact]
+        public void WeekEnd_OpensTheWeeklyReport_AndTheArchivePagesBackToTheLastWeek()
+        {
+            BootToGame();
+            Assert.True(Game.Click("Btn_Speed3"));
+            FindObject<GameManager>().Economy.Pay(300);
+            Clock.RestoreState(7 * 86400 - 60);
+            Game.Wait(1f);
+
+            string shown = Game.Show();
+            Assert.Contains("Недельный отчёт — неделя 1", shown);
+            Assert.Contains("Итог недели:  баланс 19700", shown);
+            Assert.Contains("Col_2: 300", shown);
+
+            Assert.True(Game.Click("Btn_Close"));
+            Clock.RestoreState(14 * 86400 - 60);
+            Game.Wait(1f);
+            Assert.Contains("Недельный отчёт — неделя 2", Game.Show());
+
+            Assert.True(Game.Click("Btn_PrevWeek"));
+            Assert.Equal("Неделя 1", Shown("Week"));
+            Assert.Null(Game.FindButton("Btn_PrevWeek"));
+            Assert.True(Game.Click("Btn_NextWeek"));
+            Assert.Equal("Неделя 2", Shown("Week"));
+        }
+
+        [Fact]
+        public void SettingsHud_ChangesAVolume_AndTheChangeIsKept()
+        {
+            BootToGame();
+            Assert.True(Game.Click("Btn_AudioSettings"));
+            Assert.True(Game.Click("Row_Sfx/Btn_Prev"));
+            Assert.Contains("Value: 90%", Game.Show());
+
+            EngineLoop.Reset();
+            BootToGame();
+            Assert.Equal(0.9f, AudioVolumeSettings.Sfx, 3);
+        }
+
+        [Fact]
+        public void Escape_ClosesTheOpenPanelFirst_ThenOpensTheSettings()
+        {
+            BootToGame();
+            Assert.True(Game.Click("BuildOpenButton"));
+            Game.Wait(0.5f);
+            Assert.Contains("Колба роста", Game.Show());
+            Game.Key("Escape");
+            Game.Wait(0.5f);
+            Assert.DoesNotContain("Колба роста", Game.Show());
+            Assert.DoesNotContain("Общая громкость", Game.Show());
+
+            Assert.True(Game.Click("Btn_Reports"));
+            Game.Wait(0.5f);
+            Assert.Contains("Week: Неделя 1", Game.Show());
+            Game.Key("Escape");
+            Game.Wait(0.5f);
+            Assert.DoesNotContain("Week: Неделя 1", Game.Show());
+
+            Game.Key("Escape");
+            Game.Wait(0.5f);
+            Assert.Contains("Общая громкость", Game.Show());
+        }
+
+        [Fact]
+        public void HoveringALockedShopCard_ShowsWhyItIsLocked()
+        {
+            BootToGame();
+            Assert.True(Game.Click("BuildOpenButton"));
+            Game.Wait(0.5f);
+            Assert.True(Game.Point("Item_Portrait"));
+            Game.Wait(0.5f);
+            string reason = GameObject.Find("Item_Portrait").GetComponent<UiTooltipTrigger>().Text;
+            Assert.False(string.IsNullOrWhiteSpace(reason));
+            Assert.Equal(reason.Replace("\n", " / "), Shown("TooltipText"));
+
+            Assert.True(Game.Point("BuildOpenButton"));
+            Game.Wait(0.5f);
+            Assert.DoesNotContain(reason.Replace("\n", " / "), Game.Show());
+        }
+
+        [Fact]
+        public void StrategyCamera_StartsOnTheLab_PansZoomsAndRotatesWithKeysAndMouse()
+        {
+            BootToGame();
+            Transform cam = Camera.main.transform;
+            Assert.True((cam.position - new Vector3(3f, 14f, -9f)).magnitude < 0.01f);
+
+            Vector3 start = cam.position;
+            Hold(Key.W);
+            Assert.True(cam.position.z > start.z + 5f);
+            Hold(Key.Q);
+            Assert.InRange(cam.eulerAngles.y, 30f, 60f);
+
+            float height = cam.position.y;
+            InputDriver.Scroll(120f);
+            Game.Wait(0.1f);
+            Assert.True(cam.position.y < height - 5f);
+
+            Vector3 before = cam.position;
+            InputDriver.SetMousePosition(new Vector2(960f, 540f));
+            Drag(2, new Vector2(-200f, 0f));
+            Assert.True((cam.position - before).magnitude > 1f);
+
+            float yaw = cam.eulerAngles.y;
+            Drag(1, new Vector2(100f, 0f));
+            Assert.True(Mathf.Abs(Mathf.DeltaAngle(yaw, cam.eulerAngles.y)) > 10f);
+        }
+
+        void Hold(Key key)
+        {
+            InputDriver.Hold(key, true);
+            Game.Wait(0.5f);
+            InputDriver.Hold(key, false);
+            Game.Wait(0.1f);
+        }
+
+        /// <summary>Holds a mouse button and moves the pointer by <paramref name="delta"/>, then lets go.</summary>
+        void Drag(int button, Vector2 delta)
+        {
+            InputDriver.HoldMouse(button, true);
+            Game.Wait(0.1f);
+            InputDriver.SetMousePosition(Mouse.current.position.ReadValue() + delta);
+            Game.Wait(0.1f);
+            InputDriver.HoldMouse(button, false);
+            Game.Wait(0.1f);
+        }
+
+        [Fact]
+        public void ClickingAButton_PlaysTheClickSound()
+        {
+            BootToGame();
+            var log = new StringWriter();
+            Application.LogCallback record = (text, _, _) => log.WriteLine(text);
+            Application.logMessageReceived += record;
+            try
+            {
+                Assert.True(Game.Click("Btn_Speed2"));
+                Game.Wait(0.1f);
+            }
+            finally { Application.logMessageReceived -= record; }
+            Assert.Contains("[fmod] event:/UI/Button_Click", log.ToString());
+        }
+
+        static T FindObject<T>() where T : UnityEngine.Object => UnityEngine.Object.FindFirstObjectByType<T>();
+    }
+}
