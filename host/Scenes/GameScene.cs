@@ -80,6 +80,8 @@ namespace GameHost
             GameStaff.Build(ctx);
             GameOrders.Build(ctx);
             GameLabs.Build(ctx);
+            GameStory.Build(ctx);
+            if (tutorial) GameTutorial.Build(ctx);
             return ctx;
         }
 

@@ -17,6 +17,8 @@ namespace GameHost
             GameStaff.RegisterPrefabs();
             GameOrders.RegisterPrefabs();
             GameLabs.RegisterPrefabs();
+            GameStory.RegisterPrefabs();
+            GameTutorial.RegisterPrefabs();
             EngineLoop.RegisterScene(MainMenu, MainMenuScene.Build);
             EngineLoop.RegisterScene(LabTutorial, GameScene.BuildTutorial);
             EngineLoop.RegisterScene(Game, GameScene.Build);
