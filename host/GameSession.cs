@@ -53,6 +53,16 @@ namespace GameHost
                 case "key":
                     Key(arg);
                     break;
+                case "hold":
+                {
+                    string[] p = arg.Split(' ', 2);
+                    Hold(p[0], float.Parse(p[1], CultureInfo.InvariantCulture));
+                    break;
+                }
+                case "scroll":
+                    InputDriver.Scroll(float.Parse(arg, CultureInfo.InvariantCulture));
+                    Wait(Step);
+                    break;
                 case "type":
                 {
                     string[] p = arg.Split(' ', 2);
@@ -139,6 +149,16 @@ namespace GameHost
             Wait(Step);
         }
 
+        /// <summary>Holds a key down for <paramref name="seconds"/>, then lets it go.</summary>
+        public void Hold(string name, float seconds)
+        {
+            var key = (Key)Enum.Parse(typeof(Key), name, true);
+            InputDriver.Hold(key, true);
+            Wait(seconds);
+            InputDriver.Hold(key, false);
+            Wait(Step);
+        }
+
         public void MouseButton(int button)
         {
             InputDriver.PressMouse(button);
@@ -156,9 +176,13 @@ namespace GameHost
             return false;
         }
 
+        /// <summary>Moves the pointer over a UI element or a world object, or over floor cell X Y of a room ("Hall 2 1").</summary>
         public bool Point(string name)
         {
-            Transform target = Hierarchy().FirstOrDefault(t => Matches(t, name));
+            string[] cell = name.Split(' ');
+            int x = 0, y = 0;
+            bool isCell = cell.Length == 3 && int.TryParse(cell[1], out x) && int.TryParse(cell[2], out y);
+            Transform target = Hierarchy().FirstOrDefault(t => Matches(t, isCell ? cell[0] : name));
             if (target is RectTransform)
             {
                 UiInput.Hover(target.gameObject);
@@ -168,7 +192,10 @@ namespace GameHost
             Camera cam = Camera.main;
             if (target == null || cam == null) return false;
             var collider = target.GetComponentInChildren<Collider>();
-            Vector3 world = collider != null ? collider.bounds.center : target.position;
+            var grid = target.GetComponent<Landenia.RoomGrid>();
+            Vector3 world = isCell && grid != null
+                ? grid.GetCellCenterWorld(new Vector2Int(x, y))
+                : collider != null ? collider.bounds.center : target.position;
             Vector3 screen = cam.WorldToScreenPoint(world);
             var strategyCamera = UnityEngine.Object.FindFirstObjectByType<RAID.Ralvelia.StrategyCameraController>();
             if (strategyCamera != null && (screen.z <= 0f || screen.x < 0f || screen.y < 0f || screen.x > Screen.width || screen.y > Screen.height))

@@ -43,6 +43,13 @@ namespace Game.Tests
             return Game;
         }
 
+        /// <summary>Marks the day-2 hint and the day-3 intro as seen, as a loaded save would, so they do not pause the clock.</summary>
+        protected static void StorySeen()
+        {
+            UnityEngine.Object.FindFirstObjectByType<RAID.Ralvelia.AssistantDayHintService>().ApplySaveState(new RAID.Ralvelia.AssistantDayHintSaveSnapshot { Shown = true });
+            UnityEngine.Object.FindFirstObjectByType<RAID.Ralvelia.CultistEventService>().ApplySaveState(new RAID.Ralvelia.CultistSaveSnapshot { FiredEventIds = new[] { 0 } });
+        }
+
         public void Dispose()
         {
             EngineLoop.Reset();

@@ -99,6 +99,7 @@ namespace Game.Tests
         public void WeekEnd_OpensTheWeeklyReport_AndTheArchivePagesBackToTheLastWeek()
         {
             BootToGame();
+            StorySeen();
             Assert.True(Game.Click("Btn_Speed3"));
             FindObject<GameManager>().Economy.Pay(300);
             Clock.RestoreState(7 * 86400 - 60);

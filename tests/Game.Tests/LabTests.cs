@@ -58,6 +58,7 @@ namespace Game.Tests
         void OpenMutationLabWithZombie()
         {
             BootToGame();
+            StorySeen();
             Staff("Warehouse", "StorageTank", "Stockman");
             Staff("Lab_Gothic", "Terminal", "LabTech");
             Staff("Lab_Gothic", "Cradle", null);

@@ -157,6 +157,7 @@ namespace Game.Tests
         public void SpecialOrders_FromDay2_PickedFilledAndDelivered_AnotherRunsOut()
         {
             BootToGame();
+            StorySeen();
             Staff("Warehouse", "StorageTank", "Stockman");
             Manager.Prestige.Restore(10);
             Assert.True(Game.Click("Btn_Speed3"));

@@ -2608,6 +2608,17 @@ namespace RAID.Ralvelia
 
         private void ScanAlreadyDeliveredTutorialOrders()
         {
+            if (_specialOrders == null || _config == null)
+            {
+                return;
+            }
+
+            // The service keeps the def ids of the orders handed in; the tutorial's own defs count.
+            foreach (string id in _specialOrders.CompletedDefinitionIds)
+            {
+                _researchDelivered |= id == _config.TutorialResearchDefId;
+                _experimentalDelivered |= id == _config.TutorialExperimentalDefId;
+            }
         }
 
         /// <summary>

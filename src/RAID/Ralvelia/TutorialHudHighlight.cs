@@ -29,10 +29,12 @@ namespace RAID.Ralvelia
             // Re-attaching to the same target is a no-op, so its cached base scale and tint are
             // not replaced by mid-pulse values.
             if (_target == target && _baseCached) return;
-            // The old target gets its scale and colour back before the reference moves on.
-            if (_active && _target != null) RestoreTarget();
+            // The old target gets its scale, colour and feedback back before the reference moves on;
+            // while active, the new target's feedback is locked in its place.
+            if (_active && _target != null) { RestoreTarget(); _feedback?.SetLocked(false); }
             _target = target;
             CacheTargetRefs();
+            if (_active) _feedback?.SetLocked(true);
             HideLegacyPulse();
         }
 

@@ -83,8 +83,6 @@ namespace RAID.Ralvelia
                 return;
             }
 
-            _onClosed = onClosed;
-
             if (_headerText != null)
             {
                 // A null, empty or whitespace-only title hides the header entirely instead of
@@ -102,6 +100,8 @@ namespace RAID.Ralvelia
             // The GameObject is activated before the tween starts, so a panel left inactive can
             // still be shown.
             gameObject.SetActive(true);
+            // Stored once active: a first Show wakes the panel, and Awake's HideImmediate would fire it at once.
+            _onClosed = onClosed;
             _overlayRoot.gameObject.SetActive(true);
             transform.SetAsLastSibling();
 
