@@ -14,7 +14,6 @@ namespace RAID.Ralvelia
     [DisallowMultipleComponent]
     public sealed class LabMutationEmployeeListController : MonoBehaviour
     {
-        private const int UiLayer = 5;
         private const int OverlaySortingOrder = 120;
 
         [SerializeField] private LabMutationController _mutation;
@@ -314,7 +313,7 @@ namespace RAID.Ralvelia
             float textLeft = 10f;
             if (iconSprite != null)
             {
-                RectTransform iconRt = CreateChild("Icon", row);
+                RectTransform iconRt = LabPanelUi.CreateChild("Icon", row);
                 iconRt.anchorMin = new Vector2(0f, 0.5f);
                 iconRt.anchorMax = new Vector2(0f, 0.5f);
                 iconRt.pivot = new Vector2(0f, 0.5f);
@@ -327,14 +326,16 @@ namespace RAID.Ralvelia
                 textLeft = _rowHeight + 4f;
             }
 
-            Text nameText = CreateText(row, "Name", label, 17, FontStyle.Bold, TextAnchor.MiddleLeft, UiChrome.Ink);
+            Text nameText = LabPanelUi.CreateText(row, "Name", label, 17, FontStyle.Bold,
+                TextAnchor.MiddleLeft, UiChrome.Ink);
             nameText.rectTransform.offsetMin = new Vector2(textLeft, 2f);
             nameText.rectTransform.offsetMax = new Vector2(-120f, -2f);
 
             if (string.IsNullOrEmpty(note))
                 return button;
 
-            Text noteText = CreateText(row, "Note", note, 14, FontStyle.Normal, TextAnchor.MiddleRight, noteColor);
+            Text noteText = LabPanelUi.CreateText(row, "Note", note, 14, FontStyle.Normal,
+                TextAnchor.MiddleRight, noteColor);
             noteText.rectTransform.anchorMin = new Vector2(1f, 0f);
             noteText.rectTransform.offsetMin = new Vector2(-120f, 2f);
             noteText.rectTransform.offsetMax = new Vector2(-10f, -2f);
@@ -344,12 +345,12 @@ namespace RAID.Ralvelia
         private void CreateEmptyHint(string message, int index)
         {
             RectTransform row = CreateRowRect("EmptyHint", index);
-            CreateText(row, "Label", message, 15, FontStyle.Italic, TextAnchor.MiddleCenter, UiChrome.OnAccent);
+            LabPanelUi.CreateText(row, "Label", message, 15, FontStyle.Italic, TextAnchor.MiddleCenter, UiChrome.OnAccent);
         }
 
         private RectTransform CreateRowRect(string name, int index)
         {
-            RectTransform row = CreateChild(name, _content);
+            RectTransform row = LabPanelUi.CreateChild(name, _content);
             row.anchorMin = new Vector2(0f, 1f);
             row.anchorMax = new Vector2(1f, 1f);
             row.pivot = new Vector2(0.5f, 1f);
@@ -380,116 +381,18 @@ namespace RAID.Ralvelia
             if (_panel != null)
                 return;
 
-            _panel = CreateChild("MutationEmployeeListPanel", ResolveHost());
+            LabPanelUi.ListPanel parts = LabPanelUi.BuildListPanel(
+                LabPanelUi.ResolveHost(this, "MutationEmployeeListCanvas", OverlaySortingOrder), "MutationEmployeeListPanel",
+                new Vector2(_panelWidth, _maxListHeight + 104f), () => TryHandleBack());
+            _panel = parts.Panel;
+            _group = parts.Group;
+            _title = parts.Title;
+            _content = parts.Content;
             // Right of the screen; the monster list opens on the left.
             _panel.anchorMin = new Vector2(1f, 0.5f);
             _panel.anchorMax = new Vector2(1f, 0.5f);
             _panel.pivot = new Vector2(1f, 0.5f);
             _panel.anchoredPosition = new Vector2(-32f, 0f);
-            _panel.sizeDelta = new Vector2(_panelWidth, _maxListHeight + 104f);
-            Image bg = _panel.gameObject.AddComponent<Image>();
-            bg.color = UiChrome.PanelBg;
-            _group = _panel.gameObject.AddComponent<CanvasGroup>();
-
-            RectTransform header = CreateChild("Header", _panel);
-            header.anchorMin = new Vector2(0f, 1f);
-            header.anchorMax = new Vector2(1f, 1f);
-            header.pivot = new Vector2(0.5f, 1f);
-            header.sizeDelta = new Vector2(0f, 48f);
-            header.anchoredPosition = Vector2.zero;
-            Image headerBg = header.gameObject.AddComponent<Image>();
-            headerBg.color = UiChrome.PanelHeader;
-            headerBg.raycastTarget = false;
-            _title = CreateText(header, "Title", string.Empty, 17, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.TitleGold);
-            _title.rectTransform.offsetMin = new Vector2(12f, 0f);
-            _title.rectTransform.offsetMax = new Vector2(-12f, 0f);
-
-            RectTransform viewport = CreateChild("Viewport", _panel);
-            viewport.anchorMin = Vector2.zero;
-            viewport.anchorMax = Vector2.one;
-            viewport.offsetMin = new Vector2(8f, 52f);
-            viewport.offsetMax = new Vector2(-8f, -52f);
-            Image viewportImage = viewport.gameObject.AddComponent<Image>();
-            viewportImage.color = new Color(0f, 0f, 0f, 0.01f);
-            viewport.gameObject.AddComponent<RectMask2D>();
-
-            _content = CreateChild("Content", viewport);
-            _content.anchorMin = new Vector2(0f, 1f);
-            _content.anchorMax = new Vector2(1f, 1f);
-            _content.pivot = new Vector2(0.5f, 1f);
-            _content.offsetMin = Vector2.zero;
-            _content.offsetMax = Vector2.zero;
-
-            ScrollRect scroll = _panel.gameObject.AddComponent<ScrollRect>();
-            scroll.viewport = viewport;
-            scroll.content = _content;
-            scroll.horizontal = false;
-            scroll.vertical = true;
-            scroll.movementType = ScrollRect.MovementType.Clamped;
-            scroll.scrollSensitivity = 24f;
-
-            RectTransform back = CreateChild("BackButton", _panel);
-            back.anchorMin = new Vector2(0.5f, 0f);
-            back.anchorMax = new Vector2(0.5f, 0f);
-            back.pivot = new Vector2(0.5f, 0f);
-            back.sizeDelta = new Vector2(160f, 38f);
-            back.anchoredPosition = new Vector2(0f, 8f);
-            Image backBg = back.gameObject.AddComponent<Image>();
-            backBg.color = UiChrome.AccentDark;
-            Button backButton = back.gameObject.AddComponent<Button>();
-            backButton.targetGraphic = backBg;
-            backButton.onClick.AddListener(() => TryHandleBack());
-            CreateText(back, "Label", "Назад", 16, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.OnAccent);
-
-            _group.alpha = 0f;
-            _panel.gameObject.SetActive(false);
-        }
-
-        /// <summary>
-        /// The panel is always built under this object, so LabInteractionController recognises it
-        /// as blocking UI through GetComponentInParent. Outside any canvas this object gets its own
-        /// overlay canvas child.
-        /// </summary>
-        private RectTransform ResolveHost()
-        {
-            if (transform is RectTransform own && GetComponentInParent<Canvas>(true) != null)
-                return own;
-
-            GameObject go = new GameObject("MutationEmployeeListCanvas", typeof(RectTransform), typeof(Canvas),
-                typeof(CanvasScaler), typeof(GraphicRaycaster)) { layer = UiLayer };
-            go.transform.SetParent(transform, false);
-            Canvas canvas = go.GetComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            canvas.overrideSorting = true;
-            canvas.sortingOrder = OverlaySortingOrder;
-            CanvasScaler scaler = go.GetComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920f, 1080f);
-            scaler.matchWidthOrHeight = 0.5f;
-            return (RectTransform)go.transform;
-        }
-
-        private static RectTransform CreateChild(string name, Transform parent)
-        {
-            GameObject go = new GameObject(name, typeof(RectTransform)) { layer = UiLayer };
-            RectTransform rt = (RectTransform)go.transform;
-            rt.SetParent(parent, false);
-            return rt;
-        }
-
-        private static Text CreateText(Transform parent, string name, string value, int size, FontStyle style,
-            TextAnchor anchor, Color color)
-        {
-            RectTransform rt = CreateChild(name, parent);
-            rt.anchorMin = Vector2.zero;
-            rt.anchorMax = Vector2.one;
-            rt.offsetMin = Vector2.zero;
-            rt.offsetMax = Vector2.zero;
-            Text text = rt.gameObject.AddComponent<Text>();
-            UiFont.Apply(text, size, style, anchor, color);
-            text.text = value;
-            text.raycastTarget = false;
-            return text;
         }
     }
 }

@@ -12,7 +12,6 @@ namespace RAID.Ralvelia
     [DisallowMultipleComponent]
     public sealed class LabMutationGenesPanel : MonoBehaviour
     {
-        private const int UiLayer = 5;
         private const int OverlaySortingOrder = 110;
 
         [SerializeField] private LabMutationController _mutation;
@@ -173,7 +172,8 @@ namespace RAID.Ralvelia
             if (_panel != null)
                 return;
 
-            _panel = CreateChild("MutationGenesPanel", ResolveHost());
+            RectTransform host = LabPanelUi.ResolveHost(this, "MutationGenesCanvas", OverlaySortingOrder);
+            _panel = LabPanelUi.CreateChild("MutationGenesPanel", host);
             _panel.anchorMin = new Vector2(0.5f, 1f);
             _panel.anchorMax = new Vector2(0.5f, 1f);
             _panel.pivot = new Vector2(0.5f, 1f);
@@ -184,7 +184,8 @@ namespace RAID.Ralvelia
             // Information only: clicks pass through to the flasks and the lab.
             bg.raycastTarget = false;
 
-            _title = CreateText(_panel, "Title", string.Empty, 17, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.TitleGold);
+            _title = LabPanelUi.CreateText(_panel, "Title", string.Empty, 17, FontStyle.Bold,
+                TextAnchor.MiddleCenter, UiChrome.TitleGold);
             RectTransform titleRt = _title.rectTransform;
             titleRt.anchorMin = new Vector2(0f, 1f);
             titleRt.anchorMax = new Vector2(1f, 1f);
@@ -199,7 +200,7 @@ namespace RAID.Ralvelia
             while (_rows.Count < count)
             {
                 int index = _rows.Count;
-                Text row = CreateText(_panel, "Mutagen" + (index + 1), string.Empty, 15, FontStyle.Normal,
+                Text row = LabPanelUi.CreateText(_panel, "Mutagen" + (index + 1), string.Empty, 15, FontStyle.Normal,
                     TextAnchor.MiddleLeft, UiChrome.OnAccent);
                 RectTransform rt = row.rectTransform;
                 rt.anchorMin = new Vector2(0f, 1f);
@@ -209,52 +210,6 @@ namespace RAID.Ralvelia
                 rt.anchoredPosition = new Vector2(0f, -52f - index * _rowHeight);
                 _rows.Add(row);
             }
-        }
-
-        /// <summary>
-        /// Inside a canvas the panel is built under this object; otherwise this object gets its
-        /// own overlay canvas child.
-        /// </summary>
-        private RectTransform ResolveHost()
-        {
-            if (transform is RectTransform own && GetComponentInParent<Canvas>(true) != null)
-                return own;
-
-            GameObject go = new GameObject("MutationGenesCanvas", typeof(RectTransform), typeof(Canvas),
-                typeof(CanvasScaler), typeof(GraphicRaycaster)) { layer = UiLayer };
-            go.transform.SetParent(transform, false);
-            Canvas canvas = go.GetComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            canvas.overrideSorting = true;
-            canvas.sortingOrder = OverlaySortingOrder;
-            CanvasScaler scaler = go.GetComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920f, 1080f);
-            scaler.matchWidthOrHeight = 0.5f;
-            return (RectTransform)go.transform;
-        }
-
-        private static RectTransform CreateChild(string name, Transform parent)
-        {
-            GameObject go = new GameObject(name, typeof(RectTransform)) { layer = UiLayer };
-            RectTransform rt = (RectTransform)go.transform;
-            rt.SetParent(parent, false);
-            return rt;
-        }
-
-        private static Text CreateText(Transform parent, string name, string value, int size, FontStyle style,
-            TextAnchor anchor, Color color)
-        {
-            RectTransform rt = CreateChild(name, parent);
-            rt.anchorMin = Vector2.zero;
-            rt.anchorMax = Vector2.one;
-            rt.offsetMin = Vector2.zero;
-            rt.offsetMax = Vector2.zero;
-            Text text = rt.gameObject.AddComponent<Text>();
-            UiFont.Apply(text, size, style, anchor, color);
-            text.text = value;
-            text.raycastTarget = false;
-            return text;
         }
     }
 }

@@ -13,7 +13,6 @@ namespace RAID.Ralvelia
     [DisallowMultipleComponent]
     public sealed class LabMutationLeverButton : MonoBehaviour
     {
-        private const int UiLayer = 5;
         private const int OverlaySortingOrder = 115;
 
         [SerializeField] private LabMutationController _mutation;
@@ -165,7 +164,8 @@ namespace RAID.Ralvelia
             if (_root != null)
                 return;
 
-            _root = CreateChild("MutationLever", ResolveHost());
+            RectTransform host = LabPanelUi.ResolveHost(this, "MutationLeverCanvas", OverlaySortingOrder);
+            _root = LabPanelUi.CreateChild("MutationLever", host);
             _root.anchorMin = new Vector2(1f, 0f);
             _root.anchorMax = new Vector2(1f, 0f);
             _root.pivot = new Vector2(1f, 0f);
@@ -179,7 +179,7 @@ namespace RAID.Ralvelia
             _button.onClick.AddListener(OnPulled);
 
             // The handle pivots at its base so the pull swings it like a lever.
-            _handle = CreateChild("Handle", _root);
+            _handle = LabPanelUi.CreateChild("Handle", _root);
             _handle.anchorMin = new Vector2(0.5f, 0f);
             _handle.anchorMax = new Vector2(0.5f, 0f);
             _handle.pivot = new Vector2(0.5f, 0f);
@@ -189,7 +189,7 @@ namespace RAID.Ralvelia
             stick.color = UiChrome.Badge;
             stick.raycastTarget = false;
 
-            RectTransform knob = CreateChild("Knob", _handle);
+            RectTransform knob = LabPanelUi.CreateChild("Knob", _handle);
             knob.anchorMin = new Vector2(0.5f, 1f);
             knob.anchorMax = new Vector2(0.5f, 1f);
             knob.pivot = new Vector2(0.5f, 0.5f);
@@ -199,7 +199,7 @@ namespace RAID.Ralvelia
             knobImage.color = UiChrome.Danger;
             knobImage.raycastTarget = false;
 
-            RectTransform labelRt = CreateChild("Label", _root);
+            RectTransform labelRt = LabPanelUi.CreateChild("Label", _root);
             labelRt.anchorMin = new Vector2(0f, 0f);
             labelRt.anchorMax = new Vector2(1f, 0f);
             labelRt.pivot = new Vector2(0.5f, 0f);
@@ -210,37 +210,6 @@ namespace RAID.Ralvelia
             _label.raycastTarget = false;
 
             _root.gameObject.SetActive(false);
-        }
-
-        /// <summary>
-        /// Inside a canvas the lever is built under this object; otherwise this object gets its
-        /// own overlay canvas child.
-        /// </summary>
-        private RectTransform ResolveHost()
-        {
-            if (transform is RectTransform own && GetComponentInParent<Canvas>(true) != null)
-                return own;
-
-            GameObject go = new GameObject("MutationLeverCanvas", typeof(RectTransform), typeof(Canvas),
-                typeof(CanvasScaler), typeof(GraphicRaycaster)) { layer = UiLayer };
-            go.transform.SetParent(transform, false);
-            Canvas canvas = go.GetComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            canvas.overrideSorting = true;
-            canvas.sortingOrder = OverlaySortingOrder;
-            CanvasScaler scaler = go.GetComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920f, 1080f);
-            scaler.matchWidthOrHeight = 0.5f;
-            return (RectTransform)go.transform;
-        }
-
-        private static RectTransform CreateChild(string name, Transform parent)
-        {
-            GameObject go = new GameObject(name, typeof(RectTransform)) { layer = UiLayer };
-            RectTransform rt = (RectTransform)go.transform;
-            rt.SetParent(parent, false);
-            return rt;
         }
     }
 }

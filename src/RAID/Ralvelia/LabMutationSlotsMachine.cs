@@ -17,7 +17,6 @@ namespace RAID.Ralvelia
     [DisallowMultipleComponent]
     public sealed class LabMutationSlotsMachine : MonoBehaviour
     {
-        private const int UiLayer = 5;
         private const int OverlaySortingOrder = 110;
 
         [SerializeField] private LabMutationController _mutation;
@@ -504,7 +503,8 @@ namespace RAID.Ralvelia
 
             int reels = Mathf.Max(1, _reelCount);
             float width = reels * (_reelSize + _reelSpacing) + _reelSpacing + 32f;
-            _root = CreateChild("MutationSlotsPanel", ResolveHost());
+            RectTransform host = LabPanelUi.ResolveHost(this, "MutationSlotsCanvas", OverlaySortingOrder);
+            _root = LabPanelUi.CreateChild("MutationSlotsPanel", host);
             _root.anchorMin = new Vector2(0.5f, 0f);
             _root.anchorMax = new Vector2(0.5f, 0f);
             _root.pivot = new Vector2(0.5f, 0f);
@@ -517,14 +517,14 @@ namespace RAID.Ralvelia
 
             if (_config != null && _config.PanelFrame != null)
             {
-                RectTransform frame = CreateChild("Frame", _root);
-                Stretch(frame);
+                RectTransform frame = LabPanelUi.CreateChild("Frame", _root);
+                LabPanelUi.Stretch(frame);
                 Image frameImage = frame.gameObject.AddComponent<Image>();
                 frameImage.sprite = _config.PanelFrame;
                 frameImage.raycastTarget = false;
             }
 
-            _reelsRow = CreateChild("Reels", _root);
+            _reelsRow = LabPanelUi.CreateChild("Reels", _root);
             _reelsRow.anchorMin = new Vector2(0f, 1f);
             _reelsRow.anchorMax = new Vector2(1f, 1f);
             _reelsRow.pivot = new Vector2(0.5f, 1f);
@@ -538,7 +538,7 @@ namespace RAID.Ralvelia
             float rowWidth = reels * _reelSize + (reels - 1) * _reelSpacing;
             for (int i = 0; i < reels; i++)
             {
-                RectTransform reel = CreateChild("Reel" + (i + 1), _reelsRow);
+                RectTransform reel = LabPanelUi.CreateChild("Reel" + (i + 1), _reelsRow);
                 reel.anchorMin = new Vector2(0.5f, 1f);
                 reel.anchorMax = new Vector2(0.5f, 1f);
                 reel.pivot = new Vector2(0f, 1f);
@@ -549,24 +549,26 @@ namespace RAID.Ralvelia
                 frameImage.color = UiChrome.CardBg;
                 _reelFrames[i] = frameImage;
 
-                RectTransform iconRt = CreateChild("Icon", reel);
-                Stretch(iconRt);
+                RectTransform iconRt = LabPanelUi.CreateChild("Icon", reel);
+                LabPanelUi.Stretch(iconRt);
                 iconRt.offsetMin = new Vector2(10f, 10f);
                 iconRt.offsetMax = new Vector2(-10f, -10f);
                 Image icon = iconRt.gameObject.AddComponent<Image>();
                 icon.preserveAspect = true;
                 icon.raycastTarget = false;
                 _reelIcons[i] = icon;
-                _reelLabels[i] = CreateText(reel, "Label", "?", 16, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.Ink);
+                _reelLabels[i] = LabPanelUi.CreateText(reel, "Label", "?", 16, FontStyle.Bold,
+                    TextAnchor.MiddleCenter, UiChrome.Ink);
                 ShowEmptyReel(i);
             }
 
-            _resultText = CreateText(_reelsRow, "Result", "Дёрни рычаг", 18, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.TitleGold);
+            _resultText = LabPanelUi.CreateText(_reelsRow, "Result", "Дёрни рычаг", 18, FontStyle.Bold,
+                TextAnchor.MiddleCenter, UiChrome.TitleGold);
             _resultText.rectTransform.anchorMax = new Vector2(1f, 0f);
             _resultText.rectTransform.offsetMin = new Vector2(12f, 0f);
             _resultText.rectTransform.offsetMax = new Vector2(-12f, 36f);
 
-            _strip = CreateChild("MutagenStrip", _root);
+            _strip = LabPanelUi.CreateChild("MutagenStrip", _root);
             _strip.anchorMin = new Vector2(0f, 0f);
             _strip.anchorMax = new Vector2(1f, 0f);
             _strip.pivot = new Vector2(0.5f, 0f);
@@ -593,7 +595,7 @@ namespace RAID.Ralvelia
             float rowWidth = defs.Length * chipWidth + (defs.Length - 1) * spacing;
             for (int i = 0; i < defs.Length; i++)
             {
-                RectTransform chipRt = CreateChild("Mutagen_" + defs[i].Id, _strip);
+                RectTransform chipRt = LabPanelUi.CreateChild("Mutagen_" + defs[i].Id, _strip);
                 chipRt.anchorMin = new Vector2(0.5f, 0.5f);
                 chipRt.anchorMax = new Vector2(0.5f, 0.5f);
                 chipRt.pivot = new Vector2(0f, 0.5f);
@@ -611,7 +613,7 @@ namespace RAID.Ralvelia
                 Sprite iconSprite = defs[i].FrameIcon != null ? defs[i].FrameIcon : defs[i].Icon;
                 if (iconSprite != null)
                 {
-                    RectTransform iconRt = CreateChild("Icon", chipRt);
+                    RectTransform iconRt = LabPanelUi.CreateChild("Icon", chipRt);
                     iconRt.anchorMin = new Vector2(0f, 0.5f);
                     iconRt.anchorMax = new Vector2(0f, 0.5f);
                     iconRt.pivot = new Vector2(0f, 0.5f);
@@ -624,62 +626,12 @@ namespace RAID.Ralvelia
                     textLeft = 42f;
                 }
 
-                chip.Label = CreateText(chipRt, "Label", string.Empty, 13, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.Ink);
+                chip.Label = LabPanelUi.CreateText(chipRt, "Label", string.Empty, 13, FontStyle.Bold,
+                    TextAnchor.MiddleCenter, UiChrome.Ink);
                 chip.Label.rectTransform.offsetMin = new Vector2(textLeft, 2f);
                 chip.Label.rectTransform.offsetMax = new Vector2(-4f, -2f);
                 _chips.Add(chip);
             }
-        }
-
-        /// <summary>
-        /// Inside a canvas the panel is built under this object; otherwise this object gets its
-        /// own overlay canvas child.
-        /// </summary>
-        private RectTransform ResolveHost()
-        {
-            if (transform is RectTransform own && GetComponentInParent<Canvas>(true) != null)
-                return own;
-
-            GameObject go = new GameObject("MutationSlotsCanvas", typeof(RectTransform), typeof(Canvas),
-                typeof(CanvasScaler), typeof(GraphicRaycaster)) { layer = UiLayer };
-            go.transform.SetParent(transform, false);
-            Canvas canvas = go.GetComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            canvas.overrideSorting = true;
-            canvas.sortingOrder = OverlaySortingOrder;
-            CanvasScaler scaler = go.GetComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920f, 1080f);
-            scaler.matchWidthOrHeight = 0.5f;
-            return (RectTransform)go.transform;
-        }
-
-        private static RectTransform CreateChild(string name, Transform parent)
-        {
-            GameObject go = new GameObject(name, typeof(RectTransform)) { layer = UiLayer };
-            RectTransform rt = (RectTransform)go.transform;
-            rt.SetParent(parent, false);
-            return rt;
-        }
-
-        private static void Stretch(RectTransform rt)
-        {
-            rt.anchorMin = Vector2.zero;
-            rt.anchorMax = Vector2.one;
-            rt.offsetMin = Vector2.zero;
-            rt.offsetMax = Vector2.zero;
-        }
-
-        private static Text CreateText(Transform parent, string name, string value, int size, FontStyle style,
-            TextAnchor anchor, Color color)
-        {
-            RectTransform rt = CreateChild(name, parent);
-            Stretch(rt);
-            Text text = rt.gameObject.AddComponent<Text>();
-            UiFont.Apply(text, size, style, anchor, color);
-            text.text = value;
-            text.raycastTarget = false;
-            return text;
         }
     }
 }
