@@ -13,8 +13,6 @@ namespace RAID.Ralvelia
     [DisallowMultipleComponent]
     public sealed class AudioSettingsHud : MonoBehaviour
     {
-        private const int UiLayer = 5;
-        private const float VolumeStep = 0.1f;
         private const float RowHeight = 50f;
 
         [SerializeField] private Button _toggleButton;
@@ -132,8 +130,7 @@ namespace RAID.Ralvelia
                 _toggleButton = transform.Find("Btn_AudioSettings")?.GetComponent<Button>();
             if (_toggleButton == null)
                 _toggleButton = BuildToggleButton();
-            _toggleButton.onClick.RemoveListener(TogglePanel);
-            _toggleButton.onClick.AddListener(TogglePanel);
+            HudUi.Wire(_toggleButton, TogglePanel);
 
             if (_panelRoot == null)
                 _panelRoot = transform.Find("SettingsPanel") as RectTransform;
@@ -146,109 +143,70 @@ namespace RAID.Ralvelia
 
         private Button BuildToggleButton()
         {
-            RectTransform rt = CreateChild("Btn_AudioSettings", transform);
             // Bottom-right, just above the 96-high speed panel at y 24; AssistantSpeechPanel
             // reads this button's anchoredPosition and height to stand above it.
-            rt.anchorMin = new Vector2(1f, 0f);
-            rt.anchorMax = new Vector2(1f, 0f);
-            rt.pivot = new Vector2(1f, 0f);
-            rt.anchoredPosition = new Vector2(-24f, 24f + 96f + 8f);
-            rt.sizeDelta = new Vector2(150f, 44f);
-
-            Image bg = rt.gameObject.AddComponent<Image>();
-            bg.color = UiChrome.BarBg;
-            Button button = rt.gameObject.AddComponent<Button>();
-            button.targetGraphic = bg;
-            rt.gameObject.AddComponent<HudNavButtonFeedback>();
-
-            Text label = CreateText("Label", rt, 17, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.OnAccent);
-            Stretch(label.rectTransform, Vector2.zero, Vector2.one);
-            label.text = "НАСТРОЙКИ";
+            Button button = HudUi.CreateBarButton("Btn_AudioSettings", transform, new Vector2(-24f, 24f + 96f + 8f),
+                new Vector2(150f, 44f));
+            HudUi.CreateLabel(button.transform, "НАСТРОЙКИ", 17, UiChrome.OnAccent);
             return button;
         }
 
         private void BuildPanel()
         {
-            _panelRoot = CreateChild("SettingsPanel", transform);
-            Stretch(_panelRoot, Vector2.zero, Vector2.one);
+            _panelRoot = HudUi.CreateChild("SettingsPanel", transform);
+            HudUi.StretchFull(_panelRoot);
             _panelGroup = _panelRoot.gameObject.AddComponent<CanvasGroup>();
 
             // A click on the dim backdrop closes the panel.
-            RectTransform backdrop = CreateChild("Backdrop", _panelRoot);
-            Stretch(backdrop, Vector2.zero, Vector2.one);
-            backdrop.gameObject.AddComponent<Image>().color = MenuUiTheme.DimBackdrop;
-            Button backdropBtn = backdrop.gameObject.AddComponent<Button>();
-            backdropBtn.transition = Selectable.Transition.None;
-            backdropBtn.onClick.AddListener(HidePanel);
+            HudUi.CreateBackdrop(_panelRoot, MenuUiTheme.DimBackdrop, HidePanel);
 
-            RectTransform window = CreateChild("Window", _panelRoot);
+            RectTransform window = HudUi.CreateChild("Window", _panelRoot);
             window.sizeDelta = new Vector2(600f, 620f);
             window.gameObject.AddComponent<Image>().color = UiChrome.PanelBg;
 
-            Text title = CreateText("Title", window, 30, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.TitleGold);
+            Text title = HudUi.CreateText("Title", window, 30, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.TitleGold);
             Place(title.rectTransform, 0, 60f);
             title.text = "Настройки";
 
             int row = 1;
-            AddVolumeRow(window, row++, "Row_Master", "Общая громкость", () => AudioVolumeSettings.Master, v => AudioVolumeSettings.Master = v);
-            AddVolumeRow(window, row++, "Row_Music", "Музыка", () => AudioVolumeSettings.Music, v => AudioVolumeSettings.Music = v);
-            AddVolumeRow(window, row++, "Row_Sfx", "Эффекты", () => AudioVolumeSettings.Sfx, v => AudioVolumeSettings.Sfx = v);
-            AddVolumeRow(window, row++, "Row_Ui", "Интерфейс", () => AudioVolumeSettings.Ui, v => AudioVolumeSettings.Ui = v);
-            AddVolumeRow(window, row++, "Row_Voice", "Голоса", () => AudioVolumeSettings.Voice, v => AudioVolumeSettings.Voice = v);
+            foreach (AudioVolumeSettings.Bus bus in AudioVolumeSettings.Buses)
+                AddVolumeRow(window, row++, bus);
 
-            _statusText = CreateText("Status", window, 17, FontStyle.Normal, TextAnchor.MiddleCenter, UiChrome.TitleGold);
+            _statusText = HudUi.CreateText("Status", window, 17, FontStyle.Normal, TextAnchor.MiddleCenter, UiChrome.TitleGold);
             Place(_statusText.rectTransform, row++, 36f);
 
-            RectTransform actions = CreateChild("Actions", window);
+            RectTransform actions = HudUi.CreateChild("Actions", window);
             Place(actions, row, 156f);
             CreateButton("Btn_Save", actions, "Сохранить", new Vector2(0f, 0.69f), new Vector2(1f, 1f), OnSaveClicked);
             CreateButton("Btn_MainMenu", actions, "В главное меню", new Vector2(0f, 0.345f), new Vector2(1f, 0.655f), OnMainMenuClicked);
             CreateButton("Btn_Close", actions, "Закрыть", new Vector2(0f, 0f), new Vector2(1f, 0.31f), HidePanel);
         }
 
-        private void AddVolumeRow(RectTransform window, int row, string name, string label, Func<float> get, Action<float> set)
+        private void AddVolumeRow(RectTransform window, int row, AudioVolumeSettings.Bus bus)
         {
-            RectTransform rt = CreateChild(name, window);
+            RectTransform rt = HudUi.CreateChild(bus.RowName, window);
             Place(rt, row, RowHeight);
 
-            Text caption = CreateText("Label", rt, 20, FontStyle.Normal, TextAnchor.MiddleLeft, UiChrome.OnAccent);
-            Stretch(caption.rectTransform, new Vector2(0f, 0f), new Vector2(0.5f, 1f));
-            caption.text = label;
+            Text caption = HudUi.CreateText("Label", rt, 20, FontStyle.Normal, TextAnchor.MiddleLeft, UiChrome.OnAccent);
+            HudUi.Stretch(caption.rectTransform, new Vector2(0f, 0f), new Vector2(0.5f, 1f));
+            caption.text = bus.Label;
 
-            Text valueText = CreateText("Value", rt, 20, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.TitleGold);
-            Stretch(valueText.rectTransform, new Vector2(0.64f, 0f), new Vector2(0.88f, 1f));
+            Text valueText = HudUi.CreateText("Value", rt, 20, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.TitleGold);
+            HudUi.Stretch(valueText.rectTransform, new Vector2(0.64f, 0f), new Vector2(0.88f, 1f));
 
-            Action refresh = () => valueText.text = Mathf.RoundToInt(get() * 100f) + "%";
+            Action refresh = () => valueText.text = AudioVolumeSettings.PercentLabel(bus.Get());
             _refresh += refresh;
             refresh();
-            // Steps of 10% rounded to the grid, so 0.75 goes to 0.8 or 0.7, never 0.85.
-            Action<int> step = d => set(Mathf.Clamp01(Mathf.Round((get() + d * VolumeStep) * 10f) / 10f));
+            Action<int> step = d => bus.Set(AudioVolumeSettings.Step(bus.Get(), d));
             CreateButton("Btn_Prev", rt, "−", new Vector2(0.52f, 0.1f), new Vector2(0.62f, 0.9f), () => { step(-1); refresh(); });
             CreateButton("Btn_Next", rt, "+", new Vector2(0.9f, 0.1f), new Vector2(1f, 0.9f), () => { step(1); refresh(); });
         }
 
         private static void CreateButton(string name, RectTransform parent, string label, Vector2 anchorMin, Vector2 anchorMax, Action onClick)
         {
-            RectTransform rt = CreateChild(name, parent);
-            Stretch(rt, anchorMin, anchorMax);
-            Image bg = rt.gameObject.AddComponent<Image>();
-            bg.color = UiChrome.AccentDark;
-            Button button = rt.gameObject.AddComponent<Button>();
-            button.targetGraphic = bg;
+            Button button = HudUi.CreateButton(name, parent, label, 20);
+            HudUi.Stretch((RectTransform)button.transform, anchorMin, anchorMax);
             button.onClick.AddListener(() => onClick());
-
-            Text text = CreateText("Label", rt, 20, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.OnAccent);
-            Stretch(text.rectTransform, Vector2.zero, Vector2.one);
-            text.text = label;
-        }
-
-        private static Text CreateText(string name, RectTransform parent, int size, FontStyle style, TextAnchor anchor, Color color)
-        {
-            RectTransform rt = CreateChild(name, parent);
-            Text text = rt.gameObject.AddComponent<Text>();
-            UiFont.Apply(text, size, style, anchor, color);
-            text.raycastTarget = false;
-            return text;
         }
 
         /// <summary>
@@ -263,21 +221,6 @@ namespace RAID.Ralvelia
             rt.offsetMax = new Vector2(-32f, 0f);
             rt.sizeDelta = new Vector2(rt.sizeDelta.x, height);
             rt.anchoredPosition = new Vector2(0f, -16f - row * RowHeight);
-        }
-
-        private static RectTransform CreateChild(string name, Transform parent)
-        {
-            var go = new GameObject(name, typeof(RectTransform)) { layer = UiLayer };
-            go.transform.SetParent(parent, false);
-            return go.GetComponent<RectTransform>();
-        }
-
-        private static void Stretch(RectTransform rt, Vector2 anchorMin, Vector2 anchorMax)
-        {
-            rt.anchorMin = anchorMin;
-            rt.anchorMax = anchorMax;
-            rt.offsetMin = Vector2.zero;
-            rt.offsetMax = Vector2.zero;
         }
     }
 }

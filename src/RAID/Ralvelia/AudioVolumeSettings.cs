@@ -14,6 +14,34 @@ namespace RAID.Ralvelia
         private const string KeySfx = "ralvelia.audio.sfx";
         private const string KeyUi = "ralvelia.audio.ui";
         private const string KeyVoice = "ralvelia.audio.voice";
+        private const float VolumeStep = 0.1f;
+
+        /// <summary>A bus as the settings panels list it: its row name, caption and value.</summary>
+        internal readonly struct Bus
+        {
+            public readonly string RowName;
+            public readonly string Label;
+            public readonly Func<float> Get;
+            public readonly Action<float> Set;
+
+            public Bus(string rowName, string label, Func<float> get, Action<float> set)
+            {
+                RowName = rowName;
+                Label = label;
+                Get = get;
+                Set = set;
+            }
+        }
+
+        /// <summary>The buses in the order both settings panels show them.</summary>
+        internal static readonly Bus[] Buses =
+        {
+            new Bus("Row_Master", "Общая громкость", () => Master, v => Master = v),
+            new Bus("Row_Music", "Музыка", () => Music, v => Music = v),
+            new Bus("Row_Sfx", "Эффекты", () => Sfx, v => Sfx = v),
+            new Bus("Row_Ui", "Интерфейс", () => Ui, v => Ui = v),
+            new Bus("Row_Voice", "Голоса", () => Voice, v => Voice = v),
+        };
 
         public static event Action Changed;
 
@@ -45,6 +73,20 @@ namespace RAID.Ralvelia
         {
             get { return PlayerPrefs.GetFloat(KeyVoice, 1f); }
             set { SetVolume(KeyVoice, value); }
+        }
+
+        /// <summary>
+        /// <paramref name="volume"/> moved by <paramref name="steps"/> steps of 10% and rounded to
+        /// the grid, so 0.75 goes to 0.8 or 0.7, never 0.85.
+        /// </summary>
+        internal static float Step(float volume, int steps)
+        {
+            return Mathf.Clamp01(Mathf.Round((volume + steps * VolumeStep) * 10f) / 10f);
+        }
+
+        internal static string PercentLabel(float volume)
+        {
+            return Mathf.RoundToInt(volume * 100f) + "%";
         }
 
         private static void SetVolume(string key, float value)

@@ -40,12 +40,7 @@ namespace RAID.Ralvelia
 
         public static BasicOrderCardView Create(RectTransform parent)
         {
-            GameObject go = new GameObject("BasicOrderCard", typeof(RectTransform), typeof(Image), typeof(Button),
-                typeof(CanvasGroup), typeof(LayoutElement));
-            go.layer = 5;
-            go.transform.SetParent(parent, false);
-
-            BasicOrderCardView view = go.AddComponent<BasicOrderCardView>();
+            BasicOrderCardView view = HudUi.CreateCard<BasicOrderCardView>("BasicOrderCard", parent);
             view.Build();
             return view;
         }
@@ -67,36 +62,12 @@ namespace RAID.Ralvelia
         }
 
         /// <summary>
-        /// Grows from 0.9 with a fade after <paramref name="delay"/> seconds; the delay is an empty
-        /// tween on the transform, so destroying the card cancels it.
+        /// Grows from 0.9 with a fade after <paramref name="delay"/> seconds; destroying the card
+        /// cancels it.
         /// </summary>
         public void PlayAppear(float delay)
         {
-            DOTween.Kill(transform);
-            transform.localScale = Vector3.one * 0.9f;
-            SetAlpha(0f);
-
-            void AnimateIn()
-            {
-                DOTween.To(t =>
-                {
-                    if (this == null)
-                    {
-                        return;
-                    }
-
-                    transform.localScale = Vector3.one * Mathf.LerpUnclamped(0.9f, 1f, t);
-                    SetAlpha(Mathf.Clamp01(t));
-                }, 0.24f, Ease.OutBack, transform);
-            }
-
-            if (delay <= 0.001f)
-            {
-                AnimateIn();
-                return;
-            }
-
-            DOTween.To(_ => { }, delay, Ease.Linear, transform).OnComplete(AnimateIn);
+            HudUi.PlayCardAppear(this, _canvasGroup, delay);
         }
 
         private void Update()
@@ -166,14 +137,6 @@ namespace RAID.Ralvelia
             }
         }
 
-        private void SetAlpha(float alpha)
-        {
-            if (_canvasGroup != null)
-            {
-                _canvasGroup.alpha = alpha;
-            }
-        }
-
         private void Build()
         {
             RectTransform root = (RectTransform)transform;
@@ -187,7 +150,7 @@ namespace RAID.Ralvelia
             button.onClick.AddListener(OnClicked);
 
             // Sales accent strip on the left edge.
-            Image strip = CreateImage("Accent", root, UiChrome.SalesBlue);
+            Image strip = HudUi.CreateImage("Accent", root, UiChrome.SalesBlue);
             RectTransform stripRt = strip.rectTransform;
             stripRt.anchorMin = new Vector2(0f, 0f);
             stripRt.anchorMax = new Vector2(0f, 1f);
@@ -195,37 +158,37 @@ namespace RAID.Ralvelia
             stripRt.sizeDelta = new Vector2(5f, 0f);
             stripRt.anchoredPosition = Vector2.zero;
 
-            _clientText = CreateText(root, "Client", 15, FontStyle.Bold, TextAnchor.UpperLeft, UiChrome.Ink);
+            _clientText = HudUi.CreateText("Client", root, 15, FontStyle.Bold, TextAnchor.UpperLeft,
+                UiChrome.Ink);
             PlaceTop(_clientText.rectTransform, -8f, 22f, -40f);
             _clientText.horizontalOverflow = HorizontalWrapMode.Overflow;
 
-            _requirementsText = CreateText(root, "Requirements", 12, FontStyle.Normal, TextAnchor.UpperLeft,
+            _requirementsText = HudUi.CreateText("Requirements", root, 12, FontStyle.Normal, TextAnchor.UpperLeft,
                 UiChrome.Ink);
             PlaceTop(_requirementsText.rectTransform, -32f, 20f, -16f);
 
-            _statusText = CreateText(root, "Status", 12, FontStyle.Bold, TextAnchor.UpperLeft, UiChrome.InkMuted);
+            _statusText = HudUi.CreateText("Status", root, 12, FontStyle.Bold, TextAnchor.UpperLeft,
+                UiChrome.InkMuted);
             PlaceTop(_statusText.rectTransform, -54f, 20f, -100f);
 
-            _rewardText = CreateText(root, "Reward", 14, FontStyle.Bold, TextAnchor.UpperRight, UiChrome.Success);
+            _rewardText = HudUi.CreateText("Reward", root, 14, FontStyle.Bold, TextAnchor.UpperRight,
+                UiChrome.Success);
             PlaceTop(_rewardText.rectTransform, -54f, 20f, -12f);
 
-            _expandText = CreateText(root, "Expand", 18, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.SalesBlue);
+            _expandText = HudUi.CreateText("Expand", root, 18, FontStyle.Bold, TextAnchor.MiddleCenter,
+                UiChrome.SalesBlue);
             RectTransform expandRt = _expandText.rectTransform;
-            expandRt.anchorMin = new Vector2(1f, 1f);
-            expandRt.anchorMax = new Vector2(1f, 1f);
-            expandRt.pivot = new Vector2(1f, 1f);
-            expandRt.sizeDelta = new Vector2(24f, 24f);
-            expandRt.anchoredPosition = new Vector2(-8f, -6f);
+            HudUi.Pin(expandRt, new Vector2(1f, 1f), new Vector2(-8f, -6f), new Vector2(24f, 24f));
 
             // Details sit below the collapsed rows and are shown only while expanded.
-            _details = CreateChild("Details", root);
+            _details = HudUi.CreateChild("Details", root);
             _details.anchorMin = new Vector2(0f, 1f);
             _details.anchorMax = new Vector2(1f, 1f);
             _details.pivot = new Vector2(0.5f, 1f);
             _details.offsetMin = new Vector2(14f, -ExpandedHeight + 6f);
             _details.offsetMax = new Vector2(-12f, -CollapsedHeight + 2f);
 
-            Image track = CreateImage("ProgressTrack", _details, UiChrome.Badge);
+            Image track = HudUi.CreateImage("ProgressTrack", _details, UiChrome.Badge);
             RectTransform trackRt = track.rectTransform;
             trackRt.anchorMin = new Vector2(0f, 1f);
             trackRt.anchorMax = new Vector2(1f, 1f);
@@ -233,17 +196,17 @@ namespace RAID.Ralvelia
             trackRt.sizeDelta = new Vector2(0f, 10f);
             trackRt.anchoredPosition = new Vector2(0f, -4f);
 
-            Image fill = CreateImage("ProgressFill", trackRt, UiChrome.SalesBlue);
+            Image fill = HudUi.CreateImage("ProgressFill", trackRt, UiChrome.SalesBlue);
             _progressFill = fill.rectTransform;
             _progressFill.anchorMin = Vector2.zero;
             _progressFill.anchorMax = new Vector2(0f, 1f);
             _progressFill.offsetMin = Vector2.zero;
             _progressFill.offsetMax = Vector2.zero;
 
-            _progressText = CreateText(_details, "Progress", 12, FontStyle.Normal, TextAnchor.UpperLeft,
+            _progressText = HudUi.CreateText("Progress", _details, 12, FontStyle.Normal, TextAnchor.UpperLeft,
                 UiChrome.Ink);
             PlaceDetailRow(_progressText.rectTransform, -20f, 0f, 0.5f);
-            _waitingText = CreateText(_details, "Waiting", 12, FontStyle.Normal, TextAnchor.UpperRight,
+            _waitingText = HudUi.CreateText("Waiting", _details, 12, FontStyle.Normal, TextAnchor.UpperRight,
                 UiChrome.InkMuted);
             PlaceDetailRow(_waitingText.rectTransform, -20f, 0.5f, 1f);
 
@@ -252,42 +215,10 @@ namespace RAID.Ralvelia
 
         // --- Helpers ---
 
-        private static RectTransform CreateChild(string name, RectTransform parent)
-        {
-            GameObject go = new GameObject(name, typeof(RectTransform));
-            go.layer = 5;
-            RectTransform rt = go.GetComponent<RectTransform>();
-            rt.SetParent(parent, false);
-            return rt;
-        }
-
-        private static Image CreateImage(string name, RectTransform parent, Color color)
-        {
-            RectTransform rt = CreateChild(name, parent);
-            Image image = rt.gameObject.AddComponent<Image>();
-            image.color = color;
-            image.raycastTarget = false;
-            return image;
-        }
-
-        private static Text CreateText(RectTransform parent, string name, int size, FontStyle style,
-            TextAnchor anchor, Color color)
-        {
-            RectTransform rt = CreateChild(name, parent);
-            Text text = rt.gameObject.AddComponent<Text>();
-            UiFont.Apply(text, size, style, anchor, color);
-            text.raycastTarget = false;
-            return text;
-        }
-
         /// <summary>Строка по ширине карточки (слева 14 px) на <paramref name="top"/> px от верха.</summary>
         private static void PlaceTop(RectTransform rt, float top, float height, float right)
         {
-            rt.anchorMin = new Vector2(0f, 1f);
-            rt.anchorMax = new Vector2(1f, 1f);
-            rt.pivot = new Vector2(0f, 1f);
-            rt.offsetMin = new Vector2(14f, top - height);
-            rt.offsetMax = new Vector2(right, top);
+            HudUi.PlaceTopRow(rt, 14f, top, height, right);
         }
 
         private static void PlaceDetailRow(RectTransform rt, float top, float anchorMinX, float anchorMaxX)

@@ -31,13 +31,7 @@ namespace RAID.Ralvelia
                 BuildButton();
             }
 
-            if (_openButton != null)
-            {
-                // Removing before adding keeps a single listener if Awake runs again on the same
-                // button, so one click never toggles twice.
-                _openButton.onClick.RemoveListener(OnOpenClicked);
-                _openButton.onClick.AddListener(OnOpenClicked);
-            }
+            HudUi.Wire(_openButton, OnOpenClicked);
         }
 
         private void OnDestroy()
@@ -61,40 +55,10 @@ namespace RAID.Ralvelia
 
         private void BuildButton()
         {
-            RectTransform root = GetComponent<RectTransform>();
-            if (root == null)
-            {
-                root = gameObject.AddComponent<RectTransform>();
-            }
-
-            GameObject go = new GameObject("SalesButton", typeof(RectTransform), typeof(Image), typeof(Button));
-            go.layer = 5;
-            go.transform.SetParent(root, false);
-            RectTransform rt = go.GetComponent<RectTransform>();
+            RectTransform rt = HudUi.CreateChild("SalesButton", HudUi.EnsureRect(this));
             // Bottom-left corner, inside the 60 px HUD strip at the bottom of the screen.
-            rt.anchorMin = new Vector2(0f, 0f);
-            rt.anchorMax = new Vector2(0f, 0f);
-            rt.pivot = new Vector2(0f, 0f);
-            rt.sizeDelta = new Vector2(160f, 44f);
-            rt.anchoredPosition = new Vector2(24f, 10f);
-
-            Image bg = go.GetComponent<Image>();
-            bg.color = UiChrome.SalesBlue;
-            _openButton = go.GetComponent<Button>();
-            _openButton.targetGraphic = bg;
-
-            GameObject labelGo = new GameObject("Label", typeof(RectTransform), typeof(Text));
-            labelGo.layer = 5;
-            labelGo.transform.SetParent(rt, false);
-            RectTransform labelRt = labelGo.GetComponent<RectTransform>();
-            labelRt.anchorMin = Vector2.zero;
-            labelRt.anchorMax = Vector2.one;
-            labelRt.offsetMin = Vector2.zero;
-            labelRt.offsetMax = Vector2.zero;
-            Text label = labelGo.GetComponent<Text>();
-            UiFont.Apply(label, 15, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.OnAccent);
-            label.text = "ПРОДАЖИ";
-            label.raycastTarget = false;
+            HudUi.Pin(rt, new Vector2(0f, 0f), new Vector2(24f, 10f), new Vector2(160f, 44f));
+            _openButton = HudUi.AddButton(rt, UiChrome.SalesBlue, "ПРОДАЖИ", 15, UiChrome.OnAccent);
         }
     }
 }

@@ -159,11 +159,7 @@ namespace RAID.Ralvelia
 
         private void Rebuild()
         {
-            // Destroy is deferred to the end of the frame, so rows are placed by their own index
-            // rather than by the child count.
-            for (int i = _content.childCount - 1; i >= 0; i--)
-                Destroy(_content.GetChild(i).gameObject);
-
+            LabPanelUi.ClearRows(_content);
             CollectMonsters();
             if (_monsters.Count == 0)
             {
@@ -196,57 +192,21 @@ namespace RAID.Ralvelia
 
         private void CreateRow(MonsterData monster, int index)
         {
-            RectTransform row = LabPanelUi.CreateChild("Monster_" + monster.name, _content);
-            row.anchorMin = new Vector2(0f, 1f);
-            row.anchorMax = new Vector2(1f, 1f);
-            row.pivot = new Vector2(0.5f, 1f);
-            row.offsetMin = new Vector2(4f, 0f);
-            row.offsetMax = new Vector2(-4f, 0f);
-            row.anchoredPosition = new Vector2(0f, -4f - index * (_rowHeight + 4f));
-            row.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, _rowHeight);
-
-            Image bg = row.gameObject.AddComponent<Image>();
-            bg.color = UiChrome.CardBg;
-            Button button = row.gameObject.AddComponent<Button>();
-            button.targetGraphic = bg;
-
-            float textLeft = 10f;
-            if (monster.Icon != null)
-            {
-                RectTransform iconRt = LabPanelUi.CreateChild("Icon", row);
-                iconRt.anchorMin = new Vector2(0f, 0.5f);
-                iconRt.anchorMax = new Vector2(0f, 0.5f);
-                iconRt.pivot = new Vector2(0f, 0.5f);
-                iconRt.sizeDelta = new Vector2(_rowHeight - 8f, _rowHeight - 8f);
-                iconRt.anchoredPosition = new Vector2(6f, 0f);
-                Image icon = iconRt.gameObject.AddComponent<Image>();
-                icon.sprite = monster.Icon;
-                icon.preserveAspect = true;
-                icon.raycastTarget = false;
-                textLeft = _rowHeight + 4f;
-            }
-
             string displayName = string.IsNullOrWhiteSpace(monster.DisplayName) ? monster.name : monster.DisplayName;
-            Text nameText = LabPanelUi.CreateText(row, "Name", displayName, 17, FontStyle.Bold,
-                TextAnchor.MiddleLeft, UiChrome.Ink);
-            nameText.rectTransform.offsetMin = new Vector2(textLeft, 2f);
-            nameText.rectTransform.offsetMax = new Vector2(-120f, -2f);
-
             // Stock is what the warehouse can hand out now; a shortage is only flagged here, the
             // start button explains it.
+            string stockNote = null;
+            Color stockColor = UiChrome.Success;
             if (_warehouse != null)
             {
                 int stock = _warehouse.GetFreeStock(monster);
                 int needed = _geneCatalog != null ? _geneCatalog.GetDonorMaterialCost(monster) : 1;
-                Text stockText = LabPanelUi.CreateText(row, "Stock", $"склад: {stock}/{needed}", 14, FontStyle.Normal,
-                    TextAnchor.MiddleRight, stock >= needed ? UiChrome.Success : UiChrome.Danger);
-                stockText.rectTransform.anchorMin = new Vector2(1f, 0f);
-                stockText.rectTransform.offsetMin = new Vector2(-120f, 2f);
-                stockText.rectTransform.offsetMax = new Vector2(-10f, -2f);
+                stockNote = $"склад: {stock}/{needed}";
+                stockColor = stock >= needed ? UiChrome.Success : UiChrome.Danger;
             }
 
-            MonsterData captured = monster;
-            button.onClick.AddListener(() => OnMonsterClicked(captured));
+            LabPanelUi.CreateRow(_content, "Monster_" + monster.name, index, _rowHeight, displayName, "Stock",
+                stockNote, stockColor, () => OnMonsterClicked(monster), monster.Icon);
         }
 
         private void CreateEmptyHint(string message)

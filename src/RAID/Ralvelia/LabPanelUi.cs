@@ -6,7 +6,7 @@ namespace RAID.Ralvelia
 {
     /// <summary>
     /// Code-built UI shared by the lab panels: the host canvas, plain children and texts on the UI
-    /// layer, and the scrolling list panel of the flask pickers.
+    /// layer, and the scrolling list panel of the flask pickers with its rows.
     /// </summary>
     internal static class LabPanelUi
     {
@@ -150,6 +150,85 @@ namespace RAID.Ralvelia
             group.alpha = 0f;
             panel.gameObject.SetActive(false);
             return new ListPanel(panel, group, title, content);
+        }
+
+        /// <summary>
+        /// Destroys the rows under <paramref name="content"/>. Destroy is deferred to the end of the
+        /// frame, so rows are placed by their own index rather than by the child count.
+        /// </summary>
+        public static void ClearRows(RectTransform content)
+        {
+            for (int i = content.childCount - 1; i >= 0; i--)
+                Object.Destroy(content.GetChild(i).gameObject);
+        }
+
+        /// <summary>
+        /// A list row: a card with a button calling <paramref name="onClick"/>, the icon at the
+        /// left when there is one, the label, and at the right the note named
+        /// <paramref name="noteName"/> unless <paramref name="note"/> is empty.
+        /// </summary>
+        public static Button CreateRow(RectTransform content, string name, int index, float rowHeight,
+            string label, string noteName, string note, Color noteColor, UnityAction onClick, Sprite iconSprite)
+        {
+            RectTransform row = CreateRowRect(content, name, index, rowHeight);
+            Image bg = row.gameObject.AddComponent<Image>();
+            bg.color = UiChrome.CardBg;
+            Button button = row.gameObject.AddComponent<Button>();
+            button.targetGraphic = bg;
+            button.onClick.AddListener(onClick);
+
+            float textLeft = 10f;
+            if (iconSprite != null)
+            {
+                RectTransform iconRt = CreateChild("Icon", row);
+                iconRt.anchorMin = new Vector2(0f, 0.5f);
+                iconRt.anchorMax = new Vector2(0f, 0.5f);
+                iconRt.pivot = new Vector2(0f, 0.5f);
+                iconRt.sizeDelta = new Vector2(rowHeight - 8f, rowHeight - 8f);
+                iconRt.anchoredPosition = new Vector2(6f, 0f);
+                Image icon = iconRt.gameObject.AddComponent<Image>();
+                icon.sprite = iconSprite;
+                icon.preserveAspect = true;
+                icon.raycastTarget = false;
+                textLeft = rowHeight + 4f;
+            }
+
+            Text nameText = CreateText(row, "Name", label, 17, FontStyle.Bold, TextAnchor.MiddleLeft, UiChrome.Ink);
+            nameText.rectTransform.offsetMin = new Vector2(textLeft, 2f);
+            nameText.rectTransform.offsetMax = new Vector2(-120f, -2f);
+
+            if (string.IsNullOrEmpty(note))
+                return button;
+
+            Text noteText = CreateText(row, noteName, note, 14, FontStyle.Normal, TextAnchor.MiddleRight, noteColor);
+            noteText.rectTransform.anchorMin = new Vector2(1f, 0f);
+            noteText.rectTransform.offsetMin = new Vector2(-120f, 2f);
+            noteText.rectTransform.offsetMax = new Vector2(-10f, -2f);
+            return button;
+        }
+
+        /// <summary>An unclickable row with an italic message, in the place of a list row.</summary>
+        public static void CreateEmptyHint(RectTransform content, string message, int index, float rowHeight)
+        {
+            RectTransform row = CreateRowRect(content, "EmptyHint", index, rowHeight);
+            CreateText(row, "Label", message, 15, FontStyle.Italic, TextAnchor.MiddleCenter, UiChrome.OnAccent);
+        }
+
+        /// <summary>
+        /// The <paramref name="index"/>-th row slot from the top of <paramref name="content"/>: the
+        /// full width less 4 on each side, 4 between rows.
+        /// </summary>
+        private static RectTransform CreateRowRect(RectTransform content, string name, int index, float rowHeight)
+        {
+            RectTransform row = CreateChild(name, content);
+            row.anchorMin = new Vector2(0f, 1f);
+            row.anchorMax = new Vector2(1f, 1f);
+            row.pivot = new Vector2(0.5f, 1f);
+            row.offsetMin = new Vector2(4f, 0f);
+            row.offsetMax = new Vector2(-4f, 0f);
+            row.anchoredPosition = new Vector2(0f, -4f - index * (rowHeight + 4f));
+            row.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, rowHeight);
+            return row;
         }
     }
 }

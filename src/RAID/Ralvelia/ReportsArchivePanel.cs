@@ -13,7 +13,6 @@ namespace RAID.Ralvelia
     [DisallowMultipleComponent]
     public sealed class ReportsArchivePanel : MonoBehaviour
     {
-        private const int UiLayer = 5;
         private const int OverlaySortingOrder = 45;
         private const float RowHeight = 34f;
         private const float AppearDuration = 0.22f;
@@ -113,9 +112,9 @@ namespace RAID.Ralvelia
                 HideImmediate();
             }
 
-            Wire(_prevButton, OnPrevClicked);
-            Wire(_nextButton, OnNextClicked);
-            Wire(_closeButton, Hide);
+            HudUi.Wire(_prevButton, OnPrevClicked);
+            HudUi.Wire(_nextButton, OnNextClicked);
+            HudUi.Wire(_closeButton, Hide);
         }
 
         private void Awake()
@@ -325,58 +324,52 @@ namespace RAID.Ralvelia
 
         private void BuildHierarchy()
         {
-            _root = CreateChild("ArchiveRoot", transform);
-            StretchFull(_root);
+            _root = HudUi.CreateChild("ArchiveRoot", transform);
+            HudUi.StretchFull(_root);
             _canvasGroup = _root.gameObject.AddComponent<CanvasGroup>();
 
             // The dim backdrop closes the archive on a click outside the window.
-            RectTransform backdrop = CreateChild("Backdrop", _root);
-            StretchFull(backdrop);
-            Image backdropImg = backdrop.gameObject.AddComponent<Image>();
-            backdropImg.color = new Color(0f, 0f, 0f, 0.45f);
-            Button backdropBtn = backdrop.gameObject.AddComponent<Button>();
-            backdropBtn.transition = Selectable.Transition.None;
-            backdropBtn.onClick.AddListener(Hide);
+            HudUi.CreateBackdrop(_root, new Color(0f, 0f, 0f, 0.45f), Hide);
 
-            _window = CreateChild("Window", _root);
+            _window = HudUi.CreateChild("Window", _root);
             _window.anchorMin = new Vector2(0.5f, 0.5f);
             _window.anchorMax = new Vector2(0.5f, 0.5f);
             _window.pivot = new Vector2(0.5f, 0.5f);
             _window.sizeDelta = new Vector2(820f, 560f);
             _window.gameObject.AddComponent<Image>().color = UiChrome.PanelBg;
 
-            RectTransform header = CreateChild("Header", _window);
-            Place(header, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(0f, -60f), Vector2.zero);
+            RectTransform header = HudUi.CreateChild("Header", _window);
+            HudUi.Place(header, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(0f, -60f), Vector2.zero);
             header.gameObject.AddComponent<Image>().color = UiChrome.PanelHeader;
 
-            _titleText = CreateText("Title", header, 24, FontStyle.Bold, TextAnchor.MiddleLeft, UiChrome.TitleGold);
-            Place(_titleText.rectTransform, Vector2.zero, Vector2.one, new Vector2(24f, 0f), new Vector2(-80f, 0f));
+            _titleText = HudUi.CreateText("Title", header, 24, FontStyle.Bold, TextAnchor.MiddleLeft, UiChrome.TitleGold);
+            HudUi.Place(_titleText.rectTransform, Vector2.zero, Vector2.one, new Vector2(24f, 0f), new Vector2(-80f, 0f));
             _titleText.text = "Отчёты";
 
             _closeButton = CreateButton("Btn_Close", header, "×", new Vector2(1f, 0.5f), new Vector2(-12f, 0f), new Vector2(44f, 44f));
 
-            RectTransform nav = CreateChild("WeekNav", _window);
-            Place(nav, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(24f, -112f), new Vector2(-24f, -68f));
+            RectTransform nav = HudUi.CreateChild("WeekNav", _window);
+            HudUi.Place(nav, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(24f, -112f), new Vector2(-24f, -68f));
             _prevButton = CreateButton("Btn_PrevWeek", nav, "‹", new Vector2(0f, 0.5f), Vector2.zero, new Vector2(52f, 40f));
             _nextButton = CreateButton("Btn_NextWeek", nav, "›", new Vector2(1f, 0.5f), Vector2.zero, new Vector2(52f, 40f));
-            _weekText = CreateText("Week", nav, 22, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.OnAccent);
-            Place(_weekText.rectTransform, Vector2.zero, Vector2.one, new Vector2(64f, 0f), new Vector2(-64f, 0f));
+            _weekText = HudUi.CreateText("Week", nav, 22, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.OnAccent);
+            HudUi.Place(_weekText.rectTransform, Vector2.zero, Vector2.one, new Vector2(64f, 0f), new Vector2(-64f, 0f));
             _weekText.text = "Неделя 1";
 
-            _summaryText = CreateText("Summary", _window, 17, FontStyle.Normal, TextAnchor.MiddleLeft, UiChrome.Badge);
-            Place(_summaryText.rectTransform, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(28f, -150f), new Vector2(-28f, -116f));
+            _summaryText = HudUi.CreateText("Summary", _window, 17, FontStyle.Normal, TextAnchor.MiddleLeft, UiChrome.Badge);
+            HudUi.Place(_summaryText.rectTransform, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(28f, -150f), new Vector2(-28f, -116f));
 
             Text[] headerCells = CreateRow(_window, "ColumnTitles", UiChrome.AccentDark, UiChrome.TitleGold);
             RectTransform headerRow = (RectTransform)headerCells[0].transform.parent;
-            Place(headerRow, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(24f, -192f), new Vector2(-24f, -192f + RowHeight));
+            HudUi.Place(headerRow, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(24f, -192f), new Vector2(-24f, -192f + RowHeight));
             for (int i = 0; i < headerCells.Length; i++)
             {
                 headerCells[i].text = ColumnTitles[i];
                 headerCells[i].fontStyle = FontStyle.Bold;
             }
 
-            _rowsRoot = CreateChild("Rows", _window);
-            Place(_rowsRoot, new Vector2(0f, 0f), new Vector2(1f, 1f), new Vector2(24f, 20f), new Vector2(-24f, -196f));
+            _rowsRoot = HudUi.CreateChild("Rows", _window);
+            HudUi.Place(_rowsRoot, new Vector2(0f, 0f), new Vector2(1f, 1f), new Vector2(24f, 20f), new Vector2(-24f, -196f));
             VerticalLayoutGroup layout = _rowsRoot.gameObject.AddComponent<VerticalLayoutGroup>();
             layout.spacing = 4f;
             layout.childAlignment = TextAnchor.UpperCenter;
@@ -385,14 +378,14 @@ namespace RAID.Ralvelia
             layout.childForceExpandWidth = true;
             layout.childForceExpandHeight = false;
 
-            _emptyText = CreateText("Empty", _window, 18, FontStyle.Italic, TextAnchor.MiddleCenter, UiChrome.Badge);
-            Place(_emptyText.rectTransform, new Vector2(0f, 0f), new Vector2(1f, 1f), new Vector2(24f, 20f), new Vector2(-24f, -196f));
+            _emptyText = HudUi.CreateText("Empty", _window, 18, FontStyle.Italic, TextAnchor.MiddleCenter, UiChrome.Badge);
+            HudUi.Place(_emptyText.rectTransform, new Vector2(0f, 0f), new Vector2(1f, 1f), new Vector2(24f, 20f), new Vector2(-24f, -196f));
             _emptyText.text = "Отчётов пока нет: первый появится в конце дня.";
         }
 
         private static Text[] CreateRow(RectTransform parent, string name, Color bg, Color textColor)
         {
-            RectTransform row = CreateChild(name, parent);
+            RectTransform row = HudUi.CreateChild(name, parent);
             row.sizeDelta = new Vector2(0f, RowHeight);
             LayoutElement le = row.gameObject.AddComponent<LayoutElement>();
             le.preferredHeight = RowHeight;
@@ -405,9 +398,9 @@ namespace RAID.Ralvelia
             for (int i = 0; i < cells.Length; i++)
             {
                 float end = i + 1 < ColumnStarts.Length ? ColumnStarts[i + 1] : 1f;
-                cells[i] = CreateText("Col_" + i, row, 17, FontStyle.Normal,
+                cells[i] = HudUi.CreateText("Col_" + i, row, 17, FontStyle.Normal,
                     i == 0 ? TextAnchor.MiddleLeft : TextAnchor.MiddleCenter, textColor);
-                Place(cells[i].rectTransform, new Vector2(ColumnStarts[i], 0f), new Vector2(end, 1f),
+                HudUi.Place(cells[i].rectTransform, new Vector2(ColumnStarts[i], 0f), new Vector2(end, 1f),
                     new Vector2(i == 0 ? 12f : 0f, 0f), Vector2.zero);
             }
 
@@ -416,59 +409,9 @@ namespace RAID.Ralvelia
 
         private static Button CreateButton(string name, RectTransform parent, string label, Vector2 anchor, Vector2 position, Vector2 size)
         {
-            RectTransform rt = CreateChild(name, parent);
-            rt.anchorMin = anchor;
-            rt.anchorMax = anchor;
-            rt.pivot = anchor;
-            rt.anchoredPosition = position;
-            rt.sizeDelta = size;
-            Image bg = rt.gameObject.AddComponent<Image>();
-            bg.color = UiChrome.AccentDark;
-            Button button = rt.gameObject.AddComponent<Button>();
-            button.targetGraphic = bg;
-
-            Text text = CreateText("Label", rt, 24, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.OnAccent);
-            StretchFull(text.rectTransform);
-            text.text = label;
+            Button button = HudUi.CreateButton(name, parent, label, 24);
+            HudUi.Pin((RectTransform)button.transform, anchor, position, size);
             return button;
-        }
-
-        private static void Wire(Button button, UnityEngine.Events.UnityAction action)
-        {
-            if (button == null)
-                return;
-            // Removing first keeps a single listener however often the layout is ensured.
-            button.onClick.RemoveListener(action);
-            button.onClick.AddListener(action);
-        }
-
-        private static Text CreateText(string name, RectTransform parent, int size, FontStyle style, TextAnchor anchor, Color color)
-        {
-            RectTransform rt = CreateChild(name, parent);
-            Text text = rt.gameObject.AddComponent<Text>();
-            UiFont.Apply(text, size, style, anchor, color);
-            text.raycastTarget = false;
-            return text;
-        }
-
-        private static void Place(RectTransform rt, Vector2 anchorMin, Vector2 anchorMax, Vector2 offsetMin, Vector2 offsetMax)
-        {
-            rt.anchorMin = anchorMin;
-            rt.anchorMax = anchorMax;
-            rt.offsetMin = offsetMin;
-            rt.offsetMax = offsetMax;
-        }
-
-        private static RectTransform CreateChild(string name, Transform parent)
-        {
-            var go = new GameObject(name, typeof(RectTransform)) { layer = UiLayer };
-            go.transform.SetParent(parent, false);
-            return go.GetComponent<RectTransform>();
-        }
-
-        private static void StretchFull(RectTransform rt)
-        {
-            Place(rt, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
         }
     }
 }

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.UI;
 
 namespace RAID.Ralvelia
 {
@@ -12,7 +11,6 @@ namespace RAID.Ralvelia
     [DisallowMultipleComponent]
     public sealed class SettingsHud : MonoBehaviour
     {
-        private const int UiLayer = 5;
         private const int CanvasSortingOrder = 60;
 
         [SerializeField] private AudioSettingsHud _audioHud;
@@ -35,17 +33,8 @@ namespace RAID.Ralvelia
             if (existing != null)
                 return existing;
 
-            var go = new GameObject("SettingsHud", typeof(RectTransform), typeof(Canvas),
-                typeof(CanvasScaler), typeof(GraphicRaycaster)) { layer = UiLayer };
-            var canvas = go.GetComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
             // Above the clock HUD and the reports archive, so the settings panel covers them.
-            canvas.sortingOrder = CanvasSortingOrder;
-            var scaler = go.GetComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920f, 1080f);
-            scaler.matchWidthOrHeight = 0.5f;
-            return go.AddComponent<SettingsHud>();
+            return HudUi.CreateOverlayCanvas("SettingsHud", CanvasSortingOrder).AddComponent<SettingsHud>();
         }
 
         private void Awake()
@@ -54,14 +43,9 @@ namespace RAID.Ralvelia
                 _audioHud = GetComponentInChildren<AudioSettingsHud>(true);
             if (_audioHud == null)
             {
-                var go = new GameObject("AudioSettingsHud", typeof(RectTransform)) { layer = UiLayer };
-                go.transform.SetParent(transform, false);
-                var rt = go.GetComponent<RectTransform>();
-                rt.anchorMin = Vector2.zero;
-                rt.anchorMax = Vector2.one;
-                rt.offsetMin = Vector2.zero;
-                rt.offsetMax = Vector2.zero;
-                _audioHud = go.AddComponent<AudioSettingsHud>();
+                RectTransform rt = HudUi.CreateChild("AudioSettingsHud", transform);
+                HudUi.StretchFull(rt);
+                _audioHud = rt.gameObject.AddComponent<AudioSettingsHud>();
             }
         }
 

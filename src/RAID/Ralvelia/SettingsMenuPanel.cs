@@ -14,7 +14,6 @@ namespace RAID.Ralvelia
     public sealed class SettingsMenuPanel : MonoBehaviour
     {
         private const int UiLayer = 5;
-        private const float VolumeStep = 0.1f;
         private const float RowHeight = 52f;
 
         [SerializeField] private RectTransform _root;
@@ -81,11 +80,12 @@ namespace RAID.Ralvelia
             title.text = "Настройки";
 
             int row = 1;
-            AddVolumeRow(window, row++, "Row_Master", "Общая громкость", () => AudioVolumeSettings.Master, v => AudioVolumeSettings.Master = v);
-            AddVolumeRow(window, row++, "Row_Music", "Музыка", () => AudioVolumeSettings.Music, v => AudioVolumeSettings.Music = v);
-            AddVolumeRow(window, row++, "Row_Sfx", "Эффекты", () => AudioVolumeSettings.Sfx, v => AudioVolumeSettings.Sfx = v);
-            AddVolumeRow(window, row++, "Row_Ui", "Интерфейс", () => AudioVolumeSettings.Ui, v => AudioVolumeSettings.Ui = v);
-            AddVolumeRow(window, row++, "Row_Voice", "Голоса", () => AudioVolumeSettings.Voice, v => AudioVolumeSettings.Voice = v);
+            foreach (AudioVolumeSettings.Bus bus in AudioVolumeSettings.Buses)
+            {
+                AddRow(window, row++, bus.RowName, bus.Label,
+                    () => AudioVolumeSettings.PercentLabel(bus.Get()),
+                    d => bus.Set(AudioVolumeSettings.Step(bus.Get(), d)));
+            }
 
             int modeCount = Enum.GetValues(typeof(GraphicsSettings.ScreenModeOption)).Length;
             AddRow(window, row++, "Row_ScreenMode", "Режим экрана",
@@ -113,13 +113,6 @@ namespace RAID.Ralvelia
             CreateButton("Btn_Cancel", footer, "Отмена", new Vector2(0.55f, 0f), new Vector2(0.9f, 1f), () => Hide(false));
 
             _root.gameObject.SetActive(false);
-        }
-
-        private void AddVolumeRow(RectTransform window, int row, string name, string label, Func<float> get, Action<float> set)
-        {
-            AddRow(window, row, name, label,
-                () => Mathf.RoundToInt(get() * 100f) + "%",
-                d => set(Mathf.Clamp01(Mathf.Round((get() + d * VolumeStep) * 10f) / 10f)));
         }
 
         private void AddRow(RectTransform window, int row, string name, string label, Func<string> value, Action<int> step)

@@ -45,12 +45,7 @@ namespace RAID.Ralvelia
         public static SpecialOrderCardView Create(RectTransform parent, Sprite cardBackground, Sprite expandActive,
             Sprite expandInactive)
         {
-            GameObject go = new GameObject("SpecialOrderCard", typeof(RectTransform), typeof(Image), typeof(Button),
-                typeof(CanvasGroup), typeof(LayoutElement));
-            go.layer = 5;
-            go.transform.SetParent(parent, false);
-
-            SpecialOrderCardView view = go.AddComponent<SpecialOrderCardView>();
+            SpecialOrderCardView view = HudUi.CreateCard<SpecialOrderCardView>("SpecialOrderCard", parent);
             view.Build(cardBackground, expandActive, expandInactive);
             return view;
         }
@@ -90,36 +85,12 @@ namespace RAID.Ralvelia
         }
 
         /// <summary>
-        /// Grows from 0.9 with a fade after <paramref name="delay"/> seconds; the delay is an empty
-        /// tween on the transform, so destroying or re-appearing the card cancels it.
+        /// Grows from 0.9 with a fade after <paramref name="delay"/> seconds; destroying or
+        /// re-appearing the card cancels it.
         /// </summary>
         public void PlayAppear(float delay)
         {
-            DOTween.Kill(transform);
-            transform.localScale = Vector3.one * 0.9f;
-            SetAlpha(0f);
-
-            void AnimateIn()
-            {
-                DOTween.To(t =>
-                {
-                    if (this == null)
-                    {
-                        return;
-                    }
-
-                    transform.localScale = Vector3.one * Mathf.LerpUnclamped(0.9f, 1f, t);
-                    SetAlpha(Mathf.Clamp01(t));
-                }, 0.24f, Ease.OutBack, transform);
-            }
-
-            if (delay <= 0.001f)
-            {
-                AnimateIn();
-                return;
-            }
-
-            DOTween.To(_ => { }, delay, Ease.Linear, transform).OnComplete(AnimateIn);
+            HudUi.PlayCardAppear(this, _canvasGroup, delay);
         }
 
         /// <summary>
@@ -179,14 +150,6 @@ namespace RAID.Ralvelia
             }
         }
 
-        private void SetAlpha(float alpha)
-        {
-            if (_canvasGroup != null)
-            {
-                _canvasGroup.alpha = alpha;
-            }
-        }
-
         private void Build(Sprite cardBackground, Sprite expandActive, Sprite expandInactive)
         {
             _expandActive = expandActive;
@@ -216,7 +179,7 @@ namespace RAID.Ralvelia
             _button.targetGraphic = _background;
             _button.onClick.AddListener(OnClicked);
 
-            _selectionStrip = CreateImage("SelectionStrip", root, UiChrome.Accent);
+            _selectionStrip = HudUi.CreateImage("SelectionStrip", root, UiChrome.Accent);
             RectTransform stripRt = _selectionStrip.rectTransform;
             stripRt.anchorMin = new Vector2(0f, 0f);
             stripRt.anchorMax = new Vector2(0f, 1f);
@@ -226,106 +189,60 @@ namespace RAID.Ralvelia
             _selectionStrip.enabled = false;
 
             // Portrait: a 48 px square with the customer icon or the initials hint.
-            Image portraitBg = CreateImage("Portrait", root, UiChrome.AccentDark);
+            Image portraitBg = HudUi.CreateImage("Portrait", root, UiChrome.AccentDark);
             RectTransform portraitRt = portraitBg.rectTransform;
-            portraitRt.anchorMin = new Vector2(0f, 1f);
-            portraitRt.anchorMax = new Vector2(0f, 1f);
-            portraitRt.pivot = new Vector2(0f, 1f);
-            portraitRt.sizeDelta = new Vector2(48f, 48f);
-            portraitRt.anchoredPosition = new Vector2(14f, -10f);
+            HudUi.Pin(portraitRt, new Vector2(0f, 1f), new Vector2(14f, -10f), new Vector2(48f, 48f));
 
-            _portraitIcon = CreateImage("Icon", portraitRt, Color.white);
-            Stretch(_portraitIcon.rectTransform);
+            _portraitIcon = HudUi.CreateImage("Icon", portraitRt, Color.white);
+            HudUi.StretchFull(_portraitIcon.rectTransform);
             _portraitIcon.preserveAspect = true;
             _portraitIcon.enabled = false;
 
-            _portraitText = CreateText(portraitRt, "Hint", 16, FontStyle.Bold, TextAnchor.MiddleCenter,
+            _portraitText = HudUi.CreateText("Hint", portraitRt, 16, FontStyle.Bold, TextAnchor.MiddleCenter,
                 UiChrome.OnAccent);
-            Stretch(_portraitText.rectTransform);
+            HudUi.StretchFull(_portraitText.rectTransform);
 
             const float textLeft = 72f;
-            _customerText = CreateText(root, "Customer", 15, FontStyle.Bold, TextAnchor.UpperLeft, UiChrome.Ink);
-            PlaceRow(_customerText.rectTransform, textLeft, -8f, 22f, -40f);
+            _customerText = HudUi.CreateText("Customer", root, 15, FontStyle.Bold, TextAnchor.UpperLeft,
+                UiChrome.Ink);
+            HudUi.PlaceTopRow(_customerText.rectTransform, textLeft, -8f, 22f, -40f);
             _customerText.horizontalOverflow = HorizontalWrapMode.Overflow;
 
-            _typeText = CreateText(root, "Type", 11, FontStyle.Bold, TextAnchor.UpperLeft, UiChrome.InkMuted);
-            PlaceRow(_typeText.rectTransform, textLeft, -32f, 18f, -40f);
+            _typeText = HudUi.CreateText("Type", root, 11, FontStyle.Bold, TextAnchor.UpperLeft,
+                UiChrome.InkMuted);
+            HudUi.PlaceTopRow(_typeText.rectTransform, textLeft, -32f, 18f, -40f);
 
-            _requirementsText = CreateText(root, "Requirements", 12, FontStyle.Normal, TextAnchor.UpperLeft,
+            _requirementsText = HudUi.CreateText("Requirements", root, 12, FontStyle.Normal, TextAnchor.UpperLeft,
                 UiChrome.Ink);
-            PlaceRow(_requirementsText.rectTransform, textLeft, -52f, 20f, -40f);
+            HudUi.PlaceTopRow(_requirementsText.rectTransform, textLeft, -52f, 20f, -40f);
 
-            _remainingText = CreateText(root, "Remaining", 12, FontStyle.Normal, TextAnchor.LowerLeft,
+            _remainingText = HudUi.CreateText("Remaining", root, 12, FontStyle.Normal, TextAnchor.LowerLeft,
                 UiChrome.InkMuted);
             PlaceBottom(_remainingText.rectTransform, 14f, 0.55f);
 
-            _rewardText = CreateText(root, "Reward", 14, FontStyle.Bold, TextAnchor.LowerRight, UiChrome.Success);
+            _rewardText = HudUi.CreateText("Reward", root, 14, FontStyle.Bold, TextAnchor.LowerRight,
+                UiChrome.Success);
             PlaceBottom(_rewardText.rectTransform, 0f, 1f);
             _rewardText.rectTransform.offsetMax = new Vector2(-12f, _rewardText.rectTransform.offsetMax.y);
 
             // Expand arrow on the right edge: sprites when given, a text arrow otherwise.
-            _expandIcon = CreateImage("Expand", root, Color.white);
+            _expandIcon = HudUi.CreateImage("Expand", root, Color.white);
             RectTransform expandRt = _expandIcon.rectTransform;
-            expandRt.anchorMin = new Vector2(1f, 1f);
-            expandRt.anchorMax = new Vector2(1f, 1f);
-            expandRt.pivot = new Vector2(1f, 1f);
-            expandRt.sizeDelta = new Vector2(24f, 24f);
-            expandRt.anchoredPosition = new Vector2(-10f, -10f);
+            HudUi.Pin(expandRt, new Vector2(1f, 1f), new Vector2(-10f, -10f), new Vector2(24f, 24f));
             _expandIcon.preserveAspect = true;
             _expandIcon.enabled = expandActive != null || expandInactive != null;
             _expandIcon.sprite = expandInactive;
 
             if (!_expandIcon.enabled)
             {
-                _expandFallback = CreateText(expandRt, "Arrow", 20, FontStyle.Bold, TextAnchor.MiddleCenter,
+                _expandFallback = HudUi.CreateText("Arrow", expandRt, 20, FontStyle.Bold, TextAnchor.MiddleCenter,
                     UiChrome.Accent);
-                Stretch(_expandFallback.rectTransform);
+                HudUi.StretchFull(_expandFallback.rectTransform);
                 _expandFallback.text = ">";
             }
         }
 
         // --- Helpers ---
-
-        private static Image CreateImage(string name, RectTransform parent, Color color)
-        {
-            GameObject go = new GameObject(name, typeof(RectTransform), typeof(Image));
-            go.layer = 5;
-            go.transform.SetParent(parent, false);
-            Image image = go.GetComponent<Image>();
-            image.color = color;
-            image.raycastTarget = false;
-            return image;
-        }
-
-        private static Text CreateText(RectTransform parent, string name, int size, FontStyle style,
-            TextAnchor anchor, Color color)
-        {
-            GameObject go = new GameObject(name, typeof(RectTransform), typeof(Text));
-            go.layer = 5;
-            go.transform.SetParent(parent, false);
-            Text text = go.GetComponent<Text>();
-            UiFont.Apply(text, size, style, anchor, color);
-            text.raycastTarget = false;
-            return text;
-        }
-
-        private static void Stretch(RectTransform rt)
-        {
-            rt.anchorMin = Vector2.zero;
-            rt.anchorMax = Vector2.one;
-            rt.offsetMin = Vector2.zero;
-            rt.offsetMax = Vector2.zero;
-        }
-
-        /// <summary>Строка, растянутая по ширине карточки, на заданном отступе от верха.</summary>
-        private static void PlaceRow(RectTransform rt, float left, float top, float height, float right)
-        {
-            rt.anchorMin = new Vector2(0f, 1f);
-            rt.anchorMax = new Vector2(1f, 1f);
-            rt.pivot = new Vector2(0f, 1f);
-            rt.offsetMin = new Vector2(left, top - height);
-            rt.offsetMax = new Vector2(right, top);
-        }
 
         /// <summary>Нижняя строка карточки от <paramref name="left"/> до доли ширины <paramref name="rightAnchor"/>.</summary>
         private static void PlaceBottom(RectTransform rt, float left, float rightAnchor)

@@ -47,13 +47,7 @@ namespace RAID.Ralvelia
                 BuildButton();
             }
 
-            if (_openButton != null)
-            {
-                // Removing before adding keeps a single listener if Awake runs again on the same
-                // button, so one click never toggles twice.
-                _openButton.onClick.RemoveListener(OnOpenClicked);
-                _openButton.onClick.AddListener(OnOpenClicked);
-            }
+            HudUi.Wire(_openButton, OnOpenClicked);
         }
 
         private void OnDestroy()
@@ -102,67 +96,24 @@ namespace RAID.Ralvelia
 
         private void BuildButton()
         {
-            RectTransform root = GetComponent<RectTransform>();
-            if (root == null)
-            {
-                root = gameObject.AddComponent<RectTransform>();
-            }
-
-            GameObject go = new GameObject("SpecialOrdersButton", typeof(RectTransform), typeof(Image), typeof(Button));
-            go.layer = 5;
-            go.transform.SetParent(root, false);
-            RectTransform rt = go.GetComponent<RectTransform>();
+            RectTransform rt = HudUi.CreateChild("SpecialOrdersButton", HudUi.EnsureRect(this));
             // Bottom-right corner, inside the 60 px HUD strip at the bottom of the screen.
-            rt.anchorMin = new Vector2(1f, 0f);
-            rt.anchorMax = new Vector2(1f, 0f);
-            rt.pivot = new Vector2(1f, 0f);
-            rt.sizeDelta = new Vector2(200f, 44f);
-            rt.anchoredPosition = new Vector2(-24f, 10f);
-
-            Image bg = go.GetComponent<Image>();
-            bg.color = UiChrome.AccentDark;
-            _openButton = go.GetComponent<Button>();
-            _openButton.targetGraphic = bg;
-
-            GameObject labelGo = new GameObject("Label", typeof(RectTransform), typeof(Text));
-            labelGo.layer = 5;
-            labelGo.transform.SetParent(rt, false);
-            RectTransform labelRt = labelGo.GetComponent<RectTransform>();
-            labelRt.anchorMin = Vector2.zero;
-            labelRt.anchorMax = Vector2.one;
-            labelRt.offsetMin = Vector2.zero;
-            labelRt.offsetMax = Vector2.zero;
-            Text label = labelGo.GetComponent<Text>();
-            UiFont.Apply(label, 15, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.TitleGold);
-            label.text = "ОСОБЫЕ ЗАКАЗЫ";
-            label.raycastTarget = false;
+            HudUi.Pin(rt, new Vector2(1f, 0f), new Vector2(-24f, 10f), new Vector2(200f, 44f));
+            _openButton = HudUi.AddButton(rt, UiChrome.AccentDark, "ОСОБЫЕ ЗАКАЗЫ", 15, UiChrome.TitleGold);
 
             // Round badge on the top-right corner with the number of active orders.
-            GameObject badgeGo = new GameObject("CountBadge", typeof(RectTransform), typeof(Image));
-            badgeGo.layer = 5;
-            badgeGo.transform.SetParent(rt, false);
-            RectTransform badgeRt = badgeGo.GetComponent<RectTransform>();
+            Image badgeBg = HudUi.CreateImage("CountBadge", rt, UiChrome.Danger);
+            RectTransform badgeRt = badgeBg.rectTransform;
             badgeRt.anchorMin = new Vector2(1f, 1f);
             badgeRt.anchorMax = new Vector2(1f, 1f);
             badgeRt.pivot = new Vector2(0.5f, 0.5f);
             badgeRt.sizeDelta = new Vector2(24f, 24f);
             badgeRt.anchoredPosition = new Vector2(-4f, -4f);
-            Image badgeBg = badgeGo.GetComponent<Image>();
-            badgeBg.color = UiChrome.Danger;
-            badgeBg.raycastTarget = false;
 
-            GameObject countGo = new GameObject("Count", typeof(RectTransform), typeof(Text));
-            countGo.layer = 5;
-            countGo.transform.SetParent(badgeRt, false);
-            RectTransform countRt = countGo.GetComponent<RectTransform>();
-            countRt.anchorMin = Vector2.zero;
-            countRt.anchorMax = Vector2.one;
-            countRt.offsetMin = Vector2.zero;
-            countRt.offsetMax = Vector2.zero;
-            _countText = countGo.GetComponent<Text>();
-            UiFont.Apply(_countText, 13, FontStyle.Bold, TextAnchor.MiddleCenter, UiChrome.OnAccent);
-            _countText.raycastTarget = false;
-            _countBadge = badgeGo;
+            _countText = HudUi.CreateText("Count", badgeRt, 13, FontStyle.Bold, TextAnchor.MiddleCenter,
+                UiChrome.OnAccent);
+            HudUi.StretchFull(_countText.rectTransform);
+            _countBadge = badgeBg.gameObject;
             _countBadge.SetActive(false);
         }
     }
