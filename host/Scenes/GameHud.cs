@@ -20,7 +20,7 @@ namespace GameHost
         {
             EngineLoop.RegisterPrefab(GainPopupPrefab, () =>
             {
-                RectTransform popup = Rect("ResourceGainPopupView", null, typeof(RectTransform), typeof(CanvasGroup));
+                RectTransform popup = Rect("ResourceGainPopupView", null, typeof(CanvasGroup));
                 var view = popup.gameObject.AddComponent<ResourceGainPopupView>();
                 Set(view, "_text", Tmp("Value", popup));
                 Set(view, "_canvasGroup", popup.GetComponent<CanvasGroup>());
@@ -38,7 +38,7 @@ namespace GameHost
             Set(hub, "_build", ctx.Hud.Find("BuildCatalog").GetComponent<BuildCatalogPanel>());
 
             // One shared tooltip on the HUD canvas; the build cards carry their own UiTooltipTrigger.
-            RectTransform tooltip = Rect("Tooltip", ctx.Hud, typeof(RectTransform), typeof(CanvasGroup));
+            RectTransform tooltip = Rect("Tooltip", ctx.Hud, typeof(CanvasGroup));
             tooltip.sizeDelta = new Vector2(360f, 80f);
             var tooltipLabel = Tmp("TooltipText", tooltip, "", 18);
             Set(tooltip.gameObject.AddComponent<UiTooltipView>(), "_label", tooltipLabel);
@@ -57,7 +57,7 @@ namespace GameHost
 
             var vcam = Go("CinemachineCamera").AddComponent<CinemachineCamera>();
             vcam.transform.SetPositionAndRotation(cam.position, cam.rotation);
-            var controller = Go("CameraTarget").AddComponent<StrategyCameraController>();
+            var controller = ctx.StrategyCamera = Go("CameraTarget").AddComponent<StrategyCameraController>();
             Set(controller, "_virtualCamera", vcam);
             Set(controller, "_raycastCamera", ctx.Camera);
             Set(controller, "_clickableMask", (LayerMask)LayerMask.GetMask("Clickable"));
@@ -113,15 +113,15 @@ namespace GameHost
             Set(module, "_artificialLights", lamps);
             Set(module, "_emissiveRenderers", shades);
             Set(module, "_nightStarfield", starfield);
-            Set(module, "_worldClock", ctx.Systems.Find("WorldClock").GetComponent<WorldClock>());
+            Set(module, "_worldClock", ctx.Clock);
         }
 
         /// <summary>The top resource bar: it builds its chips itself; the scene gives it the clock, GameManager and the popup prefab.</summary>
         static void BuildResourceBar(GameSceneContext ctx)
         {
-            RectTransform root = Stretch(Rect("ResourceStatsHud", ctx.Hud, typeof(RectTransform)));
+            RectTransform root = Stretch(Rect("ResourceStatsHud", ctx.Hud));
             var bar = root.gameObject.AddComponent<ResourceStatsHud>();
-            Set(bar, "_clock", ctx.Systems.Find("WorldClock").GetComponent<WorldClock>());
+            Set(bar, "_clock", ctx.Clock);
             Set(bar, "_gameManager", ctx.GameManager);
             Set(bar, "_gainPopupPrefab", EngineLoop.GetPrefab(GainPopupPrefab).GetComponent<ResourceGainPopupView>());
         }

@@ -9,10 +9,6 @@ namespace GameHost
 {
     internal static class GameLabs
     {
-        public static void RegisterPrefabs()
-        {
-        }
-
         public static void Build(GameSceneContext ctx)
         {
             Transform systems = Go("Labs", ctx.Systems).transform;
@@ -25,10 +21,11 @@ namespace GameHost
             var research = Go("LabMutationResearchRegistry", systems).AddComponent<LabMutationResearchRegistry>();
             Set(research, "_catalog", catalog);
             Set(research, "_mutagenUnlock", mutagens);
-            Set(Go("LabCapsuleUnlockRegistry", systems).AddComponent<LabCapsuleUnlockRegistry>(), "_gameManager", ctx.GameManager);
-            var unlocked = Object.FindFirstObjectByType<LabMonsterUnlockRegistry>();
-            var warehouse = Object.FindFirstObjectByType<LabMonsterWarehouse>();
-            var camera = Object.FindFirstObjectByType<StrategyCameraController>();
+            var capsules = Go("LabCapsuleUnlockRegistry", systems).AddComponent<LabCapsuleUnlockRegistry>();
+            Set(capsules, "_gameManager", ctx.GameManager);
+            LabMonsterUnlockRegistry unlocked = ctx.Unlocks;
+            LabMonsterWarehouse warehouse = ctx.Warehouse;
+            StrategyCameraController camera = ctx.StrategyCamera;
             LabResearchToast toast = Toast(ctx);
 
             // The labs stand in their rooms (points from the room's corner): mutation in the modern lab against its side
@@ -62,7 +59,7 @@ namespace GameHost
             Button exitLab = Button("ExitButtonLab", labCanvas, "Выйти");
             foreach (var (panel, colb) in new[] { ("GenePicker_Left_Colb", left), ("GenePicker_Right_Colb", right) })
             {
-                RectTransform picker = Rect(panel, labCanvas, typeof(RectTransform));
+                RectTransform picker = Rect(panel, labCanvas);
                 Label("Title", picker, "");
                 for (int i = 1; i <= 3; i++)
                     Label("Label", Button("Gene" + i, picker, null).transform, "");
@@ -74,7 +71,7 @@ namespace GameHost
             }
             Button start = Button("StartSelectionButton", labCanvas, null);
             Text startLabel = Label("Label", start.transform, "Запустить селекцию");
-            RectTransform status = Rect("SelectionStatus", labCanvas, typeof(RectTransform), typeof(CanvasGroup));
+            RectTransform status = Rect("SelectionStatus", labCanvas, typeof(CanvasGroup));
             Label("Label", status, "");
             status.gameObject.AddComponent<LabAlreadyOpenedPanel>();
             var startButton = labCanvas.gameObject.AddComponent<LabSelectionStartButton>();
@@ -86,7 +83,7 @@ namespace GameHost
             Set(startButton, "_label", startLabel);
             Set(startButton, "_warehouse", warehouse);
             Set(startButton, "_production", production);
-            var monsterList = Rect("MonsterList", labCanvas, typeof(RectTransform)).gameObject.AddComponent<LabMonsterListController>();
+            var monsterList = Rect("MonsterList", labCanvas).gameObject.AddComponent<LabMonsterListController>();
             Set(monsterList, "_selection", selection);
             Set(monsterList, "_interaction", interaction);
             Set(monsterList, "_unlockRegistry", unlocked);
@@ -107,35 +104,35 @@ namespace GameHost
             Set(production, "_geneCatalog", genes);
             Set(production, "_sourceDeliveredText", Label("SourceDelivered", labCanvas, ""));
             Set(production, "_antipodeDeliveredText", Label("AntipodeDelivered", labCanvas, ""));
-            Set(production, "_progressSlider", Rect("SelectionProgress", labCanvas, typeof(RectTransform)).gameObject.AddComponent<Slider>());
+            Set(production, "_progressSlider", Rect("SelectionProgress", labCanvas).gameObject.AddComponent<Slider>());
             Set(production, "_researchToast", toast);
 
             // The mutation lab's screen: exit and the parts that build their own UI (lists, genes, lever, slots).
             RectTransform mutationCanvas = (RectTransform)Canvas("Canvas-Mutation", 10).transform;
             Button exitMutation = Button("ExitButtonMutation", mutationCanvas, "Выйти");
-            var mutationMonsters = Rect("MonsterList", mutationCanvas, typeof(RectTransform)).gameObject.AddComponent<LabMutationMonsterListController>();
+            var mutationMonsters = Rect("MonsterList", mutationCanvas).gameObject.AddComponent<LabMutationMonsterListController>();
             Set(mutationMonsters, "_mutation", mutation);
             Set(mutationMonsters, "_interaction", interaction);
             Set(mutationMonsters, "_catalog", catalog);
             Set(mutationMonsters, "_research", research);
             Set(mutationMonsters, "_unlockRegistry", unlocked);
-            var employees = Rect("EmployeeList", mutationCanvas, typeof(RectTransform)).gameObject.AddComponent<LabMutationEmployeeListController>();
+            var employees = Rect("EmployeeList", mutationCanvas).gameObject.AddComponent<LabMutationEmployeeListController>();
             Set(employees, "_mutation", mutation);
             Set(employees, "_interaction", interaction);
             Set(employees, "_gameManager", ctx.GameManager);
             Set(employees, "_geneticistRole", Resources.Load<EmployeeRoleData>("Data/Employees/LabTech"));
-            var genesPanel = Rect("GenesPanel", mutationCanvas, typeof(RectTransform)).gameObject.AddComponent<LabMutationGenesPanel>();
+            var genesPanel = Rect("GenesPanel", mutationCanvas).gameObject.AddComponent<LabMutationGenesPanel>();
             Set(genesPanel, "_mutation", mutation);
             Set(genesPanel, "_catalog", catalog);
             Set(genesPanel, "_research", research);
             Set(genesPanel, "_mutagenUnlock", mutagens);
             Set(genesPanel, "_config", config);
-            var lever = Rect("Lever", mutationCanvas, typeof(RectTransform)).gameObject.AddComponent<LabMutationLeverButton>();
+            var lever = Rect("Lever", mutationCanvas).gameObject.AddComponent<LabMutationLeverButton>();
             Set(lever, "_mutation", mutation);
             Set(lever, "_mutagenUnlock", mutagens);
             Set(lever, "_gameManager", ctx.GameManager);
             Set(lever, "_toast", toast);
-            var slots = Rect("Slots", mutationCanvas, typeof(RectTransform)).gameObject.AddComponent<LabMutationSlotsMachine>();
+            var slots = Rect("Slots", mutationCanvas).gameObject.AddComponent<LabMutationSlotsMachine>();
             Set(slots, "_mutation", mutation);
             Set(slots, "_mutagenUnlock", mutagens);
             Set(slots, "_config", config);
@@ -162,11 +159,11 @@ namespace GameHost
             Set(mutationProduction, "_config", config);
             Set(mutationProduction, "_research", research);
             Set(mutationProduction, "_unlockRegistry", unlocked);
-            Set(mutationProduction, "_capsuleUnlock", Object.FindFirstObjectByType<LabCapsuleUnlockRegistry>());
+            Set(mutationProduction, "_capsuleUnlock", capsules);
             Set(mutationProduction, "_mutagenUnlock", mutagens);
             Set(mutationProduction, "_warehouse", warehouse);
             Set(mutationProduction, "_toast", toast);
-            Set(mutationProduction, "_progressSlider", Rect("MutationProgress", mutationCanvas, typeof(RectTransform)).gameObject.AddComponent<Slider>());
+            Set(mutationProduction, "_progressSlider", Rect("MutationProgress", mutationCanvas).gameObject.AddComponent<Slider>());
             Set(mutationProduction, "_gameManager", ctx.GameManager);
         }
 
@@ -201,10 +198,7 @@ namespace GameHost
         /// <summary>The research toast (also used by special orders): a HUD panel with its label, faded by a group.</summary>
         static LabResearchToast Toast(GameSceneContext ctx)
         {
-            var existing = Object.FindFirstObjectByType<LabResearchToast>();
-            if (existing != null)
-                return existing;
-            RectTransform root = Rect("ResearchToast", ctx.Hud, typeof(RectTransform), typeof(CanvasGroup));
+            RectTransform root = Rect("ResearchToast", ctx.Hud, typeof(CanvasGroup));
             root.sizeDelta = new Vector2(420f, 64f);
             Label("Label", root, "", 18);
             return root.gameObject.AddComponent<LabResearchToast>();

@@ -18,7 +18,7 @@ namespace GameHost
         {
             EngineLoop.RegisterPrefab(OfferViewPrefab, () =>
             {
-                RectTransform row = Rect("OfferView", null, typeof(RectTransform), typeof(Image));
+                RectTransform row = Rect("OfferView", null, typeof(Image));
                 var view = row.gameObject.AddComponent<OfferView>();
                 Set(view, "_clientNameText", Tmp("ClientName", row));
                 Set(view, "_monsterNameText", Tmp("MonsterName", row));
@@ -30,7 +30,7 @@ namespace GameHost
             });
             EngineLoop.RegisterPrefab(ActiveContractViewPrefab, () =>
             {
-                RectTransform row = Rect("ActiveContractView", null, typeof(RectTransform), typeof(Image));
+                RectTransform row = Rect("ActiveContractView", null, typeof(Image));
                 var view = row.gameObject.AddComponent<ActiveContractView>();
                 Set(view, "_clientNameText", Tmp("ClientName", row));
                 Set(view, "_monsterNameText", Tmp("MonsterName", row));
@@ -51,11 +51,11 @@ namespace GameHost
         /// <summary>The contract board: open offers and active contracts, each a pooled list.</summary>
         static void BuildContracts(GameSceneContext ctx)
         {
-            RectTransform board = Rect("Contracts", ctx.Hud, typeof(RectTransform));
-            Tmp("OffersTitle", Rect("OffersHeader", board, typeof(RectTransform)), "Предложения");
-            RectTransform offers = Rect("Offers", board, typeof(RectTransform), typeof(VerticalLayoutGroup));
-            Tmp("ActiveTitle", Rect("ActiveHeader", board, typeof(RectTransform)), "Активные контракты");
-            RectTransform actives = Rect("ActiveContracts", board, typeof(RectTransform), typeof(VerticalLayoutGroup));
+            RectTransform board = Rect("Contracts", ctx.Hud);
+            Tmp("OffersTitle", Rect("OffersHeader", board), "Предложения");
+            RectTransform offers = Rect("Offers", board, typeof(VerticalLayoutGroup));
+            Tmp("ActiveTitle", Rect("ActiveHeader", board), "Активные контракты");
+            RectTransform actives = Rect("ActiveContracts", board, typeof(VerticalLayoutGroup));
 
             var offerList = Go("OfferListController", board).AddComponent<OfferListController>();
             Set(offerList, "_gameManager", ctx.GameManager);
@@ -71,19 +71,19 @@ namespace GameHost
         static void BuildBasicOrders(GameSceneContext ctx)
         {
             var service = Data(Go("BasicOrdersService", ctx.Systems).AddComponent<BasicOrdersService>(), "BasicOrdersService");
-            Set(service, "_warehouse", ctx.Systems.Find("LabMonsterWarehouse").GetComponent<LabMonsterWarehouse>());
+            Set(service, "_warehouse", ctx.Warehouse);
             Set(service, "_gameManager", ctx.GameManager);
             Set(service, "_buildCatalogController", ctx.Hud.Find("BuildCatalog").GetComponent<BuildCatalogController>());
 
-            RectTransform root = Stretch(Rect("BasicOrdersPanel", ctx.Hud, typeof(RectTransform)));
-            RectTransform panel = Rect("Panel", root, typeof(RectTransform), typeof(Image), typeof(CanvasGroup));
+            RectTransform root = Stretch(Rect("BasicOrdersPanel", ctx.Hud));
+            RectTransform panel = Rect("Panel", root, typeof(Image), typeof(CanvasGroup));
             panel.sizeDelta = new Vector2(360f, 640f);
-            RectTransform header = Rect("Header", panel, typeof(RectTransform));
+            RectTransform header = Rect("Header", panel);
             Text title = Label("Title", header, "ПРОДАЖИ", 20);
             Text count = Label("ActiveCount", header, "", 13);
             Button close = Button("CloseButton", header, "✕");
-            RectTransform viewport = Rect("Viewport", Rect("Scroll", panel, typeof(RectTransform), typeof(ScrollRect)), typeof(RectTransform));
-            RectTransform content = Rect("Content", viewport, typeof(RectTransform), typeof(VerticalLayoutGroup), typeof(ContentSizeFitter));
+            RectTransform viewport = Rect("Viewport", Rect("Scroll", panel, typeof(ScrollRect)));
+            RectTransform content = Rect("Content", viewport, typeof(VerticalLayoutGroup), typeof(ContentSizeFitter));
 
             var orders = root.gameObject.AddComponent<BasicOrdersPanel>();
             Set(orders, "_service", service);
@@ -95,7 +95,7 @@ namespace GameHost
             Set(orders, "_content", content);
 
             // The HUD button builds itself ("SalesButton").
-            Set(Rect("BasicOrdersHud", ctx.Hud, typeof(RectTransform)).gameObject.AddComponent<BasicOrdersHud>(), "_panel", orders);
+            Set(Rect("BasicOrdersHud", ctx.Hud).gameObject.AddComponent<BasicOrdersHud>(), "_panel", orders);
         }
 
         /// <summary>The special orders service (built-in catalog), its panel with the detail panel, and the HUD button.</summary>
@@ -104,20 +104,20 @@ namespace GameHost
             var service = Go("SpecialOrdersService", ctx.Systems).AddComponent<SpecialOrdersService>();
             Set(service, "_demoZombie", Resources.Load<MonsterData>("Data/Monsters/Zombie"));
             Set(service, "_demoSkeleton", Resources.Load<MonsterData>("Data/Monsters/Skeleton"));
-            Set(service, "_unlockRegistry", ctx.Systems.Find("LabMonsterUnlockRegistry").GetComponent<LabMonsterUnlockRegistry>());
-            Set(service, "_warehouse", ctx.Systems.Find("LabMonsterWarehouse").GetComponent<LabMonsterWarehouse>());
+            Set(service, "_unlockRegistry", ctx.Unlocks);
+            Set(service, "_warehouse", ctx.Warehouse);
             Set(service, "_gameManager", ctx.GameManager);
-            Set(service, "_worldClock", ctx.Systems.Find("WorldClock").GetComponent<WorldClock>());
+            Set(service, "_worldClock", ctx.Clock);
 
-            RectTransform root = Stretch(Rect("SpecialOrdersPanel", ctx.Hud, typeof(RectTransform)));
-            var detail = Rect("SpecialOrderDetailPanel", root, typeof(RectTransform), typeof(CanvasGroup))
+            RectTransform root = Stretch(Rect("SpecialOrdersPanel", ctx.Hud));
+            var detail = Rect("SpecialOrderDetailPanel", root, typeof(CanvasGroup))
                 .gameObject.AddComponent<SpecialOrderDetailPanel>();
             var panel = root.gameObject.AddComponent<SpecialOrdersPanel>();
             Set(panel, "_service", service);
             Set(panel, "_detailPanel", detail);
 
             // The HUD button builds itself ("SpecialOrdersButton" with its count badge).
-            var hud = Rect("SpecialOrdersHud", ctx.Hud, typeof(RectTransform)).gameObject.AddComponent<SpecialOrdersHud>();
+            var hud = Rect("SpecialOrdersHud", ctx.Hud).gameObject.AddComponent<SpecialOrdersHud>();
             Set(hud, "_panel", panel);
             Set(hud, "_service", service);
         }

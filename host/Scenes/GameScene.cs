@@ -24,6 +24,10 @@ namespace GameHost
         public CameraController CameraController;
         public SelectionController Selection;
         public PlaceItemMenuController PlaceItemMenu;
+        public WorldClock Clock;
+        public LabMonsterUnlockRegistry Unlocks;
+        public LabMonsterWarehouse Warehouse;
+        public StrategyCameraController StrategyCamera;
         public readonly Dictionary<string, RoomGrid> Rooms = new Dictionary<string, RoomGrid>();
     }
 
@@ -58,6 +62,25 @@ namespace GameHost
             ("ThroneRoom_2", "ThroneRoom", 6, 4, RoomAccessState.AvailableForRepair),
         };
 
+        /// <summary>The shop's item card, with the children BuildItemView is wired to.</summary>
+        public static void RegisterPrefabs()
+        {
+            EngineLoop.RegisterPrefab("UI/BuildItemView", () =>
+            {
+                RectTransform card = Rect("BuildItemView", null, typeof(Image));
+                var view = card.gameObject.AddComponent<BuildItemView>();
+                Set(view, "_iconImage", Rect("Icon", card, typeof(Image)).GetComponent<Image>());
+                Set(view, "_nameText", Tmp("Name", card));
+                Set(view, "_priceText", Tmp("Price", card));
+                Set(view, "_selectButton", Button("Btn_Buy", card, null));
+                GameObject locked = Rect("Locked", card, typeof(Image)).gameObject;
+                locked.SetActive(false);
+                Set(view, "_lockedOverlay", locked);
+                Set(view, "_tooltip", card.gameObject.AddComponent<UiTooltipTrigger>());
+                return card.gameObject;
+            });
+        }
+
         public static void Build() => BuildCore(false);
 
         public static void BuildTutorial() => BuildCore(true);
@@ -70,7 +93,7 @@ namespace GameHost
             EventSystem();
 
             ctx.Systems = Go("Systems").transform;
-            BuildRooms(ctx);
+            BuildRooms(ctx, tutorial);
             BuildControllers(ctx);
             ctx.Hud = Canvas("HUD").transform;
             BuildShop(ctx);
@@ -85,7 +108,7 @@ namespace GameHost
             return ctx;
         }
 
-        static void BuildRooms(GameSceneContext ctx)
+        static void BuildRooms(GameSceneContext ctx, bool tutorial)
         {
             Transform rooms = Go("Rooms").transform;
             float x = 0f;
@@ -98,7 +121,8 @@ namespace GameHost
 
                 var view = room.AddComponent<RoomView>();
                 Set(view, "_roomData", Resources.Load<RoomData>("Data/Rooms/" + data));
-                Set(view, "_initialAccessState", state);
+                // The tutorial starts with the gothic lab still in ruins: the player repairs it in the OpenLab step.
+                Set(view, "_initialAccessState", tutorial && name == "Lab_Gothic" ? RoomAccessState.AvailableForRepair : state);
                 Set(view, "_saveInstanceId", "room." + name);
                 var grid = room.AddComponent<RoomGrid>();
                 Set(grid, "_grid", room.GetComponent<Grid>());
@@ -123,9 +147,9 @@ namespace GameHost
         static void BuildControllers(GameSceneContext ctx)
         {
             Transform systems = ctx.Systems;
-            Go("WorldClock", systems).AddComponent<WorldClock>();
-            Data(Go("LabMonsterUnlockRegistry", systems).AddComponent<LabMonsterUnlockRegistry>(), "LabMonsterUnlockRegistry");
-            Go("LabMonsterWarehouse", systems).AddComponent<LabMonsterWarehouse>();
+            ctx.Clock = Go("WorldClock", systems).AddComponent<WorldClock>();
+            ctx.Unlocks = Data(Go("LabMonsterUnlockRegistry", systems).AddComponent<LabMonsterUnlockRegistry>(), "LabMonsterUnlockRegistry");
+            ctx.Warehouse = Go("LabMonsterWarehouse", systems).AddComponent<LabMonsterWarehouse>();
 
             ctx.CameraController = Go("CameraController", systems).AddComponent<CameraController>();
             Set(ctx.CameraController, "_camera", ctx.Camera);
@@ -154,8 +178,8 @@ namespace GameHost
         static void BuildShop(GameSceneContext ctx)
         {
             Button open = Button("BuildOpenButton", ctx.Hud, "Строительство");
-            RectTransform panelRoot = Stretch(Rect("BuildCatalog", ctx.Hud, typeof(RectTransform)));
-            Transform tabs = Rect("Tabs", panelRoot, typeof(RectTransform));
+            RectTransform panelRoot = Stretch(Rect("BuildCatalog", ctx.Hud));
+            Transform tabs = Rect("Tabs", panelRoot);
             foreach (var (tab, label) in new[] { ("Tab_All", "Все"), ("Tab_Equipment", "Оборудование"), ("Tab_Decor", "Декор"), ("Tab_Prestige", "Понты") })
             {
                 Button b = Button(tab, tabs, label);
@@ -163,7 +187,7 @@ namespace GameHost
                 Set(view, "_button", b);
                 Set(view, "_icon", b.GetComponent<Image>());
             }
-            RectTransform items = Rect("Items", panelRoot, typeof(RectTransform));
+            RectTransform items = Rect("Items", panelRoot);
             Button close = Button("Btn_CloseBuild", panelRoot, "✕");
 
             var catalog = Data(panelRoot.gameObject.AddComponent<BuildCatalogController>(), "BuildCatalogController");
@@ -181,10 +205,10 @@ namespace GameHost
 
         static void BuildPlacedItemMenu(GameSceneContext ctx)
         {
-            RectTransform menu = Rect("PlacedItemMenu", ctx.Hud, typeof(RectTransform));
+            RectTransform menu = Rect("PlacedItemMenu", ctx.Hud);
             Button sell = Button("Btn_Sell", menu, "Продать");
             Button move = Button("Btn_Move", menu, "Переместить");
-            RectTransform confirm = Rect("SaleConfirmation", ctx.Hud, typeof(RectTransform));
+            RectTransform confirm = Rect("SaleConfirmation", ctx.Hud);
             Tmp("Question", confirm, "Продать предмет?");
             Button yes = Button("Btn_ConfirmSale", confirm, "Да");
             Button no = Button("Btn_CancelSale", confirm, "Нет");
@@ -206,7 +230,7 @@ namespace GameHost
 
         static void BuildRoomRepair(GameSceneContext ctx)
         {
-            RectTransform panel = Rect("RoomRepairConfirm", ctx.Hud, typeof(RectTransform));
+            RectTransform panel = Rect("RoomRepairConfirm", ctx.Hud);
             TMP_Text roomName = Tmp("RoomName", panel);
             TMP_Text price = Tmp("RoomPrice", panel);
             Button yes = Button("Btn_ConfirmRepair", panel, "Отремонтировать");

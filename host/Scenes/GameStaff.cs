@@ -14,9 +14,9 @@ namespace GameHost
         {
             EngineLoop.RegisterPrefab("UI/EmployeeRoleView", () =>
             {
-                RectTransform card = Rect("EmployeeRoleView", null, typeof(RectTransform), typeof(Image));
+                RectTransform card = Rect("EmployeeRoleView", null, typeof(Image));
                 var view = card.gameObject.AddComponent<EmployeeRoleView>();
-                Set(view, "_portraitImage", Rect("Portrait", card, typeof(RectTransform), typeof(Image)).GetComponent<Image>());
+                Set(view, "_portraitImage", Rect("Portrait", card, typeof(Image)).GetComponent<Image>());
                 Set(view, "_roleNameText", Tmp("RoleName", card));
                 Set(view, "_hireCostText", Tmp("HireCost", card));
                 Set(view, "_weekSalaryText", Tmp("WeekSalary", card));
@@ -25,9 +25,9 @@ namespace GameHost
             });
             EngineLoop.RegisterPrefab("UI/StorageStockRowView", () =>
             {
-                RectTransform row = Rect("StorageStockRowView", null, typeof(RectTransform), typeof(Image));
+                RectTransform row = Rect("StorageStockRowView", null, typeof(Image));
                 var view = row.gameObject.AddComponent<StorageStockRowView>();
-                Set(view, "_icon", Rect("Icon", row, typeof(RectTransform), typeof(Image)).GetComponent<Image>());
+                Set(view, "_icon", Rect("Icon", row, typeof(Image)).GetComponent<Image>());
                 Set(view, "_nameTmpText", Tmp("Name", row));
                 Set(view, "_countTmpText", Tmp("Count", row));
                 Set(view, "_discardButton", Button("Btn_Discard", row, "Выбросить"));
@@ -35,7 +35,7 @@ namespace GameHost
             });
             EngineLoop.RegisterPrefab("UI/WarehouseQueueRowView", () =>
             {
-                RectTransform row = Rect("WarehouseQueueRowView", null, typeof(RectTransform), typeof(Image));
+                RectTransform row = Rect("WarehouseQueueRowView", null, typeof(Image));
                 var view = row.gameObject.AddComponent<WarehouseQueueRowView>();
                 Set(view, "_kindMarker", row.GetComponent<Image>());
                 Set(view, "_kindTmpText", Tmp("Kind", row));
@@ -58,7 +58,7 @@ namespace GameHost
             BuildCradlePanels(ctx);
 
             // The panel builds its own window and «Склад» HUD button under this object.
-            var warehouse = Stretch(Rect("WarehouseHud", ctx.Hud, typeof(RectTransform))).gameObject.AddComponent<WarehousePanelController>();
+            var warehouse = Stretch(Rect("WarehouseHud", ctx.Hud)).gameObject.AddComponent<WarehousePanelController>();
             Set(warehouse, "_stockRowPrefab", EngineLoop.GetPrefab("UI/StorageStockRowView").GetComponent<StorageStockRowView>());
             Set(warehouse, "_queueRowPrefab", EngineLoop.GetPrefab("UI/WarehouseQueueRowView").GetComponent<WarehouseQueueRowView>());
             Set(ctx.GameManager, "_warehousePanelController", warehouse);
@@ -68,9 +68,9 @@ namespace GameHost
         static void BuildEmployees(GameSceneContext ctx)
         {
             Button open = Button("EmployeeOpenButton", ctx.Hud, "Найм");
-            RectTransform root = Stretch(Rect("EmployeeCatalog", ctx.Hud, typeof(RectTransform)));
-            RectTransform panel = Stretch(Rect("Panel", root, typeof(RectTransform), typeof(Image)));
-            RectTransform cards = Rect("Cards", panel, typeof(RectTransform));
+            RectTransform root = Stretch(Rect("EmployeeCatalog", ctx.Hud));
+            RectTransform panel = Stretch(Rect("Panel", root, typeof(Image)));
+            RectTransform cards = Rect("Cards", panel);
             Button close = Button("Btn_CloseEmployees", panel, "✕");
 
             var catalog = Data(root.gameObject.AddComponent<EmployeeCatalogController>(), "EmployeeCatalogController");
@@ -105,24 +105,24 @@ namespace GameHost
         /// <summary>The growth and mutation cradle panels, hidden until a placed cradle is selected.</summary>
         static void BuildCradlePanels(GameSceneContext ctx)
         {
-            RectTransform growth = Rect("CradlePanel", ctx.Hud, typeof(RectTransform), typeof(Image));
+            RectTransform growth = Rect("CradlePanel", ctx.Hud, typeof(Image));
             var cradle = growth.gameObject.AddComponent<CradlePanelView>();
             Set(cradle, "_nameText", Tmp("CradleTitle", growth));
             Set(cradle, "_monsterDropdown", Dropdown("MonsterDropdown", "MonsterChoice", growth));
-            Set(cradle, "_progressSlider", Rect("Progress", growth, typeof(RectTransform)).gameObject.AddComponent<Slider>());
+            Set(cradle, "_progressSlider", Rect("Progress", growth).gameObject.AddComponent<Slider>());
             Set(cradle, "_statusText", Tmp("CradleStatus", growth));
             Set(cradle, "_growButton", Button("Btn_Grow", growth, "Растить"));
             Set(cradle, "_stopButton", Button("Btn_StopGrowth", growth, "Стоп"));
             growth.gameObject.SetActive(false);
 
-            RectTransform mutation = Rect("MutationCradlePanel", ctx.Hud, typeof(RectTransform), typeof(Image));
+            RectTransform mutation = Rect("MutationCradlePanel", ctx.Hud, typeof(Image));
             var capsule = mutation.gameObject.AddComponent<MutationCradlePanelView>();
             Set(capsule, "_nameText", Tmp("CapsuleTitle", mutation));
             Set(capsule, "_mutantDropdown", Dropdown("MutantDropdown", "MutantChoice", mutation));
             Set(capsule, "_quantityMinusButton", Button("Btn_QuantityMinus", mutation, "−"));
             Set(capsule, "_quantityText", Tmp("CapsuleQuantity", mutation));
             Set(capsule, "_quantityPlusButton", Button("Btn_QuantityPlus", mutation, "+"));
-            Set(capsule, "_progressSlider", Rect("Progress", mutation, typeof(RectTransform)).gameObject.AddComponent<Slider>());
+            Set(capsule, "_progressSlider", Rect("Progress", mutation).gameObject.AddComponent<Slider>());
             Set(capsule, "_statusText", Tmp("CapsuleStatus", mutation));
             Set(capsule, "_irradiateButton", Button("Btn_Irradiate", mutation, "Облучить"));
             Set(capsule, "_stopButton", Button("Btn_StopIrradiation", mutation, "Стоп"));
@@ -135,7 +135,7 @@ namespace GameHost
 
         static TMP_Dropdown Dropdown(string name, string caption, Transform parent)
         {
-            RectTransform rt = Rect(name, parent, typeof(RectTransform), typeof(Image));
+            RectTransform rt = Rect(name, parent, typeof(Image));
             var dropdown = rt.gameObject.AddComponent<TMP_Dropdown>();
             dropdown.captionText = Tmp(caption, rt);
             return dropdown;

@@ -13,17 +13,8 @@ namespace GameHost
 {
     internal static class GameStory
     {
-        public const string RitualRoom = "RitualHall";
-
         /// <summary>Where the ritual block stands in the ritual hall (its anchor cell; 2×2, unturned).</summary>
-        public static readonly Vector2Int CradleCell = new Vector2Int(3, 2);
-
-        /// <summary>The ending timeline's length, seconds (no tracks the stand-in plays; it runs to its end).</summary>
-        public const double EndingDuration = 12d;
-
-        public static void RegisterPrefabs()
-        {
-        }
+        static readonly Vector2Int CradleCell = new Vector2Int(3, 2);
 
         public static void Build(GameSceneContext ctx)
         {
@@ -35,7 +26,7 @@ namespace GameHost
 
         static void BuildCultist(GameSceneContext ctx)
         {
-            var modal = Stretch(Rect("CultistDialogueModal", ctx.Hud, typeof(RectTransform))).gameObject.AddComponent<CultistDialogueModal>();
+            var modal = Stretch(Rect("CultistDialogueModal", ctx.Hud)).gameObject.AddComponent<CultistDialogueModal>();
             var service = Go("CultistEventService", ctx.Systems).AddComponent<CultistEventService>();
             Set(service, "_config", Resources.Load<CultistEventConfig>("Config/CultistEventConfig"));
             Set(service, "_modal", modal);
@@ -45,13 +36,13 @@ namespace GameHost
         /// <summary>The day hint: the assistant's speech panel (banner, modal blocker, «Далее») and the recap cards.</summary>
         static void BuildDayHint(GameSceneContext ctx)
         {
-            RectTransform panel = Stretch(Rect("AssistantSpeechPanel", ctx.Hud, typeof(RectTransform), typeof(CanvasGroup)));
-            RectTransform blocker = Stretch(Rect("ModalBlocker", panel, typeof(RectTransform), typeof(Image)));
-            RectTransform root = Rect("Root", panel, typeof(RectTransform));
+            RectTransform panel = Stretch(Rect("AssistantSpeechPanel", ctx.Hud, typeof(CanvasGroup)));
+            RectTransform blocker = Stretch(Rect("ModalBlocker", panel, typeof(Image)));
+            RectTransform root = Rect("Root", panel);
             root.anchorMin = root.anchorMax = root.pivot = new Vector2(1f, 0f);
             root.sizeDelta = new Vector2(620f, 220f);
-            RectTransform bubble = Stretch(Rect("Bubble", root, typeof(RectTransform), typeof(Image), typeof(Button)));
-            RectTransform portrait = Rect("Portrait", root, typeof(RectTransform), typeof(Image));
+            RectTransform bubble = Stretch(Rect("Bubble", root, typeof(Image), typeof(Button)));
+            RectTransform portrait = Rect("Portrait", root, typeof(Image));
             portrait.sizeDelta = new Vector2(160f, 160f);
             Text speaker = Label("Name", root, "", 20);
             Text body = Label("Body", root, "", 20);
@@ -67,7 +58,7 @@ namespace GameHost
             Set(speech, "_bodyText", body);
             Set(speech, "_continueButton", next);
 
-            var recap = Rect("TutorialRecapPanel", ctx.Hud, typeof(RectTransform)).gameObject.AddComponent<TutorialRecapPanel>();
+            var recap = Rect("TutorialRecapPanel", ctx.Hud).gameObject.AddComponent<TutorialRecapPanel>();
 
             var service = Go("AssistantDayHintService", ctx.Systems).AddComponent<AssistantDayHintService>();
             Set(service, "_config", Resources.Load<AssistantDayHintConfig>("Config/AssistantDayHintConfig"));
@@ -78,7 +69,7 @@ namespace GameHost
         /// <summary>The ritual block stands in the ritual hall as a scene item of its grid; the lasers are bought for it.</summary>
         static void BuildRitual(GameSceneContext ctx)
         {
-            RoomGrid hall = ctx.Rooms[RitualRoom];
+            RoomGrid hall = ctx.Rooms["RitualHall"];
             GameObject cradle = Object.Instantiate(EngineLoop.GetPrefab("Placeables/CthulhuCradle"), hall.transform);
             cradle.name = "CthulhuCradle";
             cradle.transform.SetPositionAndRotation(hall.GetCellCenterWorld(CradleCell),
@@ -97,17 +88,17 @@ namespace GameHost
         static void BuildEnding(GameSceneContext ctx)
         {
             Transform ui = Canvas("CutsceneUI", 300).transform;
-            RectTransform letterbox = Stretch(Rect("Letterbox", ui, typeof(RectTransform)));
+            RectTransform letterbox = Stretch(Rect("Letterbox", ui));
             RectTransform top = Bar("TopBar", letterbox, 1f);
             RectTransform bottom = Bar("BottomBar", letterbox, 0f);
-            RectTransform panel = Stretch(Rect("EndingPanel", ui, typeof(RectTransform), typeof(CanvasGroup), typeof(Image)));
+            RectTransform panel = Stretch(Rect("EndingPanel", ui, typeof(CanvasGroup), typeof(Image)));
             var text = Tmp("EndingText", panel, "", 48);
             Button menu = Button("Btn_MainMenu", panel, "В главное меню");
 
             var timeline = ScriptableObject.CreateInstance<TimelineAsset>();
             timeline.name = "CthulhuEnding";
             timeline.durationMode = TimelineAsset.DurationMode.FixedLength;
-            timeline.fixedDuration = EndingDuration;
+            timeline.fixedDuration = 12d; // no tracks the stand-in plays; it runs to its end
 
             GameObject go = Go("CthulhuEndingCutscene", ctx.Systems, typeof(PlayableDirector));
             var director = go.GetComponent<PlayableDirector>();
@@ -127,7 +118,7 @@ namespace GameHost
 
         static RectTransform Bar(string name, Transform parent, float edge)
         {
-            RectTransform bar = Rect(name, parent, typeof(RectTransform), typeof(Image));
+            RectTransform bar = Rect(name, parent, typeof(Image));
             bar.anchorMin = new Vector2(0f, edge);
             bar.anchorMax = new Vector2(1f, edge);
             bar.pivot = new Vector2(0.5f, edge);

@@ -14,23 +14,16 @@ namespace GameHost
 {
     internal static class GameTutorial
     {
-        public static void RegisterPrefabs()
-        {
-        }
-
         public static void Build(GameSceneContext ctx)
         {
-            // The tutorial starts with the gothic lab still in ruins: the player repairs it in the OpenLab step.
-            ctx.Rooms["Lab_Gothic"].Room.RestoreAccessState(RoomAccessState.AvailableForRepair);
-
             Canvas canvas = Canvas("TutorialCanvas", 200);
-            RectTransform root = Stretch(Rect("LabTutorial", canvas.transform, typeof(RectTransform)));
+            RectTransform root = Stretch(Rect("LabTutorial", canvas.transform));
             AssistantSpeechPanel speech = SpeechPanel(root);
-            var todo = Stretch(Rect("TutorialTodoList", root, typeof(RectTransform))).gameObject.AddComponent<TutorialTodoList>();
-            RectTransform recapRoot = Stretch(Rect("TutorialRecapPanel", root, typeof(RectTransform)));
+            var todo = Stretch(Rect("TutorialTodoList", root)).gameObject.AddComponent<TutorialTodoList>();
+            RectTransform recapRoot = Stretch(Rect("TutorialRecapPanel", root));
             recapRoot.gameObject.SetActive(false);
             var recap = recapRoot.gameObject.AddComponent<TutorialRecapPanel>();
-            var highlight = Rect("TutorialHudHighlight", root, typeof(RectTransform)).gameObject.AddComponent<TutorialHudHighlight>();
+            var highlight = Rect("TutorialHudHighlight", root).gameObject.AddComponent<TutorialHudHighlight>();
 
             var director = root.gameObject.AddComponent<LabTutorialDirector>();
             PlayableDirector timeline = root.GetComponent<PlayableDirector>();
@@ -42,7 +35,7 @@ namespace GameHost
             Set(director, "_recap", recap);
             Set(director, "_hudHighlight", highlight);
             Set(director, "_timeline", timeline);
-            Set(director, "_camera", Object.FindFirstObjectByType<StrategyCameraController>());
+            Set(director, "_camera", ctx.StrategyCamera);
             Set(director, "_labRoom", ctx.Rooms["Lab_Gothic"]);
             Set(director, "_warehouseRoom", ctx.Rooms["Warehouse"]);
             Set(director, "_salesRoom", ctx.Rooms["Sales"]);
@@ -60,13 +53,13 @@ namespace GameHost
         /// </summary>
         static AssistantSpeechPanel SpeechPanel(Transform parent)
         {
-            RectTransform panel = Stretch(Rect("AssistantSpeechPanel", parent, typeof(RectTransform), typeof(CanvasGroup)));
+            RectTransform panel = Stretch(Rect("AssistantSpeechPanel", parent, typeof(CanvasGroup)));
             panel.gameObject.SetActive(false);
-            RectTransform blocker = Stretch(Rect("ModalBlocker", panel, typeof(RectTransform), typeof(Image)));
-            RectTransform bubbleRoot = Rect("SpeechRoot", panel, typeof(RectTransform));
+            RectTransform blocker = Stretch(Rect("ModalBlocker", panel, typeof(Image)));
+            RectTransform bubbleRoot = Rect("SpeechRoot", panel);
             bubbleRoot.sizeDelta = new Vector2(760f, 220f);
-            RectTransform bubble = Stretch(Rect("Bubble", bubbleRoot, typeof(RectTransform), typeof(Image)));
-            RectTransform portrait = Rect("Portrait", bubble, typeof(RectTransform), typeof(Image));
+            RectTransform bubble = Stretch(Rect("Bubble", bubbleRoot, typeof(Image)));
+            RectTransform portrait = Rect("Portrait", bubble, typeof(Image));
             portrait.sizeDelta = new Vector2(160f, 160f);
 
             var view = panel.gameObject.AddComponent<AssistantSpeechPanel>();

@@ -12,13 +12,10 @@ namespace GameHost
         public static void RegisterAll()
         {
             Prefabs.RegisterAll();
-            UiPrefabs.RegisterAll();
+            GameScene.RegisterPrefabs();
             GameHud.RegisterPrefabs();
             GameStaff.RegisterPrefabs();
             GameOrders.RegisterPrefabs();
-            GameLabs.RegisterPrefabs();
-            GameStory.RegisterPrefabs();
-            GameTutorial.RegisterPrefabs();
             EngineLoop.RegisterScene(MainMenu, MainMenuScene.Build);
             EngineLoop.RegisterScene(LabTutorial, GameScene.BuildTutorial);
             EngineLoop.RegisterScene(Game, GameScene.Build);

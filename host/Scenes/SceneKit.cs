@@ -1,5 +1,6 @@
 // Small helpers the scene builders use to lay out the objects a scene file would hold.
 using System;
+using System.Linq;
 using System.Reflection;
 using TMPro;
 using UnityEngine.InputSystem;
@@ -22,8 +23,8 @@ namespace GameHost
 
         public static RectTransform Rect(string name, Transform parent, params Type[] components)
         {
-            var go = new GameObject(name, components) { layer = UiLayer };
-            var rt = go.transform as RectTransform ?? go.AddComponent<RectTransform>();
+            var go = new GameObject(name, components.Prepend(typeof(RectTransform)).ToArray()) { layer = UiLayer };
+            var rt = (RectTransform)go.transform;
             rt.SetParent(parent, false);
             return rt;
         }
@@ -39,7 +40,7 @@ namespace GameHost
 
         public static Canvas Canvas(string name, int sortingOrder = 0)
         {
-            RectTransform rt = Rect(name, null, typeof(RectTransform));
+            RectTransform rt = Rect(name, null);
             rt.sizeDelta = new Vector2(1920f, 1080f);
             var canvas = rt.gameObject.AddComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
@@ -51,7 +52,7 @@ namespace GameHost
 
         public static Text Label(string name, Transform parent, string text, int size = 24)
         {
-            RectTransform rt = Stretch(Rect(name, parent, typeof(RectTransform)));
+            RectTransform rt = Stretch(Rect(name, parent));
             var label = rt.gameObject.AddComponent<Text>();
             label.text = text;
             label.fontSize = size;
@@ -60,7 +61,7 @@ namespace GameHost
 
         public static Button Button(string name, Transform parent, string label)
         {
-            RectTransform rt = Rect(name, parent, typeof(RectTransform));
+            RectTransform rt = Rect(name, parent);
             rt.sizeDelta = new Vector2(320f, 64f);
             var image = rt.gameObject.AddComponent<Image>();
             var button = rt.gameObject.AddComponent<Button>();
@@ -81,7 +82,7 @@ namespace GameHost
 
         public static TMP_Text Tmp(string name, Transform parent, string text = "", int size = 24)
         {
-            RectTransform rt = Stretch(Rect(name, parent, typeof(RectTransform)));
+            RectTransform rt = Stretch(Rect(name, parent));
             var label = rt.gameObject.AddComponent<TextMeshProUGUI>();
             label.text = text;
             label.fontSize = size;

@@ -49,9 +49,6 @@ namespace Landenia
         [SerializeField, Tooltip("Вкладки в порядке: Все, Оборудование, Декор, Понты. Пусто — берутся дочерние ShopTabView.")]
         private ShopTabView[] _tabViews;
 
-        [SerializeField, Tooltip("Иконки вкладок в том же порядке. Пустая иконка не меняет префаб.")]
-        private Sprite[] _tabIcons;
-
         private Economy _economy;
         private PlaceableShopAccess _shopAccess;
         private ShopTab _currentTab = ShopTab.All;
@@ -78,16 +75,19 @@ namespace Landenia
                 _tabViews = GetComponentsInChildren<ShopTabView>(true);
             }
 
-            BindTabs();
-            FillCatalog();
-            ApplyTab();
-            RefreshAvailability();
+            // Tabs beyond the four known ones get no click handler. The tabs are children of the
+            // shop, so their listeners go with it.
+            for (int i = 0; i < _tabViews.Length && i <= (int)ShopTab.Prestige; i++)
+            {
+                ShopTab tab = (ShopTab)i;
+                _tabViews[i].Button.onClick.AddListener(() => SetTab(tab));
+            }
+
+            RefreshShop();
         }
 
         private void OnDestroy()
         {
-            UnbindTabs();
-
             if (_economy != null)
             {
                 _economy.MoneyChanged -= OnMoneyChanged;
@@ -98,27 +98,15 @@ namespace Landenia
 
         public void Initialize(Economy economy, PlaceableShopAccess shopAccess)
         {
-            // Initialize may be called again: the old economy is unsubscribed first so money
-            // changes are never handled twice.
-            if (_economy != null)
-            {
-                _economy.MoneyChanged -= OnMoneyChanged;
-            }
-
             _economy = economy;
             _shopAccess = shopAccess;
-
-            if (_economy != null)
-            {
-                _economy.MoneyChanged += OnMoneyChanged;
-            }
-
+            _economy.MoneyChanged += OnMoneyChanged;
             RefreshShop();
         }
 
         /// <summary>
         /// Records newly met unlocks, adds cards for any item still without one and refreshes every
-        /// card's availability.
+        /// card's availability. Before Initialize no card is available.
         /// </summary>
         public void RefreshShop()
         {
@@ -142,11 +130,6 @@ namespace Landenia
             _reopenAfterPurchase = false;
 
             BuildCatalogPanel panel = GetComponent<BuildCatalogPanel>();
-            if (panel == null)
-            {
-                panel = BuildCatalogPanel.Instance;
-            }
-
             if (panel != null)
             {
                 panel.Show();
@@ -164,7 +147,6 @@ namespace Landenia
             if (_isShown)
             {
                 RefreshAvailability();
-                RefreshTabVisuals();
             }
         }
 
@@ -178,11 +160,6 @@ namespace Landenia
 
         private void FillCatalog()
         {
-            if (_itemViewPrefab == null || _itemsContainer == null || _availableItems == null)
-            {
-                return;
-            }
-
             foreach (PlaceableData item in _availableItems)
             {
                 // An item listed twice gets only one card, and null entries get none.
@@ -203,11 +180,6 @@ namespace Landenia
         {
             foreach (KeyValuePair<PlaceableData, BuildItemView> pair in _createdViews)
             {
-                if (pair.Value == null)
-                {
-                    continue;
-                }
-
                 GetAvailability(pair.Key, out bool available, out string reason);
                 pair.Value.RefreshAvailability(available, reason);
             }
@@ -240,7 +212,7 @@ namespace Landenia
         private void OnItemSelected(PlaceableData item)
         {
             GetAvailability(item, out bool available, out _);
-            if (!available || _placementController == null)
+            if (!available)
             {
                 return;
             }
@@ -270,19 +242,13 @@ namespace Landenia
         {
             foreach (KeyValuePair<PlaceableData, BuildItemView> pair in _createdViews)
             {
-                if (pair.Value == null)
-                {
-                    continue;
-                }
-
-                bool visible = IsInTab(pair.Key, _currentTab);
-                if (pair.Value.gameObject.activeSelf != visible)
-                {
-                    pair.Value.gameObject.SetActive(visible);
-                }
+                pair.Value.gameObject.SetActive(IsInTab(pair.Key, _currentTab));
             }
 
-            RefreshTabVisuals();
+            for (int i = 0; i < _tabViews.Length; i++)
+            {
+                _tabViews[i].SetSelected(i == (int)_currentTab);
+            }
         }
 
         /// <summary>
@@ -292,11 +258,6 @@ namespace Landenia
         /// </summary>
         private static bool IsInTab(PlaceableData item, ShopTab tab)
         {
-            if (item == null)
-            {
-                return false;
-            }
-
             if (tab == ShopTab.All)
             {
                 return true;
@@ -317,78 +278,5 @@ namespace Landenia
 
             return false;
         }
-
-        private void RefreshTabVisuals()
-        {
-            if (_tabViews == null)
-            {
-                return;
-            }
-
-            for (int i = 0; i < _tabViews.Length; i++)
-            {
-                if (_tabViews[i] == null)
-                {
-                    continue;
-                }
-
-                if (_tabIcons != null && i < _tabIcons.Length && _tabIcons[i] != null)
-                {
-                    _tabViews[i].SetIcon(_tabIcons[i]);
-                }
-
-                _tabViews[i].SetSelected(i == (int)_currentTab);
-            }
-        }
-
-        private void BindTabs()
-        {
-            UnbindTabs();
-
-            if (_tabViews == null)
-            {
-                return;
-            }
-
-            // Tabs beyond the four known ones get no click handler.
-            if (_tabViews.Length > 0) AddTabListener(_tabViews[0], OnAllTabClicked);
-            if (_tabViews.Length > 1) AddTabListener(_tabViews[1], OnEquipmentTabClicked);
-            if (_tabViews.Length > 2) AddTabListener(_tabViews[2], OnDecorTabClicked);
-            if (_tabViews.Length > 3) AddTabListener(_tabViews[3], OnPrestigeTabClicked);
-        }
-
-        private void UnbindTabs()
-        {
-            if (_tabViews == null)
-            {
-                return;
-            }
-
-            if (_tabViews.Length > 0) RemoveTabListener(_tabViews[0], OnAllTabClicked);
-            if (_tabViews.Length > 1) RemoveTabListener(_tabViews[1], OnEquipmentTabClicked);
-            if (_tabViews.Length > 2) RemoveTabListener(_tabViews[2], OnDecorTabClicked);
-            if (_tabViews.Length > 3) RemoveTabListener(_tabViews[3], OnPrestigeTabClicked);
-        }
-
-        private static void AddTabListener(ShopTabView tabView, UnityEngine.Events.UnityAction onClick)
-        {
-            if (tabView != null && tabView.Button != null)
-            {
-                tabView.Button.onClick.AddListener(onClick);
-            }
-        }
-
-        private static void RemoveTabListener(ShopTabView tabView, UnityEngine.Events.UnityAction onClick)
-        {
-            if (tabView != null && tabView.Button != null)
-            {
-                tabView.Button.onClick.RemoveListener(onClick);
-            }
-        }
-
-        private void OnAllTabClicked() => SetTab(ShopTab.All);
-        private void OnEquipmentTabClicked() => SetTab(ShopTab.Equipment);
-        private void OnDecorTabClicked() => SetTab(ShopTab.Decor);
-        private void OnPrestigeTabClicked() => SetTab(ShopTab.Prestige);
     }
 }

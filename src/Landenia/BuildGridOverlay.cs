@@ -13,58 +13,39 @@ namespace Landenia
         private PlacementController _placementController;
         private RoomGrid[] _roomGrids;
 
-        /// <summary>
-        /// May be called again with another controller; the old one is unsubscribed first.
-        /// </summary>
         public void Initialize(PlacementController placementController)
         {
-            Unsubscribe();
             _placementController = placementController;
-
-            if (_placementController != null)
-            {
-                _placementController.PlacementActiveChanged += OnPlacementActiveChanged;
-                _placementController.PlacementTargetChanged += OnPlacementTargetChanged;
-            }
-
+            _placementController.PlacementActiveChanged += OnPlacementActiveChanged;
+            _placementController.PlacementTargetChanged += Refresh;
+            // Grids are looked up once; inactive rooms are included.
+            _roomGrids = FindObjectsByType<RoomGrid>(FindObjectsInactive.Include, FindObjectsSortMode.None);
             Refresh();
         }
 
         private void OnDestroy()
         {
-            Unsubscribe();
-        }
-
-        private void Unsubscribe()
-        {
             if (_placementController == null)
                 return;
 
             _placementController.PlacementActiveChanged -= OnPlacementActiveChanged;
-            _placementController.PlacementTargetChanged -= OnPlacementTargetChanged;
+            _placementController.PlacementTargetChanged -= Refresh;
         }
 
         private void OnPlacementActiveChanged(bool isActive) => Refresh();
 
-        private void OnPlacementTargetChanged() => Refresh();
-
+        /// <summary>
+        /// CurrentPlaceable and CurrentMovedItem are null while no placement runs, so every grid
+        /// hides then.
+        /// </summary>
         private void Refresh()
         {
-            bool isActive = _placementController != null && _placementController.IsPlacementActive;
-
-            // Grids are looked up once, when first needed; inactive rooms are included.
-            if (_roomGrids == null)
-                _roomGrids = FindObjectsByType<RoomGrid>(FindObjectsInactive.Include, FindObjectsSortMode.None);
-
-            PlaceableData placeable = isActive ? _placementController.CurrentPlaceable : null;
-            PlacedItem movedItem = isActive ? _placementController.CurrentMovedItem : null;
+            PlaceableData placeable = _placementController.CurrentPlaceable;
+            PlacedItem movedItem = _placementController.CurrentMovedItem;
 
             foreach (RoomGrid roomGrid in _roomGrids)
             {
-                if (roomGrid == null)
-                    continue;
-
-                roomGrid.SetGridVisualShown(isActive && roomGrid.CanAcceptItem(placeable, movedItem));
+                roomGrid.SetGridVisualShown(placeable != null && roomGrid.CanAcceptItem(placeable, movedItem));
             }
         }
     }

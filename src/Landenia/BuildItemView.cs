@@ -24,31 +24,21 @@ namespace Landenia
         [SerializeField, Tooltip("Замок поверх карточки, пока предмет нельзя купить. Можно оставить пустым.")]
         private GameObject _lockedOverlay;
 
-        [SerializeField, Tooltip("Подсказка с причиной блокировки. Если пусто, добавляется при первой причине.")]
+        [SerializeField, Tooltip("Подсказка с причиной блокировки.")]
         private UiTooltipTrigger _tooltip;
 
         private PlaceableData _placeable;
         private Action<PlaceableData> _onSelected;
-        private bool _isAvailable = true;
 
         public PlaceableData Placeable => _placeable;
-        public bool IsAvailable => _isAvailable;
 
+        /// <summary>
+        /// The shop checks availability again on selection, so a click on a locked card does
+        /// nothing.
+        /// </summary>
         private void Awake()
         {
-            if (_selectButton != null)
-            {
-                _selectButton.onClick.RemoveListener(OnSelectClicked);
-                _selectButton.onClick.AddListener(OnSelectClicked);
-            }
-        }
-
-        private void OnDestroy()
-        {
-            if (_selectButton != null)
-            {
-                _selectButton.onClick.RemoveListener(OnSelectClicked);
-            }
+            _selectButton.onClick.AddListener(() => _onSelected?.Invoke(_placeable));
         }
 
         /// <summary>
@@ -58,69 +48,28 @@ namespace Landenia
         {
             _placeable = placeable;
             _onSelected = onSelected;
-
-            if (_nameText != null)
-            {
-                _nameText.text = _placeable != null ? _placeable.DisplayName : string.Empty;
-            }
-
-            if (_priceText != null)
-            {
-                // F0 shows the price rounded to a whole number.
-                _priceText.text = _placeable != null ? _placeable.Price.ToString("F0") : "0";
-            }
-
-            if (_iconImage != null)
-            {
-                _iconImage.sprite = _placeable != null ? _placeable.ShopIcon : null;
-                // The image is turned off when there is no sprite, so no empty white box is drawn.
-                _iconImage.enabled = _iconImage.sprite != null;
-            }
+            _nameText.text = placeable.DisplayName;
+            // F0 shows the price rounded to a whole number.
+            _priceText.text = placeable.Price.ToString("F0");
+            _iconImage.sprite = placeable.ShopIcon;
+            // The image is turned off when there is no sprite, so no empty white box is drawn.
+            _iconImage.enabled = _iconImage.sprite != null;
         }
 
         /// <summary>
-        /// Доступность карточки: кнопка, замок и текст подсказки. Пустая причина убирает подсказку.
+        /// Доступность карточки: кнопка, замок и текст подсказки. Доступная карточка подсказки не
+        /// показывает.
         /// </summary>
         public void RefreshAvailability(bool available, string reason)
         {
-            _isAvailable = available;
-
-            if (_selectButton != null)
-            {
-                _selectButton.interactable = available;
-            }
+            _selectButton.interactable = available;
 
             if (_lockedOverlay != null)
             {
                 _lockedOverlay.SetActive(!available);
             }
 
-            string tooltipText = available ? string.Empty : reason;
-
-            if (_tooltip == null && !string.IsNullOrWhiteSpace(tooltipText))
-            {
-                _tooltip = GetComponent<UiTooltipTrigger>();
-                if (_tooltip == null)
-                {
-                    _tooltip = gameObject.AddComponent<UiTooltipTrigger>();
-                }
-            }
-
-            if (_tooltip != null)
-            {
-                _tooltip.Text = tooltipText;
-            }
-        }
-
-        private void OnSelectClicked()
-        {
-            // Repeats the availability check in case the click lands while the card is locked.
-            if (_placeable == null || !_isAvailable)
-            {
-                return;
-            }
-
-            _onSelected?.Invoke(_placeable);
+            _tooltip.Text = available ? string.Empty : reason;
         }
     }
 }

@@ -9,8 +9,8 @@ namespace Landenia
         public ClientData Data { get; }
 
         /// <summary>
-        /// Game seconds left before the next offer; zero means an offer may be posted now, so a
-        /// new client offers on the first tick.
+        /// Game seconds left before the next offer; zero or less means an offer may be posted now,
+        /// so a new client offers on the first tick.
         /// </summary>
         private double _cooldownRemaining;
 
@@ -23,12 +23,7 @@ namespace Landenia
 
         public void Tick(double dt)
         {
-            if (dt <= 0d || _cooldownRemaining <= 0d)
-            {
-                return;
-            }
-
-            _cooldownRemaining = System.Math.Max(0d, _cooldownRemaining - dt);
+            _cooldownRemaining -= dt;
         }
 
         /// <summary>
@@ -36,7 +31,7 @@ namespace Landenia
         /// </summary>
         public void StartCooldown()
         {
-            _cooldownRemaining = Data != null ? System.Math.Max(0d, Data.OfferCooldownSeconds) : 0d;
+            _cooldownRemaining = Data.OfferCooldownSeconds;
         }
     }
 }

@@ -24,52 +24,33 @@ namespace Landenia
         {
             Client = client;
             Monster = monster;
-            Reward = System.Math.Max(0d, reward);
-            Penalty = System.Math.Max(0d, penalty);
+            Reward = reward;
+            Penalty = penalty;
             State = ContractState.Offered;
-            RemainingTime = System.Math.Max(0d, offerLifetime);
+            RemainingTime = offerLifetime;
         }
 
         /// <summary>
-        /// Counts the timer down; only open states (Offered, Active) tick.
+        /// ContractSystem ticks only open contracts (Offered, Active).
         /// </summary>
         public void Tick(double dt)
         {
-            if (dt <= 0d || (State != ContractState.Offered && State != ContractState.Active))
-            {
-                return;
-            }
-
             RemainingTime = System.Math.Max(0d, RemainingTime - dt);
         }
 
-        public bool TryActivate(double duration)
+        /// <summary>
+        /// Turns the offer into an active contract whose timer restarts with the duration.
+        /// </summary>
+        public void Activate(double duration)
         {
-            if (State != ContractState.Offered)
-            {
-                return false;
-            }
-
             State = ContractState.Active;
-            RemainingTime = System.Math.Max(0d, duration);
-            return true;
+            RemainingTime = duration;
         }
 
-        public void MarkDelivered()
-        {
-            State = ContractState.Delivered;
-        }
+        public void MarkDelivered() => State = ContractState.Delivered;
 
-        public void MarkFailed()
-        {
-            State = ContractState.Failed;
-            RemainingTime = 0d;
-        }
+        public void MarkFailed() => State = ContractState.Failed;
 
-        public void MarkExpired()
-        {
-            State = ContractState.Expired;
-            RemainingTime = 0d;
-        }
+        public void MarkExpired() => State = ContractState.Expired;
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Landenia
 {
@@ -24,12 +25,12 @@ namespace Landenia
         /// Reward is the monster's sale price times this, so a contract pays more than a plain
         /// sale.
         /// </summary>
-        public const double DefaultRewardMultiplier = 1.5d;
+        private const double RewardMultiplier = 1.5d;
 
         /// <summary>
         /// Penalty is this share of the reward.
         /// </summary>
-        public const double DefaultPenaltyShare = 0.5d;
+        private const double PenaltyShare = 0.5d;
 
         private readonly List<Client> _clients = new List<Client>();
         private readonly List<Contract> _offers = new List<Contract>();
@@ -37,9 +38,6 @@ namespace Landenia
         private readonly Economy _economy;
         private readonly Storage _storage;
         private readonly double _offerLifetimeSeconds;
-        private readonly double _contractDurationSeconds;
-        private readonly double _rewardMultiplier;
-        private readonly double _penaltyShare;
 
         /// <summary>
         /// Live lists, not copies; their contents change on Tick, TryAccept and TryDeliver. The
@@ -49,34 +47,22 @@ namespace Landenia
 
         public IReadOnlyList<Contract> ActiveContracts => _activeContracts;
 
+        /// <summary>
+        /// Empty inspector slots in <paramref name="clients"/> are skipped; a null list means no
+        /// clients.
+        /// </summary>
         public ContractSystem(
             IEnumerable<ClientData> clients,
             Economy economy,
             Storage storage,
-            double offerLifetimeSeconds = DefaultOfferLifetimeSeconds,
-            double contractDurationSeconds = DefaultContractDurationSeconds,
-            double rewardMultiplier = DefaultRewardMultiplier,
-            double penaltyShare = DefaultPenaltyShare)
+            double offerLifetimeSeconds = DefaultOfferLifetimeSeconds)
         {
             _economy = economy;
             _storage = storage;
             _offerLifetimeSeconds = Math.Max(0d, offerLifetimeSeconds);
-            _contractDurationSeconds = Math.Max(0d, contractDurationSeconds);
-            _rewardMultiplier = Math.Max(0d, rewardMultiplier);
-            _penaltyShare = Math.Max(0d, penaltyShare);
-
-            if (clients == null)
+            if (clients != null)
             {
-                return;
-            }
-
-            // Empty inspector slots are skipped.
-            foreach (ClientData data in clients)
-            {
-                if (data != null)
-                {
-                    _clients.Add(new Client(data));
-                }
+                _clients.AddRange(clients.Where(data => data != null).Select(data => new Client(data)));
             }
         }
 
@@ -111,9 +97,8 @@ namespace Landenia
                 }
             }
 
-            for (int i = 0; i < _clients.Count; i++)
+            foreach (Client client in _clients)
             {
-                Client client = _clients[i];
                 client.Tick(dt);
                 TryPostOffer(client);
             }
@@ -124,12 +109,12 @@ namespace Landenia
         /// </summary>
         public bool TryAccept(Contract contract)
         {
-            if (contract == null || !_offers.Contains(contract) || !contract.TryActivate(_contractDurationSeconds))
+            if (contract == null || !_offers.Remove(contract))
             {
                 return false;
             }
 
-            _offers.Remove(contract);
+            contract.Activate(DefaultContractDurationSeconds);
             _activeContracts.Add(contract);
             return true;
         }
@@ -140,19 +125,14 @@ namespace Landenia
         /// </summary>
         public bool TryDeliver(Contract contract)
         {
-            if (contract == null || contract.State != ContractState.Active || !_activeContracts.Contains(contract))
-            {
-                return false;
-            }
-
-            if (_storage == null || !_storage.TryRemove(contract.Monster))
+            if (contract == null || !_activeContracts.Contains(contract) || !_storage.TryRemove(contract.Monster))
             {
                 return false;
             }
 
             contract.MarkDelivered();
             _activeContracts.Remove(contract);
-            _economy?.Receive(contract.Reward);
+            _economy.Receive(contract.Reward);
             return true;
         }
 
@@ -163,82 +143,32 @@ namespace Landenia
         private void Fail(Contract contract)
         {
             contract.MarkFailed();
-            if (_economy == null)
-            {
-                return;
-            }
-
-            double charge = Math.Min(contract.Penalty, _economy.Money);
-            if (charge > 0d)
-            {
-                _economy.Pay(charge);
-            }
+            _economy.Pay(Math.Min(contract.Penalty, _economy.Money));
         }
 
         /// <summary>
         /// A client posts at most one offer per cooldown, and only while it has fewer open offers
-        /// than MaxActiveOffers; the monster is picked at random from PossibleMonsters.
+        /// than MaxActiveOffers; the monster is picked at random from PossibleMonsters (null when
+        /// nothing was assigned; null entries are never picked).
         /// </summary>
-        private bool TryPostOffer(Client client)
+        private void TryPostOffer(Client client)
         {
             ClientData data = client.Data;
-            if (!client.IsReadyToOffer || data == null || CountOffers(client) >= data.MaxActiveOffers)
+            if (!client.IsReadyToOffer || _offers.Count(offer => offer.Client == client) >= data.MaxActiveOffers)
             {
-                return false;
+                return;
             }
 
-            MonsterData monster = PickMonster(data.PossibleMonsters);
-            if (monster == null)
+            List<MonsterData> candidates = data.PossibleMonsters?.Where(monster => monster != null).ToList();
+            if (candidates == null || candidates.Count == 0)
             {
-                return false;
+                return;
             }
 
-            double reward = monster.SalePrice * _rewardMultiplier;
-            double penalty = reward * _penaltyShare;
-            _offers.Add(new Contract(client, monster, reward, penalty, _offerLifetimeSeconds));
+            MonsterData picked = candidates[UnityEngine.Random.Range(0, candidates.Count)];
+            double reward = picked.SalePrice * RewardMultiplier;
+            _offers.Add(new Contract(client, picked, reward, reward * PenaltyShare, _offerLifetimeSeconds));
             client.StartCooldown();
-            return true;
-        }
-
-        private int CountOffers(Client client)
-        {
-            int count = 0;
-            for (int i = 0; i < _offers.Count; i++)
-            {
-                if (_offers[i].Client == client)
-                {
-                    count++;
-                }
-            }
-
-            return count;
-        }
-
-        /// <summary>
-        /// PossibleMonsters is null when nothing was assigned; null entries are never picked.
-        /// </summary>
-        private static MonsterData PickMonster(IReadOnlyList<MonsterData> monsters)
-        {
-            if (monsters == null || monsters.Count == 0)
-            {
-                return null;
-            }
-
-            List<MonsterData> candidates = new List<MonsterData>(monsters.Count);
-            for (int i = 0; i < monsters.Count; i++)
-            {
-                if (monsters[i] != null)
-                {
-                    candidates.Add(monsters[i]);
-                }
-            }
-
-            if (candidates.Count == 0)
-            {
-                return null;
-            }
-
-            return candidates[UnityEngine.Random.Range(0, candidates.Count)];
         }
     }
 }

@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Linq;
 
 namespace Landenia
 {
@@ -172,42 +172,8 @@ namespace Landenia
         /// <summary>
         /// Matches ProductionSystem: a null, empty or all-null catalog counts as none.
         /// </summary>
-        private bool HasCatalog()
-        {
-            IReadOnlyList<MonsterData> catalog = Data?.PossibleMonsters;
-            if (catalog == null)
-            {
-                return false;
-            }
+        private bool HasCatalog() => Data?.PossibleMonsters?.Any(monster => monster != null) == true;
 
-            for (int i = 0; i < catalog.Count; i++)
-            {
-                if (catalog[i] != null)
-                {
-                    return true;
-                }
-            }
-
-            return false;
-        }
-
-        private bool CatalogContains(MonsterData monster)
-        {
-            IReadOnlyList<MonsterData> catalog = Data?.PossibleMonsters;
-            if (catalog == null)
-            {
-                return false;
-            }
-
-            for (int i = 0; i < catalog.Count; i++)
-            {
-                if (catalog[i] == monster)
-                {
-                    return true;
-                }
-            }
-
-            return false;
-        }
+        private bool CatalogContains(MonsterData monster) => Data?.PossibleMonsters?.Contains(monster) == true;
     }
 }

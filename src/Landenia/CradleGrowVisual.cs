@@ -95,11 +95,6 @@ namespace Landenia
 
             Transform anchor = _monsterAnchor != null ? _monsterAnchor : transform;
             _shownInstance = Instantiate(monster.WorldPrefab, anchor, false);
-            if (_shownInstance == null)
-            {
-                return;
-            }
-
             _shownInstance.transform.SetLocalPositionAndRotation(Vector3.zero, Quaternion.identity);
             _prefabScale = _shownInstance.transform.localScale;
             ApplyOverrideMaterial();
@@ -114,11 +109,6 @@ namespace Landenia
 
             foreach (Renderer renderer in _shownInstance.GetComponentsInChildren<Renderer>(true))
             {
-                if (renderer == null)
-                {
-                    continue;
-                }
-
                 Material[] materials = renderer.sharedMaterials;
                 for (int i = 0; i < materials.Length; i++)
                 {

@@ -23,16 +23,6 @@ namespace Landenia
 
         public bool CanInteract => true;
 
-        private void Awake()
-        {
-            _placedItem = GetComponent<PlacedItem>();
-        }
-
-        private void OnValidate()
-        {
-            _outliner = GetComponent<OutlineHighlighter>();
-        }
-
         /// <summary>
         /// Creates the cradle once; later calls keep the existing instance and its state.
         /// </summary>
@@ -50,18 +40,14 @@ namespace Landenia
         /// </summary>
         public bool CanRunProduction()
         {
-            // Initialize may run before Awake when another component asks for the cradle first.
+            // Fetched on first use: the cradle may be registered before this component's Awake
+            // (an item under an inactive room is never awoken).
             if (_placedItem == null)
             {
                 _placedItem = GetComponent<PlacedItem>();
             }
 
-            if (_placedItem == null || _placedItem.RoomGrid == null)
-            {
-                return false;
-            }
-
-            return _placedItem.RoomGrid.CanRunProcesses();
+            return _placedItem.RoomGrid != null && _placedItem.RoomGrid.CanRunProcesses();
         }
 
         public void OnHoverEnter()

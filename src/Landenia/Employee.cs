@@ -8,8 +8,6 @@ namespace Landenia
     /// </summary>
     public class Employee
     {
-        private readonly EmployeeRoleData _roleData;
-
         public Employee(EmployeeRoleData roleData)
             : this(roleData, Guid.NewGuid().ToString("N"))
         {
@@ -20,12 +18,11 @@ namespace Landenia
         /// </summary>
         public Employee(EmployeeRoleData roleData, string instanceId)
         {
-            _roleData = roleData;
-            // A blank id gets a fresh one, so every employee has a usable id.
-            InstanceId = string.IsNullOrWhiteSpace(instanceId) ? Guid.NewGuid().ToString("N") : instanceId;
+            RoleData = roleData;
+            InstanceId = instanceId;
         }
 
-        public EmployeeRoleData RoleData => _roleData;
+        public EmployeeRoleData RoleData { get; }
         public string InstanceId { get; }
         /// <summary>
         /// True for an employee brought back from a save, whose prestige the saved total already holds.

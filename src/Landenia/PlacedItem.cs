@@ -95,7 +95,7 @@ namespace Landenia
         /// </summary>
         private void OnDestroy()
         {
-            if (_roomGrid != null && _roomGrid.CanReleaseCells(this))
+            if (_roomGrid != null)
                 _roomGrid.TryReleaseCells(this);
         }
     }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace Landenia
@@ -31,13 +32,6 @@ namespace Landenia
         [SerializeField]
         private GameObject _gridVisual;
 
-        /// <summary>
-        /// Hidden from the inspector; when empty, the id of the room's RoomView is used instead.
-        /// </summary>
-        [SerializeField]
-        [HideInInspector]
-        private string _saveInstanceId;
-
         private readonly Dictionary<Vector2Int, PlacedItem> _occupiedCells = new();
         private readonly List<PlacedItem> _placedItems = new();
         private bool _sceneItemsRegistered;
@@ -46,38 +40,17 @@ namespace Landenia
         /// Null when the grid has no RoomView; such a grid still holds items but never counts as a
         /// room.
         /// </summary>
-        public Room Room
-        {
-            get
-            {
-                RoomView roomView = ResolveRoomView();
-                return roomView != null ? roomView.Room : null;
-            }
-        }
+        public Room Room => RoomView != null ? RoomView.Room : null;
 
-        public RoomData RoomData
-        {
-            get
-            {
-                RoomView roomView = ResolveRoomView();
-                return roomView != null ? roomView.RoomData : null;
-            }
-        }
+        public RoomData RoomData => Room?.RoomData;
 
         public int RoomWidth => _roomWidth;
         public int RoomDepth => _roomDepth;
 
-        public string SaveInstanceId
-        {
-            get
-            {
-                if (!string.IsNullOrWhiteSpace(_saveInstanceId))
-                    return _saveInstanceId;
-
-                RoomView roomView = ResolveRoomView();
-                return roomView != null ? roomView.SaveInstanceId : string.Empty;
-            }
-        }
+        /// <summary>
+        /// The save id of the room's RoomView; empty for a grid without one.
+        /// </summary>
+        public string SaveInstanceId => RoomView != null ? RoomView.SaveInstanceId : string.Empty;
 
         public IReadOnlyList<PlacedItem> PlacedItems
         {
@@ -86,21 +59,6 @@ namespace Landenia
                 EnsureSceneItemsRegistered();
                 return _placedItems;
             }
-        }
-
-        private void OnValidate()
-        {
-            if (_grid is null)
-                _grid = GetComponent<Grid>();
-
-            if (_roomView is null)
-                _roomView = GetComponentInChildren<RoomView>(true);
-
-            if (_roomWidth < 1)
-                _roomWidth = 1;
-
-            if (_roomDepth < 1)
-                _roomDepth = 1;
         }
 
         private void Awake()
@@ -113,24 +71,14 @@ namespace Landenia
         /// </summary>
         public bool TryGetCell(Vector3 worldPosition, out Vector2Int cell)
         {
-            cell = default;
-
-            Grid grid = ResolveGrid();
-            if (grid == null)
-                return false;
-
-            Vector3Int gridCell = grid.WorldToCell(worldPosition);
+            Vector3Int gridCell = Grid.WorldToCell(worldPosition);
             cell = new Vector2Int(gridCell.x, gridCell.y);
             return IsInsideRoom(cell);
         }
 
         public Vector3 GetCellCenterWorld(Vector2Int cell)
         {
-            Grid grid = ResolveGrid();
-            if (grid == null)
-                return transform.position;
-
-            return grid.GetCellCenterWorld(new Vector3Int(cell.x, cell.y, 0));
+            return Grid.GetCellCenterWorld(new Vector3Int(cell.x, cell.y, 0));
         }
 
         /// <summary>
@@ -184,13 +132,10 @@ namespace Landenia
             if (footprintSize.x <= 0 || footprintSize.y <= 0)
                 return false;
 
-            for (int x = 0; x < footprintSize.x; x++)
+            foreach (Vector2Int cell in FootprintCells(startCell, footprintSize))
             {
-                for (int y = 0; y < footprintSize.y; y++)
-                {
-                    if (!IsCellAvailableFor(startCell + new Vector2Int(x, y), placedItem))
-                        return false;
-                }
+                if (!IsCellAvailableFor(cell, placedItem))
+                    return false;
             }
 
             return true;
@@ -213,13 +158,8 @@ namespace Landenia
             if (!CanOccupyCells(startCell, footprintSize, placedItem))
                 return false;
 
-            for (int x = 0; x < footprintSize.x; x++)
-            {
-                for (int y = 0; y < footprintSize.y; y++)
-                {
-                    _occupiedCells[startCell + new Vector2Int(x, y)] = placedItem;
-                }
-            }
+            foreach (Vector2Int cell in FootprintCells(startCell, footprintSize))
+                _occupiedCells[cell] = placedItem;
 
             _placedItems.Add(placedItem);
             return true;
@@ -239,17 +179,9 @@ namespace Landenia
             if (!CanReleaseCells(placedItem))
                 return false;
 
-            List<Vector2Int> cells = new List<Vector2Int>();
-            foreach (KeyValuePair<Vector2Int, PlacedItem> pair in _occupiedCells)
-            {
-                if (ReferenceEquals(pair.Value, placedItem))
-                    cells.Add(pair.Key);
-            }
-
-            foreach (Vector2Int cell in cells)
-            {
+            foreach (Vector2Int cell in _occupiedCells.Where(pair => ReferenceEquals(pair.Value, placedItem))
+                         .Select(pair => pair.Key).ToList())
                 _occupiedCells.Remove(cell);
-            }
 
             _placedItems.Remove(placedItem);
             return true;
@@ -266,9 +198,6 @@ namespace Landenia
 
             foreach (PlacedItem placedItem in PlacedItems)
             {
-                if (placedItem == null || placedItem.Data == null)
-                    continue;
-
                 if (placedItem.Data.TryGetEffect(out WorkplaceEffectData workplaceEffect))
                     count += workplaceEffect.WorkplaceCount;
             }
@@ -283,10 +212,7 @@ namespace Landenia
         public bool CanRunProcesses()
         {
             Room room = Room;
-            if (room == null || !room.HasRequiredEmployees())
-                return false;
-
-            return HasRequiredItems(room.RoomData);
+            return room != null && room.HasRequiredEmployees() && HasRequiredItems(room.RoomData);
         }
 
         /// <summary>
@@ -348,11 +274,8 @@ namespace Landenia
 
             foreach (PlacedItem placedItem in PlacedItems)
             {
-                if (placedItem == null || placedItem == excludedItem)
-                    continue;
-
                 // Items are matched by reference to the same data asset.
-                if (placedItem.Data == placeableData)
+                if (placedItem != excludedItem && placedItem.Data == placeableData)
                     count++;
             }
 
@@ -364,21 +287,22 @@ namespace Landenia
             return cell.x >= 0 && cell.y >= 0 && cell.x < _roomWidth && cell.y < _roomDepth;
         }
 
-        private Grid ResolveGrid()
+        private static IEnumerable<Vector2Int> FootprintCells(Vector2Int startCell, Vector2Int footprintSize)
         {
-            if (_grid == null)
-                _grid = GetComponent<Grid>();
-
-            return _grid;
+            for (int x = 0; x < footprintSize.x; x++)
+            {
+                for (int y = 0; y < footprintSize.y; y++)
+                    yield return startCell + new Vector2Int(x, y);
+            }
         }
 
-        private RoomView ResolveRoomView()
-        {
-            if (_roomView is null)
-                _roomView = GetComponentInChildren<RoomView>(true);
+        /// <summary>
+        /// RequireComponent guarantees the Grid; the field is filled on first use when the scene
+        /// left it empty.
+        /// </summary>
+        private Grid Grid => _grid != null ? _grid : _grid = GetComponent<Grid>();
 
-            return _roomView;
-        }
+        private RoomView RoomView => _roomView is null ? _roomView = GetComponentInChildren<RoomView>(true) : _roomView;
 
         /// <summary>
         /// Takes child PlacedItems that were put into the scene by hand, once, on the grid's first
@@ -396,13 +320,7 @@ namespace Landenia
 
             foreach (PlacedItem placedItem in GetComponentsInChildren<PlacedItem>(true))
             {
-                if (placedItem == null || placedItem.Data == null)
-                    continue;
-
-                if (placedItem.RoomGrid != null && placedItem.RoomGrid != this)
-                    continue;
-
-                if (_placedItems.Contains(placedItem))
+                if (placedItem.Data == null || (placedItem.RoomGrid != null && placedItem.RoomGrid != this))
                     continue;
 
                 PlacementRotation rotation = placedItem.Rotation;

@@ -25,24 +25,16 @@ namespace Landenia
             get
             {
                 int capacity = _baseCapacity;
-
                 if (_roomGrids == null)
                     return capacity;
 
                 foreach (RoomGrid roomGrid in _roomGrids)
                 {
-                    if (roomGrid == null)
-                        continue;
-
-                    Room room = roomGrid.Room;
-                    if (room == null || !room.IsOpen)
+                    if (roomGrid.Room == null || !roomGrid.Room.IsOpen)
                         continue;
 
                     foreach (PlacedItem placedItem in roomGrid.PlacedItems)
                     {
-                        if (placedItem == null || placedItem.Data == null)
-                            continue;
-
                         if (placedItem.Data.TryGetEffect(out StorageCapacityEffectData storageEffect))
                             capacity += storageEffect.Capacity;
                     }

@@ -19,17 +19,8 @@ namespace Landenia
         /// </summary>
         public event Action<IInteractable> SelectionChanged;
 
-        private void OnValidate()
-        {
-            if (_cameraController is null)
-                _cameraController = GetComponent<CameraController>();
-        }
-
         private void OnEnable()
         {
-            if (_cameraController == null)
-                _cameraController = GetComponent<CameraController>();
-
             if (_cameraController != null)
                 _cameraController.Clicked += OnClicked;
         }

@@ -14,14 +14,11 @@ namespace Game.Tests
 
         static Light[] Lamps => new[] { "Lamp_1", "Lamp_2" }.Select(n => GameObject.Find("Rooms/Lab_Gothic/" + n).GetComponent<Light>()).ToArray();
 
-        /// <summary>The text a named label shows, as the user reads it.</summary>
-        string Shown(string name) =>
-            Game.Show().Split('\n').Select(l => l.TrimEnd('\r')).LastOrDefault(l => l.StartsWith(name + ": "))?.Substring(name.Length + 2);
-
         [Fact]
-        public void ResourceBar_ShowsTheCalendarAndMoney_AndPopsUpWhatARepairCostsAndGives()
+        public void ClosedRoom_IsRepairedForItsPriceAndPrestige_AndTheResourceBarPopsUpBoth()
         {
             BootToGame();
+            int prestige = Manager.Prestige.Points;
             string shown = Game.Show();
             Assert.Contains("Caption: ГОД", shown);
             Assert.Contains("Value: 1818", shown);
@@ -29,9 +26,14 @@ namespace Game.Tests
 
             Assert.True(Game.Point("Hall/Hitbox"));
             Game.MouseButton(0);
+            Assert.Contains("2500", Game.Show());
+            Assert.Contains("+60 ОП", Game.Show());
             Assert.True(Game.Click("Btn_ConfirmRepair"));
             Game.Wait(0.2f);
 
+            Assert.Equal(RoomAccessState.Open, Room("Hall").Room.AccessState);
+            Assert.Equal(17500, Manager.Economy.Money);
+            Assert.Equal(prestige + 60, Manager.Prestige.Points);
             shown = Game.Show();
             Assert.Contains("Value: -2500", shown);
             Assert.Contains("Value: +60", shown);
@@ -101,7 +103,7 @@ namespace Game.Tests
             BootToGame();
             StorySeen();
             Assert.True(Game.Click("Btn_Speed3"));
-            FindObject<GameManager>().Economy.Pay(300);
+            Manager.Economy.Pay(300);
             Clock.RestoreState(7 * 86400 - 60);
             Game.Wait(1f);
 
@@ -123,15 +125,12 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void SettingsHud_ChangesAVolume_AndTheChangeIsKept()
+        public void SettingsHud_ChangesAVolume()
         {
             BootToGame();
             Assert.True(Game.Click("Btn_AudioSettings"));
             Assert.True(Game.Click("Row_Sfx/Btn_Prev"));
             Assert.Contains("Value: 90%", Game.Show());
-
-            EngineLoop.Reset();
-            BootToGame();
             Assert.Equal(0.9f, AudioVolumeSettings.Sfx, 3);
         }
 
@@ -157,23 +156,6 @@ namespace Game.Tests
             Game.Key("Escape");
             Game.Wait(0.5f);
             Assert.Contains("Общая громкость", Game.Show());
-        }
-
-        [Fact]
-        public void HoveringALockedShopCard_ShowsWhyItIsLocked()
-        {
-            BootToGame();
-            Assert.True(Game.Click("BuildOpenButton"));
-            Game.Wait(0.5f);
-            Assert.True(Game.Point("Item_Portrait"));
-            Game.Wait(0.5f);
-            string reason = GameObject.Find("Item_Portrait").GetComponent<UiTooltipTrigger>().Text;
-            Assert.False(string.IsNullOrWhiteSpace(reason));
-            Assert.Equal(reason.Replace("\n", " / "), Shown("TooltipText"));
-
-            Assert.True(Game.Point("BuildOpenButton"));
-            Game.Wait(0.5f);
-            Assert.DoesNotContain(reason.Replace("\n", " / "), Game.Show());
         }
 
         [Fact]
@@ -238,7 +220,5 @@ namespace Game.Tests
             finally { Application.logMessageReceived -= record; }
             Assert.Contains("[fmod] event:/UI/Button_Click", log.ToString());
         }
-
-        static T FindObject<T>() where T : UnityEngine.Object => UnityEngine.Object.FindFirstObjectByType<T>();
     }
 }

@@ -9,44 +9,7 @@ namespace Game.Tests
 {
     public class LabTests : GameTestBase
     {
-        static GameManager Manager => Object.FindFirstObjectByType<GameManager>();
-        static LabMonsterWarehouse Warehouse => Object.FindFirstObjectByType<LabMonsterWarehouse>();
-        static RoomGrid Room(string name) => GameObject.Find("Rooms/" + name).GetComponent<RoomGrid>();
-        static MonsterData Monster(string name) => Resources.Load<MonsterData>("Data/Monsters/" + name);
-
-        /// <summary>
-        /// Puts an item in an open room and an employee of the role on its seat, as the save loader does.
-        /// </summary>
-        static void Staff(string room, string item, string role)
-        {
-            RoomGrid grid = Room(room);
-            grid.Room.RestoreAccessState(RoomAccessState.Open);
-            var data = Resources.Load<PlaceableData>("Data/Placeables/" + item);
-            int cell = grid.PlacedItems.Count;
-            Assert.True(Manager.PlacementController.TryRestoreItem(data, grid, new Vector2Int(cell, 0), data.FootprintSize,
-                PlacementRotation.Degrees0, item + cell, out PlacedItem placed));
-            if (role == null) return;
-            string seat = placed.GetComponentInChildren<EmployeeSpawnPoint>().RuntimeSaveId;
-            Assert.True(Manager.TryRestoreEmployee(Resources.Load<EmployeeRoleData>("Data/Employees/" + role), grid, seat,
-                role + cell, out _));
-        }
-
-        /// <summary>Points at a lab (or its flask) and clicks it.</summary>
-        void ClickWorld(string name, float wait)
-        {
-            Assert.True(Game.Point(name));
-            Game.MouseButton(0);
-            Game.Wait(wait);
-        }
-
-        /// <summary>Clicks a flask, picks the monster from the list and, in the selection lab, the gene.</summary>
-        void Fill(string colb, string row, string gene = null)
-        {
-            ClickWorld(colb, 0.5f);
-            Assert.True(Game.Click(row));
-            Game.Wait(0.5f);
-            if (gene != null) Assert.True(Game.Click(gene));
-        }
+        static LabMonsterWarehouse Warehouse => Find<LabMonsterWarehouse>();
 
         void WaitFor(string text, float seconds)
         {
@@ -61,9 +24,9 @@ namespace Game.Tests
             StorySeen();
             Staff("Warehouse", "StorageTank", "Stockman");
             Staff("Lab_Gothic", "Terminal", "LabTech");
-            Staff("Lab_Gothic", "Cradle", null);
+            Staff("Lab_Gothic", "Cradle", null, 2);
             Room("Lab_Modern").Room.RestoreAccessState(RoomAccessState.Open);
-            ClickWorld("Lab_Mutation", 1.5f);
+            ClickWorld("Lab_Mutation");
             Assert.Contains("Дёрни рычаг", Game.Show());
             Fill("Colb_Monster", "Monster_Zombie");
             Assert.Contains("МУТАЦИИ: Зомби", Game.Show());
@@ -80,7 +43,7 @@ namespace Game.Tests
             Warehouse.AddStock(Monster("Zombie"), 3);
             Warehouse.AddStock(Monster("Skeleton"), 3);
 
-            ClickWorld("Lab_Selection", 1.5f);
+            ClickWorld("Lab_Selection");
             Fill("Colb_Left", "Monster_Zombie", "GenePicker_Left_Colb/Gene1");
             Assert.Contains("ВЫБЕРИ ГЕН ИСТОЧНИКА:", Game.Show());
             // Both labs stand in the scene; the camera turns to the selection lab's front (it faces -Z), not the other's.
@@ -92,7 +55,7 @@ namespace Game.Tests
 
             Assert.True(Game.Click("Btn_Speed3"));
             WaitFor("Исследование завершено: Призрак", 120f);
-            Assert.True(Object.FindFirstObjectByType<LabMonsterUnlockRegistry>().IsUnlocked(Monster("Ghost")));
+            Assert.True(Find<LabMonsterUnlockRegistry>().IsUnlocked(Monster("Ghost")));
             Assert.Equal(1, Warehouse.GetFreeStock(Monster("Ghost")));
             Assert.Equal(0, Warehouse.GetFreeStock(Monster("Zombie")));
         }
@@ -101,7 +64,7 @@ namespace Game.Tests
         public void SelectionLab_GenesWithoutARecipeAreDisabled_AndStartWaitsForAWorkingStockman()
         {
             BootToGame();
-            ClickWorld("Lab_Selection", 1.5f);
+            ClickWorld("Lab_Selection");
             Fill("Colb_Left", "Monster_Zombie", "GenePicker_Left_Colb/Gene1");
             Fill("Colb_Right", "Monster_Skeleton");
             // Rot with bone or agility makes nothing: those genes stay unpicked; with immortality they make a ghost.
@@ -119,17 +82,17 @@ namespace Game.Tests
         public void SelectionLab_ClosesByItsExitButton_AndWhenTheHubHidesAllPanels()
         {
             BootToGame();
-            ClickWorld("Lab_Selection", 1.5f);
+            ClickWorld("Lab_Selection");
             Assert.True(Game.Click("ExitButtonLab"));
             Game.Wait(1f);
-            Assert.False(Object.FindFirstObjectByType<LabSelectionController>().IsOpen);
+            Assert.False(Find<LabSelectionController>().IsOpen);
 
-            ClickWorld("Lab_Selection", 1.5f);
+            ClickWorld("Lab_Selection");
             Assert.NotNull(Game.FindButton("ExitButtonLab"));
             UiExclusiveHub.HideAllStatic();
             Game.Wait(1f);
             Assert.Null(Game.FindButton("ExitButtonLab"));
-            Assert.False(Object.FindFirstObjectByType<LabSelectionController>().IsOpen);
+            Assert.False(Find<LabSelectionController>().IsOpen);
         }
 
         [Fact]
@@ -146,8 +109,8 @@ namespace Game.Tests
             Assert.True(Game.Click("Btn_Speed3"));
             WaitFor("Пылающий мертвец: на складе и доступен для производства", 240f);
             Assert.Equal(1, Warehouse.GetFreeStock(Monster("BurningCorpse")));
-            Assert.True(Object.FindFirstObjectByType<LabMutationResearchRegistry>().IsResearched(Monster("Zombie"), MutagenId.Fire));
-            Assert.True(Object.FindFirstObjectByType<LabCapsuleUnlockRegistry>().IsUnlocked(
+            Assert.True(Find<LabMutationResearchRegistry>().IsResearched(Monster("Zombie"), MutagenId.Fire));
+            Assert.True(Find<LabCapsuleUnlockRegistry>().IsUnlocked(
                 Resources.Load<PlaceableData>("Data/Placeables/MutationCapsule")));
         }
 
@@ -155,7 +118,7 @@ namespace Game.Tests
         public void MutationLab_ResearchedPair_PaysThePrestigeCompensation()
         {
             OpenMutationLabWithZombie();
-            var research = Object.FindFirstObjectByType<LabMutationResearchRegistry>();
+            var research = Find<LabMutationResearchRegistry>();
             foreach (MutagenId mutagen in new[] { MutagenId.Fire, MutagenId.Electric, MutagenId.Poison })
                 research.MarkResearched(Monster("Zombie"), mutagen);
             int prestige = Manager.Prestige.Points;

@@ -10,21 +10,7 @@ namespace Game.Tests
 {
     public class OrdersTests : GameTestBase
     {
-        static GameManager Manager => Object.FindFirstObjectByType<GameManager>();
-        static LabMonsterWarehouse Warehouse => Object.FindFirstObjectByType<LabMonsterWarehouse>();
-        static MonsterData Monster(string name) => Resources.Load<MonsterData>("Data/Monsters/" + name);
-
-        /// <summary>Opens the room with its workplace and one worker, as a loaded save brings them back.</summary>
-        static void Staff(string room, string table, string role, int seat = 0)
-        {
-            RoomGrid grid = GameObject.Find("Rooms/" + room).GetComponent<RoomGrid>();
-            grid.Room.RestoreAccessState(RoomAccessState.Open);
-            var data = Resources.Load<PlaceableData>("Data/Placeables/" + table);
-            Assert.True(Manager.PlacementController.TryRestoreItem(data, grid, new Vector2Int(0, seat), data.FootprintSize,
-                PlacementRotation.Degrees0, room + ".table" + seat, out PlacedItem item));
-            string spot = item.GetComponentInChildren<EmployeeSpawnPoint>().RuntimeSaveId;
-            Assert.True(Manager.TryRestoreEmployee(Resources.Load<EmployeeRoleData>("Data/Employees/" + role), grid, spot, room + ".worker" + seat, out _));
-        }
+        static LabMonsterWarehouse Warehouse => Find<LabMonsterWarehouse>();
 
         // ------------------------------------------------------------------ contracts
 
@@ -103,7 +89,7 @@ namespace Game.Tests
             BootToGame();
             Staff("Sales", "SellerTable", "Seller");
             Staff("Warehouse", "StorageTank", "Stockman");
-            var service = Object.FindFirstObjectByType<BasicOrdersService>();
+            var service = Find<BasicOrdersService>();
             double paid = 0;
             int shipped = 0;
             service.OrderDelivered += order => { paid += order.RewardMoney; shipped += order.Required; };
@@ -132,7 +118,7 @@ namespace Game.Tests
         public void BasicOrders_AreCappedBySellerCapacity()
         {
             BootToGame();
-            var service = Object.FindFirstObjectByType<BasicOrdersService>();
+            var service = Find<BasicOrdersService>();
             Assert.True(Game.Click("Btn_Speed3"));
             Game.Wait(20f);
             Assert.Empty(service.ActiveOrders);
@@ -175,7 +161,7 @@ namespace Game.Tests
             Assert.Contains("ДОКТОР ВАЛЕНТАЙН", shown);
 
             // The experimental order: its detail, then a monster from the picker.
-            var service = Object.FindFirstObjectByType<SpecialOrdersService>();
+            var service = Find<SpecialOrdersService>();
             SpecialOrderRuntime experimental = service.ActiveOrders.Single(o => o.Type == SpecialOrderType.Experimental);
             SpecialOrderRuntime research = service.ActiveOrders.Single(o => o.Type == SpecialOrderType.Research);
             ClickCard(experimental);

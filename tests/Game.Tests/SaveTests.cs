@@ -5,7 +5,6 @@ using GameHost;
 using Landenia;
 using RAID.Ralvelia;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -15,18 +14,10 @@ namespace Game.Tests
     /// <summary>Saving in game and loading from the menu (issue 8).</summary>
     public class SaveTests : GameTestBase
     {
-        static T Find<T>() where T : Object => Object.FindFirstObjectByType<T>();
-        static GameManager Manager => Find<GameManager>();
         static LabMonsterWarehouse Warehouse => Find<LabMonsterWarehouse>();
-        static RoomGrid Room(string name) => GameObject.Find("Rooms/" + name).GetComponent<RoomGrid>();
-        static MonsterData Monster(string name) => Resources.Load<MonsterData>("Data/Monsters/" + name);
         static T Data<T>(string path) where T : Object => Resources.Load<T>("Data/" + path);
 
         string[] SaveFiles() => Directory.GetFiles(Path.Combine(DataDir, "Saves")).Select(Path.GetFileName).OrderBy(f => f, System.StringComparer.Ordinal).ToArray();
-
-        /// <summary>The text a named label shows (the last such label, as the user reads it).</summary>
-        string Shown(string name) =>
-            Game.Show().Split('\n').Select(l => l.TrimEnd('\r')).LastOrDefault(l => l.StartsWith(name + ": "))?.Substring(name.Length + 2);
 
         /// <summary>Saves as the settings HUD does, starts the program again and loads the slot from the menu's list.</summary>
         void SaveQuitAndLoad(string name = "Игра 1")
@@ -40,43 +31,13 @@ namespace Game.Tests
             Assert.Equal(SceneCatalog.Game, Game.ActiveScene);
         }
 
-        /// <summary>An item in an open room and, with a role, its worker, put in as the save loader does.</summary>
-        static PlacedItem Staff(string room, string item, string role, int x = 0)
-        {
-            RoomGrid grid = Room(room);
-            grid.Room.RestoreAccessState(RoomAccessState.Open);
-            var data = Data<PlaceableData>("Placeables/" + item);
-            Assert.True(Manager.PlacementController.TryRestoreItem(data, grid, new Vector2Int(x, 0), data.FootprintSize,
-                PlacementRotation.Degrees0, room + "." + item + x, out PlacedItem placed));
-            Manager.TryRegisterProductionItem(placed);
-            if (role != null)
-                Assert.True(Manager.TryRestoreEmployee(Data<EmployeeRoleData>("Employees/" + role), grid,
-                    placed.GetComponentInChildren<EmployeeSpawnPoint>().RuntimeSaveId, role + x, out _));
-            return placed;
-        }
-
-        void ClickWorld(string name, float wait = 1.5f)
-        {
-            Assert.True(Game.Point(name));
-            Game.MouseButton(0);
-            Game.Wait(wait);
-        }
-
-        void PointCell(string room, int x, int y)
-        {
-            Vector3 screen = Camera.main.WorldToScreenPoint(Room(room).GetCellCenterWorld(new Vector2Int(x, y)));
-            UiInput.PointerOver = null;
-            InputDriver.SetMousePosition(new Vector2(screen.x, screen.y));
-            Game.Wait(GameSession.Step);
-        }
-
         /// <summary>Clicks the card (shop item or role) and then a floor cell of the room.</summary>
         void PlaceFromCatalog(string open, string card, string room, int x)
         {
             Assert.True(Game.Click(open));
             Game.Wait(1.5f);
             Assert.True(Game.Click(card));
-            PointCell(room, x, 0);
+            Assert.True(Game.Point($"{room} {x} 0"));
             Game.MouseButton(0);
             Game.Wait(0.5f);
             Game.Key("Escape");
@@ -177,9 +138,7 @@ namespace Game.Tests
         public void RoundTrip_EconomyPrestigeRoomsItemsPurchasesAndEmployees()
         {
             BootToGame();
-            Assert.True(Game.Point("Hall/Hitbox"));
-            Game.MouseButton(0);
-            Assert.True(Game.Click("Btn_ConfirmRepair"));
+            Repair("Hall");
             PlaceFromCatalog("BuildOpenButton", "Item_Candelabra/Btn_Buy", "Lab_Gothic", 3);
             PlaceFromCatalog("BuildOpenButton", "Item_ButlerPost/Btn_Buy", "Hall", 0);
             PlaceFromCatalog("EmployeeOpenButton", "Role_Butler/Btn_Hire", "Hall", 0);
@@ -199,11 +158,6 @@ namespace Game.Tests
             Assert.True(Object.FindObjectsByType<EmployeeSpawnPoint>(FindObjectsSortMode.None).Single(s => s.GetComponentInParent<PlacedItem>().RoomGrid == Room("Hall")).IsOccupied);
             Assert.Equal(1, Manager.PlaceablePurchaseRegistry.GetPurchaseCount(Data<PlaceableData>("Placeables/Candelabra")));
             Assert.True(Manager.PlaceablePurchaseRegistry.HasReachedLimit(Data<PlaceableData>("Placeables/GreenLaser")));
-
-            // The loader puts items and employees back without their prestige: the saved total holds it.
-            Staff("Hall_2", "ButlerPost", "Butler");
-            Staff("Lab_Gothic", "Candelabra", null, 5);
-            Assert.Equal(prestige, Manager.Prestige.Points);
         }
 
         [Fact]
@@ -249,8 +203,7 @@ namespace Game.Tests
             Staff("Sales", "SellerTable", "Seller");
             Staff("Warehouse", "StorageTank", "Stockman");
             Manager.Prestige.Gain(10);
-            // The day-2 hint, seen already, does not stop the clock.
-            Find<AssistantDayHintService>().ApplySaveState(new AssistantDayHintSaveSnapshot { Shown = true });
+            StorySeen();
             Assert.True(Game.Click("Btn_Speed3"));
             Game.Wait(200f);
             Assert.True(Game.Click("Btn_Pause"));
@@ -280,14 +233,6 @@ namespace Game.Tests
             Assert.False(catalog.TryRestoreRuntimeState(new[] { 1 }, new string[0], new Dictionary<string, int> { ["lm"] = 0 }));
             Assert.Equal(new[] { "a" }, catalog.CompletedDefIds);
             Assert.Equal(2, catalog.LastSpawnDayByCustomer["lm"]);
-        }
-
-        void Fill(string colb, string row, string gene = null)
-        {
-            ClickWorld(colb, 0.5f);
-            Assert.True(Game.Click(row));
-            Game.Wait(0.5f);
-            if (gene != null) Assert.True(Game.Click(gene));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using Landenia;
+using RAID.Ralvelia;
 using UnityEngine;
 using Xunit;
 
@@ -6,16 +7,12 @@ namespace Game.Tests
 {
     public class ShopTests : GameTestBase
     {
-        GameManager Manager => Object.FindFirstObjectByType<GameManager>();
-
-        static RoomGrid Room(string name) => GameObject.Find("Rooms/" + name).GetComponent<RoomGrid>();
-
         static System.Collections.Generic.List<PlacedItem> Placed(string room) => new System.Collections.Generic.List<PlacedItem>(Room(room).PlacedItems);
 
         /// <summary>Opens the shop, clicks the item's card and clicks the floor of the room.</summary>
         void Buy(string item, string room)
         {
-            if (!RAID.Ralvelia.BuildCatalogPanel.Instance.IsShown) Assert.True(Game.Click("BuildOpenButton"));
+            if (!BuildCatalogPanel.Instance.IsShown) Assert.True(Game.Click("BuildOpenButton"));
             Game.Wait(1.5f);
             Assert.True(Game.Click("Item_" + item + "/Btn_Buy"));
             Assert.True(Game.Point(room + "/Floor"));
@@ -24,7 +21,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Catalog_TabsFilterTheItems_AndALockedItemCannotBeBought()
+        public void Catalog_TabsFilterTheItems_ALockedItemCannotBeBought_AndHoveringItsCardTellsWhy()
         {
             BootToGame();
             Assert.True(Game.Click("BuildOpenButton"));
@@ -37,6 +34,15 @@ namespace Game.Tests
 
             Assert.True(GameObject.Find("Item_Portrait/Locked") != null);
             Assert.False(Game.Click("Item_Portrait/Btn_Buy"));
+
+            Assert.True(Game.Point("Item_Portrait"));
+            Game.Wait(0.5f);
+            string reason = GameObject.Find("Item_Portrait").GetComponent<UiTooltipTrigger>().Text.Replace("\n", " / ");
+            Assert.False(string.IsNullOrWhiteSpace(reason));
+            Assert.Equal(reason, Shown("TooltipText"));
+            Assert.True(Game.Point("BuildOpenButton"));
+            Game.Wait(0.5f);
+            Assert.DoesNotContain(reason, Game.Show());
         }
 
         [Fact]
@@ -83,25 +89,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ClosedRoom_IsRepairedForItsPrice_AndGivesItsPrestige()
-        {
-            BootToGame();
-            double money = Manager.Economy.Money;
-            int prestige = Manager.Prestige.Points;
-
-            Assert.True(Game.Point("Hall/Hitbox"));
-            Game.MouseButton(0);
-            string shown = Game.Show();
-            Assert.Contains("2500", shown);
-            Assert.Contains("+60 ОП", shown);
-            Assert.True(Game.Click("Btn_ConfirmRepair"));
-
-            Assert.Equal(RoomAccessState.Open, Room("Hall").Room.AccessState);
-            Assert.Equal(money - 2500, Manager.Economy.Money);
-            Assert.Equal(prestige + 60, Manager.Prestige.Points);
-        }
-
-        [Fact]
         public void Placement_IsRefusedOnAnOccupiedCell_InAWrongRoom_AndWithoutMoney()
         {
             BootToGame();
@@ -115,9 +102,9 @@ namespace Game.Tests
 
             Game.Key("Escape");
             Manager.Economy.Pay(Manager.Economy.Money - 100);
-            if (!RAID.Ralvelia.BuildCatalogPanel.Instance.IsShown) Assert.True(Game.Click("BuildOpenButton"));
+            if (!BuildCatalogPanel.Instance.IsShown) Assert.True(Game.Click("BuildOpenButton"));
             Game.Wait(1.5f);
-            Assert.True(Game.Click("Item_Candelabra/Btn_Buy") == false && RAID.Ralvelia.BuildCatalogPanel.Instance.IsShown);
+            Assert.True(Game.Click("Item_Candelabra/Btn_Buy") == false && BuildCatalogPanel.Instance.IsShown);
             Assert.Single(Placed("Lab_Gothic"));
             Assert.Equal(100, Manager.Economy.Money);
         }

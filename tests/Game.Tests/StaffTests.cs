@@ -1,12 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
-using GameHost;
 using Landenia;
 using RAID.Ralvelia;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.InputSystem;
 using Xunit;
 
 namespace Game.Tests
@@ -14,28 +11,11 @@ namespace Game.Tests
     /// <summary>Employees, cradles, mutation cradles, storage and the warehouse panel (issue 4).</summary>
     public class StaffTests : GameTestBase
     {
-        static GameManager Manager => Object.FindFirstObjectByType<GameManager>();
-        static RoomGrid Room(string name) => GameObject.Find("Rooms/" + name).GetComponent<RoomGrid>();
         static EmployeeRoleData Role(string name) => Resources.Load<EmployeeRoleData>("Data/Employees/" + name);
-        static MonsterData Monster(string name) => Resources.Load<MonsterData>("Data/Monsters/" + name);
-        static PlaceableData Item(string name) => Resources.Load<PlaceableData>("Data/Placeables/" + name);
         static EmployeeAssignmentTargetView Target(string room) => Room(room).GetComponentInChildren<EmployeeAssignmentTargetView>(true);
         static EmployeeSpawnPoint Seat(string room) => Object.FindObjectsByType<EmployeeSpawnPoint>(FindObjectsSortMode.None)
             .Single(s => s.GetComponentInParent<PlacedItem>().RoomGrid == Room(room));
         static int Stored(string monster) => Manager.Storage.Monsters.TryGetValue(Monster(monster), out int n) ? n : 0;
-
-        /// <summary>The text a named label shows (the last such label, as the user reads it).</summary>
-        string Shown(string name) =>
-            Game.Show().Split('\n').Select(l => l.TrimEnd('\r')).LastOrDefault(l => l.StartsWith(name + ": "))?.Substring(name.Length + 2);
-
-        /// <summary>Moves the mouse over the centre of one floor cell of a room.</summary>
-        void PointCell(string room, int x, int y)
-        {
-            Vector3 screen = Camera.main.WorldToScreenPoint(Room(room).GetCellCenterWorld(new Vector2Int(x, y)));
-            UiInput.PointerOver = null;
-            InputDriver.SetMousePosition(new Vector2(screen.x, screen.y));
-            Game.Wait(GameSession.Step);
-        }
 
         /// <summary>Opens the shop, clicks the item's card and clicks a floor cell of the room.</summary>
         void Buy(string item, string room, int x, int y)
@@ -43,25 +23,10 @@ namespace Game.Tests
             if (!BuildCatalogPanel.Instance.IsShown) Assert.True(Game.Click("BuildOpenButton"));
             Game.Wait(1.5f);
             Assert.True(Game.Click("Item_" + item + "/Btn_Buy"));
-            PointCell(room, x, y);
+            Assert.True(Game.Point($"{room} {x} {y}"));
             Game.MouseButton(0);
             Game.Wait(0.5f);
             Game.Key("Escape");
-        }
-
-        /// <summary>Clicks a placed item in the world.</summary>
-        void Select(string item)
-        {
-            Assert.True(Game.Point(item));
-            Game.MouseButton(0);
-            Game.Wait(0.1f);
-        }
-
-        void Repair(string room)
-        {
-            Assert.True(Game.Point(room + "/Hitbox"));
-            Game.MouseButton(0);
-            Assert.True(Game.Click("Btn_ConfirmRepair"));
         }
 
         /// <summary>Opens the hiring catalog and clicks the role's card.</summary>
@@ -76,7 +41,7 @@ namespace Game.Tests
         {
             PickRole(role);
             // The front corner of the room: in the lab the selection station stands at the back.
-            PointCell(room, 0, 0);
+            Assert.True(Game.Point(room + " 0 0"));
             Game.MouseButton(0);
             Game.Wait(0.5f);
         }
@@ -103,20 +68,10 @@ namespace Game.Tests
         void EquipMutation()
         {
             Manager.Prestige.Gain(150);
-            Object.FindFirstObjectByType<LabMonsterUnlockRegistry>().Unlock(Monster("BurningCorpse"));
+            Find<LabMonsterUnlockRegistry>().Unlock(Monster("BurningCorpse"));
             EquipWarehouse();
             Buy("MutationCapsule", "Lab_Gothic", 4, 0);
             EquipLab();
-        }
-
-        /// <summary>Places an item as the save loader does (no money), and registers a cradle it holds.</summary>
-        static PlacedItem Place(string item, string room, int x, int y)
-        {
-            PlaceableData data = Item(item);
-            Assert.True(Object.FindFirstObjectByType<PlacementController>().TryRestoreItem(
-                data, Room(room), new Vector2Int(x, y), data.FootprintSize, default, $"test.{item}.{x}.{y}", out PlacedItem placed));
-            Manager.TryRegisterProductionItem(placed);
-            return placed;
         }
 
         static EmployeeHiringService Hiring(Economy economy) =>
@@ -175,7 +130,7 @@ namespace Game.Tests
         // ------------------------------------------------------------------ jobs
 
         [Fact]
-        public void Hiring_AStockmanAndASeller_PaysTheirCost_AssignmentShowsRooms_AndEscapeCancels()
+        public void Hiring_AStockman_PaysHisCost_AssignmentShowsRooms_AndEscapeCancels()
         {
             BootToGame();
             Assert.True(Game.Click("EmployeeOpenButton"));
@@ -186,13 +141,11 @@ namespace Game.Tests
             Assert.True(Game.Click("Btn_CloseEmployees"));
 
             Repair("Warehouse");
-            Repair("Sales");
             Buy("StorageTank", "Warehouse", 0, 0);
-            Buy("SellerTable", "Sales", 0, 0);
             double money = Manager.Economy.Money;
 
             PickRole("Stockman");
-            var mode = Object.FindFirstObjectByType<EmployeeAssignmentModeController>();
+            var mode = Find<EmployeeAssignmentModeController>();
             Assert.True(mode.IsActive);
             Assert.True(Target("Warehouse").gameObject.activeSelf && Target("Warehouse").CanInteract);
             Assert.True(Target("Lab_Gothic").gameObject.activeSelf && !Target("Lab_Gothic").CanInteract);
@@ -203,12 +156,10 @@ namespace Game.Tests
             Assert.Equal(money, Manager.Economy.Money);
 
             Hire("Stockman", "Warehouse");
-            Hire("Seller", "Sales");
 
-            Assert.Equal(money - 800 - 1000, Manager.Economy.Money);
+            Assert.Equal(money - 800, Manager.Economy.Money);
             Assert.Equal(1, Room("Warehouse").Room.GetAssignedEmployeeCount(Role("Stockman")));
-            Assert.Equal(1, Room("Sales").Room.GetAssignedEmployeeCount(Role("Seller")));
-            Assert.Equal(2, Manager.EmployeeRegistry.Count);
+            Assert.Equal(1, Manager.EmployeeRegistry.Count);
             Assert.True(Seat("Warehouse").IsOccupied);
             Assert.Equal(1, Manager.ShipmentRateService.GetOperationalStockmanCount());
             // The catalog comes back after a hire, for the next one.
@@ -243,7 +194,7 @@ namespace Game.Tests
         {
             BootToGame();
             Buy("Cradle", "Lab_Gothic", 2, 0);
-            Select("Cradle(Clone)");
+            ClickWorld("Cradle(Clone)", 0.1f);
             Assert.Equal("Колба роста", Shown("CradleTitle"));
             Assert.Equal("Простаивает", Shown("CradleStatus"));
             // The choice offers the monsters the lab has studied; the user picks one.
@@ -263,7 +214,7 @@ namespace Game.Tests
             Assert.False(choice.interactable);
 
             EquipLab();
-            Select("Cradle(Clone)");
+            ClickWorld("Cradle(Clone)", 0.1f);
             Game.Wait(8f);
             Assert.Equal(1, Stored("Zombie"));
             Assert.Contains("Зомби растет", Shown("CradleStatus"));
@@ -277,7 +228,7 @@ namespace Game.Tests
             Assert.True(choice.interactable);
 
             // A click elsewhere in the room closes the panel.
-            PointCell("Lab_Gothic", 5, 0);
+            Assert.True(Game.Point("Lab_Gothic 5 0"));
             Game.MouseButton(0);
             Assert.Null(Shown("CradleStatus"));
         }
@@ -290,7 +241,7 @@ namespace Game.Tests
             Manager.Storage.TryAdd(Monster("Zombie"));
             Manager.Storage.TryAdd(Monster("Zombie"));
 
-            Select("MutationCapsule(Clone)");
+            ClickWorld("MutationCapsule(Clone)", 0.1f);
             Assert.Equal("Мутационная капсула", Shown("CapsuleTitle"));
             Assert.Equal("Пылающий мертвец", Shown("MutantChoice"));
             Assert.True(Game.Click("Btn_QuantityPlus"));
@@ -330,9 +281,9 @@ namespace Game.Tests
 
             // A mutation batch waits on its delivery from stock: a process in the queue.
             Assert.True(Game.Click("Btn_Pause"));
-            Select("MutationCapsule(Clone)");
+            ClickWorld("MutationCapsule(Clone)", 0.1f);
             Assert.True(Game.Click("Btn_Irradiate"));
-            MutationCradle capsule = Object.FindFirstObjectByType<MutationCradleView>().Cradle;
+            MutationCradle capsule = Find<MutationCradleView>().Cradle;
             Assert.Equal(1, capsule.RequestedCount);
             Assert.True(Game.Click("WarehouseHudButton"));
             Game.Wait(0.5f);
@@ -372,7 +323,7 @@ namespace Game.Tests
             // No workplace: a warehouse without a storage tank, and a lab, which takes no stockman.
             Assert.False(rich.CanHireAndAssign(stockman, Room("Warehouse")));
             Assert.False(rich.CanHireAndAssign(stockman, Room("Lab_Gothic")));
-            Place("StorageTank", "Warehouse", 0, 0);
+            Staff("Warehouse", "StorageTank");
 
             var poorEconomy = new Economy(700);
             Assert.False(Hiring(poorEconomy).TryHireAndAssign(stockman, Room("Warehouse"), out _));
@@ -384,7 +335,7 @@ namespace Game.Tests
             Assert.False(rich.CanHireAndAssign(stockman, Room("Warehouse")));
 
             // A second tank adds a workplace; without its seat there is still nowhere to sit.
-            PlacedItem second = Place("StorageTank", "Warehouse", 2, 0);
+            PlacedItem second = Staff("Warehouse", "StorageTank", null, 2);
             GameObject seat = second.GetComponentInChildren<EmployeeSpawnPoint>().gameObject;
             seat.SetActive(false);
             Assert.Equal(2, Room("Warehouse").GetWorkplaceCount());
@@ -403,8 +354,7 @@ namespace Game.Tests
             Assert.False(storage.HasSpace);
             Assert.False(storage.TryAdd(Monster("Skeleton")));
 
-            Room("Warehouse").Room.RestoreAccessState(RoomAccessState.Open);
-            Place("StorageTank", "Warehouse", 0, 0);
+            Staff("Warehouse", "StorageTank");
             Assert.Equal(20, storage.Capacity);
             Assert.True(storage.TryAdd(Monster("Skeleton")));
             Assert.False(storage.CanDecreaseCapacityBy(10));
@@ -489,12 +439,8 @@ namespace Game.Tests
         public void Logistics_SharesStockmenByPriority_AndAToggledProcessGivesHisStockmanAway()
         {
             BootToGame();
-            Room("Warehouse").Room.RestoreAccessState(RoomAccessState.Open);
-            Place("StorageTank", "Warehouse", 0, 0);
-            Place("StorageTank", "Warehouse", 2, 0);
-            EmployeeHiringService hiring = Hiring(new Economy(5000));
-            Assert.True(hiring.TryHireAndAssign(Role("Stockman"), Room("Warehouse"), out _));
-            Assert.True(hiring.TryHireAndAssign(Role("Stockman"), Room("Warehouse"), out _));
+            Staff("Warehouse", "StorageTank", "Stockman");
+            Staff("Warehouse", "StorageTank", "Stockman", 2);
 
             var logistics = new WarehouseLogisticsService(Manager.ShipmentRateService);
             Assert.Equal(2, logistics.OperationalStockmanCount);

@@ -13,8 +13,6 @@ namespace Game.Tests
     /// <summary>The lab tutorial (issue 10): its steps from the welcome to the finale, by stage groups.</summary>
     public class TutorialTests : GameTestBase
     {
-        static GameManager Manager => Object.FindFirstObjectByType<GameManager>();
-        static MonsterData Monster(string name) => Resources.Load<MonsterData>("Data/Monsters/" + name);
 
         /// <summary>New game → «Пройти обучение»: the tutorial scene with the assistant's welcome.</summary>
         void StartTutorial()
@@ -30,7 +28,7 @@ namespace Game.Tests
         void StartAt(TutorialStepId step)
         {
             StartTutorial();
-            var director = Object.FindFirstObjectByType<LabTutorialDirector>();
+            var director = Find<LabTutorialDirector>();
             var timeline = (TimelineAsset)director.GetComponent<PlayableDirector>().playableAsset;
             director.OnNotify(Playable.Null, timeline.markerTrack.GetMarkers().OfType<TutorialStepMarker>().Single(m => m.Step == step), null);
             Game.Wait(0.6f);
@@ -63,14 +61,6 @@ namespace Game.Tests
             Assert.True(Game.Point(room + " 4 1"));
             Game.MouseButton(0);
             Game.Wait(1f);
-        }
-
-        void Repair(string room)
-        {
-            Assert.True(Game.Point(room + "/Hitbox"));
-            Game.MouseButton(0);
-            Assert.True(Game.Click("Btn_ConfirmRepair"));
-            Game.Wait(0.5f);
         }
 
         [Fact]
@@ -189,19 +179,13 @@ namespace Game.Tests
         public void SpecialOrders_OneHandedInBeforeItsStepCounts_TheOtherIsDelivered_ThenTheGameStarts()
         {
             StartAt(TutorialStepId.SpecialOrdersIntro);
-            var warehouse = GameObject.Find("Rooms/Warehouse").GetComponent<RoomGrid>();
-            warehouse.Room.RestoreAccessState(RoomAccessState.Open);
-            var tank = Resources.Load<PlaceableData>("Data/Placeables/StorageTank");
-            Assert.True(Manager.PlacementController.TryRestoreItem(tank, warehouse, Vector2Int.zero, tank.FootprintSize,
-                PlacementRotation.Degrees0, "tank", out PlacedItem item));
-            Assert.True(Manager.TryRestoreEmployee(Resources.Load<EmployeeRoleData>("Data/Employees/Stockman"), warehouse,
-                item.GetComponentInChildren<EmployeeSpawnPoint>().RuntimeSaveId, "stockman", out _));
-            var stock = Object.FindFirstObjectByType<LabMonsterWarehouse>();
+            Staff("Warehouse", "StorageTank", "Stockman");
+            var stock = Find<LabMonsterWarehouse>();
             Assert.True(stock.TryAddStock(Monster("Zombie"), 3));
             Assert.True(stock.TryAddStock(Monster("Skeleton"), 2));
 
             // The research order is filled and handed in while the assistant still speaks.
-            var service = Object.FindFirstObjectByType<SpecialOrdersService>();
+            var service = Find<SpecialOrdersService>();
             SpecialOrderRuntime research = service.ActiveOrders.Single(o => o.Type == SpecialOrderType.Research);
             Assert.True(Game.Click("Btn_Speed3"));
             Game.Wait(12f);
@@ -230,7 +214,7 @@ namespace Game.Tests
         public void HudHighlight_MovedWhileOn_GivesTheOldButtonItsHoverBack()
         {
             StartTutorial();
-            var highlight = Object.FindFirstObjectByType<TutorialHudHighlight>();
+            var highlight = Find<TutorialHudHighlight>();
             var reports = (RectTransform)GameObject.Find("Btn_Reports").transform;
             highlight.AttachTo(reports);
             highlight.SetActive(true);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using RAID.Ralvelia;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -30,10 +31,6 @@ namespace Landenia.Saving
         /// </summary>
         private string _createdAtUtc = string.Empty;
 
-        public bool IsInitialized => _gameManager != null;
-
-        public double PlaytimeSeconds => _playtimeSeconds;
-
         public void Initialize(GameManager gameManager)
         {
             _gameManager = gameManager;
@@ -56,7 +53,7 @@ namespace Landenia.Saving
         public bool TrySave(string slotName, out string message)
         {
             message = string.Empty;
-            if (!IsInitialized)
+            if (_gameManager == null)
             {
                 message = "Игра ещё не готова к сохранению.";
                 return false;
@@ -123,7 +120,7 @@ namespace Landenia.Saving
         public bool TryLoad(string slotId, out string message)
         {
             message = string.Empty;
-            if (!IsInitialized)
+            if (_gameManager == null)
             {
                 message = "Игра ещё не готова к загрузке.";
                 return false;
@@ -234,10 +231,7 @@ namespace Landenia.Saving
                 data.Calendar.SpeedTier = clock.SpeedTier;
             }
 
-            PeriodStatsTracker tracker = PeriodStatsTracker.Instance != null
-                ? PeriodStatsTracker.Instance
-                : FindInScene<PeriodStatsTracker>();
-            tracker?.CaptureState(data.Calendar);
+            ResolvePeriodStats()?.CaptureState(data.Calendar);
         }
 
         private static void CaptureMansion(SaveGameData data)
@@ -327,15 +321,9 @@ namespace Landenia.Saving
                     continue;
                 }
 
-                string roomId = string.Empty;
-                foreach (KeyValuePair<string, RoomGrid> pair in grids)
-                {
-                    if (employee.AssignedRoom != null && ReferenceEquals(pair.Value.Room, employee.AssignedRoom))
-                    {
-                        roomId = pair.Key;
-                        break;
-                    }
-                }
+                string roomId = employee.AssignedRoom == null
+                    ? string.Empty
+                    : grids.FirstOrDefault(pair => ReferenceEquals(pair.Value.Room, employee.AssignedRoom)).Key ?? string.Empty;
 
                 _gameManager.TryGetEmployeeSpawnPointId(employee, out string spawnPointId);
                 data.Employees.Items.Add(new EmployeeSaveData
@@ -865,8 +853,7 @@ namespace Landenia.Saving
 
         private static bool IsPlacedAsSaved(PlacedItem item, PlacedItemSaveData entry)
         {
-            return item.Data != null
-                && string.Equals(item.Data.SaveId, entry.PlaceableDataId, StringComparison.Ordinal)
+            return string.Equals(item.Data.SaveId, entry.PlaceableDataId, StringComparison.Ordinal)
                 && item.RoomGrid != null
                 && string.Equals(item.RoomGrid.SaveInstanceId, entry.RoomInstanceId, StringComparison.Ordinal)
                 && item.StartCell == new Vector2Int(entry.StartCellX, entry.StartCellY)
@@ -889,10 +876,9 @@ namespace Landenia.Saving
                 _gameManager.ProductionSystem?.TryRemoveCradle(cradleView.Cradle);
             }
 
-            RoomGrid grid = item.RoomGrid;
-            if (grid != null && grid.CanReleaseCells(item))
+            if (item.RoomGrid != null)
             {
-                grid.TryReleaseCells(item);
+                item.RoomGrid.TryReleaseCells(item);
             }
 
             Destroy(item.gameObject);
@@ -1356,15 +1342,17 @@ namespace Landenia.Saving
 
         private static void RestorePeriodStats(SaveGameData data)
         {
-            PeriodStatsTracker tracker = PeriodStatsTracker.Instance != null
-                ? PeriodStatsTracker.Instance
-                : FindInScene<PeriodStatsTracker>();
-            tracker?.RestoreState(data.Calendar);
+            ResolvePeriodStats()?.RestoreState(data.Calendar);
         }
 
         #endregion
 
         #region Helpers
+
+        private static PeriodStatsTracker ResolvePeriodStats()
+        {
+            return PeriodStatsTracker.Instance != null ? PeriodStatsTracker.Instance : FindInScene<PeriodStatsTracker>();
+        }
 
         private SaveAssetCatalog ResolveCatalog()
         {
@@ -1427,11 +1415,6 @@ namespace Landenia.Saving
             var grids = new Dictionary<string, RoomGrid>(StringComparer.Ordinal);
             foreach (RoomGrid grid in Object.FindObjectsByType<RoomGrid>(FindObjectsInactive.Include))
             {
-                if (grid == null)
-                {
-                    continue;
-                }
-
                 string id = grid.SaveInstanceId;
                 if (string.IsNullOrWhiteSpace(id))
                 {

@@ -23,8 +23,6 @@ namespace RAID.Ralvelia
         private Action _refresh;
         private bool _shown;
 
-        internal bool IsPanelShown => _shown;
-
         internal void TogglePanel()
         {
             if (_shown)
@@ -33,7 +31,7 @@ namespace RAID.Ralvelia
                 ShowPanel();
         }
 
-        internal void ShowPanel()
+        private void ShowPanel()
         {
             EnsureBuilt();
             _shown = true;
@@ -56,7 +54,7 @@ namespace RAID.Ralvelia
             }
         }
 
-        internal void HidePanel()
+        private void HidePanel()
         {
             _shown = false;
             DOTween.Kill(this);
@@ -196,7 +194,6 @@ namespace RAID.Ralvelia
 
             Action refresh = () => valueText.text = AudioVolumeSettings.PercentLabel(bus.Get());
             _refresh += refresh;
-            refresh();
             Action<int> step = d => bus.Set(AudioVolumeSettings.Step(bus.Get(), d));
             CreateButton("Btn_Prev", rt, "−", new Vector2(0.52f, 0.1f), new Vector2(0.62f, 0.9f), () => { step(-1); refresh(); });
             CreateButton("Btn_Next", rt, "+", new Vector2(0.9f, 0.1f), new Vector2(1f, 0.9f), () => { step(1); refresh(); });

@@ -46,16 +46,10 @@ namespace RAID.Ralvelia
         }
 
         /// <summary>
-        /// Rebinding the same order (by Id) keeps the card expanded; a different order collapses
-        /// it.
+        /// The panel creates a card per order, so a card is bound once and starts collapsed.
         /// </summary>
         public void Bind(BasicOrderRuntime order, Action onExpandChanged)
         {
-            if (_order == null || order == null || _order.Id != order.Id)
-            {
-                SetExpanded(false, notify: false);
-            }
-
             _order = order;
             _onExpandChanged = onExpandChanged;
             Refresh();

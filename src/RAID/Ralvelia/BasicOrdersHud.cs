@@ -13,10 +13,6 @@ namespace RAID.Ralvelia
         [SerializeField] private BasicOrdersPanel _panel;
         [SerializeField] private Button _openButton;
 
-        [Header("Options")]
-        [Tooltip("Если кнопка не привязана — создать её в коде.")]
-        [SerializeField] private bool _buildIfMissing = true;
-
         private void Awake()
         {
             // The panel starts hidden and may sit on an inactive object, so inactive ones are
@@ -26,7 +22,7 @@ namespace RAID.Ralvelia
                 _panel = FindFirstObjectByType<BasicOrdersPanel>(FindObjectsInactive.Include);
             }
 
-            if (_openButton == null && _buildIfMissing)
+            if (_openButton == null)
             {
                 BuildButton();
             }

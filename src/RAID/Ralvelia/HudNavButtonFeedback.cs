@@ -37,7 +37,7 @@ namespace RAID.Ralvelia
             // here. On unlock the owner has already restored the base, and the pointer state is
             // applied again from it.
             if (!locked)
-                Apply(animate: true);
+                Apply();
         }
 
         private void Awake()
@@ -68,26 +68,26 @@ namespace RAID.Ralvelia
             if (!_hovered && !_pressed && !_locked)
                 CacheBase();
             _hovered = true;
-            Apply(animate: true);
+            Apply();
         }
 
         public void OnPointerExit(PointerEventData eventData)
         {
             _hovered = false;
             _pressed = false;
-            Apply(animate: true);
+            Apply();
         }
 
         public void OnPointerDown(PointerEventData eventData)
         {
             _pressed = true;
-            Apply(animate: true);
+            Apply();
         }
 
         public void OnPointerUp(PointerEventData eventData)
         {
             _pressed = false;
-            Apply(animate: true);
+            Apply();
         }
 
         private void CacheBase()
@@ -101,7 +101,7 @@ namespace RAID.Ralvelia
             _cached = true;
         }
 
-        private void Apply(bool animate)
+        private void Apply()
         {
             if (_locked)
                 return;
@@ -115,7 +115,7 @@ namespace RAID.Ralvelia
                 : _baseColor;
 
             DOTween.Kill(this);
-            if (!animate || !isActiveAndEnabled)
+            if (!isActiveAndEnabled)
             {
                 transform.localScale = toScale;
                 if (_tintTarget != null)

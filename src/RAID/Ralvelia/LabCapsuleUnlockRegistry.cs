@@ -20,14 +20,6 @@ namespace RAID.Ralvelia
         /// </summary>
         private readonly List<PlaceableData> _pendingShop = new List<PlaceableData>();
 
-        private void Awake()
-        {
-            if (_gameManager is null)
-            {
-                _gameManager = FindFirstObjectByType<GameManager>();
-            }
-        }
-
         private void Update()
         {
             if (_pendingShop.Count > 0)
@@ -42,19 +34,18 @@ namespace RAID.Ralvelia
         }
 
         /// <summary>
-        /// Records the capsule and opens it in the shop. Returns false for null or an already
-        /// recorded capsule.
+        /// Records the capsule and opens it in the shop; null or an already recorded capsule
+        /// changes nothing.
         /// </summary>
-        public bool Unlock(PlaceableData capsule)
+        public void Unlock(PlaceableData capsule)
         {
             if (capsule == null || !_unlocked.Add(capsule))
             {
-                return false;
+                return;
             }
 
             _pendingShop.Add(capsule);
             FlushPendingShop();
-            return true;
         }
 
         private void FlushPendingShop()

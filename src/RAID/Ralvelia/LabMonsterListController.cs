@@ -28,7 +28,6 @@ namespace RAID.Ralvelia
         [SerializeField] private float _maxListHeight = 460f;
         [SerializeField] private float _fadeDuration = 0.18f;
 
-        private RectTransform _host;
         private RectTransform _panel;
         private RectTransform _content;
         private CanvasGroup _group;
@@ -44,8 +43,6 @@ namespace RAID.Ralvelia
 
         private void Awake()
         {
-            if (_selection is null)
-                _selection = FindFirstObjectByType<LabSelectionController>();
             if (_interaction is null)
                 _interaction = FindFirstObjectByType<LabInteractionController>();
             ResolveData();
@@ -160,34 +157,19 @@ namespace RAID.Ralvelia
         private void Rebuild()
         {
             LabPanelUi.ClearRows(_content);
-            CollectMonsters();
+            _monsters.Clear();
+            if (_unlockRegistry != null)
+                _monsters.AddRange(_unlockRegistry.GetUnlocked());
+
             if (_monsters.Count == 0)
-            {
-                CreateEmptyHint("Нет открытых видов");
-            }
-            else
-            {
-                for (int i = 0; i < _monsters.Count; i++)
-                    CreateRow(_monsters[i], i);
-            }
+                LabPanelUi.CreateEmptyHint(_content, "Нет открытых видов", 0, _rowHeight);
+            for (int i = 0; i < _monsters.Count; i++)
+                CreateRow(_monsters[i], i);
 
             // Rows are laid out by hand, so the list height follows the row count up to the limit.
-            float listHeight = Mathf.Min(_maxListHeight, Mathf.Max(1, _monsters.Count) * (_rowHeight + 4f) + 4f);
-            _content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, Mathf.Max(1, _monsters.Count) * (_rowHeight + 4f) + 4f);
-            _panel.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, listHeight + 104f);
-        }
-
-        private void CollectMonsters()
-        {
-            _monsters.Clear();
-            if (_unlockRegistry == null)
-                return;
-
-            foreach (MonsterData monster in _unlockRegistry.GetUnlocked())
-            {
-                if (monster != null && !_monsters.Contains(monster))
-                    _monsters.Add(monster);
-            }
+            float contentHeight = Mathf.Max(1, _monsters.Count) * (_rowHeight + 4f) + 4f;
+            _content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, contentHeight);
+            _panel.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, Mathf.Min(_maxListHeight, contentHeight) + 104f);
         }
 
         private void CreateRow(MonsterData monster, int index)
@@ -207,19 +189,6 @@ namespace RAID.Ralvelia
 
             LabPanelUi.CreateRow(_content, "Monster_" + monster.name, index, _rowHeight, displayName, "Stock",
                 stockNote, stockColor, () => OnMonsterClicked(monster), monster.Icon);
-        }
-
-        private void CreateEmptyHint(string message)
-        {
-            RectTransform row = LabPanelUi.CreateChild("EmptyHint", _content);
-            row.anchorMin = new Vector2(0f, 1f);
-            row.anchorMax = new Vector2(1f, 1f);
-            row.pivot = new Vector2(0.5f, 1f);
-            row.offsetMin = Vector2.zero;
-            row.offsetMax = Vector2.zero;
-            row.anchoredPosition = new Vector2(0f, -4f);
-            row.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, _rowHeight);
-            LabPanelUi.CreateText(row, "Label", message, 15, FontStyle.Italic, TextAnchor.MiddleCenter, UiChrome.OnAccent);
         }
 
         private void PlaceBesideColb(ColbSelectable colb)
@@ -275,8 +244,8 @@ namespace RAID.Ralvelia
             if (_panel != null)
                 return;
 
-            _host = LabPanelUi.ResolveHost(this, "MonsterListCanvas", OverlaySortingOrder);
-            LabPanelUi.ListPanel parts = LabPanelUi.BuildListPanel(_host, "MonsterListPanel",
+            LabPanelUi.ListPanel parts = LabPanelUi.BuildListPanel(
+                LabPanelUi.ResolveHost(this, "MonsterListCanvas", OverlaySortingOrder), "MonsterListPanel",
                 new Vector2(_panelWidth, _maxListHeight + 104f), () => TryHandleBack());
             _panel = parts.Panel;
             _group = parts.Group;

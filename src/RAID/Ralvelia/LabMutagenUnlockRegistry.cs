@@ -52,12 +52,7 @@ namespace RAID.Ralvelia
         /// </summary>
         public void CollectUnlocked(List<MutagenId> dst)
         {
-            dst?.Clear();
-            if (dst == null)
-            {
-                return;
-            }
-
+            dst.Clear();
             EnsureSeeded();
             if (_config?.Mutagens != null)
             {
@@ -89,7 +84,7 @@ namespace RAID.Ralvelia
                 : 0;
         }
 
-        public bool CanPurchase(MutagenId mutagen)
+        private bool CanPurchase(MutagenId mutagen)
         {
             if (IsUnlocked(mutagen))
             {

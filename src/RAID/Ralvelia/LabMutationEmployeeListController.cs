@@ -166,7 +166,6 @@ namespace RAID.Ralvelia
             if (_geneticistRole == null)
                 return true;
 
-            ResolveData();
             OperationalWorkforceService workforce = _gameManager != null ? _gameManager.OperationalWorkforceService : null;
             return workforce != null && workforce.GetOperationalEmployeeCount(_geneticistRole) > 0;
         }
@@ -190,9 +189,9 @@ namespace RAID.Ralvelia
         private static string DescribeRoom(Employee employee)
         {
             Room room = employee.AssignedRoom;
-            RoomTypeData type = room != null && room.RoomData != null ? room.RoomData.RoomType : null;
             if (room == null)
                 return "без комнаты";
+            RoomTypeData type = room.RoomData != null ? room.RoomData.RoomType : null;
             return type != null && !string.IsNullOrWhiteSpace(type.DisplayName) ? type.DisplayName : "в комнате";
         }
 

@@ -37,7 +37,6 @@ namespace RAID.Ralvelia
         {
             if (_mutation is null)
                 _mutation = FindFirstObjectByType<LabMutationController>();
-            ResolveData();
         }
 
         private void OnEnable()

@@ -31,7 +31,7 @@ namespace RAID.Ralvelia
         private Text _label;
         private bool _pulling;
 
-        public bool IsVisible => _root != null && _root.gameObject.activeSelf;
+        private bool IsVisible => _root != null && _root.gameObject.activeSelf;
 
         private void Awake()
         {
@@ -152,8 +152,6 @@ namespace RAID.Ralvelia
 
         private void Notify(string message)
         {
-            if (_toast == null)
-                _toast = FindFirstObjectByType<LabResearchToast>();
             _toast?.ShowMessage(message);
         }
 

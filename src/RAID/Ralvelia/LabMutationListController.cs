@@ -51,8 +51,6 @@ namespace RAID.Ralvelia
 
         private void Awake()
         {
-            if (_mutation is null)
-                _mutation = FindFirstObjectByType<LabMutationController>();
             if (_interaction is null)
                 _interaction = FindFirstObjectByType<LabInteractionController>();
             ResolveData();

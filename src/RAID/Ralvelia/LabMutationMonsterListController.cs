@@ -28,15 +28,10 @@ namespace RAID.Ralvelia
         private void OnMonsterClicked(MonsterData monster)
         {
             ColbSelectable colb = Target;
-            if (colb == null || monster == null)
-                return;
             // The lock is checked before the flask changes, since OnMonsterPicked alone would
             // refuse only after the flask was already filled.
-            if (Mutation != null && Mutation.IsEditLocked)
-            {
-                ForceHide();
+            if (colb == null || monster == null || (Mutation != null && Mutation.IsEditLocked))
                 return;
-            }
 
             colb.AssignMonster(monster);
             ForceHide();

@@ -40,7 +40,6 @@ namespace RAID.Ralvelia
         private RectTransform _root;
         private CanvasGroup _rootGroup;
         private CanvasGroup _reelsGroup;
-        private RectTransform _reelsRow;
         private RectTransform _strip;
         private Text _resultText;
         private Image[] _reelIcons = Array.Empty<Image>();
@@ -52,7 +51,6 @@ namespace RAID.Ralvelia
         private readonly List<MutagenId> _symbols = new List<MutagenId>(5);
         private MutagenId[] _cells = Array.Empty<MutagenId>();
         private Action<MutagenId, bool> _onResolved;
-        private MutagenId _jackpotFallback;
         private bool _awaitingJackpotChoice;
         private bool _clickThrough;
         private bool _subscribed;
@@ -267,8 +265,9 @@ namespace RAID.Ralvelia
             for (int i = 0; i < _cells.Length && i < _reelIcons.Length; i++)
                 ShowReel(i, _cells[i]);
 
-            int unlockedCount = _mutagenUnlock != null ? _mutagenUnlock.UnlockedCount : _symbols.Count;
-            LabMutationSlotsResolver.Outcome outcome = LabMutationSlotsResolver.Evaluate(_cells, unlockedCount);
+            // The cells were rolled from the unlocked mutagens, so their count decides whether a
+            // jackpot is possible.
+            LabMutationSlotsResolver.Outcome outcome = LabMutationSlotsResolver.Evaluate(_cells, _symbols.Count);
             switch (outcome.Kind)
             {
                 case LabMutationSlotsResolver.OutcomeKind.TieBreakNeeded:
@@ -312,7 +311,6 @@ namespace RAID.Ralvelia
 
         private void BeginJackpotChoice(MutagenId fallback)
         {
-            _jackpotFallback = fallback;
             _awaitingJackpotChoice = true;
             _resultText.text = "ДЖЕКПОТ! Выбери любой мутаген";
             ApplyClickThrough();
@@ -324,8 +322,8 @@ namespace RAID.Ralvelia
             DOTween.To(_ =>
             {
                 if (_mutation == null || !_mutation.IsLabUiActive)
-                    ResolveJackpot(_jackpotFallback);
-            }, _jackpotChoiceSeconds, Ease.Linear, _spinKey).OnComplete(() => ResolveJackpot(_jackpotFallback));
+                    ResolveJackpot(fallback);
+            }, _jackpotChoiceSeconds, Ease.Linear, _spinKey).OnComplete(() => ResolveJackpot(fallback));
         }
 
         private void ResolveJackpot(MutagenId mutagen)
@@ -489,8 +487,6 @@ namespace RAID.Ralvelia
 
         private void Notify(string message)
         {
-            if (_toast == null)
-                _toast = FindFirstObjectByType<LabResearchToast>();
             _toast?.ShowMessage(message);
         }
 
@@ -524,13 +520,13 @@ namespace RAID.Ralvelia
                 frameImage.raycastTarget = false;
             }
 
-            _reelsRow = LabPanelUi.CreateChild("Reels", _root);
-            _reelsRow.anchorMin = new Vector2(0f, 1f);
-            _reelsRow.anchorMax = new Vector2(1f, 1f);
-            _reelsRow.pivot = new Vector2(0.5f, 1f);
-            _reelsRow.sizeDelta = new Vector2(0f, _reelSize + 44f);
-            _reelsRow.anchoredPosition = new Vector2(0f, -12f);
-            _reelsGroup = _reelsRow.gameObject.AddComponent<CanvasGroup>();
+            RectTransform reelsRow = LabPanelUi.CreateChild("Reels", _root);
+            reelsRow.anchorMin = new Vector2(0f, 1f);
+            reelsRow.anchorMax = new Vector2(1f, 1f);
+            reelsRow.pivot = new Vector2(0.5f, 1f);
+            reelsRow.sizeDelta = new Vector2(0f, _reelSize + 44f);
+            reelsRow.anchoredPosition = new Vector2(0f, -12f);
+            _reelsGroup = reelsRow.gameObject.AddComponent<CanvasGroup>();
 
             _reelFrames = new Image[reels];
             _reelIcons = new Image[reels];
@@ -538,7 +534,7 @@ namespace RAID.Ralvelia
             float rowWidth = reels * _reelSize + (reels - 1) * _reelSpacing;
             for (int i = 0; i < reels; i++)
             {
-                RectTransform reel = LabPanelUi.CreateChild("Reel" + (i + 1), _reelsRow);
+                RectTransform reel = LabPanelUi.CreateChild("Reel" + (i + 1), reelsRow);
                 reel.anchorMin = new Vector2(0.5f, 1f);
                 reel.anchorMax = new Vector2(0.5f, 1f);
                 reel.pivot = new Vector2(0f, 1f);
@@ -562,7 +558,7 @@ namespace RAID.Ralvelia
                 ShowEmptyReel(i);
             }
 
-            _resultText = LabPanelUi.CreateText(_reelsRow, "Result", "Дёрни рычаг", 18, FontStyle.Bold,
+            _resultText = LabPanelUi.CreateText(reelsRow, "Result", "Дёрни рычаг", 18, FontStyle.Bold,
                 TextAnchor.MiddleCenter, UiChrome.TitleGold);
             _resultText.rectTransform.anchorMax = new Vector2(1f, 0f);
             _resultText.rectTransform.offsetMin = new Vector2(12f, 0f);

@@ -16,8 +16,6 @@ namespace RAID.Ralvelia
         private Text _statusText;
         private RectTransform _progressFill;
 
-        public bool IsShown => _root != null && _root.activeSelf;
-
         public void EnsureSetup()
         {
             if (_root != null)

@@ -13,7 +13,6 @@ namespace RAID.Ralvelia
         [SerializeField] private float _breathAmplitude = 0.015f;
         [SerializeField] private float _breathSeconds = 6f;
 
-        private RectTransform _rect;
         private CanvasGroup _group;
         private Vector3 _baseScale = Vector3.one;
         private float _breathTime;
@@ -22,10 +21,9 @@ namespace RAID.Ralvelia
 
         public void EnsureReady()
         {
-            if (_rect != null)
+            if (_group != null)
                 return;
 
-            _rect = transform as RectTransform;
             _baseScale = transform.localScale;
             _group = GetComponent<CanvasGroup>();
             if (_group == null)
@@ -46,10 +44,8 @@ namespace RAID.Ralvelia
 
             DOTween.To(t =>
             {
-                if (_group != null)
-                    _group.alpha = t;
-                if (_rect != null)
-                    _rect.localScale = _baseScale * Mathf.LerpUnclamped(0.92f, 1f, t);
+                _group.alpha = t;
+                transform.localScale = _baseScale * Mathf.LerpUnclamped(0.92f, 1f, t);
             }, Mathf.Max(0.01f, seconds), Ease.OutCubic, _introTarget).OnComplete(() => _introPlaying = false);
         }
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace RAID.Ralvelia
@@ -91,22 +92,11 @@ namespace RAID.Ralvelia
                 _stars = transform.GetChild(0).gameObject;
 
             GameObject root = _stars != null ? _stars : gameObject;
-            Renderer[] renderers = root.GetComponentsInChildren<Renderer>(true);
-            int count = 0;
-            for (int i = 0; i < renderers.Length; i++)
-                count += renderers[i] != null ? renderers[i].materials.Length : 0;
-
             // .materials instances the materials, so fading never writes to the shared assets.
-            _materials = new Material[count];
-            int n = 0;
-            for (int i = 0; i < renderers.Length; i++)
-            {
-                if (renderers[i] == null)
-                    continue;
-                Material[] mats = renderers[i].materials;
-                for (int m = 0; m < mats.Length; m++)
-                    _materials[n++] = mats[m];
-            }
+            var materials = new List<Material>();
+            foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>(true))
+                materials.AddRange(renderer.materials);
+            _materials = materials.ToArray();
         }
 
         private void SetAlpha(float alpha)

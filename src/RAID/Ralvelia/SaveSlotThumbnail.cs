@@ -9,9 +9,9 @@ namespace RAID.Ralvelia
     /// </summary>
     public static class SaveSlotThumbnail
     {
-        public const string Extension = ".thumb.png";
+        private const string Extension = ".thumb.png";
 
-        public static string GetPath(string slotId)
+        private static string GetPath(string slotId)
         {
             if (string.IsNullOrWhiteSpace(slotId))
                 return string.Empty;

@@ -19,10 +19,7 @@ namespace RAID.Ralvelia
         [SerializeField] private RectTransform _root;
 
         private SettingsSnapshot _snapshot;
-        private bool _visible;
         private Action _refresh;
-
-        public bool IsVisible => _visible;
 
         public void Show()
         {
@@ -30,7 +27,6 @@ namespace RAID.Ralvelia
             _snapshot = SettingsSnapshot.Capture();
             _root.gameObject.SetActive(true);
             transform.SetAsLastSibling();
-            _visible = true;
             _refresh?.Invoke();
         }
 
@@ -42,22 +38,19 @@ namespace RAID.Ralvelia
             if (_snapshot != null)
             {
                 if (applyChanges)
-                    ApplyAll();
+                {
+                    GraphicsSettings.Apply();
+                    GameplaySettings.Apply();
+                }
                 else if (!_snapshot.MatchesCurrent())
+                {
                     _snapshot.Restore();
+                }
             }
 
             _snapshot = null;
-            _visible = false;
             if (_root != null)
                 _root.gameObject.SetActive(false);
-        }
-
-        private void ApplyAll()
-        {
-            GraphicsSettings.Apply();
-            GameplaySettings.Apply();
-            _snapshot = SettingsSnapshot.Capture();
         }
 
         private void EnsureBuilt()

@@ -15,7 +15,7 @@ namespace RAID.Ralvelia
         /// <summary>
         /// Fixed height for the panel's VerticalLayoutGroup; the text offsets in Build assume it.
         /// </summary>
-        public const float CardHeight = 112f;
+        private const float CardHeight = 112f;
 
         private Image _background;
         private Image _selectionStrip;
@@ -28,12 +28,10 @@ namespace RAID.Ralvelia
         private Text _requirementsText;
         private Text _remainingText;
         private Text _rewardText;
-        private Button _button;
         private CanvasGroup _canvasGroup;
         private Sprite _expandActive;
         private Sprite _expandInactive;
         private bool _hasBackgroundSprite;
-        private bool _selected;
         private Action<SpecialOrderRuntime> _onSelected;
 
         public SpecialOrderRuntime Order { get; private set; }
@@ -60,7 +58,6 @@ namespace RAID.Ralvelia
 
         public void SetSelected(bool selected)
         {
-            _selected = selected;
             if (_selectionStrip != null)
             {
                 _selectionStrip.enabled = selected;
@@ -175,9 +172,9 @@ namespace RAID.Ralvelia
                 _background.color = UiChrome.CardBg;
             }
 
-            _button = GetComponent<Button>();
-            _button.targetGraphic = _background;
-            _button.onClick.AddListener(OnClicked);
+            Button button = GetComponent<Button>();
+            button.targetGraphic = _background;
+            button.onClick.AddListener(OnClicked);
 
             _selectionStrip = HudUi.CreateImage("SelectionStrip", root, UiChrome.Accent);
             RectTransform stripRt = _selectionStrip.rectTransform;

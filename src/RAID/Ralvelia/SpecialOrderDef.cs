@@ -81,18 +81,6 @@ namespace RAID.Ralvelia
 		/// </summary>
 		public SpecialOrderDef Clone()
 		{
-			SpecialOrderPositionDef[] positions;
-			if (Positions == null)
-			{
-				positions = Array.Empty<SpecialOrderPositionDef>();
-			}
-			else
-			{
-				positions = new SpecialOrderPositionDef[Positions.Length];
-				for (int i = 0; i < Positions.Length; i++)
-					positions[i] = Positions[i]?.Clone();
-			}
-
 			return new SpecialOrderDef
 			{
 				Id = Id,
@@ -101,7 +89,9 @@ namespace RAID.Ralvelia
 				PortraitHint = PortraitHint,
 				Type = Type,
 				FlavorText = FlavorText,
-				Positions = positions,
+				Positions = Positions == null
+					? Array.Empty<SpecialOrderPositionDef>()
+					: Array.ConvertAll(Positions, p => p?.Clone()),
 				RewardMoney = RewardMoney,
 				RewardPrestige = RewardPrestige,
 				FailPrestigePenalty = FailPrestigePenalty,

@@ -47,7 +47,6 @@ namespace RAID.Ralvelia
         private bool _isShown;
         private bool _built;
         private bool _builtInCode;
-        private bool _wired;
 
         public bool IsShown => _isShown;
 
@@ -91,11 +90,20 @@ namespace RAID.Ralvelia
                     ApplyLayout();
                 }
 
-                WireButtons();
+                if (_selectMonsterButton != null)
+                {
+                    _selectMonsterButton.onClick.AddListener(OnSelectMonsterClicked);
+                }
+
+                if (_deliverButton != null)
+                {
+                    _deliverButton.onClick.AddListener(OnDeliverClicked);
+                }
+
                 _built = true;
 
                 // Starts hidden; Show makes it visible.
-                ForceHideImmediate();
+                HideImmediate();
             }
 
             if (font != null)
@@ -143,15 +151,9 @@ namespace RAID.Ralvelia
                 _canvasGroup.interactable = true;
             }
 
-            if (wasShown && !IsTweening())
-            {
-                SetPos(_restPosition);
-                SetAlpha(1f);
-                return;
-            }
-
             KillTween();
-            if (!animate)
+            // An open, settled panel only swaps its contents.
+            if (!animate || (wasShown && !IsTweening()))
             {
                 SetPos(_restPosition);
                 SetAlpha(1f);
@@ -178,7 +180,7 @@ namespace RAID.Ralvelia
             // Hiding a hidden panel still resets it, so the hidden state is always consistent.
             if (!_isShown || !animate)
             {
-                ForceHideImmediate();
+                HideImmediate();
                 return;
             }
 
@@ -200,12 +202,7 @@ namespace RAID.Ralvelia
                 SetPos(Vector2.LerpUnclamped(start, hidden, t));
                 SetAlpha(Mathf.Lerp(startAlpha, 0f, t));
             }, Mathf.Max(0.05f, _hideDuration), _hideEase, transform)
-                .OnComplete(ForceHideImmediate);
-        }
-
-        public void HideImmediate()
-        {
-            ForceHideImmediate();
+                .OnComplete(HideImmediate);
         }
 
         public void RefreshIfShown()
@@ -337,27 +334,7 @@ namespace RAID.Ralvelia
             }
         }
 
-        private void WireButtons()
-        {
-            if (_wired)
-            {
-                return;
-            }
-
-            if (_selectMonsterButton != null)
-            {
-                _selectMonsterButton.onClick.AddListener(OnSelectMonsterClicked);
-            }
-
-            if (_deliverButton != null)
-            {
-                _deliverButton.onClick.AddListener(OnDeliverClicked);
-            }
-
-            _wired = true;
-        }
-
-        private void ForceHideImmediate()
+        public void HideImmediate()
         {
             KillTween();
             _isShown = false;

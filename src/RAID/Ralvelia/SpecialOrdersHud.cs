@@ -16,10 +16,6 @@ namespace RAID.Ralvelia
         [SerializeField] private Text _countText;
         [SerializeField] private GameObject _countBadge;
 
-        [Header("Options")]
-        [Tooltip("Если кнопка не привязана — создать её в коде.")]
-        [SerializeField] private bool _buildIfMissing = true;
-
         private int _lastCount = -1;
 
         /// <summary>
@@ -42,7 +38,7 @@ namespace RAID.Ralvelia
                 _service = FindFirstObjectByType<SpecialOrdersService>();
             }
 
-            if (_openButton == null && _buildIfMissing)
+            if (_openButton == null)
             {
                 BuildButton();
             }

@@ -26,7 +26,7 @@ namespace RAID.Ralvelia
         {
             get
             {
-                // Looked up again while missing, in case placement adds PlacedItem after Awake.
+                // Looked up while missing, since placement may add PlacedItem after Awake.
                 if (_placedItem == null)
                     _placedItem = GetComponentInParent<PlacedItem>();
                 return _placedItem != null ? _placedItem.RoomGrid : null;
@@ -35,7 +35,6 @@ namespace RAID.Ralvelia
 
         private void Awake()
         {
-            _placedItem = GetComponentInParent<PlacedItem>();
             if (_outliner == null)
                 _outliner = GetComponentInChildren<Landenia.OutlineHighlighter>(true);
         }

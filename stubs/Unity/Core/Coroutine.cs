@@ -1,5 +1,5 @@
-// Stand-in for Unity's coroutines and yield instructions: null, WaitForSeconds(Realtime), WaitUntil,
-// WaitWhile, nested IEnumerators, Coroutine and AsyncOperation.
+// Stand-in for Unity's coroutines and yield instructions: null, WaitForSecondsRealtime, nested IEnumerators,
+// Coroutine and AsyncOperation.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -7,14 +7,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float m_Seconds;
-        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -39,20 +31,6 @@ namespace UnityEngine
                 return false;
             }
         }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -99,7 +77,6 @@ namespace UnityEngine
                 switch (current)
                 {
                     case null: return;
-                    case WaitForSeconds w: { float until = Time.time + w.m_Seconds; m_Wait = () => Time.time < until; return; }
                     case CustomYieldInstruction cy: m_Wait = () => cy.keepWaiting; return;
                     case IEnumerator nested: m_Stack.Push(nested); continue;
                     case Coroutine other: m_Wait = () => !other.IsDone; return;
@@ -116,7 +93,6 @@ namespace UnityEngine
         public bool isDone { get; private set; }
         public float progress => isDone ? 1f : m_Progress;
         public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
         public event Action<AsyncOperation> completed;
 
         // A scene load reaches 0.9 over a few frames, then waits for allowSceneActivation.

@@ -30,13 +30,9 @@ namespace UnityEngine
                     if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
         }
 
-        internal void ReplaceTransform(Transform t) { m_Components.Remove(m_Transform); m_Transform = t; t.AttachTo(this); }
-
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public Scene scene => transform.root.gameObject.m_Scene;
         public bool CompareTag(string t) => tag == t;
 
@@ -65,7 +61,7 @@ namespace UnityEngine
         {
             if (type.IsAbstract) throw new ArgumentException("Cannot add abstract component " + type.Name);
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (Type req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
+                foreach (Type req in new[] { rc.m_Type0, rc.m_Type1 })
                     if (req != null && GetComponent(req) == null)
                     {
                         if (typeof(RectTransform) == req) EnsureRectTransform();
@@ -102,11 +98,9 @@ namespace UnityEngine
         }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && !(component is Object o && !o); }
         public T[] GetComponents<T>() => m_Components.Where(c => !c.m_Destroyed).OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => transform.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => transform.GetComponentsInParent<T>(includeInactive);
 
         /// <summary>By name, or by a path of names ("Parent/Child"; a leading "/" anchors it at a root).</summary>
         public static GameObject Find(string name)

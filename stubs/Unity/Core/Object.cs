@@ -64,14 +64,6 @@ namespace UnityEngine
             if (t != null) t.SetPositionAndRotation(position, rotation);
             return copy;
         }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            T copy = Instantiate(original, parent);
-            Transform t = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
-            if (t != null) t.SetPositionAndRotation(position, rotation);
-            return copy;
-        }
-        public static Object Instantiate(Object original) => Instantiate(original, null, false);
 
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
         {
@@ -90,9 +82,6 @@ namespace UnityEngine
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID).FirstOrDefault();
         public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindObjectsByType<T>(findObjectsInactive, FindObjectsSortMode.InstanceID).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindFirstObjectByType<T>(findObjectsInactive);
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindFirstObjectByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindObjectsByType<T>(findObjectsInactive, FindObjectsSortMode.None);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
@@ -107,16 +96,6 @@ namespace UnityEngine
                 {
                     if (c is T t && !c.m_Destroyed && (inactive || !(c is Behaviour b) || b.enabled)) result.Add(t);
                 }
-            }
-            return result.ToArray();
-        }
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode)
-        {
-            var result = new List<Object>();
-            foreach (GameObject go in EngineLoop.AllGameObjects())
-            {
-                if (!go.activeInHierarchy) continue;
-                foreach (Component c in go.m_Components) if (type.IsInstanceOfType(c) && !c.m_Destroyed) result.Add(c);
             }
             return result.ToArray();
         }

@@ -4,7 +4,6 @@ namespace UnityEngine
     public sealed class RectTransform : Transform
     {
         public enum Axis { Horizontal = 0, Vertical = 1 }
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
 
         Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f), m_AnchorMax = new Vector2(0.5f, 0.5f);
         Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
@@ -26,11 +25,6 @@ namespace UnityEngine
         }
 
         public Vector2 anchoredPosition { get => m_AnchoredPosition; set { m_AnchoredPosition = value; hasChanged = true; } }
-        public Vector3 anchoredPosition3D
-        {
-            get { Vector2 a = anchoredPosition; return new Vector3(a.x, a.y, localPosition.z); }
-            set { anchoredPosition = new Vector2(value.x, value.y); m_Z = value.z; }
-        }
 
         public Vector2 offsetMin
         {
@@ -88,20 +82,6 @@ namespace UnityEngine
             m_SizeDelta = sd;
         }
 
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            bool horizontal = edge == Edge.Left || edge == Edge.Right;
-            bool fromMax = edge == Edge.Right || edge == Edge.Top;
-            float anchor = fromMax ? 1f : 0f;
-            Vector2 amin = m_AnchorMin, amax = m_AnchorMax, sd = m_SizeDelta, ap = anchoredPosition;
-            if (horizontal) { amin.x = amax.x = anchor; sd.x = size; } else { amin.y = amax.y = anchor; sd.y = size; }
-            m_AnchorMin = amin; m_AnchorMax = amax; m_SizeDelta = sd;
-            float p = horizontal ? m_Pivot.x : m_Pivot.y;
-            float pos = fromMax ? -inset - size * (1f - p) : inset + size * p;
-            if (horizontal) ap.x = pos; else ap.y = pos;
-            anchoredPosition = ap;
-        }
-
         public void GetLocalCorners(Vector3[] corners)
         {
             Rect r = rect;
@@ -116,7 +96,5 @@ namespace UnityEngine
             GetLocalCorners(corners);
             for (int i = 0; i < 4; i++) corners[i] = TransformPoint(corners[i]);
         }
-
-        public void ForceUpdateRectTransforms() { }
     }
 }

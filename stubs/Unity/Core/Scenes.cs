@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine.SceneManagement: scenes are built by builders that the host registered by name.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine.SceneManagement
@@ -16,9 +15,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(string name, int handle) { m_Name = name; m_Handle = handle; }
 
         public string name => m_Name;
-        public int handle => m_Handle;
-        public int buildIndex => m_Handle;
-        public bool isLoaded => m_Name != null;
         public bool IsValid() => m_Name != null;
         public GameObject[] GetRootGameObjects()
         {
@@ -28,8 +24,6 @@ namespace UnityEngine.SceneManagement
         public bool Equals(Scene other) => m_Handle == other.m_Handle && m_Name == other.m_Name;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
         public override int GetHashCode() => m_Handle;
-        public static bool operator ==(Scene a, Scene b) => a.Equals(b);
-        public static bool operator !=(Scene a, Scene b) => !a.Equals(b);
     }
 
     public static class SceneManager

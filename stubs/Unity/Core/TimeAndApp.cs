@@ -12,10 +12,7 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup => unscaledTime;
-        public static double timeAsDouble => time;
         public static int frameCount { get; private set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float smoothDeltaTime => deltaTime;
 
         internal static void Advance(float dt)
         {
@@ -49,10 +46,7 @@ namespace UnityEngine
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
         public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
     }
-
-    public enum RuntimePlatform { LinuxPlayer = 13 }
 
     public static class Application
     {
@@ -61,12 +55,7 @@ namespace UnityEngine
         public static event Action quitting;
 
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isMobilePlatform => false;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static int targetFrameRate { get; set; } = -1;
-        public static string version => "1.0";
-        public static string productName => "Landenia";
 
         public static string persistentDataPath
         {
@@ -96,9 +85,5 @@ namespace UnityEngine
 namespace UnityEngine
 {
     /// <summary>Thrown when a destroyed Object is used.</summary>
-    public class MissingReferenceException : System.Exception
-    {
-        public MissingReferenceException() { }
-        public MissingReferenceException(string message) : base(message) { }
-    }
+    public class MissingReferenceException : System.Exception { }
 }

@@ -13,14 +13,6 @@ namespace UnityEngine
         public float m02, m12, m22, m32;
         public float m03, m13, m23, m33;
 
-        public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
-        {
-            m00 = column0.x; m01 = column1.x; m02 = column2.x; m03 = column3.x;
-            m10 = column0.y; m11 = column1.y; m12 = column2.y; m13 = column3.y;
-            m20 = column0.z; m21 = column1.z; m22 = column2.z; m23 = column3.z;
-            m30 = column0.w; m31 = column1.w; m32 = column2.w; m33 = column3.w;
-        }
-
         public float this[int row, int column]
         {
             get => this[row + column * 4];
@@ -54,24 +46,9 @@ namespace UnityEngine
             }
         }
 
-        public static Matrix4x4 zero => new Matrix4x4();
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-        public bool isIdentity => this == identity;
 
         public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-        public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-        public void SetColumn(int index, Vector4 column) { this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w; }
-        public void SetRow(int index, Vector4 row) { this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w; }
-        public Vector3 GetPosition() => new Vector3(m03, m13, m23);
-
-        public static Matrix4x4 Translate(Vector3 vector)
-        {
-            Matrix4x4 m = identity;
-            m.m03 = vector.x; m.m13 = vector.y; m.m23 = vector.z;
-            return m;
-        }
-
-        public static Matrix4x4 Scale(Vector3 vector) => new Matrix4x4 { m00 = vector.x, m11 = vector.y, m22 = vector.z, m33 = 1f };
 
         public static Matrix4x4 Rotate(Quaternion q)
         {
@@ -96,94 +73,8 @@ namespace UnityEngine
             m.m03 = pos.x; m.m13 = pos.y; m.m23 = pos.z;
             return m;
         }
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
-
-        public Vector3 lossyScale => new Vector3(
-            new Vector3(m00, m10, m20).magnitude * (determinant3x3 < 0f ? -1f : 1f),
-            new Vector3(m01, m11, m21).magnitude,
-            new Vector3(m02, m12, m22).magnitude);
-
-        private float determinant3x3 =>
-            m00 * (m11 * m22 - m12 * m21) - m01 * (m10 * m22 - m12 * m20) + m02 * (m10 * m21 - m11 * m20);
-
-        public Quaternion rotation
-        {
-            get
-            {
-                Vector3 c0 = new Vector3(m00, m10, m20), c1 = new Vector3(m01, m11, m21), c2 = new Vector3(m02, m12, m22);
-                float sx = c0.magnitude, sy = c1.magnitude, sz = c2.magnitude;
-                if (determinant3x3 < 0f) sx = -sx;
-                if (sx == 0f || sy == 0f || sz == 0f) return Quaternion.identity;
-                c0 /= sx; c1 /= sy; c2 /= sz;
-                return Quaternion.FromMatrix(c0.x, c1.x, c2.x, c0.y, c1.y, c2.y, c0.z, c1.z, c2.z);
-            }
-        }
-
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                Matrix4x4 r;
-                r.m00 = m00; r.m01 = m10; r.m02 = m20; r.m03 = m30;
-                r.m10 = m01; r.m11 = m11; r.m12 = m21; r.m13 = m31;
-                r.m20 = m02; r.m21 = m12; r.m22 = m22; r.m23 = m32;
-                r.m30 = m03; r.m31 = m13; r.m32 = m23; r.m33 = m33;
-                return r;
-            }
-        }
-
-        public float determinant
-        {
-            get
-            {
-                double s0 = (double)m00 * m11 - (double)m10 * m01, s1 = (double)m00 * m12 - (double)m10 * m02;
-                double s2 = (double)m00 * m13 - (double)m10 * m03, s3 = (double)m01 * m12 - (double)m11 * m02;
-                double s4 = (double)m01 * m13 - (double)m11 * m03, s5 = (double)m02 * m13 - (double)m12 * m03;
-                double c5 = (double)m22 * m33 - (double)m32 * m23, c4 = (double)m21 * m33 - (double)m31 * m23;
-                double c3 = (double)m21 * m32 - (double)m31 * m22, c2 = (double)m20 * m33 - (double)m30 * m23;
-                double c1 = (double)m20 * m32 - (double)m30 * m22, c0 = (double)m20 * m31 - (double)m30 * m21;
-                return (float)(s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0);
-            }
-        }
 
         // General inverse; returns the zero matrix when singular, as Unity does.
-        public Matrix4x4 inverse
-        {
-            get
-            {
-                double a00 = m00, a01 = m01, a02 = m02, a03 = m03;
-                double a10 = m10, a11 = m11, a12 = m12, a13 = m13;
-                double a20 = m20, a21 = m21, a22 = m22, a23 = m23;
-                double a30 = m30, a31 = m31, a32 = m32, a33 = m33;
-                double s0 = a00 * a11 - a10 * a01, s1 = a00 * a12 - a10 * a02, s2 = a00 * a13 - a10 * a03;
-                double s3 = a01 * a12 - a11 * a02, s4 = a01 * a13 - a11 * a03, s5 = a02 * a13 - a12 * a03;
-                double c5 = a22 * a33 - a32 * a23, c4 = a21 * a33 - a31 * a23, c3 = a21 * a32 - a31 * a22;
-                double c2 = a20 * a33 - a30 * a23, c1 = a20 * a32 - a30 * a22, c0 = a20 * a31 - a30 * a21;
-                double det = s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
-                if (Math.Abs(det) < 1e-30) return zero;
-                double inv = 1.0 / det;
-                Matrix4x4 r;
-                r.m00 = (float)((a11 * c5 - a12 * c4 + a13 * c3) * inv);
-                r.m01 = (float)((-a01 * c5 + a02 * c4 - a03 * c3) * inv);
-                r.m02 = (float)((a31 * s5 - a32 * s4 + a33 * s3) * inv);
-                r.m03 = (float)((-a21 * s5 + a22 * s4 - a23 * s3) * inv);
-                r.m10 = (float)((-a10 * c5 + a12 * c2 - a13 * c1) * inv);
-                r.m11 = (float)((a00 * c5 - a02 * c2 + a03 * c1) * inv);
-                r.m12 = (float)((-a30 * s5 + a32 * s2 - a33 * s1) * inv);
-                r.m13 = (float)((a20 * s5 - a22 * s2 + a23 * s1) * inv);
-                r.m20 = (float)((a10 * c4 - a11 * c2 + a13 * c0) * inv);
-                r.m21 = (float)((-a00 * c4 + a01 * c2 - a03 * c0) * inv);
-                r.m22 = (float)((a30 * s4 - a31 * s2 + a33 * s0) * inv);
-                r.m23 = (float)((-a20 * s4 + a21 * s2 - a23 * s0) * inv);
-                r.m30 = (float)((-a10 * c3 + a11 * c1 - a12 * c0) * inv);
-                r.m31 = (float)((a00 * c3 - a01 * c1 + a02 * c0) * inv);
-                r.m32 = (float)((-a30 * s3 + a31 * s1 - a32 * s0) * inv);
-                r.m33 = (float)((a20 * s3 - a21 * s1 + a22 * s0) * inv);
-                return r;
-            }
-        }
-        public static Matrix4x4 Inverse(Matrix4x4 m) => m.inverse;
-        public static Matrix4x4 Transpose(Matrix4x4 m) => m.transpose;
 
         public static Matrix4x4 operator *(Matrix4x4 lhs, Matrix4x4 rhs)
         {
@@ -194,34 +85,6 @@ namespace UnityEngine
             return r;
         }
 
-        public static Vector4 operator *(Matrix4x4 lhs, Vector4 v) => new Vector4(
-            lhs.m00 * v.x + lhs.m01 * v.y + lhs.m02 * v.z + lhs.m03 * v.w,
-            lhs.m10 * v.x + lhs.m11 * v.y + lhs.m12 * v.z + lhs.m13 * v.w,
-            lhs.m20 * v.x + lhs.m21 * v.y + lhs.m22 * v.z + lhs.m23 * v.w,
-            lhs.m30 * v.x + lhs.m31 * v.y + lhs.m32 * v.z + lhs.m33 * v.w);
-
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;
-            float y = m10 * p.x + m11 * p.y + m12 * p.z + m13;
-            float z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
-            float w = 1f / (m30 * p.x + m31 * p.y + m32 * p.z + m33);
-            return new Vector3(x * w, y * w, z * w);
-        }
-        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
-            m00 * p.x + m01 * p.y + m02 * p.z + m03,
-            m10 * p.x + m11 * p.y + m12 * p.z + m13,
-            m20 * p.x + m21 * p.y + m22 * p.z + m23);
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
-
-        public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs) =>
-            lhs.GetColumn(0) == rhs.GetColumn(0) && lhs.GetColumn(1) == rhs.GetColumn(1) &&
-            lhs.GetColumn(2) == rhs.GetColumn(2) && lhs.GetColumn(3) == rhs.GetColumn(3);
-        public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) => !(lhs == rhs);
-
         public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
         public bool Equals(Matrix4x4 other) =>
             GetColumn(0).Equals(other.GetColumn(0)) && GetColumn(1).Equals(other.GetColumn(1)) &&
@@ -230,7 +93,6 @@ namespace UnityEngine
             GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
 
         public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider formatProvider)
         {
             if (string.IsNullOrEmpty(format)) format = "F5";

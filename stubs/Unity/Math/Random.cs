@@ -29,12 +29,6 @@ namespace UnityEngine
 
         public static void InitState(int seed) { lock (s_Lock) s_State = Seeded(seed); }
 
-        public static State state
-        {
-            get { lock (s_Lock) return s_State; }
-            set { lock (s_Lock) s_State = value; }
-        }
-
         private static uint NextUInt()
         {
             lock (s_Lock)
@@ -54,11 +48,6 @@ namespace UnityEngine
         public static float value => NextFloat();
 
         // Both ends inclusive.
-        public static float Range(float minInclusive, float maxInclusive)
-        {
-            float t = NextFloat();
-            return minInclusive + (maxInclusive - minInclusive) * t;
-        }
 
         // Max is exclusive; if min > max the result lies in (max, min]; if equal, min is returned.
         public static int Range(int minInclusive, int maxExclusive)
@@ -74,40 +63,6 @@ namespace UnityEngine
                 return minInclusive - (int)(NextUInt() % range);
             }
             return minInclusive;
-        }
-
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                float angle = Range(0f, Mathf.PI * 2f);
-                float radius = (float)Math.Sqrt(NextFloat());
-                return new Vector2((float)Math.Cos(angle) * radius, (float)Math.Sin(angle) * radius);
-            }
-        }
-
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                float z = Range(-1f, 1f);
-                float angle = Range(0f, Mathf.PI * 2f);
-                float r = (float)Math.Sqrt(Math.Max(0f, 1f - z * z));
-                return new Vector3((float)Math.Cos(angle) * r, (float)Math.Sin(angle) * r, z);
-            }
-        }
-
-        public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Pow(NextFloat(), 1.0 / 3.0);
-
-        public static Quaternion rotation
-        {
-            get
-            {
-                // Uniform random rotation (Shoemake).
-                float u1 = NextFloat(), u2 = Range(0f, Mathf.PI * 2f), u3 = Range(0f, Mathf.PI * 2f);
-                float a = (float)Math.Sqrt(1f - u1), b = (float)Math.Sqrt(u1);
-                return new Quaternion(a * (float)Math.Sin(u2), a * (float)Math.Cos(u2), b * (float)Math.Sin(u3), b * (float)Math.Cos(u3));
-            }
         }
     }
 }

@@ -8,7 +8,6 @@ namespace UnityEngine
     public struct Vector2 : IEquatable<Vector2>, IFormattable
     {
         public const float kEpsilon = 1E-05f;
-        public const float kEpsilonNormalSqrt = 1E-15f;
 
         public float x;
         public float y;
@@ -37,11 +36,8 @@ namespace UnityEngine
             }
         }
 
-        public void Set(float newX, float newY) { x = newX; y = newY; }
-
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
         public float sqrMagnitude => x * x + y * y;
-        public Vector2 normalized { get { Vector2 v = this; v.Normalize(); return v; } }
 
         public void Normalize()
         {
@@ -53,85 +49,17 @@ namespace UnityEngine
         public static Vector2 one => new Vector2(1f, 1f);
         public static Vector2 up => new Vector2(0f, 1f);
         public static Vector2 down => new Vector2(0f, -1f);
-        public static Vector2 left => new Vector2(-1f, 0f);
-        public static Vector2 right => new Vector2(1f, 0f);
-        public static Vector2 positiveInfinity => new Vector2(float.PositiveInfinity, float.PositiveInfinity);
-        public static Vector2 negativeInfinity => new Vector2(float.NegativeInfinity, float.NegativeInfinity);
 
-        public static Vector2 Lerp(Vector2 a, Vector2 b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
-        }
         public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) =>
             new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
 
-        public static Vector2 MoveTowards(Vector2 current, Vector2 target, float maxDistanceDelta)
-        {
-            float dx = target.x - current.x, dy = target.y - current.y;
-            float sq = dx * dx + dy * dy;
-            if (sq == 0f || (maxDistanceDelta >= 0f && sq <= maxDistanceDelta * maxDistanceDelta)) return target;
-            float dist = (float)Math.Sqrt(sq);
-            return new Vector2(current.x + dx / dist * maxDistanceDelta, current.y + dy / dist * maxDistanceDelta);
-        }
-
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-        public void Scale(Vector2 scale) { x *= scale.x; y *= scale.y; }
-
-        public static float Dot(Vector2 lhs, Vector2 rhs) => lhs.x * rhs.x + lhs.y * rhs.y;
-        public static Vector2 Perpendicular(Vector2 inDirection) => new Vector2(-inDirection.y, inDirection.x);
-        public static Vector2 Reflect(Vector2 inDirection, Vector2 inNormal)
-        {
-            float factor = -2f * Dot(inNormal, inDirection);
-            return new Vector2(factor * inNormal.x + inDirection.x, factor * inNormal.y + inDirection.y);
-        }
-
-        public static float Angle(Vector2 from, Vector2 to)
-        {
-            float denominator = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-            if (denominator < kEpsilonNormalSqrt) return 0f;
-            float dot = Mathf.Clamp(Dot(from, to) / denominator, -1f, 1f);
-            return (float)Math.Acos(dot) * Mathf.Rad2Deg;
-        }
-        public static float SignedAngle(Vector2 from, Vector2 to)
-        {
-            float unsigned = Angle(from, to);
-            float sign = Math.Sign(from.x * to.y - from.y * to.x);
-            return unsigned * sign;
-        }
-
-        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-        public static Vector2 ClampMagnitude(Vector2 vector, float maxLength)
-        {
-            float sq = vector.sqrMagnitude;
-            if (sq > maxLength * maxLength)
-            {
-                float mag = (float)Math.Sqrt(sq);
-                return new Vector2(vector.x / mag * maxLength, vector.y / mag * maxLength);
-            }
-            return vector;
-        }
-        public static float SqrMagnitude(Vector2 a) => a.x * a.x + a.y * a.y;
-        public static Vector2 Min(Vector2 lhs, Vector2 rhs) => new Vector2(Math.Min(lhs.x, rhs.x), Math.Min(lhs.y, rhs.y));
-        public static Vector2 Max(Vector2 lhs, Vector2 rhs) => new Vector2(Math.Max(lhs.x, rhs.x), Math.Max(lhs.y, rhs.y));
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator *(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-        public static Vector2 operator /(Vector2 a, Vector2 b) => new Vector2(a.x / b.x, a.y / b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
 
-        public static bool operator ==(Vector2 lhs, Vector2 rhs)
-        {
-            float dx = lhs.x - rhs.x, dy = lhs.y - rhs.y;
-            return dx * dx + dy * dy < kEpsilon * kEpsilon;
-        }
-        public static bool operator !=(Vector2 lhs, Vector2 rhs) => !(lhs == rhs);
-
-        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
 
         public override bool Equals(object other) => other is Vector2 v && Equals(v);
@@ -139,7 +67,6 @@ namespace UnityEngine
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
 
         public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider formatProvider)
         {
             if (string.IsNullOrEmpty(format)) format = "F2";

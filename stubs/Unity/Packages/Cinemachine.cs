@@ -33,8 +33,6 @@ namespace Unity.Cinemachine
         public bool Enabled;
         public int m_Value;
         public int Value { get => Enabled ? m_Value : 0; set { m_Value = value; Enabled = value != 0; } }
-        public static implicit operator int(PrioritySettings p) => p.Value;
-        public static implicit operator PrioritySettings(int value) => new PrioritySettings { Value = value };
     }
 
     [Serializable]

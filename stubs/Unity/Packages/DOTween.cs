@@ -199,9 +199,7 @@ namespace DG.Tweening
         }
         public static T OnComplete<T>(this T t, TweenCallback action) where T : Tween { if (t != null) t.m_OnComplete = action; return t; }
 
-        public static Sequence Append(this Sequence s, Tween t) { s.m_LastAppendAt = s.m_Duration; s.Add(t, s.m_Duration); return s; }
         public static Sequence Join(this Sequence s, Tween t) { s.Add(t, s.m_LastAppendAt); return s; }
-        public static Sequence Insert(this Sequence s, float atPosition, Tween t) { s.Add(t, atPosition); return s; }
     }
 
     public static class TweenExtensions

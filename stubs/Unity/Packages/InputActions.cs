@@ -9,8 +9,8 @@ namespace UnityEngine.InputSystem
 
     /// <summary>
     /// An action bound by paths such as "&lt;Keyboard&gt;/escape", "&lt;Mouse&gt;/leftButton", "&lt;Mouse&gt;/position",
-    /// "&lt;Mouse&gt;/scroll/y", "&lt;Pointer&gt;/position", "&lt;Gamepad&gt;/buttonSouth". Like Unity's, it reads nothing
-    /// until Enable() is called. Paths are resolved on every read, so devices added later are found.
+    /// "&lt;Mouse&gt;/scroll/y", "&lt;Pointer&gt;/position". Like Unity's, it reads nothing
+    /// until Enable() is called. Paths are resolved on every read.
     /// </summary>
     public class InputAction
     {
@@ -28,7 +28,6 @@ namespace UnityEngine.InputSystem
         }
 
         public void Enable() => enabled = true;
-        public void Disable() => enabled = false;
 
         IEnumerable<InputControl> Controls()
         {
@@ -67,23 +66,9 @@ namespace UnityEngine.InputSystem
             return first;
         }
 
-        public bool IsPressed() { foreach (InputControl c in Controls()) if (c is ButtonControl b && b.isPressed) return true; return false; }
         public bool WasPressedThisFrame() { foreach (InputControl c in Controls()) if (c is ButtonControl b && b.wasPressedThisFrame) return true; return false; }
-        public bool WasReleasedThisFrame() { foreach (InputControl c in Controls()) if (c is ButtonControl b && b.wasReleasedThisFrame) return true; return false; }
-        public bool triggered => WasPressedThisFrame();
 
         public override string ToString() => name ?? "<Unnamed>";
-    }
-
-    public static class InputActionSetupExtensions
-    {
-        public struct BindingSyntax { }
-
-        public static BindingSyntax AddBinding(this InputAction action, string path, string interactions = null, string processors = null, string groups = null)
-        {
-            if (!string.IsNullOrEmpty(path)) action.m_Bindings.Add(path);
-            return default;
-        }
     }
 
     /// <summary>An asset that points at an action (made with Create in the stand-in).</summary>
@@ -102,8 +87,6 @@ namespace UnityEngine.InputSystem
             return reference;
         }
 
-        public static implicit operator InputAction(InputActionReference reference) => reference?.action;
-        public InputAction ToInputAction() => action;
         public override string ToString() => "InputActionReference(" + name + ")";
     }
 }

@@ -65,7 +65,6 @@ namespace UnityEngine.InputSystem
                 {
                     case ButtonControl b: b.EndFrame(); break;
                     case Vector2Control v: v.EndFrame(); break;
-                    case TouchControl t: t.press.EndFrame(); t.position.EndFrame(); break;
                 }
         }
     }
@@ -95,7 +94,6 @@ namespace UnityEngine.InputSystem
         public KeyControl escapeKey => this[Key.Escape];
         public KeyControl enterKey => this[Key.Enter];
         public KeyControl numpadEnterKey => this[Key.NumpadEnter];
-        public KeyControl spaceKey => this[Key.Space];
         public KeyControl upArrowKey => this[Key.UpArrow];
         public KeyControl downArrowKey => this[Key.DownArrow];
         public KeyControl leftArrowKey => this[Key.LeftArrow];
@@ -153,66 +151,30 @@ namespace UnityEngine.InputSystem
         public override void MakeCurrent() { base.MakeCurrent(); current = this; }
     }
 
+    /// <summary>No touchscreen is connected in the stand-in: current is always null.</summary>
     public class Touchscreen : Pointer
     {
-        static Touchscreen s_Current;
-        public static new Touchscreen current { get { InputDriver.Sync(); return s_Current; } private set => s_Current = value; }
+        public static new Touchscreen current => null;
         public TouchControl primaryTouch { get; }
-
-        public Touchscreen() { primaryTouch = Add(new TouchControl(), "primaryTouch"); }
-
-        public override void MakeCurrent() { base.MakeCurrent(); current = this; }
-        internal static void ClearCurrent(Touchscreen t) { if (s_Current == t) s_Current = null; }
     }
 
+    /// <summary>No gamepad is connected in the stand-in: current is always null.</summary>
     public class Gamepad : InputDevice
     {
-        static Gamepad s_Current;
-        public static Gamepad current { get { InputDriver.Sync(); return s_Current; } private set => s_Current = value; }
+        public static Gamepad current => null;
         public ButtonControl buttonSouth { get; }
         public ButtonControl buttonEast { get; }
         public ButtonControl startButton { get; }
-
-        public Gamepad()
-        {
-            buttonSouth = Add(new ButtonControl(), "buttonSouth");
-            buttonEast = Add(new ButtonControl(), "buttonEast");
-            startButton = Add(new ButtonControl(), "start");
-        }
-
-        public override void MakeCurrent() => current = this;
-        internal static void ClearCurrent(Gamepad g) { if (s_Current == g) s_Current = null; }
     }
 
-    /// <summary>The device list: a Keyboard and a Mouse always exist; gamepads and touchscreens only once added.</summary>
+    /// <summary>The device list: a Keyboard and a Mouse.</summary>
     public static class InputSystem
     {
         static readonly List<InputDevice> s_Devices = new List<InputDevice>();
 
-        public static IReadOnlyList<InputDevice> devices { get { InputDriver.Sync(); return s_Devices; } }
-
-        public static TDevice AddDevice<TDevice>(string name = null) where TDevice : InputDevice, new()
-        {
-            InputDriver.Sync();
-            var d = new TDevice();
-            InputSystem.EnsureInitialized();
-            if (name != null) d.name = name;
-            s_Devices.Add(d);
-            d.MakeCurrent();
-            return d;
-        }
-
-        public static void RemoveDevice(InputDevice device)
-        {
-            if (device == null || !s_Devices.Remove(device)) return;
-            if (device is Gamepad g) Gamepad.ClearCurrent(g);
-            if (device is Touchscreen t) { Touchscreen.ClearCurrent(t); foreach (InputDevice d in s_Devices) if (d is Mouse m) m.MakeCurrent(); }
-        }
-
         /// <summary>Back to the start state: a fresh Keyboard and Mouse, nothing else.</summary>
         internal static void ResetDevices()
         {
-            foreach (InputDevice d in s_Devices.ToArray()) if (d is Gamepad || d is Touchscreen) RemoveDevice(d);
             s_Devices.Clear();
             var k = new Keyboard(); s_Devices.Add(k); k.MakeCurrent();
             var m = new Mouse(); s_Devices.Add(m); m.MakeCurrent();
@@ -229,8 +191,6 @@ namespace UnityEngine.InputSystem
                 case "keyboard": return Keyboard.current;
                 case "mouse": return Mouse.current;
                 case "pointer": return Pointer.current;
-                case "gamepad": return Gamepad.current;
-                case "touchscreen": return Touchscreen.current;
                 default: return null;
             }
         }
@@ -268,12 +228,10 @@ namespace UnityEngine.InputSystem
             m.position.m_Value = pos;
             s_PointerPlaced = true;
         }
-        /// <summary>Adds a mouse-move delta (for one frame) without moving the pointer position.</summary>
-        public static void MoveMouse(Vector2 delta) { Sync(); Mouse.current.delta.m_Value += delta; }
         /// <summary>Scrolls the wheel by <paramref name="y"/> for one frame.</summary>
         public static void Scroll(float y) { Sync(); Mouse.current.scroll.m_Value += new Vector2(0f, y); }
 
-        /// <summary>Presses any button control (gamepad, touch...) for one frame.</summary>
+        /// <summary>Presses a button control for one frame.</summary>
         public static void Press(ButtonControl button)
         {
             Sync();
@@ -290,7 +248,7 @@ namespace UnityEngine.InputSystem
             if (down) button.m_PressedFlag = true; else button.m_ReleasedFlag = true;
         }
 
-        /// <summary>Releases everything and removes added devices.</summary>
+        /// <summary>Releases everything: a fresh Keyboard and Mouse.</summary>
         public static void Reset() { s_ReleaseAfterFrame.Clear(); s_PointerPlaced = false; InputSystem.ResetDevices(); s_LastFrame = Time.frameCount; Hook(); }
 
         static ButtonControl MouseButton(int button)
@@ -384,12 +342,8 @@ namespace UnityEngine.InputSystem.Controls
         internal void EndFrame() { if (m_OneFrame) m_Value = Vector2.zero; }
     }
 
-    public class TouchControl : InputControl
+    public class TouchControl
     {
-        public ButtonControl press { get; } = new ButtonControl { name = "press" };
-        public Vector2Control position { get; } = new Vector2Control { name = "position" };
-        public override object ReadValueAsObject() => position.ReadValue();
-        internal override InputControl Child(string childName) =>
-            string.Equals(childName, "press", StringComparison.OrdinalIgnoreCase) ? press : string.Equals(childName, "position", StringComparison.OrdinalIgnoreCase) ? (InputControl)position : null;
+        public ButtonControl press { get; }
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine.Pool
         readonly bool m_CollectionCheck;
 
         public int CountAll { get; private set; }
-        public int CountActive => CountAll - CountInactive;
         public int CountInactive => m_List.Count;
 
         public ObjectPool(Func<T> createFunc, Action<T> actionOnGet = null, Action<T> actionOnRelease = null, Action<T> actionOnDestroy = null,

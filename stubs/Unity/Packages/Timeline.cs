@@ -12,15 +12,9 @@ namespace UnityEngine
     {
         internal readonly int id;
         public PropertyName(string name) { id = name == null ? 0 : StringComparer.Ordinal.GetHashCode(name); }
-        public PropertyName(int id) { this.id = id; }
-        public static bool IsNullOrEmpty(PropertyName prop) => prop.id == 0;
         public bool Equals(PropertyName other) => id == other.id;
         public override bool Equals(object other) => other is PropertyName p && Equals(p);
         public override int GetHashCode() => id;
-        public static bool operator ==(PropertyName lhs, PropertyName rhs) => lhs.id == rhs.id;
-        public static bool operator !=(PropertyName lhs, PropertyName rhs) => lhs.id != rhs.id;
-        public static implicit operator PropertyName(string name) => new PropertyName(name);
-        public static implicit operator PropertyName(int id) => new PropertyName(id);
         public override string ToString() => "PropertyName(" + id + ")";
     }
 }
@@ -37,10 +31,9 @@ namespace UnityEngine.Playables
     public struct Playable
     {
         public static Playable Null => default;
-        public bool IsValid() => false;
     }
 
-    public interface IPlayableAsset { double duration { get; } }
+    public interface IPlayableAsset { }
     public interface INotification { PropertyName id { get; } }
     public interface INotificationOptionProvider { NotificationFlags flags { get; } }
     public interface INotificationReceiver { void OnNotify(Playable origin, INotification notification, object context); }
@@ -76,11 +69,9 @@ namespace UnityEngine.Playables
         public event Action<PlayableDirector> paused;
         public event Action<PlayableDirector> stopped;
 
-        public PlayState state => m_State;
         public double duration => playableAsset != null ? playableAsset.duration : 0d;
         public double time { get => m_Time; set => m_Time = value; }
 
-        public void Play(PlayableAsset asset) { playableAsset = asset; Play(); }
         public void Play()
         {
             if (playableAsset == null || m_State == PlayState.Playing) return;
@@ -99,8 +90,6 @@ namespace UnityEngine.Playables
             paused?.Invoke(this);
         }
 
-        public void Resume() { if (m_GraphValid) Play(); }
-
         public void Stop()
         {
             bool wasValid = m_GraphValid;
@@ -114,7 +103,6 @@ namespace UnityEngine.Playables
 
         /// <summary>Shows the state at <see cref="time"/> (the stand-in has no tracks to apply; builds the graph).</summary>
         public void Evaluate() { if (playableAsset != null) m_GraphValid = true; }
-        public void RebuildGraph() { if (playableAsset != null) m_GraphValid = true; }
 
         static void Hook()
         {
@@ -229,8 +217,6 @@ namespace UnityEngine.Timeline
         [SerializeField] List<ScriptableObject> m_Markers = new List<ScriptableObject>();
 
         public IEnumerable<IMarker> GetMarkers() => m_Markers.OfType<IMarker>().ToArray();
-        public int GetMarkerCount() => m_Markers.Count;
-        public IMarker GetMarker(int idx) => (IMarker)m_Markers[idx];
 
         public T CreateMarker<T>(double time) where T : ScriptableObject, IMarker
         {
@@ -240,8 +226,6 @@ namespace UnityEngine.Timeline
             m_Markers.Add(marker);
             return marker;
         }
-
-        public bool DeleteMarker(IMarker marker) => marker is ScriptableObject so && m_Markers.Remove(so);
 
         public override double duration => m_Markers.OfType<IMarker>().Select(m => m.time).DefaultIfEmpty(0d).Max();
     }

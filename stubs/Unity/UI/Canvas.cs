@@ -12,15 +12,9 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
         public Camera worldCamera { get; set; }
-        public float planeDistance { get; set; } = 100f;
         public bool pixelPerfect { get; set; }
         public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public int targetDisplay { get; set; }
 
-        public bool isRootCanvas => ParentCanvas() == null;
         public Canvas rootCanvas
         {
             get
@@ -78,11 +72,5 @@ namespace UnityEngine
 
         internal static bool AllowsInteraction(GameObject go) => AllGroups(go, g => g.interactable);
         internal static bool BlocksRaycastsAt(GameObject go) => AllGroups(go, g => g.blocksRaycasts);
-        internal static float AlphaAt(GameObject go)
-        {
-            float a = 1f;
-            AllGroups(go, g => { a *= g.alpha; return true; });
-            return a;
-        }
     }
 }

@@ -12,7 +12,6 @@ namespace UnityEngine.EventSystems
         protected virtual void OnDisable() { }
         protected virtual void OnDestroy() { }
         public virtual bool IsActive() => isActiveAndEnabled;
-        public bool IsDestroyed() => this == null;
     }
 
     public class EventSystem : UIBehaviour
@@ -21,9 +20,6 @@ namespace UnityEngine.EventSystems
 
         [NonSerialized] GameObject m_CurrentSelected;
         [NonSerialized] bool m_Selecting;
-        [SerializeField] GameObject m_FirstSelected;
-        [SerializeField] bool m_sendNavigationEvents = true;
-        [SerializeField] int m_DragThreshold = 10;
 
         public static EventSystem current
         {
@@ -41,13 +37,8 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        public GameObject firstSelectedGameObject { get => m_FirstSelected; set => m_FirstSelected = value; }
         public GameObject currentSelectedGameObject => m_CurrentSelected;
-        public bool sendNavigationEvents { get => m_sendNavigationEvents; set => m_sendNavigationEvents = value; }
-        public int pixelDragThreshold { get => m_DragThreshold; set => m_DragThreshold = value; }
         public bool alreadySelecting => m_Selecting;
-        public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
-        public bool isFocused => true;
 
         protected override void OnEnable() { if (!s_Systems.Contains(this)) s_Systems.Add(this); }
         protected override void OnDisable() { s_Systems.Remove(this); }
@@ -69,7 +60,6 @@ namespace UnityEngine.EventSystems
 
         /// <summary>True when the host's pointer (UiInput.PointerOver) is over an active UI object.</summary>
         public bool IsPointerOverGameObject() => UiInput.IsPointerOverUi();
-        public bool IsPointerOverGameObject(int pointerId) => UiInput.IsPointerOverUi();
 
         /// <summary>The stand-in's raycast: the object the host's pointer is over (UiInput.PointerOver), if any.</summary>
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
@@ -84,13 +74,9 @@ namespace UnityEngine.EventSystems
     }
 
     public abstract class BaseInputModule : UIBehaviour { }
-    public class StandaloneInputModule : BaseInputModule { }
 
     public abstract class BaseRaycaster : UIBehaviour
     {
-        public virtual void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) { }
-        public virtual int sortOrderPriority => int.MinValue;
-        public virtual int renderOrderPriority => int.MinValue;
     }
 
     public struct RaycastResult
@@ -98,51 +84,29 @@ namespace UnityEngine.EventSystems
         GameObject m_GameObject;
         public GameObject gameObject { get => m_GameObject; set => m_GameObject = value; }
         public BaseRaycaster module;
-        public float distance;
-        public float index;
-        public int depth;
-        public int sortingLayer;
-        public int sortingOrder;
-        public Vector3 worldPosition;
-        public Vector3 worldNormal;
         public Vector2 screenPosition;
-        public int displayIndex;
-        public bool isValid => m_GameObject != null;
-        public void Clear() { this = default; }
         public override string ToString() => "Name: " + m_GameObject;
     }
 
     public abstract class AbstractEventData
     {
-        protected bool m_Used;
-        public virtual void Reset() { m_Used = false; }
-        public virtual void Use() { m_Used = true; }
-        public virtual bool used => m_Used;
     }
 
     public class BaseEventData : AbstractEventData
     {
         readonly EventSystem m_EventSystem;
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
-        public BaseInputModule currentInputModule => m_EventSystem != null ? m_EventSystem.currentInputModule : null;
-        public GameObject selectedObject
-        {
-            get => m_EventSystem != null ? m_EventSystem.currentSelectedGameObject : null;
-            set { if (m_EventSystem != null) m_EventSystem.SetSelectedGameObject(value, this); }
-        }
     }
 
     public class PointerEventData : BaseEventData
     {
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
-        public enum FramePressState { Pressed = 0, Released = 1, PressedAndReleased = 2, NotChanged = 3 }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
         public GameObject pointerEnter { get; set; }
         public GameObject lastPress { get; private set; }
         public GameObject rawPointerPress { get; set; }
-        public GameObject pointerDrag { get; set; }
         public GameObject pointerClick { get; set; }
         public RaycastResult pointerCurrentRaycast { get; set; }
         public RaycastResult pointerPressRaycast { get; set; }
@@ -150,16 +114,10 @@ namespace UnityEngine.EventSystems
         public bool eligibleForClick { get; set; }
         public int pointerId { get; set; } = -1;
         public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
         public Vector2 pressPosition { get; set; }
         public float clickTime { get; set; }
         public int clickCount { get; set; }
-        public Vector2 scrollDelta { get; set; }
-        public bool useDragThreshold { get; set; } = true;
-        public bool dragging { get; set; }
         public InputButton button { get; set; }
-        public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
-        public bool IsScrolling() => scrollDelta.sqrMagnitude > 0f;
 
         GameObject m_PointerPress;
         public GameObject pointerPress

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI.InputField: text with character limit and change/end-edit events; focus follows selection.
+// Stand-in for UnityEngine.UI.InputField: text with character limit and an end-edit event; focus follows selection.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -10,38 +10,28 @@ namespace UnityEngine.UI
         public enum ContentType { Standard = 0, Autocorrected = 1, IntegerNumber = 2, DecimalNumber = 3, Alphanumeric = 4, Name = 5, EmailAddress = 6, Password = 7, Pin = 8, Custom = 9 }
         public enum LineType { SingleLine = 0, MultiLineSubmit = 1, MultiLineNewline = 2 }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
-        [Serializable] public class EndEditEvent : UnityEvent<string> { }
-        [Serializable] public class OnChangeEvent : UnityEvent<string> { }
 
         [SerializeField] Text m_TextComponent;
         [SerializeField] Graphic m_Placeholder;
         [SerializeField] ContentType m_ContentType;
         [SerializeField] LineType m_LineType;
         [SerializeField] int m_CharacterLimit;
-        [SerializeField] bool m_ReadOnly;
         [SerializeField] string m_Text = "";
-        [SerializeField] SubmitEvent m_OnSubmit = new SubmitEvent();
         [SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
-        [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
         [NonSerialized] bool m_Focused;
 
         public Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
         public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
         public ContentType contentType { get => m_ContentType; set => m_ContentType = value; }
         public LineType lineType { get => m_LineType; set => m_LineType = value; }
-        public bool multiLine => m_LineType != LineType.SingleLine;
-        public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = Math.Max(0, value); SetText(m_Text, true); } }
-        public bool readOnly { get => m_ReadOnly; set => m_ReadOnly = value; }
-        public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
+        public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = Math.Max(0, value); SetText(m_Text); } }
         public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
-        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public bool isFocused => m_Focused;
         public bool wasCanceled { get; private set; }
 
-        public string text { get => m_Text; set => SetText(value, true); }
-        public void SetTextWithoutNotify(string input) => SetText(input, false);
+        public string text { get => m_Text; set => SetText(value); }
 
-        void SetText(string value, bool sendCallback)
+        void SetText(string value)
         {
             value ??= "";
             if (m_LineType == LineType.SingleLine) value = value.Replace("\n", "").Replace("\r", "");
@@ -49,7 +39,6 @@ namespace UnityEngine.UI
             if (m_Text == value) return;
             m_Text = value;
             UpdateLabel();
-            if (sendCallback) m_OnValueChanged.Invoke(m_Text);
         }
 
         void UpdateLabel()

@@ -1,7 +1,5 @@
-// Stand-in for UnityEngine.UI.Selectable, Button, Toggle, ToggleGroup, ColorBlock, Navigation and SpriteState: state and events, no visuals.
+// Stand-in for UnityEngine.UI.Selectable, Button, ColorBlock, Navigation and SpriteState: state and events, no visuals.
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -32,8 +30,6 @@ namespace UnityEngine.UI
             && selectedColor == other.selectedColor && disabledColor == other.disabledColor && colorMultiplier == other.colorMultiplier && fadeDuration == other.fadeDuration;
         public override bool Equals(object obj) => obj is ColorBlock c && Equals(c);
         public override int GetHashCode() => base.GetHashCode();
-        public static bool operator ==(ColorBlock a, ColorBlock b) => a.Equals(b);
-        public static bool operator !=(ColorBlock a, ColorBlock b) => !a.Equals(b);
     }
 
     [Serializable]
@@ -53,10 +49,8 @@ namespace UnityEngine.UI
     {
         [Flags] public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         [SerializeField] Mode m_Mode;
-        [SerializeField] bool m_WrapAround;
         [SerializeField] Selectable m_SelectOnUp, m_SelectOnDown, m_SelectOnLeft, m_SelectOnRight;
         public Mode mode { get => m_Mode; set => m_Mode = value; }
-        public bool wrapAround { get => m_WrapAround; set => m_WrapAround = value; }
         public Selectable selectOnUp { get => m_SelectOnUp; set => m_SelectOnUp = value; }
         public Selectable selectOnDown { get => m_SelectOnDown; set => m_SelectOnDown = value; }
         public Selectable selectOnLeft { get => m_SelectOnLeft; set => m_SelectOnLeft = value; }
@@ -83,7 +77,6 @@ namespace UnityEngine.UI
         public ColorBlock colors { get => m_Colors; set => m_Colors = value; }
         public SpriteState spriteState { get => m_SpriteState; set => m_SpriteState = value; }
         public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
-        public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
         public bool interactable
         {
             get => m_Interactable;
@@ -98,9 +91,6 @@ namespace UnityEngine.UI
 
         /// <summary>Interactable and every CanvasGroup above allows interaction.</summary>
         public virtual bool IsInteractable() => m_Interactable && CanvasGroup.AllowsInteraction(gameObject);
-
-        protected bool IsHighlighted() => m_PointerInside && !m_PointerDown;
-        protected bool IsPressed() => IsActive() && m_PointerInside && m_PointerDown;
 
         protected override void Awake() { if (m_TargetGraphic == null) m_TargetGraphic = GetComponent<Graphic>(); }
         protected override void OnDisable() { m_PointerInside = m_PointerDown = m_HasSelection = false; }
@@ -143,91 +133,6 @@ namespace UnityEngine.UI
         {
             if (eventData.button != PointerEventData.InputButton.Left) return;
             Press();
-        }
-    }
-
-    public class Toggle : Selectable, IPointerClickHandler
-    {
-        public enum ToggleTransition { None = 0, Fade = 1 }
-        [Serializable] public class ToggleEvent : UnityEvent<bool> { }
-
-        public ToggleTransition toggleTransition = ToggleTransition.Fade;
-        public Graphic graphic;
-        [SerializeField] ToggleGroup m_Group;
-        public ToggleEvent onValueChanged = new ToggleEvent();
-        [SerializeField] bool m_IsOn;
-
-        public ToggleGroup group
-        {
-            get => m_Group;
-            set { SetToggleGroup(value, true); }
-        }
-
-        public bool isOn { get => m_IsOn; set => Set(value, true); }
-        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
-
-        void SetToggleGroup(ToggleGroup newGroup, bool setMemberValue)
-        {
-            if (m_Group != null) m_Group.UnregisterToggle(this);
-            if (setMemberValue) m_Group = newGroup;
-            if (newGroup != null && IsActive()) newGroup.RegisterToggle(this);
-            if (newGroup != null && m_IsOn && IsActive()) newGroup.NotifyToggleOn(this);
-        }
-
-        void Set(bool value, bool sendCallback)
-        {
-            if (m_IsOn == value) return;
-            m_IsOn = value;
-            if (m_Group != null && m_Group.isActiveAndEnabled && IsActive())
-            {
-                if (m_IsOn || (!m_Group.AnyTogglesOn() && !m_Group.allowSwitchOff))
-                {
-                    m_IsOn = true;
-                    m_Group.NotifyToggleOn(this, sendCallback);
-                }
-            }
-            if (sendCallback) onValueChanged.Invoke(m_IsOn);
-        }
-
-        protected override void OnEnable() { base.OnEnable(); SetToggleGroup(m_Group, false); }
-        protected override void OnDisable() { SetToggleGroup(null, false); base.OnDisable(); }
-
-        public virtual void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left) return;
-            if (!IsActive() || !IsInteractable()) return;
-            isOn = !isOn;
-        }
-    }
-
-    public class ToggleGroup : UIBehaviour
-    {
-        [SerializeField] bool m_AllowSwitchOff;
-        [NonSerialized] readonly List<Toggle> m_Toggles = new List<Toggle>();
-
-        public bool allowSwitchOff { get => m_AllowSwitchOff; set => m_AllowSwitchOff = value; }
-
-        public void RegisterToggle(Toggle toggle) { if (!m_Toggles.Contains(toggle)) m_Toggles.Add(toggle); }
-        public void UnregisterToggle(Toggle toggle) => m_Toggles.Remove(toggle);
-
-        public void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
-        {
-            foreach (Toggle t in m_Toggles.ToArray())
-            {
-                if (t == toggle) continue;
-                if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false);
-            }
-        }
-
-        public bool AnyTogglesOn() => m_Toggles.Any(t => t != null && t.isOn);
-        public IEnumerable<Toggle> ActiveToggles() => m_Toggles.Where(t => t != null && t.isOn);
-        public Toggle GetFirstActiveToggle() => ActiveToggles().FirstOrDefault();
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            bool old = m_AllowSwitchOff;
-            m_AllowSwitchOff = true;
-            foreach (Toggle t in m_Toggles.ToArray()) { if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false); }
-            m_AllowSwitchOff = old;
         }
     }
 }

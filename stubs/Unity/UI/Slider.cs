@@ -1,6 +1,5 @@
-// Stand-in for UnityEngine.UI.Slider, Scrollbar and ScrollRect: clamped values with change events; fill/handle anchors follow the value.
+// Stand-in for UnityEngine.UI.Slider, Scrollbar and ScrollRect: clamped values; fill/handle anchors follow the value.
 using System;
-using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -8,30 +7,21 @@ namespace UnityEngine.UI
     public class Slider : Selectable
     {
         public enum Direction { LeftToRight = 0, RightToLeft = 1, BottomToTop = 2, TopToBottom = 3 }
-        [Serializable] public class SliderEvent : UnityEvent<float> { }
 
         [SerializeField] RectTransform m_FillRect, m_HandleRect;
         [SerializeField] Direction m_Direction;
         [SerializeField] float m_MinValue, m_MaxValue = 1f;
         [SerializeField] bool m_WholeNumbers;
         [SerializeField] protected float m_Value;
-        [SerializeField] SliderEvent m_OnValueChanged = new SliderEvent();
 
-        public RectTransform fillRect { get => m_FillRect; set { m_FillRect = value; UpdateVisuals(); } }
-        public RectTransform handleRect { get => m_HandleRect; set { m_HandleRect = value; UpdateVisuals(); } }
-        public Direction direction { get => m_Direction; set { m_Direction = value; UpdateVisuals(); } }
-        public float minValue { get => m_MinValue; set { if (m_MinValue == value) return; m_MinValue = value; Set(m_Value); UpdateVisuals(); } }
-        public float maxValue { get => m_MaxValue; set { if (m_MaxValue == value) return; m_MaxValue = value; Set(m_Value); UpdateVisuals(); } }
-        public bool wholeNumbers { get => m_WholeNumbers; set { if (m_WholeNumbers == value) return; m_WholeNumbers = value; Set(m_Value); UpdateVisuals(); } }
         public virtual float value { get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; set => Set(value); }
         public float normalizedValue
         {
             get => Mathf.Approximately(m_MinValue, m_MaxValue) ? 0f : Mathf.InverseLerp(m_MinValue, m_MaxValue, value);
             set => this.value = Mathf.Lerp(m_MinValue, m_MaxValue, value);
         }
-        public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
+        public virtual void SetValueWithoutNotify(float input) => Set(input);
 
         float ClampValue(float input)
         {
@@ -39,16 +29,15 @@ namespace UnityEngine.UI
             return m_WholeNumbers ? Mathf.Round(v) : v;
         }
 
-        protected virtual void Set(float input, bool sendCallback = true)
+        protected virtual void Set(float input)
         {
             float newValue = ClampValue(input);
             if (m_Value == newValue) return;
             m_Value = newValue;
             UpdateVisuals();
-            if (sendCallback) m_OnValueChanged.Invoke(newValue);
         }
 
-        protected override void OnEnable() { base.OnEnable(); Set(m_Value, false); UpdateVisuals(); }
+        protected override void OnEnable() { base.OnEnable(); Set(m_Value); UpdateVisuals(); }
 
         int Axis => m_Direction == Direction.LeftToRight || m_Direction == Direction.RightToLeft ? 0 : 1;
         bool Reversed => m_Direction == Direction.RightToLeft || m_Direction == Direction.TopToBottom;
@@ -76,14 +65,11 @@ namespace UnityEngine.UI
     public class Scrollbar : Selectable
     {
         public enum Direction { LeftToRight = 0, RightToLeft = 1, BottomToTop = 2, TopToBottom = 3 }
-        [Serializable] public class ScrollEvent : UnityEvent<float> { }
 
         [SerializeField] RectTransform m_HandleRect;
         [SerializeField] Direction m_Direction;
         [SerializeField] float m_Value;
-        [SerializeField] float m_Size = 0.2f;
         [SerializeField] int m_NumberOfSteps;
-        [SerializeField] ScrollEvent m_OnValueChanged = new ScrollEvent();
 
         public RectTransform handleRect { get => m_HandleRect; set => m_HandleRect = value; }
         public Direction direction { get => m_Direction; set => m_Direction = value; }
@@ -97,39 +83,23 @@ namespace UnityEngine.UI
             }
             set => Set(value);
         }
-        public float size { get => m_Size; set => m_Size = Mathf.Clamp01(value); }
-        public int numberOfSteps { get => m_NumberOfSteps; set => m_NumberOfSteps = value; }
-        public ScrollEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
+        public virtual void SetValueWithoutNotify(float input) => Set(input);
 
-        void Set(float input, bool sendCallback = true)
-        {
-            float old = value;
-            m_Value = Mathf.Clamp01(input);
-            if (old == value) return;
-            if (sendCallback) m_OnValueChanged.Invoke(value);
-        }
+        void Set(float input) => m_Value = Mathf.Clamp01(input);
     }
 
     public class ScrollRect : UIBehaviour
     {
         public enum MovementType { Unrestricted = 0, Elastic = 1, Clamped = 2 }
         public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1, AutoHideAndExpandViewport = 2 }
-        [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
 
         [SerializeField] RectTransform m_Content, m_Viewport;
         [SerializeField] bool m_Horizontal = true, m_Vertical = true;
         [SerializeField] MovementType m_MovementType = MovementType.Elastic;
-        [SerializeField] float m_Elasticity = 0.1f;
-        [SerializeField] bool m_Inertia = true;
-        [SerializeField] float m_DecelerationRate = 0.135f;
         [SerializeField] float m_ScrollSensitivity = 1f;
         [SerializeField] Scrollbar m_HorizontalScrollbar, m_VerticalScrollbar;
-        [SerializeField] ScrollbarVisibility m_HorizontalScrollbarVisibility, m_VerticalScrollbarVisibility;
-        [SerializeField] float m_HorizontalScrollbarSpacing, m_VerticalScrollbarSpacing;
-        [SerializeField] ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
-        [NonSerialized] Vector2 m_Velocity;
+        [SerializeField] ScrollbarVisibility m_VerticalScrollbarVisibility;
         [NonSerialized] Vector2 m_StoredPosition = new Vector2(0f, 1f);
 
         public RectTransform content { get => m_Content; set => m_Content = value; }
@@ -137,19 +107,9 @@ namespace UnityEngine.UI
         public bool horizontal { get => m_Horizontal; set => m_Horizontal = value; }
         public bool vertical { get => m_Vertical; set => m_Vertical = value; }
         public MovementType movementType { get => m_MovementType; set => m_MovementType = value; }
-        public float elasticity { get => m_Elasticity; set => m_Elasticity = value; }
-        public bool inertia { get => m_Inertia; set => m_Inertia = value; }
-        public float decelerationRate { get => m_DecelerationRate; set => m_DecelerationRate = value; }
         public float scrollSensitivity { get => m_ScrollSensitivity; set => m_ScrollSensitivity = value; }
-        public Scrollbar horizontalScrollbar { get => m_HorizontalScrollbar; set => m_HorizontalScrollbar = value; }
         public Scrollbar verticalScrollbar { get => m_VerticalScrollbar; set => m_VerticalScrollbar = value; }
-        public ScrollbarVisibility horizontalScrollbarVisibility { get => m_HorizontalScrollbarVisibility; set => m_HorizontalScrollbarVisibility = value; }
         public ScrollbarVisibility verticalScrollbarVisibility { get => m_VerticalScrollbarVisibility; set => m_VerticalScrollbarVisibility = value; }
-        public float horizontalScrollbarSpacing { get => m_HorizontalScrollbarSpacing; set => m_HorizontalScrollbarSpacing = value; }
-        public float verticalScrollbarSpacing { get => m_VerticalScrollbarSpacing; set => m_VerticalScrollbarSpacing = value; }
-        public ScrollRectEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public Vector2 velocity { get => m_Velocity; set => m_Velocity = value; }
-        public void StopMovement() => m_Velocity = Vector2.zero;
 
         RectTransform ViewRect => m_Viewport != null ? m_Viewport : transform as RectTransform;
 
@@ -176,7 +136,6 @@ namespace UnityEngine.UI
 
         void SetNormalized(float value, int axis)
         {
-            float old = GetNormalized(axis);
             m_StoredPosition[axis] = value;
             if (Bounds(out Rect view, out Rect content))
             {
@@ -188,15 +147,8 @@ namespace UnityEngine.UI
             }
             Scrollbar bar = axis == 0 ? m_HorizontalScrollbar : m_VerticalScrollbar;
             if (bar != null) bar.SetValueWithoutNotify(value);
-            if (!Mathf.Approximately(old, GetNormalized(axis))) m_OnValueChanged.Invoke(normalizedPosition);
         }
 
-        public float horizontalNormalizedPosition { get => GetNormalized(0); set => SetNormalized(value, 0); }
         public float verticalNormalizedPosition { get => GetNormalized(1); set => SetNormalized(value, 1); }
-        public Vector2 normalizedPosition
-        {
-            get => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition);
-            set { SetNormalized(value.x, 0); SetNormalized(value.y, 1); }
-        }
     }
 }

@@ -14,14 +14,6 @@ namespace UnityEngine
         [SerializeField] int m_Left, m_Right, m_Top, m_Bottom;
         public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { m_Left = left; m_Right = right; m_Top = top; m_Bottom = bottom; }
-        public int left { get => m_Left; set => m_Left = value; }
-        public int right { get => m_Right; set => m_Right = value; }
-        public int top { get => m_Top; set => m_Top = value; }
-        public int bottom { get => m_Bottom; set => m_Bottom = value; }
-        public int horizontal => m_Left + m_Right;
-        public int vertical => m_Top + m_Bottom;
-        public Rect Add(Rect rect) => new Rect(rect.x - m_Left, rect.y - m_Bottom, rect.width + horizontal, rect.height + vertical);
-        public Rect Remove(Rect rect) => new Rect(rect.x + m_Left, rect.y + m_Bottom, rect.width - horizontal, rect.height - vertical);
         public override string ToString() => $"RectOffset (l:{m_Left} r:{m_Right} t:{m_Top} b:{m_Bottom})";
     }
 
@@ -51,11 +43,8 @@ namespace UnityEngine
     public sealed class TextGenerator
     {
         public TextGenerator() { }
-        public TextGenerator(int initialCapacity) { }
 
         static float Wrap(TextGenerationSettings s) => s.horizontalOverflow == HorizontalWrapMode.Wrap ? s.generationExtents.x : 0f;
-        public float GetPreferredWidth(string str, TextGenerationSettings settings)
-            => TextMetrics.PreferredWidth(str, settings.fontSize * Mathf.Max(settings.scaleFactor, 0.0001f), settings.richText);
         public float GetPreferredHeight(string str, TextGenerationSettings settings)
         {
             float scale = Mathf.Max(settings.scaleFactor, 0.0001f);
@@ -72,13 +61,6 @@ namespace UnityEngine
         {
             if (string.IsNullOrEmpty(text)) return "";
             return rich ? System.Text.RegularExpressions.Regex.Replace(text, "<[^<>]*>", "") : text;
-        }
-
-        internal static float PreferredWidth(string text, float fontSize, bool rich)
-        {
-            float max = 0f;
-            foreach (string line in Strip(text, rich).Split('\n')) max = Mathf.Max(max, line.TrimEnd('\r').Length * fontSize * CharWidth);
-            return max;
         }
 
         internal static int LineCount(string text, float fontSize, bool rich, float wrapWidth)

@@ -5,21 +5,12 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-
     public class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public int cullingMask { get; set; } = -1;
-        public float depth { get; set; }
-        public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
         /// <summary>Normalized viewport rectangle on the screen.</summary>
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         float m_Aspect = -1f;
@@ -35,7 +26,6 @@ namespace UnityEngine
             }
         }
         public static Camera[] allCameras => FindObjectsByType<Camera>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
-        public static int allCamerasCount => allCameras.Length;
 
         // ---- screen size ----
         public Rect pixelRect
@@ -45,10 +35,7 @@ namespace UnityEngine
         }
         public int pixelWidth => Math.Max(1, (int)Math.Round(pixelRect.width));
         public int pixelHeight => Math.Max(1, (int)Math.Round(pixelRect.height));
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
         public float aspect { get => m_Aspect > 0f ? m_Aspect : (float)pixelWidth / pixelHeight; set => m_Aspect = value; }
-        public void ResetAspect() => m_Aspect = -1f;
 
         // ---- projection ----
         // View space here: x right, y up, z forward (distance in front of the camera), from position and rotation only.
@@ -86,7 +73,6 @@ namespace UnityEngine
             return new Vector3((position.x - r.x) / r.width, (position.y - r.y) / r.height, position.z);
         }
         public Vector3 WorldToScreenPoint(Vector3 position) => ViewportToScreenPoint(WorldToViewportPoint(position));
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
 
         /// <summary>A ray from the near plane through the viewport point (x, y); z is ignored.</summary>
         public Ray ViewportPointToRay(Vector3 position)
@@ -97,8 +83,5 @@ namespace UnityEngine
             return new Ray(origin, direction);
         }
         public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
-
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
     }
 }

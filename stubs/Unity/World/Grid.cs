@@ -1,17 +1,14 @@
 // Stand-in for UnityEngine.GridLayout and Grid: real rectangle-layout cell math (cellSize, cellGap,
 // cellSwizzle) through the grid's transform. Hexagon/isometric layouts are treated as rectangles.
-using System;
 
 namespace UnityEngine
 {
     public class GridLayout : Behaviour
     {
-        public enum CellLayout { Rectangle = 0, Hexagon = 1, Isometric = 2, IsometricZAsY = 3 }
         public enum CellSwizzle { XYZ = 0, XZY = 1, YXZ = 2, YZX = 3, ZXY = 4, ZYX = 5 }
 
         public virtual Vector3 cellSize { get; set; } = new Vector3(1f, 1f, 0f);
         public virtual Vector3 cellGap { get; set; } = Vector3.zero;
-        public virtual CellLayout cellLayout { get; set; } = CellLayout.Rectangle;
         public virtual CellSwizzle cellSwizzle { get; set; } = CellSwizzle.XYZ;
 
         /// <summary>Where a cell's centre sits inside the cell, in cell units.</summary>
@@ -29,22 +26,12 @@ namespace UnityEngine
         }
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
-        public Vector3 CellToLocal(Vector3Int cellPosition) => CellToLocalInterpolated(cellPosition);
         public Vector3Int LocalToCell(Vector3 localPosition) => Vector3Int.FloorToInt(LocalToCellInterpolated(localPosition));
-        public Vector3 CellToWorld(Vector3Int cellPosition) => LocalToWorld(CellToLocal(cellPosition));
         public Vector3Int WorldToCell(Vector3 worldPosition) => LocalToCell(WorldToLocal(worldPosition));
         public Vector3 LocalToWorld(Vector3 localPosition) => transform.TransformPoint(localPosition);
         public Vector3 WorldToLocal(Vector3 worldPosition) => transform.InverseTransformPoint(worldPosition);
         public Vector3 GetCellCenterLocal(Vector3Int position) => CellToLocalInterpolated((Vector3)position + GetLayoutCellCenter());
         public Vector3 GetCellCenterWorld(Vector3Int position) => LocalToWorld(GetCellCenterLocal(position));
-        public Bounds GetBoundsLocal(Vector3Int cellPosition)
-        {
-            Vector3 a = CellToLocal(cellPosition), size = Grid.Swizzle(cellSwizzle, cellSize);
-            Vector3 b = a + size;
-            var bounds = new Bounds(a, Vector3.zero);
-            bounds.Encapsulate(b);
-            return bounds;
-        }
     }
 
     public sealed class Grid : GridLayout

@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine.LayerMask and RenderingLayerMask: a fixed layer table (Unity's built-in layers
 // plus the project layers src/ asks for by name).
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -24,7 +23,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_Names[layer] ?? "" : "";
         public static int NameToLayer(string layerName) => layerName == null ? -1 : Array.IndexOf(s_Names, layerName);
         public static int GetMask(params string[] layerNames)
         {
@@ -43,29 +41,12 @@ namespace UnityEngine
     [Serializable]
     public struct RenderingLayerMask
     {
-        static readonly string[] s_Names = { "Default" };
-
         uint m_Bits;
         public uint value { get => m_Bits; set => m_Bits = value; }
-        public static RenderingLayerMask defaultRenderingLayerMask => new RenderingLayerMask { m_Bits = 1u };
 
-        public static implicit operator uint(RenderingLayerMask mask) => mask.m_Bits;
         public static implicit operator RenderingLayerMask(uint bits) => new RenderingLayerMask { m_Bits = bits };
-        public static implicit operator int(RenderingLayerMask mask) => (int)mask.m_Bits;
         public static implicit operator RenderingLayerMask(int bits) => new RenderingLayerMask { m_Bits = (uint)bits };
 
-        public static string RenderingLayerToName(int layer) => layer >= 0 && layer < s_Names.Length ? s_Names[layer] : "";
-        public static int NameToRenderingLayer(string layerName) => layerName == null ? -1 : Array.IndexOf(s_Names, layerName);
-        public static uint GetMask(params string[] layerNames)
-        {
-            uint mask = 0;
-            foreach (string n in layerNames ?? Array.Empty<string>())
-            {
-                int layer = NameToRenderingLayer(n);
-                if (layer >= 0) mask |= 1u << layer;
-            }
-            return mask;
-        }
         public override string ToString() => m_Bits.ToString();
     }
 }

@@ -1,10 +1,9 @@
-// Stand-in for UnityEngine.Light, LightType, LightShadows, RenderSettings, FogMode and DynamicGI (plain holders; nothing renders).
+// Stand-in for UnityEngine.Light, LightType, RenderSettings, FogMode and DynamicGI (plain holders; nothing renders).
 using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
     public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
 
     public class Light : Behaviour
@@ -12,40 +11,22 @@ namespace UnityEngine
         public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
-        public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
-        public float bounceIntensity { get; set; } = 1f;
-        public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public uint renderingLayerMask { get; set; } = 1u;
     }
 
     public static class RenderSettings
     {
         public static Material skybox { get; set; }
-        public static Light sun { get; set; }
         public static bool fog { get; set; }
         public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
         public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
         public static float fogDensity { get; set; } = 0.01f;
-        public static float fogStartDistance { get; set; }
-        public static float fogEndDistance { get; set; } = 300f;
         public static AmbientMode ambientMode { get; set; } = AmbientMode.Skybox;
         public static Color ambientLight { get => ambientSkyColor; set => ambientSkyColor = value; }
         public static Color ambientSkyColor { get; set; } = new Color(0.212f, 0.227f, 0.259f, 1f);
-        public static Color ambientEquatorColor { get; set; } = new Color(0.114f, 0.125f, 0.133f, 1f);
-        public static Color ambientGroundColor { get; set; } = new Color(0.047f, 0.043f, 0.035f, 1f);
-        public static float ambientIntensity { get; set; } = 1f;
-        public static float reflectionIntensity { get; set; } = 1f;
     }
 
     public static class DynamicGI
     {
-        public static float updateThreshold { get; set; } = 1f;
         public static void UpdateEnvironment() { }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Collider, BoxCollider, SphereCollider, RaycastHit, QueryTriggerInteraction and
+// Stand-in for UnityEngine.Collider, BoxCollider, RaycastHit, QueryTriggerInteraction and
 // Physics: real ray casts against every enabled collider on active objects, in world space.
 using System;
 using System.Collections.Generic;
@@ -14,8 +14,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => m_Collider;
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public int colliderInstanceID => m_Collider != null ? m_Collider.GetInstanceID() : 0;
         internal RaycastHit(Collider c, Vector3 point, Vector3 normal, float distance) { m_Collider = c; this.point = point; this.normal = normal; this.distance = distance; }
     }
 
@@ -24,16 +22,8 @@ namespace UnityEngine
         bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
         /// <summary>World-space axis-aligned box around the collider.</summary>
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            if (!m_Enabled || gameObject == null || !gameObject.activeInHierarchy) return false;
-            return RaycastShape(ray, maxDistance, out hitInfo);
-        }
 
         /// <summary>The shape test; <paramref name="ray"/> has a unit direction; origins inside the shape miss, as in Unity.</summary>
         internal virtual bool RaycastShape(Ray ray, float maxDistance, out RaycastHit hit) { hit = default; return false; }
@@ -88,38 +78,11 @@ namespace UnityEngine
         static float NonZero(float f) => Math.Abs(f) < 1e-9f ? 1e-9f : f;
     }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; } = Vector3.zero;
-        public float radius { get; set; } = 0.5f;
-        float WorldRadius { get { Vector3 s = transform.lossyScale; return radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z))); } }
-        public override Bounds bounds { get { float r = WorldRadius; return new Bounds(transform.TransformPoint(center), new Vector3(r, r, r) * 2f); } }
-
-        internal override bool RaycastShape(Ray ray, float maxDistance, out RaycastHit hit)
-        {
-            hit = default;
-            Vector3 c = transform.TransformPoint(center);
-            float r = WorldRadius;
-            Vector3 m = ray.origin - c;
-            float b = Vector3.Dot(m, ray.direction), cc = Vector3.Dot(m, m) - r * r;
-            if (cc <= 0f) return false; // origin inside
-            float disc = b * b - cc;
-            if (disc < 0f || b > 0f) return false;
-            float t = -b - (float)Math.Sqrt(disc);
-            if (t < 0f || t > maxDistance) return false;
-            Vector3 p = ray.origin + ray.direction * t;
-            hit = new RaycastHit(this, p, (p - c).normalized, t);
-            return true;
-        }
-    }
-
     public static class Physics
     {
         public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = -1;
         public static bool queriesHitTriggers { get; set; } = true;
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
         /// <summary>Every hit along the ray, nearest first.</summary>
         static List<RaycastHit> Cast(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction q)
@@ -140,23 +103,15 @@ namespace UnityEngine
             return hits;
         }
 
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(ray, maxDistance, layerMask, queryTriggerInteraction).Count > 0;
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             List<RaycastHit> hits = Cast(ray, maxDistance, layerMask, queryTriggerInteraction);
             hitInfo = hits.Count > 0 ? hits[0] : default;
             return hits.Count > 0;
         }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(ray, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction);
 
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -165,7 +120,5 @@ namespace UnityEngine
             for (int i = 0; i < n; i++) results[i] = hits[i];
             return n;
         }
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastNonAlloc(new Ray(origin, direction), results, maxDistance, layerMask, queryTriggerInteraction);
     }
 }

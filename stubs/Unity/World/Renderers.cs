@@ -13,19 +13,14 @@ namespace UnityEngine
         bool m_Enabled = true;
         Material[] m_Materials = Array.Empty<Material>();
         [NonSerialized] readonly List<Material> m_Instances = new List<Material>();
-        [NonSerialized] MaterialPropertyBlock m_Block;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isVisible => m_Enabled && gameObject != null && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
         public uint renderingLayerMask { get; set; } = 1u;
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
 
         // ---- materials ----
         public Material sharedMaterial
@@ -55,21 +50,6 @@ namespace UnityEngine
             m_Materials[i] = copy;
         }
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties)
-        {
-            if (properties == null) { m_Block = null; return; }
-            m_Block ??= new MaterialPropertyBlock();
-            m_Block.m_Props.CopyFrom(properties.m_Props);
-        }
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
-        public void GetPropertyBlock(MaterialPropertyBlock dest)
-        {
-            if (dest == null) throw new ArgumentNullException(nameof(dest));
-            if (m_Block == null) dest.Clear(); else dest.m_Props.CopyFrom(m_Block.m_Props);
-        }
-        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetPropertyBlock(dest);
-        public bool HasPropertyBlock() => m_Block != null && !m_Block.isEmpty;
-
         // ---- bounds ----
         public Bounds localBounds { get; set; } = new Bounds(Vector3.zero, Vector3.one);
         /// <summary>World-space box around localBounds under this transform.</summary>
@@ -92,7 +72,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 }
 

@@ -22,8 +22,6 @@ namespace UnityEngine
         public int width { get; set; }
         public int height { get; set; }
         public RefreshRate refreshRateRatio { get; set; }
-        [Obsolete("Resolution.refreshRate is obsolete. Use refreshRateRatio instead.")]
-        public int refreshRate { get => (int)Math.Round(refreshRateRatio.value); set => refreshRateRatio = new RefreshRate { numerator = (uint)value, denominator = 1 }; }
         public override string ToString() => string.Format("{0} x {1} @ {2}Hz", width, height, refreshRateRatio);
     }
 
@@ -35,11 +33,8 @@ namespace UnityEngine
 
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi { get; set; } = 96f;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-        public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
 
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRateRatio = s_Hz60 };
         public static Resolution[] resolutions
         {
             get
@@ -50,9 +45,6 @@ namespace UnityEngine
             }
         }
 
-        public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
-        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) => SetResolution(width, height, fullscreenMode, s_Hz60);
-        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode, int preferredRefreshRate) => SetResolution(width, height, fullscreenMode, s_Hz60);
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode, RefreshRate preferredRefreshRate)
         {
             Screen.width = Math.Max(1, width);
@@ -73,11 +65,7 @@ namespace UnityEngine
     {
         static int s_Level = 5;
         public static string[] names => new[] { "Very Low", "Low", "Medium", "High", "Very High", "Ultra" };
-        public static int GetQualityLevel() => s_Level;
-        public static void SetQualityLevel(int index) => SetQualityLevel(index, true);
         public static void SetQualityLevel(int index, bool applyExpensiveChanges) => s_Level = Mathf.Clamp(index, 0, names.Length - 1);
         public static int vSyncCount { get; set; } = 1;
-        public static int antiAliasing { get; set; }
-        public static float shadowDistance { get; set; } = 50f;
     }
 }
