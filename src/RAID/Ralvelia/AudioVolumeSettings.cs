@@ -77,7 +77,7 @@ namespace RAID.Ralvelia
 
         /// <summary>
         /// <paramref name="volume"/> moved by <paramref name="steps"/> steps of 10% and rounded to
-        /// the grid, so 0.75 goes to 0.8 or 0.7, never 0.85.
+        /// the 10% grid, so float drift never leaves a volume such as 0.70000005.
         /// </summary>
         internal static float Step(float volume, int steps)
         {
