@@ -124,19 +124,37 @@ namespace GameHost
             {
                 var group = p.GetComponent<CanvasGroup>();
                 if (group != null && group.alpha <= 0.01f) return false;
+            }
+            return OnEnabledCanvas(t);
+        }
+
+        /// <summary>A disabled canvas draws nothing and takes no pointer.</summary>
+        static bool OnEnabledCanvas(Transform t)
+        {
+            for (Transform p = t; p != null; p = p.parent)
+            {
                 var canvas = p.GetComponent<Canvas>();
                 if (canvas != null && !canvas.enabled) return false;
             }
             return true;
         }
 
-        public Button FindButton(string name) =>
-            Hierarchy().Where(t => Matches(t, name)).Select(t => t.GetComponent<Button>())
-                .LastOrDefault(b => b != null && b.isActiveAndEnabled && b.interactable);
+        /// <summary>
+        /// The active, interactable control that a pointer click works on (a button, a dropdown) whose name or path
+        /// ends with NAME: the last match, or with "NAME #N" the N-th, counted from 1 in the order show prints.
+        /// </summary>
+        public Selectable FindButton(string name)
+        {
+            int n = 0, hash = name.LastIndexOf(" #", StringComparison.Ordinal);
+            if (hash > 0 && int.TryParse(name.Substring(hash + 2), out n)) name = name.Substring(0, hash);
+            var matches = Hierarchy().Where(t => Matches(t, name)).Select(t => t.GetComponent<Selectable>())
+                .Where(s => s is IPointerClickHandler && s.isActiveAndEnabled && s.interactable && OnEnabledCanvas(s.transform)).ToList();
+            return n > 0 ? matches.ElementAtOrDefault(n - 1) : matches.LastOrDefault();
+        }
 
         public bool Click(string name)
         {
-            Button button = FindButton(name);
+            Selectable button = FindButton(name);
             if (button == null) return false;
             bool taken = UiInput.Click(button.gameObject);
             Wait(Step);
@@ -201,7 +219,7 @@ namespace GameHost
             if (strategyCamera != null && (screen.z <= 0f || screen.x < 0f || screen.y < 0f || screen.x > Screen.width || screen.y > Screen.height))
             {
                 // Off screen: the user pans the camera over to it first.
-                strategyCamera.FocusKeepingView(world, 0.3f);
+                strategyCamera.FocusKeepingView(world, 0.3f, () => strategyCamera.SetInputLocked(false));
                 Wait(0.5f);
                 screen = cam.WorldToScreenPoint(world);
             }

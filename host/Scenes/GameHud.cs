@@ -1,6 +1,7 @@
 // Game scene part: clock and speed, resource bar, reports, day and night, tooltips, exclusive panels, the strategy camera (issue 9).
-// The speed panel, the reports HUD (archive and weekly modal) and the settings HUD build themselves at runtime
-// (WorldClock.Start, FmodAudioService); PeriodStatsTracker comes with WorldClock.
+// The speed panel with the reports HUD (archive and weekly modal) beside it and the settings HUD are held on canvases
+// of their own inside the gameplay UI, so the ending hides them with it; they build their layout themselves.
+// PeriodStatsTracker comes with WorldClock.
 using Landenia;
 using RAID.Ralvelia;
 using TMPro;
@@ -42,6 +43,11 @@ namespace GameHost
             tooltip.sizeDelta = new Vector2(360f, 80f);
             var tooltipLabel = Tmp("TooltipText", tooltip, "", 18);
             Set(tooltip.gameObject.AddComponent<UiTooltipView>(), "_label", tooltipLabel);
+
+            Transform speed = Canvas("GameSpeedHud", 40, ctx.Hud).transform;
+            speed.gameObject.AddComponent<GameSpeedHud>();
+            Stretch(Rect("ReportsHud", speed)).gameObject.AddComponent<ReportsHud>();
+            Canvas("SettingsHud", 60, ctx.Hud).gameObject.AddComponent<SettingsHud>();
         }
 
         /// <summary>

@@ -38,13 +38,15 @@ namespace GameHost
             return rt;
         }
 
-        public static Canvas Canvas(string name, int sortingOrder = 0)
+        /// <summary>A screen canvas; under a parent canvas, a nested one that draws at its own sorting order.</summary>
+        public static Canvas Canvas(string name, int sortingOrder = 0, Transform parent = null)
         {
-            RectTransform rt = Rect(name, null);
+            RectTransform rt = Rect(name, parent);
             rt.sizeDelta = new Vector2(1920f, 1080f);
             var canvas = rt.gameObject.AddComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
             canvas.sortingOrder = sortingOrder;
+            canvas.overrideSorting = parent != null;
             rt.gameObject.AddComponent<CanvasScaler>();
             rt.gameObject.AddComponent<GraphicRaycaster>();
             return canvas;

@@ -164,6 +164,9 @@ namespace Game.Tests
             BootToGame();
             Transform cam = Camera.main.transform;
             Assert.True((cam.position - new Vector3(3f, 14f, -9f)).magnitude < 0.01f);
+            // Pointing at a room off screen pans the camera over to it, and hands the input back.
+            Assert.True(Game.Point("ThroneRoom_2"));
+            Assert.True((cam.position - new Vector3(3f, 14f, -9f)).magnitude > 5f);
 
             Vector3 start = cam.position;
             Hold(Key.W);

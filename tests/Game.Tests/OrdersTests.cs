@@ -19,8 +19,11 @@ namespace Game.Tests
         {
             BootToGame();
             Assert.Contains("Барон Мракенштейн", Game.Show());
-            Assert.True(Game.Click("Btn_Accept"));
+            Assert.Equal(3, Manager.ContractSystem.Offers.Count);
+            Contract first = Manager.ContractSystem.Offers[0];
+            Assert.True(Game.Click("Btn_Accept #1"));
             Contract contract = Assert.Single(Manager.ContractSystem.ActiveContracts);
+            Assert.Same(first, contract);
             Assert.Contains("Активные контракты", Game.Show());
             Assert.False(Game.Click("Btn_Deliver"));
 

@@ -200,9 +200,11 @@ namespace Game.Tests
             // The choice offers the monsters the lab has studied; the user picks one.
             var choice = GameObject.Find("HUD/CradlePanel/MonsterDropdown").GetComponent<TMP_Dropdown>();
             Assert.Equal(new[] { "Зомби", "Скелет", "Гоблин" }, choice.options.Select(o => o.text));
-            choice.value = 1;
+            Assert.True(Game.Click("MonsterDropdown"));
+            Assert.True(Game.Click("Item 1: Скелет"));
             Assert.Equal("Скелет", Shown("MonsterChoice"));
-            choice.value = 0;
+            Assert.True(Game.Click("MonsterDropdown"));
+            Assert.True(Game.Click("Item 0: Зомби"));
             Assert.Equal("Зомби", Shown("MonsterChoice"));
 
             // Without a terminal and a lab tech the lab runs no process: the cradle does not grow.

@@ -128,6 +128,8 @@ namespace Game.Tests
             Assert.True(Ritual.IsCompleted);
             Assert.DoesNotContain("Строительство", Game.Show());
             Assert.Null(Game.FindButton("Btn_MainMenu"));
+            Assert.Null(Game.FindButton("Btn_Speed1"));
+            Assert.Null(Game.FindButton("Btn_AudioSettings"));
 
             Game.Wait(12f);
             Assert.True(Game.Click("Btn_MainMenu"));
