@@ -125,6 +125,8 @@ namespace Landenia
 
         private IGameClock _gameClock;
 
+        private WorldClock _worldClock;
+
         private PlaceableUnlockRegistry _placeableUnlockRegistry;
 
         private PlaceablePurchaseRegistry _placeablePurchaseRegistry;
@@ -263,6 +265,11 @@ namespace Landenia
             {
                 _roomRepairService.Repaired -= OnRoomRepaired;
             }
+
+            if (_worldClock != null)
+            {
+                _worldClock.WeekChanged -= ChargeWeekSalaries;
+            }
         }
 
         /// <summary>
@@ -360,6 +367,12 @@ namespace Landenia
             RegisterExistingProductionItems();
 
             _gameClock = WorldClockGameClock.Resolve();
+            // Each week change charges the week salaries of the whole roster.
+            _worldClock = WorldClock.Resolve();
+            if (_worldClock != null)
+            {
+                _worldClock.WeekChanged += ChargeWeekSalaries;
+            }
 
             // Runs after every system exists so a restored save can write into them.
             _saveGameController.Initialize(this);
@@ -385,6 +398,20 @@ namespace Landenia
                     yield return grid.Room;
                 }
             }
+        }
+
+        /// <summary>
+        /// A balance short of the salaries goes down to zero, as a contract penalty does.
+        /// </summary>
+        private void ChargeWeekSalaries()
+        {
+            double salaries = 0d;
+            foreach (Employee employee in _employeeRoster.Employees)
+            {
+                salaries += employee.RoleData.WeekSalary;
+            }
+
+            _economy.Pay(Math.Min(salaries, _economy.Money));
         }
 
         private void OnPrestigeChanged(int points)

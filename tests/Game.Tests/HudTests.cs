@@ -102,6 +102,8 @@ namespace Game.Tests
         {
             BootToGame();
             StorySeen();
+            Staff("Lab_Gothic", "Terminal", "LabTech");
+            Staff("Warehouse", "StorageTank", "Stockman");
             Assert.True(Game.Click("Btn_Speed3"));
             Manager.Economy.Pay(300);
             Clock.RestoreState(7 * 86400 - 60);
@@ -111,17 +113,27 @@ namespace Game.Tests
             Assert.Contains("Недельный отчёт — неделя 1", shown);
             Assert.Contains("Итог недели:  баланс 19700", shown);
             Assert.Contains("Col_2: 300", shown);
+            // The week change charges the week salaries of the lab tech (300) and the stockman (250),
+            // for the week that begins: its report counts them.
+            Assert.Equal(19700 - 550, Manager.Economy.Money);
 
             Assert.True(Game.Click("Btn_Close"));
             Clock.RestoreState(14 * 86400 - 60);
             Game.Wait(1f);
             Assert.Contains("Недельный отчёт — неделя 2", Game.Show());
+            Assert.Contains("Col_2: 550", Game.Show());
 
             Assert.True(Game.Click("Btn_PrevWeek"));
             Assert.Equal("Неделя 1", Shown("Week"));
             Assert.Null(Game.FindButton("Btn_PrevWeek"));
             Assert.True(Game.Click("Btn_NextWeek"));
             Assert.Equal("Неделя 2", Shown("Week"));
+
+            // A balance short of the salaries goes down to zero.
+            Manager.Economy.Restore(100);
+            Clock.RestoreState(21 * 86400 - 60);
+            Game.Wait(1f);
+            Assert.Equal(0, Manager.Economy.Money);
         }
 
         [Fact]
@@ -153,9 +165,33 @@ namespace Game.Tests
             Game.Wait(0.5f);
             Assert.DoesNotContain("Week: Неделя 1", Game.Show());
 
+            // A press that the placement, the assignment mode or a lab takes does only that.
+            Assert.True(Game.Click("BuildOpenButton"));
+            Game.Wait(1.5f);
+            Assert.True(Game.Click("Item_Candelabra/Btn_Buy"));
+            EscapeDoesOnly(() => !Manager.PlacementController.IsPlacementActive);
+            Staff("Lab_Gothic", "Terminal");
+            Assert.True(Game.Click("EmployeeOpenButton"));
+            Game.Wait(1f);
+            Assert.True(Game.Click("Role_LabTech/Btn_Hire"));
+            EscapeDoesOnly(() => !Find<EmployeeAssignmentModeController>().IsActive);
+            Assert.True(Game.Point("Lab_Selection"));
+            Game.MouseButton(0);
+            Game.Wait(1.5f);
+            EscapeDoesOnly(() => !Find<LabSelectionController>().IsOpen);
+
             Game.Key("Escape");
             Game.Wait(0.5f);
             Assert.Contains("Общая громкость", Game.Show());
+        }
+
+        void EscapeDoesOnly(System.Func<bool> done)
+        {
+            Assert.False(done());
+            Game.Key("Escape");
+            Game.Wait(1f);
+            Assert.True(done());
+            Assert.DoesNotContain("Общая громкость", Game.Show());
         }
 
         [Fact]

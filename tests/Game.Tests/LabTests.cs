@@ -83,11 +83,16 @@ namespace Game.Tests
         {
             BootToGame();
             ClickWorld("Lab_Selection");
+            Fill("Colb_Left", "Monster_Zombie", "GenePicker_Left_Colb/Gene1");
+            Fill("Colb_Right", "Monster_Skeleton", "GenePicker_Right_Colb/Gene2");
             Assert.True(Game.Click("ExitButtonLab"));
             Game.Wait(1f);
             Assert.False(Find<LabSelectionController>().IsOpen);
 
+            // Reopened with the pair still in the flasks, the lab shows their recipe's start again.
             ClickWorld("Lab_Selection");
+            Assert.Contains("Нужен работающий складист", Game.Show());
+            Assert.DoesNotContain("Нет рецепта", Game.Show());
             Assert.NotNull(Game.FindButton("ExitButtonLab"));
             UiExclusiveHub.HideAllStatic();
             Game.Wait(1f);

@@ -86,6 +86,20 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void WeekEnd_TheSalariesChargedAreRefunded()
+        {
+            StartTutorial();
+            Staff("Lab_Gothic", "Terminal", "LabTech");
+            Manager.Economy.Receive(1000);
+            double money = Manager.Economy.Money;
+            WorldClock.Instance.SetSpeedTier(3);
+            WorldClock.Instance.RestoreState(7 * 86400 - 60);
+            Game.Wait(1f);
+            Assert.Equal(2, WorldClock.Instance.WeekNumber);
+            Assert.Equal(money, Manager.Economy.Money);
+        }
+
+        [Fact]
         public void Lab_IsRepairedEquippedAndStaffed_ThenAMonsterGrows()
         {
             StartAt(TutorialStepId.OpenLab);

@@ -189,8 +189,8 @@ namespace RAID.Ralvelia
             _interaction?.EnterLabSelectionMode(OnColbSelected);
             _monsterList?.Hide(false);
             RefreshAllPersistentGenePickers();
-            _startButton?.RefreshVisibility();
             RecalculatePrediction();
+            _startButton?.RefreshVisibility();
         }
 
         public void Close()

@@ -1,3 +1,4 @@
+using Landenia;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -5,16 +6,20 @@ namespace RAID.Ralvelia
 {
     /// <summary>
     /// Холст внутриигровых настроек: держит AudioSettingsHud (кнопка и панель настроек) и диалог
-    /// имени сохранения. Escape, не занятый другой панелью, открывает и закрывает настройки.
-    /// FmodAudioService создаёт его в каждой сцене, кроме главного меню.
+    /// имени сохранения. Escape, не занятый другой панелью, размещением, назначением или
+    /// лабораторией, открывает и закрывает настройки. FmodAudioService создаёт его в каждой сцене,
+    /// кроме главного меню, если сцена его не держит.
     /// </summary>
     [DisallowMultipleComponent]
+    [DefaultExecutionOrder(-100)]
     public sealed class SettingsHud : MonoBehaviour
     {
         private const int CanvasSortingOrder = 60;
 
         [SerializeField] private AudioSettingsHud _audioHud;
         [SerializeField] private SaveNameDialog _saveDialog;
+
+        private bool _escapeTakenByMode;
 
         internal SaveNameDialog SaveDialog
         {
@@ -51,11 +56,18 @@ namespace RAID.Ralvelia
 
         private void Update()
         {
-            if (Keyboard.current == null || !Keyboard.current.escapeKey.wasPressedThisFrame)
+            // Runs before the placement, the assignment mode and the labs act on this frame's
+            // press, so it sees whether one of them takes it.
+            _escapeTakenByMode = IsEscapePressed() && IsEscapeTakenByMode();
+        }
+
+        private void LateUpdate()
+        {
+            if (!IsEscapePressed())
                 return;
-            // UiExclusiveHub runs earlier in the frame; a press it used to close a panel is
-            // left alone here.
-            if (UiExclusiveHub.WasEscapeConsumedThisFrame)
+            // A press that a mode used, or that UiExclusiveHub used to close a panel, is left
+            // alone here.
+            if (_escapeTakenByMode || UiExclusiveHub.WasEscapeConsumedThisFrame)
                 return;
 
             if (_saveDialog != null && _saveDialog.IsVisible)
@@ -65,6 +77,21 @@ namespace RAID.Ralvelia
             }
 
             _audioHud?.TogglePanel();
+        }
+
+        private static bool IsEscapePressed() =>
+            Keyboard.current != null && Keyboard.current.escapeKey.wasPressedThisFrame;
+
+        private static bool IsEscapeTakenByMode()
+        {
+            PlacementController placement = FindFirstObjectByType<PlacementController>();
+            EmployeeAssignmentModeController assignment = FindFirstObjectByType<EmployeeAssignmentModeController>();
+            LabSelectionController lab = FindFirstObjectByType<LabSelectionController>();
+            LabMutationController mutationLab = FindFirstObjectByType<LabMutationController>();
+            return (placement != null && placement.IsPlacementActive)
+                || (assignment != null && assignment.IsActive)
+                || (lab != null && lab.IsLabUiActive)
+                || (mutationLab != null && mutationLab.IsLabUiActive);
         }
     }
 }
