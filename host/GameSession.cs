@@ -216,9 +216,10 @@ namespace GameHost
                 : collider != null ? collider.bounds.center : target.position;
             Vector3 screen = cam.WorldToScreenPoint(world);
             var strategyCamera = UnityEngine.Object.FindFirstObjectByType<RAID.Ralvelia.StrategyCameraController>();
-            if (strategyCamera != null && (screen.z <= 0f || screen.x < 0f || screen.y < 0f || screen.x > Screen.width || screen.y > Screen.height))
+            const float edge = 25f; // StrategyCameraController._edgeSizePixels: the camera scrolls under a pointer this close to a side
+            if (strategyCamera != null && (screen.z <= 0f || screen.x <= edge || screen.y <= edge || screen.x >= Screen.width - edge || screen.y >= Screen.height - edge))
             {
-                // Off screen: the user pans the camera over to it first.
+                // Off screen or in the edge-scroll band: the user pans the camera over to it first.
                 strategyCamera.FocusKeepingView(world, 0.3f, () => strategyCamera.SetInputLocked(false));
                 Wait(0.5f);
                 screen = cam.WorldToScreenPoint(world);

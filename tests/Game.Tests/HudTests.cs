@@ -200,6 +200,11 @@ namespace Game.Tests
             BootToGame();
             Transform cam = Camera.main.transform;
             Assert.True((cam.position - new Vector3(3f, 14f, -9f)).magnitude < 0.01f);
+            // A cell in the edge-scroll band is panned to first, so the camera does not scroll under the pointer.
+            Assert.True(Game.Point("Sales 5 2"));
+            Vector3 still = cam.position;
+            Game.Wait(0.5f);
+            Assert.Equal(still, cam.position);
             // Pointing at a room off screen pans the camera over to it, and hands the input back.
             Assert.True(Game.Point("ThroneRoom_2"));
             Assert.True((cam.position - new Vector3(3f, 14f, -9f)).magnitude > 5f);
