@@ -310,7 +310,7 @@ namespace Landenia
         private void EnsureReady()
         {
             if (_transform != null && !_hasRestScale)
-                SetRestScale(_scaleTransform ? Vector3.one : _transform.localScale);
+                SetRestScale(_scaleTransform ? _transform.localScale : Vector3.one);
 
             EnsureInstance();
         }
