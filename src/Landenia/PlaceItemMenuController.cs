@@ -31,10 +31,10 @@ namespace Landenia
 
         private void OnValidate()
         {
-            if (_cameraController is null)
+            if (_cameraController == null)
                 _cameraController = GetComponent<CameraController>();
 
-            if (_selectionController is null)
+            if (_selectionController == null)
                 _selectionController = GetComponent<SelectionController>();
         }
 
@@ -82,6 +82,7 @@ namespace Landenia
         {
             // Clears the normal selection first so the menu and a selection never coexist.
             _selectionController.ClearSelection();
+            _saleConfirmationPanel.SetActive(false);
             CurrentItem = item;
             if (CurrentItem == null)
             {
