@@ -42,8 +42,9 @@ namespace Landenia
         {
             var t = transform;
             // Kills any running tweens first, so a second call does not fight an unfinished
-            // animation for scale and position.
-            t.DOKill();
+            // animation for scale and position; an interrupted one gives back its rest scale, so the
+            // shrunken scale is not taken as the new rest.
+            if (t.DOKill() > 0) t.localScale = _restScale;
             DOTween.Init(false, false, LogBehaviour.ErrorsOnly);
 
             // The current transform is taken as the rest pose, so the caller must already have
