@@ -351,6 +351,11 @@ namespace Landenia
             if (placedItem.AreInteractionsLocked)
                 return;
             
+            if (_currentMode == PlacementMode.MoveExistingItem && _movedItem != null && _movedItem != placedItem)
+            {
+                _movedItem.gameObject.SetActive(true);
+            }
+
             _movedItem = placedItem;
             _placeableData = _movedItem.Data;
             _currentRotation = _movedItem.Rotation;
