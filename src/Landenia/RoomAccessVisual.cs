@@ -52,6 +52,7 @@ namespace Landenia
         private bool _skipNextSnap;
         private float[] _lightRestIntensities;
         private Tween _dissipateTween;
+        private bool _snapOnEnable;
         private OverlayVolumeAnimator _hoverAppear;
 
         /// <summary>
@@ -131,7 +132,20 @@ namespace Landenia
         }
 
         private void OnDestroy() => Unbind();
-        private void OnDisable() => KillDissipate();
+        private void OnDisable()
+        {
+            _snapOnEnable = _dissipateTween != null;
+            KillDissipate();
+        }
+
+        private void OnEnable()
+        {
+            if (!_snapOnEnable)
+                return;
+
+            _snapOnEnable = false;
+            SnapToState();
+        }
 
         private void OnValidate()
         {
@@ -275,7 +289,7 @@ namespace Landenia
             if (_hoverCollider == null && _hoverRenderer != null)
                 _hoverCollider = _hoverRenderer.GetComponentInParent<Collider>();
 
-            if (_darken is null)
+            if (_darken == null)
                 _darken = GetComponentInChildren<RoomDarkenVolume>();
 
             HideHitboxMesh();
