@@ -53,8 +53,8 @@ namespace Landenia
 
         private void Awake()
         {
-            if (_accessVisual is null)
-                _accessVisual = GetComponent<RoomAccessVisual>();
+            if (_accessVisual == null)
+                TryGetComponent(out _accessVisual);
 
             // Binding snaps fog, darkness and lights to the initial access state.
             _accessVisual?.Bind(Room);
