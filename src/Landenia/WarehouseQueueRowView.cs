@@ -41,6 +41,7 @@ namespace Landenia
 
         private IWarehouseProcess _process;
         private System.Action<IWarehouseProcess> _onSelected;
+        private bool _hasStockman;
 
         private void Awake()
         {
@@ -105,6 +106,7 @@ namespace Landenia
                 _kindMarker.color = kindColor;
 
             bool hasStockman = assignedStockmanCount > 0;
+            _hasStockman = hasStockman;
 
             if (_statusText != null)
             {
@@ -170,13 +172,13 @@ namespace Landenia
                 _focusMark.SetActive(assignmentSuppressed);
 
             if (_selectButton != null)
-                _selectButton.interactable = process != null && process.CanBeAssigned;
+                _selectButton.interactable = process != null && (process.CanBeAssigned || hasStockman);
         }
 
         private void OnSelectClicked()
         {
             // Re-checks at click time, since CanBeAssigned may have changed since the last Bind.
-            if (_process == null || !_process.CanBeAssigned)
+            if (_process == null || (!_process.CanBeAssigned && !_hasStockman))
                 return;
 
             _onSelected?.Invoke(_process);

@@ -297,7 +297,14 @@ namespace Game.Tests
             Game.Wait(0.5f);
             Assert.Equal("Складист работает — клик снять", Shown("Status"));
             Assert.Contains("Кладовщики: свободно 0 из 1", Game.Show());
+            // Stopped, the batch takes no new stockman, but the one at work can still be taken off.
+            ClickWorld("MutationCapsule(Clone)", 0.1f);
+            Assert.True(Game.Click("Btn_StopIrradiation"));
+            Assert.Equal("Складист работает — клик снять", Shown("Status"));
             Assert.True(Game.Click("Btn_Stockman"));
+            Game.Wait(0.5f);
+            Assert.Contains("Кладовщики: свободно 1 из 1", Game.Show());
+            Assert.True(Game.Click("Btn_Irradiate"));
             Game.Wait(0.5f);
             Assert.Equal("Пропущено игроком — клик назначить", Shown("Status"));
 
