@@ -119,6 +119,8 @@ namespace RAID.Ralvelia
                 _delayArmed = false;
                 _speech?.HideImmediate();
                 _recap?.HideImmediate();
+                ReleasePresentationLocks();
+                _showing = false;
                 return;
             }
 
