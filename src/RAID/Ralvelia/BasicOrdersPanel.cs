@@ -55,8 +55,8 @@ namespace RAID.Ralvelia
         public bool IsShown => _isShown;
 
         /// <summary>
-        /// Moves the Changed subscription to the new service; it is only added while enabled, so
-        /// Awake or an enable must supply it otherwise.
+        /// Moves the Changed subscription to the new service; it is only added once Awake has run,
+        /// so Awake supplies it otherwise.
         /// </summary>
         public void BindService(BasicOrdersService service)
         {
@@ -72,7 +72,7 @@ namespace RAID.Ralvelia
 
             _service = service;
 
-            if (_service != null && isActiveAndEnabled)
+            if (_service != null && _dismissBackdrop != null)
             {
                 _service.Changed += OnServiceChanged;
             }
@@ -82,7 +82,7 @@ namespace RAID.Ralvelia
         {
             // Lookup order: serialized field, then a parent, then this object;
             // GetComponentInParent also checks this object first.
-            if (_service is null)
+            if (_service == null)
             {
                 _service = GetComponentInParent<BasicOrdersService>();
             }
