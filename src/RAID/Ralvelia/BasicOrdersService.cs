@@ -767,7 +767,7 @@ namespace RAID.Ralvelia
             if (_buildCatalogController == null) _buildCatalogController = FindAnyObjectByType<BuildCatalogController>();
             _economy = _gameManager != null ? _gameManager.Economy : null;
             _salesCapacity = _gameManager != null ? _gameManager.SalesCapacityService : null;
-            if (_logistics == null) _logistics = _gameManager != null ? _gameManager.WarehouseLogisticsService : null;
+            if (_logistics == null) ConnectLogistics();
             if (_warehouse == null || _logistics == null) return false;
 
             RebuildProductionAvailability();
