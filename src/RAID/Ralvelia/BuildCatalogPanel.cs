@@ -70,9 +70,9 @@ namespace RAID.Ralvelia
             // The last Awake wins; OnDestroy clears Instance only if it still points here, so a
             // newer panel is not unset by an older one.
             Instance = this;
-            // Uses "is null" rather than Unity's overloaded null check, so a destroyed but
-            // assigned reference is not replaced here.
-            if (_catalog is null) _catalog = GetComponent<BuildCatalogController>();
+            // Uses Unity's overloaded null check, so an unassigned or destroyed reference is
+            // replaced here.
+            if (_catalog == null) _catalog = GetComponent<BuildCatalogController>();
             EnsurePlacementControllerBound();
             if (_panelRoot == null && _catalog != null) _panelRoot = _catalog.transform as RectTransform;
             if (_panelRoot == null) _panelRoot = transform as RectTransform;
