@@ -134,7 +134,7 @@ namespace RAID.Ralvelia
             if (!_started || _config == null) return;
 
             if (_prestige == null && _gameManager != null)
-                _prestige = _gameManager.Prestige;
+                BindPrestige(true);
 
             TickIntroDelay();
         }
