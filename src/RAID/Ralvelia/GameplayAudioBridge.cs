@@ -28,16 +28,18 @@ namespace RAID.Ralvelia
         private static FieldInfo _ghostValidMatField;
         private static FieldInfo _ghostInvalidMatField;
         private static FieldInfo _placeActionField;
+        private static GameplayAudioBridge _instance;
 
         private void Awake()
         {
             // Only the component is removed, not its GameObject, when another bridge already
             // exists.
-            if (FindObjectsByType<GameplayAudioBridge>(FindObjectsSortMode.None).Length > 1)
+            if (_instance != null && _instance != this)
             {
                 Destroy(this);
                 return;
             }
+            _instance = this;
 
             _audio = FmodAudioService.Resolve();
             ResolveRefs();
