@@ -82,14 +82,18 @@ namespace RAID.Ralvelia
 
         public static void Apply()
         {
-            var resolution = Screen.resolutions[ResolutionIndex];
+            var resolutions = Screen.resolutions;
             var mode = ScreenMode == ScreenModeOption.Fullscreen
                 ? FullScreenMode.ExclusiveFullScreen
                 : ScreenMode == ScreenModeOption.Borderless
                     ? FullScreenMode.FullScreenWindow
                     : FullScreenMode.Windowed;
 
-            Screen.SetResolution(resolution.width, resolution.height, mode, resolution.refreshRateRatio);
+            if (resolutions.Length > 0)
+            {
+                var resolution = resolutions[ResolutionIndex];
+                Screen.SetResolution(resolution.width, resolution.height, mode, resolution.refreshRateRatio);
+            }
             // Passing true applies expensive changes, such as anti-aliasing, immediately.
             QualitySettings.SetQualityLevel(QualityLevel, true);
             QualitySettings.vSyncCount = VSync ? 1 : 0;
