@@ -65,57 +65,57 @@ namespace RAID.Ralvelia
 
         private void OnValidate()
         {
-            if (_interaction is null)
+            if (_interaction == null)
             {
                 _interaction = FindFirstObjectByType<LabInteractionController>();
             }
 
-            if (_cameraController is null)
+            if (_cameraController == null)
             {
                 _cameraController = FindFirstObjectByType<StrategyCameraController>();
             }
 
-            if (_monsterList is null)
+            if (_monsterList == null)
             {
                 _monsterList = FindFirstObjectByType<LabMutationMonsterListController>();
             }
 
-            if (_employeeList is null)
+            if (_employeeList == null)
             {
                 _employeeList = FindFirstObjectByType<LabMutationEmployeeListController>();
             }
 
-            if (_leverButton is null)
+            if (_leverButton == null)
             {
                 _leverButton = FindFirstObjectByType<LabMutationLeverButton>();
             }
 
-            if (_slots is null)
+            if (_slots == null)
             {
                 _slots = FindFirstObjectByType<LabMutationSlotsMachine>();
             }
 
-            if (_genesPanel is null)
+            if (_genesPanel == null)
             {
                 _genesPanel = FindFirstObjectByType<LabMutationGenesPanel>();
             }
 
-            if (_production is null)
+            if (_production == null)
             {
                 _production = FindFirstObjectByType<LabMutationProductionController>();
             }
 
-            if (_catalog is null)
+            if (_catalog == null)
             {
                 _catalog = FindFirstObjectByType<LabMutationCatalog>();
             }
 
-            if (_research is null)
+            if (_research == null)
             {
                 _research = FindFirstObjectByType<LabMutationResearchRegistry>();
             }
 
-            if (_mutagenUnlock is null)
+            if (_mutagenUnlock == null)
             {
                 _mutagenUnlock = FindFirstObjectByType<LabMutagenUnlockRegistry>();
             }
