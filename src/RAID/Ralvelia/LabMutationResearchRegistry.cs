@@ -29,7 +29,7 @@ namespace RAID.Ralvelia
 
         private void Awake()
         {
-            if (_catalog is null)
+            if (_catalog == null)
             {
                 _catalog = FindFirstObjectByType<LabMutationCatalog>();
             }
