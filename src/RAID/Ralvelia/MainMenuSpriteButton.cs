@@ -24,9 +24,15 @@ namespace RAID.Ralvelia
 
         private void Awake()
         {
-            _image ??= GetComponent<Image>();
+            if (_image == null)
+            {
+                _image = GetComponent<Image>();
+            }
 
-            _button ??= GetComponent<Button>();
+            if (_button == null)
+            {
+                _button = GetComponent<Button>();
+            }
 
             if (_button != null)
             {
