@@ -21,7 +21,7 @@ namespace RAID.Ralvelia
             {
                 _rectTransform = transform as RectTransform;
             }
-            if (_text is null)
+            if (_text == null)
             {
                 _text = GetComponentInChildren<TMP_Text>(true);
             }
