@@ -226,7 +226,8 @@ namespace RAID.Ralvelia
             {
                 // CanvasGroup is required for fading; an existing one is reused before adding
                 // another.
-                _canvasGroup = GetComponent<CanvasGroup>() ?? gameObject.AddComponent<CanvasGroup>();
+                _canvasGroup = GetComponent<CanvasGroup>();
+                if (_canvasGroup == null) _canvasGroup = gameObject.AddComponent<CanvasGroup>();
             }
 
             if (_root == null)
