@@ -31,7 +31,7 @@ namespace RAID.Ralvelia
 
         private void Awake()
         {
-            if (_tracker is null)
+            if (_tracker == null)
             {
                 _tracker = PeriodStatsTracker.Resolve();
             }
@@ -106,7 +106,7 @@ namespace RAID.Ralvelia
 
         public void EnsureLayout()
         {
-            if (_archivePanel is null)
+            if (_archivePanel == null)
             {
                 _archivePanel = FindFirstObjectByType<ReportsArchivePanel>();
             }
