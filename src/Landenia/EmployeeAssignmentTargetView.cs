@@ -135,9 +135,9 @@ namespace Landenia
 
         private void CacheComponents()
         {
-            if (_roomGrid is null)
+            if (_roomGrid == null)
                 _roomGrid = GetComponentInParent<RoomGrid>();
-            if (_grid is null)
+            if (_grid == null)
                 _grid = _roomGrid != null ? _roomGrid.GetComponent<Grid>() : null;
             if (_visual == null)
             {

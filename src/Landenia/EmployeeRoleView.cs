@@ -240,7 +240,7 @@ namespace Landenia
             // `is null` skips Unity's overloaded comparison and only fetches when nothing is
             // cached. The `== null` check that follows also catches a destroyed component and adds
             // a new one.
-            if (_canvasGroup is null)
+            if (_canvasGroup == null)
             {
                 _canvasGroup = GetComponent<CanvasGroup>();
             }

@@ -17,10 +17,10 @@ namespace Landenia
         {
             // The `is null` check skips Unity's destroyed-object check, so this only fills a
             // reference that was never assigned.
-            if (_placedItem is null)
+            if (_placedItem == null)
                 _placedItem = GetComponent<PlacedItem>();
             
-            if (_outlineHighlighter is null)
+            if (_outlineHighlighter == null)
                 _outlineHighlighter = GetComponent<OutlineHighlighter>();
         }
 

@@ -90,9 +90,9 @@ namespace Landenia
 
         private void OnValidate()
         {
-            // The "is null" check skips Unity's overloaded null, so a camera reference that was
-            // destroyed is not replaced here.
-            if (_camera is null)
+            // Unity's overloaded null check, so an unassigned or destroyed camera reference is
+            // replaced here.
+            if (_camera == null)
             {
                 _camera = Camera.main;
             }

@@ -267,11 +267,11 @@ namespace Landenia
         private void CacheComponents()
         {
             // Searches this object first, then parents.
-            if (_roomGrid is null)
+            if (_roomGrid == null)
                 _roomGrid = GetComponent<RoomGrid>();
             if (_roomGrid == null)
                 _roomGrid = GetComponentInParent<RoomGrid>();
-            if (_grid is null)
+            if (_grid == null)
                 _grid = _roomGrid != null ? _roomGrid.GetComponent<Grid>() : null;
             if (_hoverRenderer == null && _hoverCollider != null)
             {

@@ -302,7 +302,7 @@ namespace Landenia
         /// </summary>
         private Grid Grid => _grid != null ? _grid : _grid = GetComponent<Grid>();
 
-        private RoomView RoomView => _roomView is null ? _roomView = GetComponentInChildren<RoomView>(true) : _roomView;
+        private RoomView RoomView => _roomView == null ? _roomView = GetComponentInChildren<RoomView>(true) : _roomView;
 
         /// <summary>
         /// Takes child PlacedItems that were put into the scene by hand, once, on the grid's first

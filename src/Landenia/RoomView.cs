@@ -47,7 +47,7 @@ namespace Landenia
 
         private void OnValidate()
         {
-            if (_accessVisual is null)
+            if (_accessVisual == null)
                 _accessVisual = GetComponent<RoomAccessVisual>();
         }
 

@@ -297,9 +297,8 @@ namespace RAID.Ralvelia
 
         private void BindClock(bool bind)
         {
-            // Uses a reference check rather than Unity's null, so a destroyed clock that is still
-            // assigned is not re-resolved here.
-            if (_worldClock is null)
+            // Uses Unity's null, so an unassigned or destroyed clock is re-resolved here.
+            if (_worldClock == null)
             {
                 _worldClock = WorldClock.Resolve();
             }
@@ -344,7 +343,7 @@ namespace RAID.Ralvelia
 
         private void AcquirePresentationLocks()
         {
-            if (_camera is null)
+            if (_camera == null)
             {
                 _camera = FindFirstObjectByType<StrategyCameraController>();
             }
@@ -355,7 +354,7 @@ namespace RAID.Ralvelia
                 _cameraLockedByUs = true;
             }
 
-            if (_worldClock is null)
+            if (_worldClock == null)
             {
                 _worldClock = WorldClock.Resolve();
             }
@@ -380,7 +379,7 @@ namespace RAID.Ralvelia
             // and Finish, so it must stay idempotent.
             if (_cameraLockedByUs)
             {
-                if (_camera is null)
+                if (_camera == null)
                 {
                     _camera = FindFirstObjectByType<StrategyCameraController>();
                 }
@@ -394,7 +393,7 @@ namespace RAID.Ralvelia
                 // The flag is cleared before unpausing, so a re-entrant call cannot unpause the
                 // clock twice.
                 _pausedByUs = false;
-                if (_worldClock is null)
+                if (_worldClock == null)
                 {
                     _worldClock = WorldClock.Resolve();
                 }
@@ -408,34 +407,34 @@ namespace RAID.Ralvelia
 
         private void ResolveRefs()
         {
-            if (_worldClock is null)
+            if (_worldClock == null)
             {
                 _worldClock = WorldClock.Resolve();
             }
 
-            if (_camera is null)
+            if (_camera == null)
             {
                 _camera = FindFirstObjectByType<StrategyCameraController>();
             }
 
             // Searches children first, including inactive ones, then the whole scene including
             // inactive objects.
-            if (_speech is null)
+            if (_speech == null)
             {
                 _speech = GetComponentInChildren<AssistantSpeechPanel>(true);
             }
 
-            if (_speech is null)
+            if (_speech == null)
             {
                 _speech = FindFirstObjectByType<AssistantSpeechPanel>(FindObjectsInactive.Include);
             }
 
-            if (_recap is null)
+            if (_recap == null)
             {
                 _recap = GetComponentInChildren<TutorialRecapPanel>(true);
             }
 
-            if (_recap is null)
+            if (_recap == null)
             {
                 _recap = FindFirstObjectByType<TutorialRecapPanel>(FindObjectsInactive.Include);
             }

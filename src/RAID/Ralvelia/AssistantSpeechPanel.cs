@@ -259,7 +259,8 @@ namespace RAID.Ralvelia
         private void CacheExtras()
         {
             if (_canvasGroup == null)
-                _canvasGroup = GetComponent<CanvasGroup>() ?? gameObject.AddComponent<CanvasGroup>();
+                _canvasGroup = GetComponent<CanvasGroup>();
+                if (_canvasGroup == null) _canvasGroup = gameObject.AddComponent<CanvasGroup>();
 
             if (_modalBlocker != null)
                 _blockerImage = _modalBlocker.GetComponent<Image>();

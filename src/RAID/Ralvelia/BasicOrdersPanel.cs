@@ -87,7 +87,7 @@ namespace RAID.Ralvelia
                 _service = GetComponentInParent<BasicOrdersService>();
             }
 
-            if (_service is null)
+            if (_service == null)
             {
                 _service = GetComponent<BasicOrdersService>();
             }

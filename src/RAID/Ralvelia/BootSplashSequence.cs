@@ -748,9 +748,9 @@ namespace RAID.Ralvelia
             if (_mainMenu == null)
                 return;
 
-            _menuRoot ??= _mainMenu.transform.Find("MenuRoot") as RectTransform;
-            _menuTitle ??= _mainMenu.transform.Find("MenuRoot/Title") as RectTransform;
-            _menuButtons ??= _mainMenu.transform.Find("MenuRoot/Buttons") as RectTransform;
+            if (_menuRoot == null) _menuRoot = _mainMenu.transform.Find("MenuRoot") as RectTransform;
+            if (_menuTitle == null) _menuTitle = _mainMenu.transform.Find("MenuRoot/Title") as RectTransform;
+            if (_menuButtons == null) _menuButtons = _mainMenu.transform.Find("MenuRoot/Buttons") as RectTransform;
 
             // The menu root base position is captured only once. Later calls would otherwise
             // record an offset position left behind by an unfinished rise.
@@ -958,12 +958,12 @@ namespace RAID.Ralvelia
         {
             // Falls back to the first MainMenuController in the scene when none is assigned. Every
             // later menu lookup uses fixed child paths under it.
-            _mainMenu ??= FindFirstObjectByType<MainMenuController>();
+            if (_mainMenu == null) _mainMenu = FindFirstObjectByType<MainMenuController>();
 
             if (_mainMenu == null)
                 return;
 
-            _menuRoot ??= _mainMenu.transform.Find("MenuRoot") as RectTransform;
+            if (_menuRoot == null) _menuRoot = _mainMenu.transform.Find("MenuRoot") as RectTransform;
 
             // A CanvasGroup is added to the menu root if it has none, so fades always have a
             // target.
@@ -974,8 +974,8 @@ namespace RAID.Ralvelia
                     _menuFadeGroup = _menuRoot.gameObject.AddComponent<CanvasGroup>();
             }
 
-            _menuTitle ??= _mainMenu.transform.Find("MenuRoot/Title") as RectTransform;
-            _menuButtons ??= _mainMenu.transform.Find("MenuRoot/Buttons") as RectTransform;
+            if (_menuTitle == null) _menuTitle = _mainMenu.transform.Find("MenuRoot/Title") as RectTransform;
+            if (_menuButtons == null) _menuButtons = _mainMenu.transform.Find("MenuRoot/Buttons") as RectTransform;
 
             if (_menuTitle != null)
                 _titleAnimator = _menuTitle.GetComponent<MainMenuTitleAnimator>();
@@ -1021,15 +1021,15 @@ namespace RAID.Ralvelia
         {
             // Each reference is filled only if it is still null, so references set in the
             // Inspector win over lookups by child name.
-            _canvas ??= GetComponent<Canvas>();
-            _root ??= transform.Find("SplashRoot") as RectTransform;
-            _rootGroup ??= _root != null ? _root.GetComponent<CanvasGroup>() : null;
-            _backdrop ??= transform.Find("SplashRoot/Backdrop")?.GetComponent<Image>();
-            _stageRect ??= transform.Find("SplashRoot/Stage") as RectTransform;
-            _stageGroup ??= _stageRect != null ? _stageRect.GetComponent<CanvasGroup>() : null;
-            _captionText ??= transform.Find("SplashRoot/Stage/Caption")?.GetComponent<Text>();
-            _teamText ??= transform.Find("SplashRoot/Stage/TeamName")?.GetComponent<Text>();
-            _logoImage ??= transform.Find("SplashRoot/Stage/Logo")?.GetComponent<Image>();
+            if (_canvas == null) _canvas = GetComponent<Canvas>();
+            if (_root == null) _root = transform.Find("SplashRoot") as RectTransform;
+            if (_rootGroup == null) _rootGroup = _root != null ? _root.GetComponent<CanvasGroup>() : null;
+            if (_backdrop == null) _backdrop = transform.Find("SplashRoot/Backdrop")?.GetComponent<Image>();
+            if (_stageRect == null) _stageRect = transform.Find("SplashRoot/Stage") as RectTransform;
+            if (_stageGroup == null) _stageGroup = _stageRect != null ? _stageRect.GetComponent<CanvasGroup>() : null;
+            if (_captionText == null) _captionText = transform.Find("SplashRoot/Stage/Caption")?.GetComponent<Text>();
+            if (_teamText == null) _teamText = transform.Find("SplashRoot/Stage/TeamName")?.GetComponent<Text>();
+            if (_logoImage == null) _logoImage = transform.Find("SplashRoot/Stage/Logo")?.GetComponent<Image>();
             ResolveSprites();
         }
 

@@ -435,7 +435,8 @@ namespace RAID.Ralvelia
             StretchFull(rt);
 
             if (_canvasGroup == null)
-                _canvasGroup = gameObject.GetComponent<CanvasGroup>() ?? gameObject.AddComponent<CanvasGroup>();
+                _canvasGroup = gameObject.GetComponent<CanvasGroup>();
+                if (_canvasGroup == null) _canvasGroup = gameObject.AddComponent<CanvasGroup>();
 
             if (_overlayRoot != null)
             {

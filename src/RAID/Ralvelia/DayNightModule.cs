@@ -137,7 +137,7 @@ namespace RAID.Ralvelia
             {
                 // The phase hint handler is subscribed only after the forced initial phase is
                 // applied. OnDestroy unsubscribes it.
-                _worldClock ??= WorldClock.Resolve();
+                if (_worldClock == null) _worldClock = WorldClock.Resolve();
                 if (_worldClock != null)
                 {
                     // force makes the triggers and events fire even when the clock's phase equals

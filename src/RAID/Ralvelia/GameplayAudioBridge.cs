@@ -85,20 +85,20 @@ namespace RAID.Ralvelia
 
         private void ResolveRefs()
         {
-            if (_gameManager is null)
+            if (_gameManager == null)
                 _gameManager = FindFirstObjectByType<GameManager>();
 
             // The GameManager's controller takes priority, replacing any serialized or previously
             // found one.
             if (_gameManager != null && _gameManager.PlacementController != null)
                 _placement = _gameManager.PlacementController;
-            else if (_placement is null)
+            else if (_placement == null)
                 _placement = FindFirstObjectByType<PlacementController>();
 
-            if (_roomRepairView is null)
+            if (_roomRepairView == null)
                 _roomRepairView = FindFirstObjectByType<RoomRepairView>();
 
-            if (_placeItemMenu is null)
+            if (_placeItemMenu == null)
                 _placeItemMenu = FindFirstObjectByType<PlaceItemMenuController>();
         }
 

@@ -50,9 +50,9 @@ namespace RAID.Ralvelia
 
         private void Awake()
         {
-            if (_root is null)
+            if (_root == null)
                 _root = GetComponent<RectTransform>();
-            if (_canvasGroup is null)
+            if (_canvasGroup == null)
                 _canvasGroup = GetComponent<CanvasGroup>();
             if (_label == null)
             {

@@ -43,7 +43,7 @@ namespace RAID.Ralvelia
 
         private void Awake()
         {
-            if (_interaction is null)
+            if (_interaction == null)
                 _interaction = FindFirstObjectByType<LabInteractionController>();
             ResolveData();
         }

@@ -33,7 +33,7 @@ namespace RAID.Ralvelia
 
         private void Awake()
         {
-            if (_gameManager is null)
+            if (_gameManager == null)
             {
                 _gameManager = FindFirstObjectByType<GameManager>();
             }

@@ -17,9 +17,8 @@ namespace RAID.Ralvelia
 
         private void OnValidate()
         {
-            // Reference null check, not Unity's overloaded one, so a destroyed but assigned
-            // reference is not re-fetched.
-            if (_colb is null)
+            // Unity's overloaded null check, so an unassigned or destroyed reference is re-fetched.
+            if (_colb == null)
             {
                 _colb = GetComponent<ColbSelectable>();
             }
@@ -27,7 +26,7 @@ namespace RAID.Ralvelia
 
         private void Awake()
         {
-            if (_colb is null)
+            if (_colb == null)
             {
                 _colb = GetComponent<ColbSelectable>();
             }

@@ -373,7 +373,7 @@ namespace RAID.Ralvelia
 
         private void OnSlotsResolved(MutagenId mutagen, bool jackpotChosen)
         {
-            if (_production is null)
+            if (_production == null)
             {
                 _production = FindFirstObjectByType<LabMutationProductionController>();
             }

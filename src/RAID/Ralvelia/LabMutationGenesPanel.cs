@@ -35,7 +35,7 @@ namespace RAID.Ralvelia
 
         private void Awake()
         {
-            if (_mutation is null)
+            if (_mutation == null)
                 _mutation = FindFirstObjectByType<LabMutationController>();
         }
 

@@ -51,7 +51,7 @@ namespace RAID.Ralvelia
 
         private void Awake()
         {
-            if (_interaction is null)
+            if (_interaction == null)
                 _interaction = FindFirstObjectByType<LabInteractionController>();
             ResolveData();
         }

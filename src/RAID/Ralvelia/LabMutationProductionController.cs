@@ -126,47 +126,47 @@ namespace RAID.Ralvelia
         /// </summary>
         private void OnValidate()
         {
-            if (_mutation is null)
+            if (_mutation == null)
             {
                 _mutation = FindFirstObjectByType<LabMutationController>();
             }
 
-            if (_catalog is null)
+            if (_catalog == null)
             {
                 _catalog = FindFirstObjectByType<LabMutationCatalog>();
             }
 
-            if (_research is null)
+            if (_research == null)
             {
                 _research = FindFirstObjectByType<LabMutationResearchRegistry>();
             }
 
-            if (_unlockRegistry is null)
+            if (_unlockRegistry == null)
             {
                 _unlockRegistry = FindFirstObjectByType<LabMonsterUnlockRegistry>();
             }
 
-            if (_capsuleUnlock is null)
+            if (_capsuleUnlock == null)
             {
                 _capsuleUnlock = FindFirstObjectByType<LabCapsuleUnlockRegistry>();
             }
 
-            if (_mutagenUnlock is null)
+            if (_mutagenUnlock == null)
             {
                 _mutagenUnlock = FindFirstObjectByType<LabMutagenUnlockRegistry>();
             }
 
-            if (_warehouse is null)
+            if (_warehouse == null)
             {
                 _warehouse = FindFirstObjectByType<LabMonsterWarehouse>();
             }
 
-            if (_toast is null)
+            if (_toast == null)
             {
                 _toast = FindFirstObjectByType<LabResearchToast>();
             }
 
-            if (_gameManager is null)
+            if (_gameManager == null)
             {
                 _gameManager = FindFirstObjectByType<GameManager>();
             }
@@ -242,7 +242,7 @@ namespace RAID.Ralvelia
                 return;
             }
 
-            if (_research is null)
+            if (_research == null)
             {
                 _research = FindFirstObjectByType<LabMutationResearchRegistry>();
             }
@@ -322,7 +322,7 @@ namespace RAID.Ralvelia
                 return false;
             }
 
-            if (_catalog is null)
+            if (_catalog == null)
             {
                 _catalog = FindFirstObjectByType<LabMutationCatalog>();
             }
@@ -388,7 +388,7 @@ namespace RAID.Ralvelia
             // not granted.
             int bonus = _config != null ? _config.DuplicateResultPrestigeReward : 25;
 
-            if (_gameManager is null)
+            if (_gameManager == null)
             {
                 _gameManager = FindFirstObjectByType<GameManager>();
             }
@@ -455,7 +455,7 @@ namespace RAID.Ralvelia
             MonsterData resolvedBase = _pendingBase != null ? _pendingBase : _activeBase;
             MutagenId resolvedMutagen = _pendingBase != null ? _pendingMutagen : _activeMutagen;
 
-            if (_research is null)
+            if (_research == null)
             {
                 _research = FindFirstObjectByType<LabMutationResearchRegistry>();
             }
@@ -464,7 +464,7 @@ namespace RAID.Ralvelia
             // the unlock below may repeat it.
             _research?.MarkResearched(resolvedBase, resolvedMutagen);
 
-            if (_unlockRegistry is null)
+            if (_unlockRegistry == null)
             {
                 _unlockRegistry = FindFirstObjectByType<LabMonsterUnlockRegistry>();
             }
@@ -485,7 +485,7 @@ namespace RAID.Ralvelia
                 : null;
             if (capsule != null)
             {
-                if (_capsuleUnlock is null)
+                if (_capsuleUnlock == null)
                 {
                     _capsuleUnlock = FindFirstObjectByType<LabCapsuleUnlockRegistry>();
                 }
@@ -502,7 +502,7 @@ namespace RAID.Ralvelia
             Debug.Log($"[Mutation] Изучен {resultName}: на складе + доступен для производства в лаборатории.",
                 this);
 
-            if (_toast is null)
+            if (_toast == null)
             {
                 _toast = FindFirstObjectByType<LabResearchToast>();
             }
@@ -522,7 +522,7 @@ namespace RAID.Ralvelia
                 return false;
             }
 
-            if (_warehouse is null)
+            if (_warehouse == null)
             {
                 _warehouse = FindFirstObjectByType<LabMonsterWarehouse>();
             }
@@ -708,7 +708,7 @@ namespace RAID.Ralvelia
 
         private void Notify(string message)
         {
-            if (_toast is null)
+            if (_toast == null)
             {
                 _toast = FindFirstObjectByType<LabResearchToast>();
             }

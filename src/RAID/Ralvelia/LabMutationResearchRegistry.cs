@@ -33,11 +33,11 @@ namespace RAID.Ralvelia
             {
                 _catalog = FindFirstObjectByType<LabMutationCatalog>();
             }
-            if (_mutagenUnlock is null)
+            if (_mutagenUnlock == null)
             {
                 _mutagenUnlock = FindFirstObjectByType<LabMutagenUnlockRegistry>();
             }
-            if (_monsterUnlock is null)
+            if (_monsterUnlock == null)
             {
                 _monsterUnlock = FindFirstObjectByType<LabMonsterUnlockRegistry>();
             }
@@ -77,7 +77,7 @@ namespace RAID.Ralvelia
                 return false;
             }
 
-            if (_catalog is null)
+            if (_catalog == null)
             {
                 _catalog = FindFirstObjectByType<LabMutationCatalog>();
             }
@@ -150,7 +150,7 @@ namespace RAID.Ralvelia
 
         private void UnlockResult(MonsterData baseMonster, MutagenId mutagen)
         {
-            if (_catalog is null)
+            if (_catalog == null)
             {
                 _catalog = FindFirstObjectByType<LabMutationCatalog>();
             }
@@ -161,7 +161,7 @@ namespace RAID.Ralvelia
                 return;
             }
 
-            if (_monsterUnlock is null)
+            if (_monsterUnlock == null)
             {
                 _monsterUnlock = FindFirstObjectByType<LabMonsterUnlockRegistry>();
             }

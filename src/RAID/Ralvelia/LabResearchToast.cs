@@ -40,11 +40,10 @@ namespace RAID.Ralvelia
 
         private void Awake()
         {
-            // Uses a reference check, so a destroyed but still assigned component is kept rather
-            // than looked up again.
-            if (_root is null)
+            // Uses Unity's null check, so an unassigned or destroyed component is looked up again.
+            if (_root == null)
                 _root = GetComponent<RectTransform>();
-            if (_canvasGroup is null)
+            if (_canvasGroup == null)
                 _canvasGroup = GetComponent<CanvasGroup>();
             if (_label == null)
             {

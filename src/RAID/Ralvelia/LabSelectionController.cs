@@ -47,34 +47,34 @@ namespace RAID.Ralvelia
 
         private void OnValidate()
         {
-            _interaction ??= FindFirstObjectByType<LabInteractionController>();
-            _cameraController ??= FindFirstObjectByType<StrategyCameraController>();
-            _monsterList ??= FindFirstObjectByType<LabMonsterListController>();
-            _startButton ??= FindFirstObjectByType<LabSelectionStartButton>();
-            _lab ??= Array.Find(FindObjectsByType<LabInteractable>(FindObjectsSortMode.None), l => l != null && l.LabKind == LabKind.Selection);
-            _geneCatalog ??= FindFirstObjectByType<LabMonsterGeneCatalog>();
+            if (_interaction == null) _interaction = FindFirstObjectByType<LabInteractionController>();
+            if (_cameraController == null) _cameraController = FindFirstObjectByType<StrategyCameraController>();
+            if (_monsterList == null) _monsterList = FindFirstObjectByType<LabMonsterListController>();
+            if (_startButton == null) _startButton = FindFirstObjectByType<LabSelectionStartButton>();
+            if (_lab == null) _lab = Array.Find(FindObjectsByType<LabInteractable>(FindObjectsSortMode.None), l => l != null && l.LabKind == LabKind.Selection);
+            if (_geneCatalog == null) _geneCatalog = FindFirstObjectByType<LabMonsterGeneCatalog>();
             TryFindCanvasAndExit();
             // Durations are kept at 0.05 s or more so camera moves never get a zero or negative
             // length.
             _exitPullDuration = Mathf.Max(0.05f, _exitPullDuration);
             _alignDuration = Mathf.Max(0.05f, _alignDuration);
             TryFindLeftRightColbs(false);
-            _productionController ??= FindFirstObjectByType<LabProductionController>();
-            _unlockRegistry ??= FindFirstObjectByType<LabMonsterUnlockRegistry>();
+            if (_productionController == null) _productionController = FindFirstObjectByType<LabProductionController>();
+            if (_unlockRegistry == null) _unlockRegistry = FindFirstObjectByType<LabMonsterUnlockRegistry>();
         }
 
         private void Awake()
         {
-            _interaction ??= FindFirstObjectByType<LabInteractionController>();
-            _cameraController ??= FindFirstObjectByType<StrategyCameraController>();
-            _monsterList ??= FindFirstObjectByType<LabMonsterListController>();
-            _startButton ??= FindFirstObjectByType<LabSelectionStartButton>();
-            _lab ??= Array.Find(FindObjectsByType<LabInteractable>(FindObjectsSortMode.None), l => l != null && l.LabKind == LabKind.Selection);
-            _geneCatalog ??= FindFirstObjectByType<LabMonsterGeneCatalog>();
+            if (_interaction == null) _interaction = FindFirstObjectByType<LabInteractionController>();
+            if (_cameraController == null) _cameraController = FindFirstObjectByType<StrategyCameraController>();
+            if (_monsterList == null) _monsterList = FindFirstObjectByType<LabMonsterListController>();
+            if (_startButton == null) _startButton = FindFirstObjectByType<LabSelectionStartButton>();
+            if (_lab == null) _lab = Array.Find(FindObjectsByType<LabInteractable>(FindObjectsSortMode.None), l => l != null && l.LabKind == LabKind.Selection);
+            if (_geneCatalog == null) _geneCatalog = FindFirstObjectByType<LabMonsterGeneCatalog>();
             TryFindCanvasAndExit();
             TryFindLeftRightColbs(false);
-            _productionController ??= FindFirstObjectByType<LabProductionController>();
-            _unlockRegistry ??= FindFirstObjectByType<LabMonsterUnlockRegistry>();
+            if (_productionController == null) _productionController = FindFirstObjectByType<LabProductionController>();
+            if (_unlockRegistry == null) _unlockRegistry = FindFirstObjectByType<LabMonsterUnlockRegistry>();
             // A missing or disabled start button is replaced by the first active one in the scene.
             // If none is active, the reference is left as it was.
             if (_startButton == null || !_startButton.isActiveAndEnabled)
@@ -180,7 +180,7 @@ namespace RAID.Ralvelia
             // While production runs, editing stays locked across close and reopen.
             if (IsGeneEditLocked)
             {
-                _productionController ??= FindFirstObjectByType<LabProductionController>();
+                if (_productionController == null) _productionController = FindFirstObjectByType<LabProductionController>();
                 if (_productionController == null || !_productionController.IsBusy)
                     IsGeneEditLocked = false;
             }
@@ -408,7 +408,7 @@ namespace RAID.Ralvelia
 
         public bool HasAvailableStockman()
         {
-            _productionController ??= FindFirstObjectByType<LabProductionController>();
+            if (_productionController == null) _productionController = FindFirstObjectByType<LabProductionController>();
             return _productionController != null && _productionController.HasAvailableStockman();
         }
 
@@ -417,7 +417,7 @@ namespace RAID.Ralvelia
             TryFindLeftRightColbs(false);
             if (_leftColb == null || _rightColb == null)
                 return string.Empty;
-            _productionController ??= FindFirstObjectByType<LabProductionController>();
+            if (_productionController == null) _productionController = FindFirstObjectByType<LabProductionController>();
             if (_productionController == null)
                 return string.Empty;
             return _productionController.GetDonorShortageMessage(_leftColb.AssignedMonster, _rightColb.AssignedMonster);
@@ -445,7 +445,7 @@ namespace RAID.Ralvelia
             if (_recipes == null || _recipes.Count == 0)
                 return false;
 
-            _geneCatalog ??= FindFirstObjectByType<LabMonsterGeneCatalog>();
+            if (_geneCatalog == null) _geneCatalog = FindFirstObjectByType<LabMonsterGeneCatalog>();
             TryFindLeftRightColbs(false);
             if (_leftColb == null || _rightColb == null)
                 return false;

@@ -275,7 +275,7 @@ namespace RAID.Ralvelia
                 return;
             }
 
-            if (_specialOrders is null)
+            if (_specialOrders == null)
             {
                 _specialOrders = FindFirstObjectByType<SpecialOrdersService>();
             }
@@ -1682,7 +1682,7 @@ namespace RAID.Ralvelia
                 return;
             }
 
-            if (_labOutline is null)
+            if (_labOutline == null)
             {
                 _labOutline = _selectionLab.GetComponent<OutlineHighlighter>();
             }
@@ -1979,12 +1979,12 @@ namespace RAID.Ralvelia
 
         private void ResolveBuildUi()
         {
-            if (_buildHud is null)
+            if (_buildHud == null)
             {
                 _buildHud = FindFirstObjectByType<BuildCatalogHud>(FindObjectsInactive.Include);
             }
 
-            if (_buildPanel is null)
+            if (_buildPanel == null)
             {
                 _buildPanel = BuildCatalogPanel.Instance
                               ?? FindFirstObjectByType<BuildCatalogPanel>(FindObjectsInactive.Include);
@@ -1993,7 +1993,7 @@ namespace RAID.Ralvelia
 
         private void ResolveEmployeeUi()
         {
-            if (_employeeCatalog is null)
+            if (_employeeCatalog == null)
             {
                 _employeeCatalog = EmployeeCatalogController.Instance
                                   ?? FindFirstObjectByType<EmployeeCatalogController>(FindObjectsInactive.Include);
@@ -2241,7 +2241,7 @@ namespace RAID.Ralvelia
 
         private void BindUpkeepGuard(bool bind)
         {
-            if (_worldClock is null)
+            if (_worldClock == null)
             {
                 _worldClock = WorldClock.Resolve();
             }
@@ -2665,32 +2665,31 @@ namespace RAID.Ralvelia
         }
 
         /// <summary>
-        /// Only references that were never assigned are searched for, since "is null" skips Unity's
-        /// destroyed-object check. A reference to a destroyed object is kept as it is.
+        /// Only references that are unassigned or destroyed are searched for; the rest are kept.
         /// </summary>
         private void ResolveRefs()
         {
-            if (_speech is null)
+            if (_speech == null)
             {
                 _speech = GetComponentInChildren<AssistantSpeechPanel>(true);
             }
 
-            if (_todo is null)
+            if (_todo == null)
             {
                 _todo = GetComponentInChildren<TutorialTodoList>(true);
             }
 
-            if (_recap is null)
+            if (_recap == null)
             {
                 _recap = GetComponentInChildren<TutorialRecapPanel>(true);
             }
 
-            if (_hudHighlight is null)
+            if (_hudHighlight == null)
             {
                 _hudHighlight = GetComponentInChildren<TutorialHudHighlight>(true);
             }
 
-            if (_timeline is null)
+            if (_timeline == null)
             {
                 _timeline = GetComponent<PlayableDirector>();
             }
@@ -2702,42 +2701,42 @@ namespace RAID.Ralvelia
                 _timeline.playOnAwake = false;
             }
 
-            if (_camera is null)
+            if (_camera == null)
             {
                 _camera = FindFirstObjectByType<StrategyCameraController>();
             }
 
-            if (_production is null)
+            if (_production == null)
             {
                 _production = FindFirstObjectByType<LabProductionController>();
             }
 
-            if (_selection is null)
+            if (_selection == null)
             {
                 _selection = FindFirstObjectByType<LabSelectionController>();
             }
 
-            if (_specialOrders is null)
+            if (_specialOrders == null)
             {
                 _specialOrders = FindFirstObjectByType<SpecialOrdersService>();
             }
 
-            if (_specialOrdersHud is null)
+            if (_specialOrdersHud == null)
             {
                 _specialOrdersHud = FindFirstObjectByType<SpecialOrdersHud>();
             }
 
-            if (_specialOrdersPanel is null)
+            if (_specialOrdersPanel == null)
             {
                 _specialOrdersPanel = FindFirstObjectByType<SpecialOrdersPanel>(FindObjectsInactive.Include);
             }
 
-            if (_gameManager is null)
+            if (_gameManager == null)
             {
                 _gameManager = FindFirstObjectByType<GameManager>();
             }
 
-            if (_placement is null)
+            if (_placement == null)
             {
                 _placement = _gameManager != null ? _gameManager.PlacementController : FindFirstObjectByType<PlacementController>();
             }

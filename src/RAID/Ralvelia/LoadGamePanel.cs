@@ -122,17 +122,17 @@ namespace RAID.Ralvelia
 
         private void ResolveMissingRefs()
         {
-            // The "is null" checks skip Unity's overloaded null test, so a reference to a
-            // destroyed object is not looked up again here; only the empty-text check uses ==.
-            if (_root is null)
+            // Unity's overloaded null test, so an unassigned or destroyed reference is looked up
+            // again here.
+            if (_root == null)
             {
                 _root = transform.Find("LoadRoot") as RectTransform;
             }
-            if (_canvasGroup is null)
+            if (_canvasGroup == null)
             {
                 _canvasGroup = GetComponent<CanvasGroup>();
             }
-            if (_content is null)
+            if (_content == null)
             {
                 _content = transform.Find("LoadRoot/Scroll/Viewport/Content") as RectTransform;
             }
@@ -298,7 +298,7 @@ namespace RAID.Ralvelia
         /// </summary>
         private void BuildHierarchy()
         {
-            if (_canvasGroup is null)
+            if (_canvasGroup == null)
             {
                 _canvasGroup = GetComponent<CanvasGroup>();
             }

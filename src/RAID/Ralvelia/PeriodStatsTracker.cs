@@ -235,11 +235,11 @@ namespace RAID.Ralvelia
             // The last tracker to wake becomes Instance. OnDestroy clears it only if it still
             // points here.
             Instance = this;
-            _clock ??= WorldClock.Resolve();
-            _gameManager ??= FindFirstObjectByType<GameManager>();
-            _basicOrders ??= FindFirstObjectByType<BasicOrdersService>();
-            _specialOrders ??= FindFirstObjectByType<SpecialOrdersService>();
-            _toast ??= FindFirstObjectByType<LabResearchToast>();
+            if (_clock == null) _clock = WorldClock.Resolve();
+            if (_gameManager == null) _gameManager = FindFirstObjectByType<GameManager>();
+            if (_basicOrders == null) _basicOrders = FindFirstObjectByType<BasicOrdersService>();
+            if (_specialOrders == null) _specialOrders = FindFirstObjectByType<SpecialOrdersService>();
+            if (_toast == null) _toast = FindFirstObjectByType<LabResearchToast>();
             _day = new PeriodCounters();
             _week = new PeriodCounters();
         }
@@ -255,9 +255,9 @@ namespace RAID.Ralvelia
             _started = true;
             // These are looked up again because objects created after this Awake can exist by
             // Start.
-            _basicOrders ??= FindFirstObjectByType<BasicOrdersService>();
-            _specialOrders ??= FindFirstObjectByType<SpecialOrdersService>();
-            _toast ??= FindFirstObjectByType<LabResearchToast>();
+            if (_basicOrders == null) _basicOrders = FindFirstObjectByType<BasicOrdersService>();
+            if (_specialOrders == null) _specialOrders = FindFirstObjectByType<SpecialOrdersService>();
+            if (_toast == null) _toast = FindFirstObjectByType<LabResearchToast>();
             BindAll(subscribe: true);
             TryBindEconomyPrestige();
         }
@@ -344,7 +344,7 @@ namespace RAID.Ralvelia
 
         private void BindClock(bool subscribe)
         {
-            _clock ??= WorldClock.Resolve();
+            if (_clock == null) _clock = WorldClock.Resolve();
 
             if (_clock == null)
             {
@@ -365,7 +365,7 @@ namespace RAID.Ralvelia
             ProductionSystem target = null;
             if (subscribe)
             {
-                _gameManager ??= FindFirstObjectByType<GameManager>();
+                if (_gameManager == null) _gameManager = FindFirstObjectByType<GameManager>();
 
                 target = _gameManager != null ? _gameManager.ProductionSystem : null;
             }

@@ -17,7 +17,7 @@ namespace RAID.Ralvelia
 
         public void Play(string value, Color color)
         {
-            if (_rectTransform is null)
+            if (_rectTransform == null)
             {
                 _rectTransform = transform as RectTransform;
             }
@@ -25,7 +25,7 @@ namespace RAID.Ralvelia
             {
                 _text = GetComponentInChildren<TMP_Text>(true);
             }
-            if (_canvasGroup is null)
+            if (_canvasGroup == null)
             {
                 _canvasGroup = GetComponent<CanvasGroup>();
             }

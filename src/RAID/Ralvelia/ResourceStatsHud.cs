@@ -74,9 +74,9 @@ namespace RAID.Ralvelia
         {
             // WorldClock.Resolve() is only tried when no clock was assigned in the Inspector.
             // LateUpdate keeps retrying while it is still missing.
-            if (_clock is null)
+            if (_clock == null)
                 _clock = WorldClock.Resolve();
-            if (_gameManager is null)
+            if (_gameManager == null)
                 _gameManager = FindFirstObjectByType<GameManager>();
             // Building or wiring happens in Awake, so the bar exists before the first LateUpdate
             // refresh.
@@ -89,7 +89,7 @@ namespace RAID.Ralvelia
             // never refreshes.
             if (!_built)
                 return;
-            if (_clock is null)
+            if (_clock == null)
                 _clock = WorldClock.Resolve();
             if (_clock != null)
                 RefreshClock(_clock);

@@ -135,8 +135,8 @@ namespace RAID.Ralvelia
         private void ResolveMissingRefs()
         {
             // These paths must match the names that BuildHierarchy creates.
-            _root ??= transform.Find("SaveAsRoot") as RectTransform;
-            _canvasGroup ??= GetComponent<CanvasGroup>();
+            if (_root == null) _root = transform.Find("SaveAsRoot") as RectTransform;
+            if (_canvasGroup == null) _canvasGroup = GetComponent<CanvasGroup>();
             if (_input == null)
             {
                 var inputT = transform.Find("SaveAsRoot/Window/Input");
@@ -219,7 +219,7 @@ namespace RAID.Ralvelia
 
         private void BuildHierarchy()
         {
-            _canvasGroup ??= GetComponent<CanvasGroup>();
+            if (_canvasGroup == null) _canvasGroup = GetComponent<CanvasGroup>();
             if (_canvasGroup == null)
                 _canvasGroup = gameObject.AddComponent<CanvasGroup>();
 

@@ -68,7 +68,7 @@ namespace RAID.Ralvelia
 
         void EnsureView()
         {
-            if (_view is null)
+            if (_view == null)
                 _view = GetComponentInChildren<LoadingScreenView>(true);
 
             if (_view == null && _buildViewIfMissing)

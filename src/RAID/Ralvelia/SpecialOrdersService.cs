@@ -205,18 +205,17 @@ namespace RAID.Ralvelia
 
         private void Awake()
         {
-            // "is null" tests only the C# reference. A destroyed object assigned in the inspector
-            // is not looked up again here, although the later "== null" checks treat it as
-            // missing.
-            if (_unlockRegistry is null)
+            // Unity's overloaded null check, so an unassigned or destroyed reference is looked up
+            // again here.
+            if (_unlockRegistry == null)
                 _unlockRegistry = FindFirstObjectByType<LabMonsterUnlockRegistry>();
-            if (_warehouse is null)
+            if (_warehouse == null)
                 _warehouse = FindFirstObjectByType<LabMonsterWarehouse>();
-            if (_gameManager is null)
+            if (_gameManager == null)
                 _gameManager = FindFirstObjectByType<GameManager>();
-            if (_worldClock is null)
+            if (_worldClock == null)
                 _worldClock = WorldClock.Resolve();
-            if (_toast is null)
+            if (_toast == null)
                 _toast = FindFirstObjectByType<LabResearchToast>();
         }
 
@@ -240,15 +239,15 @@ namespace RAID.Ralvelia
         private void Start()
         {
             _started = true;
-            if (_unlockRegistry is null)
+            if (_unlockRegistry == null)
                 _unlockRegistry = FindFirstObjectByType<LabMonsterUnlockRegistry>();
-            if (_warehouse is null)
+            if (_warehouse == null)
                 _warehouse = FindFirstObjectByType<LabMonsterWarehouse>();
-            if (_gameManager is null)
+            if (_gameManager == null)
                 _gameManager = FindFirstObjectByType<GameManager>();
-            if (_worldClock is null)
+            if (_worldClock == null)
                 _worldClock = WorldClock.Resolve();
-            if (_toast is null)
+            if (_toast == null)
                 _toast = FindFirstObjectByType<LabResearchToast>();
 
             _economy = _gameManager != null ? _gameManager.Economy : null;
@@ -362,7 +361,7 @@ namespace RAID.Ralvelia
         /// </summary>
         public IReadOnlyList<MonsterData> GetSelectableMonsters()
         {
-            if (_unlockRegistry is null)
+            if (_unlockRegistry == null)
                 _unlockRegistry = FindFirstObjectByType<LabMonsterUnlockRegistry>();
             if (_unlockRegistry == null)
                 return Array.Empty<MonsterData>();
@@ -541,9 +540,9 @@ namespace RAID.Ralvelia
             if (!_started || orders == null || spawnSerial < 0 || openPools == null || completedDefinitionIds == null || customerLastSpawnDays == null || deadlineWarnedOrderIds == null)
                 return false;
 
-            if (_warehouse is null)
+            if (_warehouse == null)
                 _warehouse = FindAnyObjectByType<LabMonsterWarehouse>();
-            if (_gameManager is null)
+            if (_gameManager == null)
                 _gameManager = FindAnyObjectByType<GameManager>();
             _economy = _gameManager != null ? _gameManager.Economy : null;
             _prestige = _gameManager != null ? _gameManager.Prestige : null;
@@ -672,7 +671,7 @@ namespace RAID.Ralvelia
 
         private void BindClock(bool subscribe)
         {
-            if (_worldClock is null)
+            if (_worldClock == null)
                 _worldClock = WorldClock.Resolve();
             if (_worldClock == null)
                 return;
@@ -1024,7 +1023,7 @@ namespace RAID.Ralvelia
             if (dropped.Count > 0)
             {
                 var msg = "На складе не хватило места. Уничтожено: " + string.Join(", ", dropped);
-                if (_toast is null)
+                if (_toast == null)
                     _toast = FindFirstObjectByType<LabResearchToast>();
                 if (_toast != null)
                     _toast.ShowMessage(msg);
@@ -1042,7 +1041,7 @@ namespace RAID.Ralvelia
             if (_logistics != null)
                 return;
 
-            if (_gameManager is null)
+            if (_gameManager == null)
                 _gameManager = FindFirstObjectByType<GameManager>();
             _logistics = _gameManager != null ? _gameManager.WarehouseLogisticsService : null;
             if (_logistics == null)

@@ -288,7 +288,8 @@ namespace RAID.Ralvelia
 
             if (_canvasGroup == null)
             {
-                _canvasGroup = GetComponent<CanvasGroup>() ?? gameObject.AddComponent<CanvasGroup>();
+                _canvasGroup = GetComponent<CanvasGroup>();
+                if (_canvasGroup == null) _canvasGroup = gameObject.AddComponent<CanvasGroup>();
             }
 
             if (_overlayRoot == null)
@@ -511,12 +512,16 @@ namespace RAID.Ralvelia
                 titleRt = titleTr as RectTransform;
             }
 
-            LayoutElement titleLe = titleRt.GetComponent<LayoutElement>() ?? titleRt.gameObject.AddComponent<LayoutElement>();
+            LayoutElement titleLe = titleRt.GetComponent<LayoutElement>();
+
+            if (titleLe == null) titleLe = titleRt.gameObject.AddComponent<LayoutElement>();
             titleLe.preferredHeight = 40f;
             titleLe.minHeight = 40f;
             titleLe.flexibleWidth = 1f;
 
-            Image titleImg = titleRt.GetComponent<Image>() ?? titleRt.gameObject.AddComponent<Image>();
+            Image titleImg = titleRt.GetComponent<Image>();
+
+            if (titleImg == null) titleImg = titleRt.gameObject.AddComponent<Image>();
             titleImg.color = TitleBanner;
             titleImg.raycastTarget = false;
 
@@ -551,7 +556,9 @@ namespace RAID.Ralvelia
                 mediaRt = mediaTr as RectTransform;
             }
 
-            LayoutElement mediaLe = mediaRt.GetComponent<LayoutElement>() ?? mediaRt.gameObject.AddComponent<LayoutElement>();
+            LayoutElement mediaLe = mediaRt.GetComponent<LayoutElement>();
+
+            if (mediaLe == null) mediaLe = mediaRt.gameObject.AddComponent<LayoutElement>();
             mediaLe.preferredHeight = 280f;
             mediaLe.minHeight = 220f;
             mediaLe.flexibleWidth = 1f;
@@ -575,7 +582,8 @@ namespace RAID.Ralvelia
             // sits 4 inside the dark backing and both sit under the frame bars.
             holeRt.offsetMin = new Vector2(18f, 18f);
             holeRt.offsetMax = new Vector2(-18f, -18f);
-            Image holeImg = holeRt.GetComponent<Image>() ?? holeRt.gameObject.AddComponent<Image>();
+            Image holeImg = holeRt.GetComponent<Image>();
+            if (holeImg == null) holeImg = holeRt.gameObject.AddComponent<Image>();
             holeImg.color = FrameHole;
             holeImg.raycastTarget = false;
 
@@ -595,7 +603,8 @@ namespace RAID.Ralvelia
             StretchFull(illRt);
             illRt.offsetMin = new Vector2(22f, 22f);
             illRt.offsetMax = new Vector2(-22f, -22f);
-            Image illImg = illRt.GetComponent<Image>() ?? illRt.gameObject.AddComponent<Image>();
+            Image illImg = illRt.GetComponent<Image>();
+            if (illImg == null) illImg = illRt.gameObject.AddComponent<Image>();
             illImg.color = Color.white;
             illImg.preserveAspect = true;
             illImg.raycastTarget = false;
@@ -618,7 +627,9 @@ namespace RAID.Ralvelia
             }
             StretchFull(frameRt);
 
-            Image frameImage = frameRt.GetComponent<Image>() ?? frameRt.gameObject.AddComponent<Image>();
+            Image frameImage = frameRt.GetComponent<Image>();
+
+            if (frameImage == null) frameImage = frameRt.gameObject.AddComponent<Image>();
             frameImage.raycastTarget = false;
             view.Frame = frameImage;
             // Moved last so the frame draws over the hole and illustration, including when the
@@ -639,12 +650,16 @@ namespace RAID.Ralvelia
                 bodyBoxRt = bodyBoxTr as RectTransform;
             }
 
-            LayoutElement bodyLe = bodyBoxRt.GetComponent<LayoutElement>() ?? bodyBoxRt.gameObject.AddComponent<LayoutElement>();
+            LayoutElement bodyLe = bodyBoxRt.GetComponent<LayoutElement>();
+
+            if (bodyLe == null) bodyLe = bodyBoxRt.gameObject.AddComponent<LayoutElement>();
             bodyLe.preferredHeight = 180f;
             bodyLe.minHeight = 140f;
             bodyLe.flexibleWidth = 1f;
 
-            Image bodyBoxImg = bodyBoxRt.GetComponent<Image>() ?? bodyBoxRt.gameObject.AddComponent<Image>();
+            Image bodyBoxImg = bodyBoxRt.GetComponent<Image>();
+
+            if (bodyBoxImg == null) bodyBoxImg = bodyBoxRt.gameObject.AddComponent<Image>();
             bodyBoxImg.color = BodyBox;
             bodyBoxImg.raycastTarget = false;
 

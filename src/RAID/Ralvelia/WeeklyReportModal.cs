@@ -36,12 +36,12 @@ namespace RAID.Ralvelia
                 _tracker = PeriodStatsTracker.Resolve();
             }
 
-            if (_archivePanel is null)
+            if (_archivePanel == null)
             {
                 _archivePanel = GetComponentInParent<ReportsHud>()?.GetComponentInChildren<ReportsArchivePanel>(true);
             }
 
-            if (_archivePanel is null)
+            if (_archivePanel == null)
             {
                 _archivePanel = FindFirstObjectByType<ReportsArchivePanel>();
             }
