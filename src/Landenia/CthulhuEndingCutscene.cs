@@ -219,8 +219,8 @@ namespace Landenia
             {
                 // Disabling canvases under the main UI root would also hide a letterbox or ending
                 // panel nested there, so that case is only logged and the main UI is left visible.
-                bool katsceneUiIsInsideMainUi = (_letterbox != null && _letterbox.transform.IsChildOf(_mainGameplayUi.transform)) || (_endingPanel != null && _endingPanel.transform.IsChildOf(_mainGameplayUi.transform));
-                if (katsceneUiIsInsideMainUi)
+                bool cutsceneUiIsInsideMainUi = (_letterbox != null && _letterbox.transform.IsChildOf(_mainGameplayUi.transform)) || (_endingPanel != null && _endingPanel.transform.IsChildOf(_mainGameplayUi.transform));
+                if (cutsceneUiIsInsideMainUi)
                 {
                     Debug.LogError("[Cthulhu ending] Катсценовый UI находится внутри Main Gameplay UI. Если выключить этот корень, полоски или финальная панель тоже пропадут.", this);
                 }

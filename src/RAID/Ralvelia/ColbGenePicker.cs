@@ -236,8 +236,8 @@ namespace RAID.Ralvelia
                 var t = all[i];
                 if (t == null || t.name != expectedName)
                     continue;
-                var scenePanel = t.gameObject.scene;
-                if (!scenePanel.IsValid())
+                var objectScene = t.gameObject.scene;
+                if (!objectScene.IsValid())
                     continue;
                 panel = t.gameObject;
                 return true;

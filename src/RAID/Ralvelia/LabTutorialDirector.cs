@@ -2778,11 +2778,11 @@ namespace RAID.Ralvelia
 
             if (_labRepairOutline == null && !string.IsNullOrWhiteSpace(_labRepairTargetName))
             {
-                GameObject rv = GameObject.Find(_labRepairTargetName);
-                if (rv != null)
+                GameObject repairTarget = GameObject.Find(_labRepairTargetName);
+                if (repairTarget != null)
                 {
-                    _labRepairOutline = rv.GetComponentInChildren<OutlineHighlighter>(true);
-                    RoomGrid labGrid = rv.GetComponentInParent<RoomGrid>();
+                    _labRepairOutline = repairTarget.GetComponentInChildren<OutlineHighlighter>(true);
+                    RoomGrid labGrid = repairTarget.GetComponentInParent<RoomGrid>();
                     if (labGrid != null)
                     {
                         _labRoom = labGrid;
@@ -2790,10 +2790,10 @@ namespace RAID.Ralvelia
 
                     // When the named repair object exists, the lab room and interactable follow
                     // it. This can replace references chosen earlier.
-                    if (_selectionLab == null || !ReferenceEquals(_selectionLab, rv.GetComponentInParent<LabInteractable>()))
+                    if (_selectionLab == null || !ReferenceEquals(_selectionLab, repairTarget.GetComponentInParent<LabInteractable>()))
                     {
-                        LabInteractable interact = rv.GetComponentInParent<LabInteractable>(true)
-                                                   ?? rv.GetComponentInChildren<LabInteractable>(true);
+                        LabInteractable interact = repairTarget.GetComponentInParent<LabInteractable>(true)
+                                                   ?? repairTarget.GetComponentInChildren<LabInteractable>(true);
                         if (interact != null)
                         {
                             _selectionLab = interact;

@@ -354,12 +354,12 @@ namespace RAID.Ralvelia
 
             // These are throwaway caption slots, so only the value texts of money, prestige and
             // storage are wired. Their captions are left as they are in the scene.
-            TMP_Text duMoney = null;
-            WireChip("Chip_ДЕНЬГИ", ref duMoney, ref _moneyValue);
-            TMP_Text duPrestige = null;
-            WireChip("Chip_ПОНТЫ", ref duPrestige, ref _prestigeValue);
-            TMP_Text duStorage = null;
-            WireChip("Chip_СКЛАД", ref duStorage, ref _storageValue);
+            TMP_Text moneyCaption = null;
+            WireChip("Chip_ДЕНЬГИ", ref moneyCaption, ref _moneyValue);
+            TMP_Text prestigeCaption = null;
+            WireChip("Chip_ПОНТЫ", ref prestigeCaption, ref _prestigeValue);
+            TMP_Text storageCaption = null;
+            WireChip("Chip_СКЛАД", ref storageCaption, ref _storageValue);
         }
 
         /// <summary>Дополнить уже собранную scene-панель календарём, если там ещё только час/деньги.</summary>

@@ -875,17 +875,17 @@ namespace RAID.Ralvelia
 
         private SpecialOrderCustomerInfo BuildCustomerInfo(SpecialOrderDef def)
         {
-            var lib = _catalog.ResolveCustomer(def);
-            if (lib != null)
+            var customer = _catalog.ResolveCustomer(def);
+            if (customer != null)
             {
                 return new SpecialOrderCustomerInfo(
-                    lib.DisplayName,
-                    lib.PortraitHint,
-                    lib.Id,
-                    lib.Icon,
-                    lib.Description,
-                    lib.SuccessReport,
-                    lib.FailReport);
+                    customer.DisplayName,
+                    customer.PortraitHint,
+                    customer.Id,
+                    customer.Icon,
+                    customer.Description,
+                    customer.SuccessReport,
+                    customer.FailReport);
             }
 
             return new SpecialOrderCustomerInfo(def.CustomerName, def.PortraitHint, def.CustomerId, null, null, null, null);
