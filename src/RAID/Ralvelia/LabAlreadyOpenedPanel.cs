@@ -63,7 +63,7 @@ namespace RAID.Ralvelia
 
             CacheRestPosition();
             CacheDefaultLayout();
-            _tweenTarget = _root != null ? (object)_root : this;
+            _tweenTarget = _root != null ? _root : this;
             ForceHideImmediate();
         }
 

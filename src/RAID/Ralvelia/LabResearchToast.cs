@@ -58,7 +58,7 @@ namespace RAID.Ralvelia
             CacheDefaultHeight();
             // Tweens are keyed by this object, so KillTween can stop a running sequence before a
             // new one starts.
-            _tweenTarget = _root != null ? (object)_root : this;
+            _tweenTarget = _root != null ? _root : this;
             ForceHideImmediate();
         }
 

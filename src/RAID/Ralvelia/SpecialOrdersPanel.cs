@@ -537,10 +537,6 @@ namespace RAID.Ralvelia
             text.text = label;
             text.raycastTarget = false;
 
-            // The monster and label are copied into locals for the click handler, so each button
-            // keeps its own values.
-            Landenia.MonsterData captured = monster;
-            string capturedLabel = label;
             btn.onClick.AddListener(() =>
             {
                 // The button does nothing once the picker target is gone, which HidePicker and
@@ -551,7 +547,7 @@ namespace RAID.Ralvelia
                 }
 
                 // The picker closes and the list rebuilds whatever TryPickMonster returns.
-                _service.TryPickMonster(_pickerTarget, captured, capturedLabel);
+                _service.TryPickMonster(_pickerTarget, monster, label);
                 HidePicker();
                 Refresh();
             });

@@ -214,7 +214,7 @@ namespace RAID.Ralvelia
             // The tween is keyed to the window when one exists, otherwise to this component, which
             // matches the two targets KillTween removes; a different target would leave a running
             // tween that KillTween cannot stop.
-            object target = _window != null ? (object)_window : this;
+            object target = _window != null ? _window : this;
             DOTween.To(t =>
             {
                 if (_window != null)
