@@ -488,7 +488,7 @@ namespace RAID.Ralvelia
                 // The body leaves upward by BodySlide and then re-enters from 18 units below, so
                 // the new text appears to slide up into place.
                 if (_bodyRt != null)
-                    _bodyRt.anchoredPosition = _bodyRestPos + new Vector2(0f, -18f);
+                    _bodyRt.anchoredPosition = _bodyRestPos + new Vector2(0f, -BodySlide);
 
                 if (_root != null)
                     _root.localScale = Vector3.one * 0.94f;
@@ -504,7 +504,7 @@ namespace RAID.Ralvelia
                     _root.localScale = Vector3.one * Mathf.LerpUnclamped(0.94f, 1f, t);
                     if (_bodyRt != null)
                         _bodyRt.anchoredPosition = Vector2.LerpUnclamped(
-                            _bodyRestPos + new Vector2(0f, -18f),
+                            _bodyRestPos + new Vector2(0f, -BodySlide),
                             _bodyRestPos,
                             t);
                 }, inDur, Ease.OutCubic, _root)

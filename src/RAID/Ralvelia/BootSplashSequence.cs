@@ -283,7 +283,7 @@ namespace RAID.Ralvelia
                     // This adds a BetweenGapSeconds-long blank (0.18 s) between stages, keyed on
                     // _stageTween so a skip cancels it.
                     DOTween.Kill(_stageTween, false);
-                    DOTween.To(_ => { }, 0.18f, Ease.Linear, _stageTween).OnComplete(PlayCurrentStage);
+                    DOTween.To(_ => { }, BetweenGapSeconds, Ease.Linear, _stageTween).OnComplete(PlayCurrentStage);
                     return;
                 }
 
@@ -534,7 +534,7 @@ namespace RAID.Ralvelia
             // begins from a known place.
             if (_menuRoot != null && _menuRootBaseCaptured)
             {
-                _menuRoot.anchoredPosition = _menuRootBasePos + new Vector2(0f, -28f);
+                _menuRoot.anchoredPosition = _menuRootBasePos + new Vector2(0f, -MenuRisePixels);
                 _menuRoot.localScale = Vector3.one * 0.985f;
             }
 

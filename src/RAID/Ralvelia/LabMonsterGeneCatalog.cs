@@ -248,7 +248,7 @@ namespace RAID.Ralvelia
                 if (string.IsNullOrWhiteSpace(line)) continue;
                 string[] cols = LabSelectionCsv.ParseColumns(line);
                 // Rows need a name plus GeneCount gene columns; shorter rows are skipped silently.
-                if (cols.Length < 4) continue;
+                if (cols.Length < GeneCount + 1) continue;
                 // Only the first line is checked as a header, and only when its first column
                 // contains "монстр"; any other first line is read as data.
                 if (i == 0 && LabSelectionCsv.HeaderContains(cols[0], "монстр")) continue;

@@ -87,17 +87,17 @@ namespace RAID.Ralvelia
                 return false;
             }
 
-            if (name.EndsWith(".camera.json", System.StringComparison.OrdinalIgnoreCase))
+            if (name.EndsWith(SaveSlotCamera.Extension, System.StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
 
-            if (name.EndsWith(".cultist.json", System.StringComparison.OrdinalIgnoreCase))
+            if (name.EndsWith(SaveSlotCultist.Extension, System.StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
 
-            if (name.EndsWith(".assistant-hint.json", System.StringComparison.OrdinalIgnoreCase))
+            if (name.EndsWith(SaveSlotAssistantHint.Extension, System.StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
