@@ -1,4 +1,4 @@
-// Game scene part: clock and speed, resource bar, reports, day and night, tooltips, exclusive panels, the strategy camera (issue 9).
+// Game scene part: clock and speed, resource bar, reports, day and night, tooltips, exclusive panels, the strategy camera.
 // The speed panel with the reports HUD (archive and weekly modal) beside it and the settings HUD are held on canvases
 // of their own inside the gameplay UI, so the ending hides them with it; they build their layout themselves.
 // PeriodStatsTracker comes with WorldClock.

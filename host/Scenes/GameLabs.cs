@@ -1,4 +1,4 @@
-// Game scene part: the selection and mutation labs (issue 7).
+// Game scene part: the selection and mutation labs.
 using Landenia;
 using RAID.Ralvelia;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Game scene part: contracts, basic sales orders and special orders with their panels (issues 5-6).
+// Game scene part: contracts, basic sales orders and special orders with their panels.
 // The contract lists pool the OfferView / ActiveContractView prefabs; the sales panel is laid out here;
 // the special orders panel, its detail panel, the cards and both HUD buttons build themselves at runtime.
 using Landenia;

@@ -1,4 +1,4 @@
-// Game scene part: employees, cradles, mutation cradles, the warehouse panel (issue 4).
+// Game scene part: employees, cradles, mutation cradles, the warehouse panel.
 using Landenia;
 using TMPro;
 using UnityEngine;

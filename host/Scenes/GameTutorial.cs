@@ -1,4 +1,4 @@
-// Game scene part: the lab tutorial (scene LabTutorial: LabTutorialDirector and what it needs, issue 10).
+// Game scene part: the lab tutorial (scene LabTutorial: LabTutorialDirector and what it needs).
 // The director sits on its own canvas above the HUD with the assistant's speech panel, the checklist, the
 // recap (hidden in the scene until shown) and the HUD highlight as children; its timeline holds one step
 // marker per tutorial step. The checklist and the recap build their own layout.

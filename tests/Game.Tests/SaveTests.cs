@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>Saving in game and loading from the menu (issue 8).</summary>
+    /// <summary>Saving in game and loading from the menu.</summary>
     public class SaveTests : GameTestBase
     {
         static LabMonsterWarehouse Warehouse => Find<LabMonsterWarehouse>();

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>Employees, cradles, mutation cradles, storage and the warehouse panel (issue 4).</summary>
+    /// <summary>Employees, cradles, mutation cradles, storage and the warehouse panel.</summary>
     public class StaffTests : GameTestBase
     {
         static EmployeeRoleData Role(string name) => Resources.Load<EmployeeRoleData>("Data/Employees/" + name);

@@ -10,7 +10,7 @@ using Object = UnityEngine.Object;
 
 namespace Game.Tests
 {
-    /// <summary>The lab tutorial (issue 10): its steps from the welcome to the finale, by stage groups.</summary>
+    /// <summary>The lab tutorial: its steps from the welcome to the finale, by stage groups.</summary>
     public class TutorialTests : GameTestBase
     {
 

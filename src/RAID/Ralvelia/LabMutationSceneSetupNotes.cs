@@ -5,7 +5,6 @@ namespace RAID.Ralvelia
     /// <summary>
     /// Как собрать процесс мутации в лабтаблице.
     /// UI-сборка: <see cref="LabMutationUiBuilder"/> -----[Ralvelia] Build Lab Mutation UI.
-    /// Механика спина: CODEX_LAB_MUTATION_54.md.
     /// </summary>
     [DisallowMultipleComponent]
     public sealed class LabMutationSceneSetupNotes : MonoBehaviour
