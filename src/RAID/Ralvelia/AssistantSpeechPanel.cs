@@ -98,11 +98,12 @@ namespace RAID.Ralvelia
             // Captured before _isShown is set, so it is true only when a line was already on
             // screen and this call replaces the page.
             bool switching = _isShown;
-            _onContinue = onContinue;
-            _pendingVoice = voiceEvent;
             bool modal = mode == TutorialSpeechMode.Modal;
 
             gameObject.SetActive(true);
+            // Stored once active: a first Show wakes the panel, and Awake's HideImmediate would clear them.
+            _onContinue = onContinue;
+            _pendingVoice = voiceEvent;
             _root.gameObject.SetActive(true);
             // Moves the panel to the end of its sibling list so it draws over other UI under the
             // same parent.

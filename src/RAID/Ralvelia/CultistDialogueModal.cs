@@ -95,8 +95,6 @@ namespace RAID.Ralvelia
             // Other exclusive UI is notified before this window becomes visible.
             UiExclusiveHub.NotifyOpeningStatic(UiExclusiveKind.Cultist);
 
-            _onClosed = onClosed;
-
             if (_portraitImage != null)
             {
                 _portraitImage.sprite = portrait;
@@ -114,6 +112,8 @@ namespace RAID.Ralvelia
             RefreshBodyLayout();
 
             gameObject.SetActive(true);
+            // Stored once active: a first Show wakes the modal, and Awake's HideImmediate would fire it at once.
+            _onClosed = onClosed;
             _overlayRoot.gameObject.SetActive(true);
             EnsureOverlayCanvas();
             // Moving this object to the last sibling draws it above other children of the same

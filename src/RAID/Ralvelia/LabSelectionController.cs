@@ -619,14 +619,14 @@ namespace RAID.Ralvelia
             if (_leftColb != null && _rightColb != null)
                 return;
 
-            // Fallback pass that ignores side names. _rightColb is never set to the same flask as
-            // _leftColb, and the loop stops once both are filled.
+            // Fallback pass that ignores side names. Neither side is set to the flask already bound
+            // to the other, and the loop stops once both are filled.
             for (int i = 0; i < allColbs.Length; i++)
             {
                 ColbSelectable colb = allColbs[i];
                 if (colb == null || !colb.isActiveAndEnabled || colb.GetComponent<LabMutationColb>() != null)
                     continue;
-                if (_leftColb == null)
+                if (_leftColb == null && colb != _rightColb)
                     _leftColb = colb;
                 else if (_rightColb == null && colb != _leftColb)
                 {
